@@ -549,6 +549,7 @@ namespace EMVCheckKNew2018
 
             TreeNode temp;
             string result = encoderNow.comCalcCVC3(ivcvc3, cvc3, track, un, atc, pan, psn, keySet.option, keySet.keyDCVV, out temp);
+            outTree.Nodes.Add(temp);
 
 
             return result;

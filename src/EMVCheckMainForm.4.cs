@@ -428,7 +428,7 @@ namespace EMVCheckKNew2018
                                 else if (radioButton2.Checked)
                                 {
                                     Global.cryptographia.typeKeys = "hsm";
-                                    tatata = Global.cryptographia.calcdcvv(iVCVC3Track1, myOwnTreeCRCS.findForNameTag("Track 1 CVC3").Value.valTag, PANTrack1, untN, natcValues, PSN, PSNInput, Global.dictTableEnc, out node_);
+                                    tatata = Global.cryptographia.calcdcvv(iVCVC3Track1, myOwnTreeCRCS.findForNameTag("Track 1 CVC3").Value.valTag, PANTrack1, untN, natcValues, PSN, PSNInput, Global.dictTableHSM, out node_);
                                     TREE.root.Nodes["Приложение"].Nodes["MagStripe"].Nodes.Add(node_);
                                 }
                                 else if (radioButton3.Checked)
@@ -513,7 +513,7 @@ namespace EMVCheckKNew2018
                                 else if (radioButton2.Checked)
                                 {
                                     Global.cryptographia.typeKeys = "hsm";
-                                    tatata = Global.cryptographia.calcdcvv(iVCVC3Track2, myOwnTreeCRCS.findForNameTag("Track 2 CVC3").Value.valTag, PANTrack1, untN, natcValues, PSN, PSNInput, Global.dictTableEnc, out node_);
+                                    tatata = Global.cryptographia.calcdcvv(iVCVC3Track2, myOwnTreeCRCS.findForNameTag("Track 2 CVC3").Value.valTag, PANTrack1, untN, natcValues, PSN, PSNInput, Global.dictTableHSM, out node_);
                                     TREE.root.Nodes["Приложение"].Nodes["MagStripe"].Nodes.Add(node_);
                                 }
                                 else if (radioButton3.Checked)

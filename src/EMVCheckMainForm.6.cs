@@ -171,7 +171,7 @@ namespace EMVCheckKNew2018
 
                     if (nodeAc != null)
                     {
-                        hashGenAC(this.concat, "", NodeGen_AC, nodeAc, cdaResp1, tvr, tsi);
+                        hashGenAC(concat, "", NodeGen_AC, nodeAc, cdaResp1, tvr, tsi);
                         TREE.fillingSert(nodeAc.root, cdaResp1, valueCertUn, valueCerExport);
                         if (!nodeAc.root.Value.right)
                         {

@@ -14,10 +14,10 @@ namespace EMVCheckKNew2018
             Application.DoEvents();
             try
             {
-                transactionType = "PVV";
+                transactionType = ((Button)sender).Text;
                 typeCl = "Magnetic";
                 rid = null;
-                this.nameButton = this.button37.Text;
+                this.nameButton = ((Button)sender).Text;
                 globalNull();
                 numTreeSave++;
                 label2.Text = "";

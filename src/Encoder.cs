@@ -119,6 +119,8 @@ namespace EMVCheckKNew2018
 					catch (Exception exception)
 					{
 						MessageBox.Show("Возможно, HSM не отвечает\r\n\r\n" + exception.ToString(), "Внимание!");
+						outTree = new TreeNode("[Failed] Возможно, HSM не отвечает");
+						outTree.ImageIndex = 1;
 					}
 					break;
 					#endregion
@@ -1042,7 +1044,7 @@ namespace EMVCheckKNew2018
 			TreeNode cwn;
 			cwn = new TreeNode("Заголовок                     ".PadRight(pad - 4) + ": " + command.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(command))));
 			outTree.Nodes.Add(cwn);
-			command = command + typeCVN + keySet.keyMAC;
+			command = command + typeCVN + keySet.keyAC;
 			cwn = new TreeNode("Команда                       ".PadRight(pad - 4) + ": " + (Global.SubstringN(typeCVN, 0, 2)).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(typeCVN, 0, 2)))));
 			outTree.Nodes.Add(cwn);
 			string buf1 = "";

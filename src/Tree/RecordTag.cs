@@ -30,6 +30,7 @@ namespace EMVCheckKNew2018.Tree {
         public Boolean isEmpty;
         public Boolean concat;
         public String numPar;
+        public enum INCON { NONE = 0, ERROR = 1, WARNING = 2 }
 
         public RecordTag() {
             this.numTag = null;
@@ -148,7 +149,7 @@ namespace EMVCheckKNew2018.Tree {
             concat = false;
         }
         //Подготовка тэга для ответа
-        public RecordTag(String resp, String name, String format) {
+        public RecordTag(String resp, String name, String format = null) {
             numTag = null;
             isNumT = false;
             String intLen;

@@ -1,0 +1,17 @@
+using System;
+using System.Windows.Forms;
+using EMVCheckKNew2018;
+
+namespace EMWCheckKNew2018
+{
+    public static partial class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new EMVCheckMainForm());
+        }
+    }
+}

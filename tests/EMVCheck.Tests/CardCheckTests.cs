@@ -1,0 +1,204 @@
+using System;
+using System.Data;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using EMVCheckKNew2018;
+using EMVCheckKNew2018.InfoClasses;
+using EMVCheckKNew2018.Tree;
+using Xunit;
+
+/// <summary>
+/// The card checks (JOBS.md 14-33) with clear keys on the stand-in cards, started behind the licence check (Card.run).
+/// </summary>
+[Collection("app")]
+public class CardCheckTests
+{
+    readonly AppFixture app;
+    static EMVCheckMainForm F => Card.F;
+
+    public CardCheckTests(AppFixture app)
+    {
+        this.app = app;
+        app.Do(() => app.Get<RadioButton>("radioButton1").Checked = true);
+    }
+
+    [Fact]
+    public void ReadingFillsTreeWithCardTagsAndCvr()
+    {
+        Card.run(app, "VisaContactless", "OnlineVISA", "ContactLess", "A000000003", 2, sa => F.OperationRR(sa));
+        Assert.Equal("4761739001010135", F.TREE.findTag("5A")[0].valTag);
+        Assert.Equal("2000", F.TREE.findTag("82")[0].valTag);
+        Assert.Equal("0801010110010100", F.TREE.findTag("94")[0].valTag);
+        string iad = F.TREE.findTag("9F10")[0].valTag;
+        Assert.Equal(Global.SubstringN(iad, 6, 8), Global.CVR.valTag);
+        Assert.Equal(Global.CVR.valTag, F.TREE.findTag(Global.CVR.numTag)[0].valTag);
+    }
+
+    [Fact]
+    public void CheckOfAnotherSchemeStops()
+    {
+        string tree = Card.run(app, "VisaContactless", "Offline", "ContactLess", "A000000004", 1);
+        Assert.True(Global.stopRun);
+        Assert.Equal("", tree);
+        Assert.StartsWith("Ошибка!: Проверка не предназначена для этого типа карт", Assert.Single(Ui.Messages));
+    }
+
+    [Theory]
+    [InlineData("VisaContact", "EMV", null, 0, "DDA", false, @"9F17 - .* : 03 \[0\]")]
+    [InlineData("VisaContact", "Offline", null, 0, "DDA", true, null)]
+    [InlineData("VisaContact", "Online", null, 0, null, true, @"EXTERNALAUTHENTICATE \[5\]")]
+    [InlineData("MasterCardContactless", "Offline", "A000000004", 1, "CDA", true, null)]
+    [InlineData("MasterCardContactless", "Online", "A000000004", 1, null, true, null)]
+    [InlineData("VisaContactless", "Offline", "A000000003", 1, "DDA", false, null)]
+    [InlineData("VisaContactless", "OnlineVISA", "A000000003", 2, null, true, null)]
+    [InlineData("VisaContactless", "OnlineVISA", "A000000003", 3, "DDA", true, null)]
+    [InlineData("MirContactless", "Offline", "A000000658", 1, "CDA", true, null)]
+    [InlineData("MirContactless", "Online", "A000000658", 1, null, true, null)]
+    [InlineData("UnionPayContactless", "Offline", "A000000333", 1, "DDA", true, null)]
+    [InlineData("UnionPayContactless", "Online", "A000000333", 1, null, true, null)]
+    [InlineData("UnionPayContactless", "OnlineUPI", "A000000333", 2, null, true, null)]
+    [InlineData("UnionPayContactless", "OnlineUPI", "A000000333", 4, "DDA", true, null)]
+    [InlineData("AmexContactless", "Offline", "A000000025", 1, "CDA", true, null)]
+    [InlineData("AmexContactless", "Online", "A000000025", 1, null, true, null)]
+    [InlineData("AmexContactless", "MAGAMEX", "A000000025", 1, null, true, null)]
+    [InlineData("JcbContactless", "Offline", "A000000065", 1, "SDA", false, null)]
+    public void CardCheckPasses(string card, string type, string rid, int num, string oda, bool crypt, string shows)
+    {
+        string tree = Card.run(app, card, type, rid == null ? "Contact" : "ContactLess", rid, num);
+        Assert.Empty(Ui.Messages);
+        if (oda != null) odaPassed(tree, oda);
+        if (crypt) cryptogramsVerified(tree);
+        if (shows != null) Assert.Matches(shows, tree);
+    }
+
+    [Fact]
+    public void MagStripeCvc3IsVerified()
+    {
+        string tree = Card.run(app, "MasterCardContactless", "MagS", "ContactLess", "A000000004", 1);
+        string t1 = F.TREE.findTag("9F60")[0].valTag, t2 = F.TREE.findTag("9F61")[0].valTag;
+        Assert.Matches(@"\n +CVC3 Track 1 Calculated +: " + Global.addSpaceToHex(t1) + @" \[0\]", tree);
+        Assert.Matches(@"\n +CVC3 Track 2 Calculated +: " + Global.addSpaceToHex(t2) + @" \[0\]", tree);
+    }
+
+    [Fact]
+    public void PlaintextPinIsVerified()
+    {
+        string verify = Card.node(Card.run(app, "VisaContact", "EMV1", "Contact", null, 0, sa => F.operationVerify(), "1234"), "VERIFY");
+        Assert.Contains("P2    = 80 (Plaintext PIN)", verify);
+        Assert.Contains("\n      Код ответа: 9000 [0]", verify);
+    }
+
+    [Fact]
+    public void WrongPinCountsTriesDown()
+    {
+        string tree = Card.run(app, "VisaContact", "EMV1", "Contact", null, 0, sa => { F.operationVerify(); F.operationVerify(); }, "1111", "4321");
+        Assert.Matches(@"VERIFY \[2\]\n(.*\n)*? +\[Warning\] Код ответа: 63C2 \[2\]\n +VERIFY \[2\]\n(.*\n)*? +\[Warning\] Код ответа: 63C1 \[2\]", tree);
+    }
+
+    [Fact]
+    public void EncipheredPinIsVerified()
+    {
+        string tree = Card.run(app, "VisaContact", "EMV2", "Contact", null, 0, sa =>
+        {
+            F.OperationRR(sa);
+            F.OperationODA(sa, 0);
+            F.operationVerify();
+        }, "1234");
+        string verify = Card.node(tree, "VERIFY");
+        Assert.Contains("P2    = 88 (Enciphered PIN)", verify);
+        Assert.Contains("\n      Код ответа: 9000 [0]", verify);
+    }
+
+    [Fact]
+    public void IcvvFromTrack2IsVerified()
+    {
+        // the card's iCVV (service code 999) sits in track 2 after PVKI and PVV: ...D 3012 201 0 0000 263...
+        string tree = Card.run(app, "VisaContact", "ICVV", "Contact", null, 0, sa =>
+        {
+            F.OperationRR(sa);
+            WindowEnterCVV w = new WindowEnterCVV("ICVV", F.TREE.findTag("57")[0].valTag);
+            w.ShowDialog();
+            string cvv;
+            TreeNode node;
+            Global.cryptographia.typeKeys = "clear";
+            Global.cryptographia.checkCVV("ICVV", w.pan.Text, w.date.Text, w.service.Text, w.cvv.Text, Global.dictTableKBC, out cvv, out node);
+            F.TREE.root.Nodes.Add(node);
+        }, null, null, "999", "263");
+        Assert.Matches(@"Расчет ICVV \[0\]\n +PAN +: 4761739001010010 \[-1\](.*\n)*? +Рассчитанный CVV +: 263 \[0\]", tree);
+    }
+
+    [Fact]
+    public void GetDataShowsTheCardValue()
+    {
+        string tree = Card.run(app, "VisaContact", "EMV3", "Contact", null, 0, sa =>
+        {
+            string resp, com, value = F.cardReader.GetData("9F17", out resp, out com);
+            F.TREE.addList(new CreateTree(value, F.rid, TagsVisa.getTableVisa()).root, com, "GETDATA", resp, null, true, true, false);
+        });
+        Assert.Matches(@"GETDATA \[5\]\n +Command: 80CA9F1700 \[5\]\n(.*\n)*? +9F17 - .* : 03 \[0\]", tree);
+    }
+
+    [Theory]
+    [InlineData("EMV4", null, null)]
+    [InlineData("EMV5", null, null)]
+    [InlineData("EMV6", "9F58", "05")]
+    [InlineData("EMV7", "010C", "7003DF0101")]
+    public void ScriptIsAcceptedByTheCard(string type, string p1p2, string value)
+    {
+        string pinOk = null;
+        string tree = Card.run(app, "VisaContact", type, "Contact", null, 0, sa =>
+        {
+            Card.script(sa, p1p2, value ?? "", "4321");
+            string name;
+            if (type == "EMV4") F.cardReader.Verify("4321", "80", out pinOk, out name);
+        });
+        Assert.Contains("\n      Код ответа: 9000 [0]", Card.node(tree, type + " [5]"));
+        if (type == "EMV4") Assert.Equal("9000", pinOk);
+    }
+
+    [Fact]
+    public void WrongMasterKeyFailsTheCryptogram()
+    {
+        string tree = Card.run(app, "VisaContact", "Online", "Contact", null, 0, sa =>
+            Card.with(Global.dictTableKBC, "BIN", "476173", "KEY_AC", "0123456789ABCDEFFEDCBA9876543210", () => Card.transaction(sa, 0)));
+        Assert.Matches(@"\n +\[Failed\] Посчитанная криптограмма +: \w+ \[1\]", tree);
+        Assert.DoesNotMatch(@"\n +Посчитанная криптограмма", tree);
+    }
+
+    [Fact]
+    public void WrongMacKeyIsRefusedByTheCard()
+    {
+        string tree = Card.run(app, "VisaContact", "EMV5", "Contact", null, 0, sa =>
+            Card.with(Global.dictTableKBC, "BIN", "476173", "KEY_MAC", "0123456789ABCDEFFEDCBA9876543210", () => Card.script(sa)));
+        Assert.Contains("\n      [Failed] Код ответа: 6988 [1]", Card.node(tree, "EMV5 [1]"));
+    }
+
+    [Fact]
+    public void BrokenCaKeyFailsOda()
+    {
+        string modulus = new string('C', 256);
+        string tree = Card.run(app, "VisaContact", "Offline", "Contact", null, 0, sa =>
+            Card.with(Global.dictTableKPC, "RID", "A000000003", "MODULUS", modulus, () => Card.transaction(sa, 0)));
+        Assert.Contains("[Failed]", Card.node(tree, "Offline Data Authentication [1]"));
+        Assert.NotEqual(0, Convert.ToInt32(F.TREE.findTag("95")[0].valTag.Substring(0, 2), 16) & 0x48);
+    }
+
+    /// <summary>The ODA node shows the method passed, nothing failed, and TVR byte 1 has no ODA failure bit</summary>
+    static void odaPassed(string tree, string method)
+    {
+        string oda = Card.node(tree, "Offline Data Authentication");
+        Assert.Contains("Проверка " + method + " [0]", oda);
+        Assert.DoesNotContain("[Failed]", oda);
+        Assert.Equal(0, Convert.ToInt32(F.TREE.findTag("95")[0].valTag.Substring(0, 2), 16) & 0xEC);
+    }
+
+    /// <summary>The check recomputed cryptograms, each equal to one the card gave, none failed</summary>
+    public static void cryptogramsVerified(string tree)
+    {
+        string[] calc = Regex.Matches(tree, @"\n +Посчитанная криптограмма +: (\w+) \[0\]").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
+        Assert.NotEmpty(calc);
+        foreach (string c in calc) Assert.Contains(" - Application Cryptogram (AC) : " + c + " [0]", tree);
+        Assert.DoesNotContain("[Failed] Посчитанная криптограмма", tree);
+    }
+}
