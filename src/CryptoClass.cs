@@ -1941,7 +1941,7 @@ namespace EMVCheckKNew2018
                     }
                     else
                     {
-                        data = pan + date + scode;
+                        data = Global.SubstringN(pan, pan.Length - 12, 11) + date + scode;
                     }
 
                     if (type != "PVV")

@@ -60,13 +60,13 @@ public class CvvTests
     [Fact]
     public void PvvVerifiesRightAndRejectsWrong()
     {
-        // PVV = first 4 decimalised digits of 3DES(PVK, 11 PAN digits + PVKI + PIN)
-        byte[] block = tdes(PVK, "2345678901211234");
+        // PVV = first 4 decimalised digits of 3DES(PVK, 11 rightmost PAN digits before the check digit + PVKI + PIN)
+        byte[] block = tdes(PVK, "4567890123411234");
         string hex = BitConverter.ToString(block).Replace("-", "");
         string digits = new string(hex.Where(char.IsDigit).ToArray()) + new string(hex.Where(char.IsLetter).Select(c => (char)(c - 'A' + '0')).ToArray());
         string pvv = digits.Substring(0, 4);
-        Assert.Matches(@"\n +Рассчитанный PVV +: " + pvv + @" \[0\]", run("button37", "23456789012", "1", "1234", pvv));
-        Assert.Contains("[Failed] Рассчитанный PVV", run("button37", "23456789012", "1", "1235", pvv));
+        Assert.Matches(@"\n +Рассчитанный PVV +: " + pvv + @" \[0\]", run("button37", "4123456789012345", "1", "1234", pvv));
+        Assert.Contains("[Failed] Рассчитанный PVV", run("button37", "4123456789012345", "1", "1235", pvv));
     }
 
     static byte[] tdes(string key, string data)
