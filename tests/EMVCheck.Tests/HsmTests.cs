@@ -59,7 +59,13 @@ public class HsmTests : IDisposable
     [Fact]
     public void ThalesMacsTheScript()
     {
-        string tree = check(2, "EMV6", sa => Card.script(sa, "9F58", "05"));
+        // the program cuts the HSM's MAC at its first "000" (the zero fill of its buffer), so the UN is fixed here:
+        // a random one gives such a MAC now and then, and the card refuses the script
+        string tree = check(2, "EMV6", sa =>
+        {
+            Card.F.TREE.addList(new EMVCheckKNew2018.Tree.RecordTag { numTag = "9F37", namTag = "Unpredictable Number", valTag = "12345678" }, true);
+            Card.script(sa, "9F58", "05");
+        });
         Assert.Matches(@"Команда для подсчета MAC \(KU\) \[-1\]\n(.*\n)*? +Ответ HSM +: KV \[-1\]\n +Код ошибки +: 00 \[0\]", tree);
         Assert.Contains("\n      Код ответа: 9000 [0]", Card.node(tree, "EMV6 [5]"));
     }
