@@ -85,7 +85,8 @@ namespace EMVCheckKNew2018
                                     }
                                 }
                             }
-                            TREE.root.Nodes.Add(nodeScript);
+                            if (nodeScript != null)
+                                TREE.root.Nodes.Add(nodeScript);
                             TREE.refreshTree();
                         }
                     }
@@ -191,7 +192,7 @@ namespace EMVCheckKNew2018
                     s2 = TREE.findTag("9F36")[0].valTag;
                     s3 = TREE.findTag("9F37")[0].valTag;
                     if (s == null || s == "")
-                        s = TREE.findTag("57")[0].valTag;
+                        s = Global.SubstringN(TREE.findTag("57")[0].valTag, 0, TREE.findTag("57")[0].valTag.IndexOf('D'));
                     if (radioButton1.Checked)
                     {
                         Global.cryptographia.typeKeys = "clear";
@@ -518,6 +519,8 @@ namespace EMVCheckKNew2018
 
                                 case "A000000003":
                                 case "A000000333":
+                                case "A000000025":
+                                case "A000000029":
                                     mac = Global.cryptographia.calculateMac("04DA" + pan.PadLeft(4, '0'), s, s1, s2, MACl, null, Global.dictTableHSM, pan1, out nodeScript);
                                     break;
 
@@ -542,6 +545,8 @@ namespace EMVCheckKNew2018
 
                                     case "A000000003":
                                     case "A000000333":
+                                    case "A000000025":
+                                    case "A000000029":
                                         mac = Global.cryptographia.calculateMac("04DA" + pan.PadLeft(4, '0'), s, s1, s2, MACl, null, Global.dictTableSF, pan1, out nodeScript);
                                         break;
 

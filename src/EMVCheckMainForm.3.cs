@@ -71,13 +71,13 @@ namespace EMVCheckKNew2018
 				}
 				if (this.typeCl == "ContactLess")
 				{
-					if ((this.outPPSESel != null) && (this.outPPSESel.Value.numTag.Length != 4))
+					if ((this.outPPSESel?.Value != null) && (this.outPPSESel.Value.numTag.Length != 4))
 					{
 						this.TREE.fillingTree(this.outPPSESel, this.comPPSESel + "9000", "SELECTPPSE", "9000", null);
 					}
 					else
 					{
-						this.TREE.fillingTree("[Warning] PPSE не читается, код ответа: " + this.outPPSESel.Value.numTag, 2);
+						this.TREE.fillingTree("[Warning] PPSE не читается, код ответа: " + this.outPPSESel?.Value?.numTag, 2);
 					}
 				}
 				if (((this.transactionType == "EMV") || (this.typeCl == "ContactLess")) || (this.typeCl == "Contact"))

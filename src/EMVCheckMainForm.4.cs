@@ -23,7 +23,7 @@ namespace EMVCheckKNew2018
         {
             string PANTrack1 = TREE.findTag("56")[0].isEmpty ? null : TREE.findTag("56")[0].valTag;
             string PANTrack2 = TREE.findTag("9F6B")[0].isEmpty ? null : TREE.findTag("9F6B")[0].valTag;
-            PANTrack2 = Global.SubstringN(PANTrack2, 0, PANTrack2.Length - 1);
+            if (PANTrack2 != null) PANTrack2 = Global.SubstringN(PANTrack2, 0, PANTrack2.Length - 1);
 
             string punatcTrack1CVCa = TREE.findTag("9F62")[0].isEmpty ? null : TREE.findTag("9F62")[0].valTag;
             string punatcTrack2CVCa = TREE.findTag("9F65")[0].isEmpty ? null : TREE.findTag("9F65")[0].valTag;
@@ -34,8 +34,8 @@ namespace EMVCheckKNew2018
             string nATCTrack1 = TREE.findTag("9F64")[0].isEmpty ? null : TREE.findTag("9F64")[0].valTag;
             string nATCTrack2 = TREE.findTag("9F67")[0].isEmpty ? null : TREE.findTag("9F67")[0].valTag;
 
-            string maskTrack1 = ".".PadRight(PANTrack1.Length, '.');
-            string maskTrack2 = "".PadRight(PANTrack2.Length, '.');
+            string maskTrack1 = ".".PadRight(PANTrack1?.Length ?? 0, '.');
+            string maskTrack2 = "".PadRight(PANTrack2?.Length ?? 0, '.');
             string PSN = TREE.findTag("5A")[0].valTag;
 
             // Ввод PSN
@@ -46,7 +46,7 @@ namespace EMVCheckKNew2018
             if (PSNInput == "") PSNInput = "00";
 
             // проверка данных
-            if (PANTrack2 == null || (punatcTrack2CVCa == null) || (punatcTrack2CVCb == null) || (nATCTrack2 == null) || (nATCTrack1 == null) || (punatcTrack1CVCb == null))
+            if (PANTrack1 == null || PANTrack2 == null || (punatcTrack2CVCa == null) || (punatcTrack2CVCb == null) || (nATCTrack2 == null) || (nATCTrack1 == null) || (punatcTrack1CVCb == null))
             {
                 TreeNode node_ = new TreeNode("[Warning] Отсутствуют необходимые данные!");
                 node_.ImageIndex = 2;
@@ -88,7 +88,7 @@ namespace EMVCheckKNew2018
             Random rnd = new Random();
             for (int i = 0; i < untertiaryNumber; i++)
             {
-                untN += rnd.Next(9).ToString();
+                untN += rnd.Next(10).ToString();
             }
             untN = untN.PadLeft(8, '0');
 
@@ -428,7 +428,7 @@ namespace EMVCheckKNew2018
                                 else if (radioButton2.Checked)
                                 {
                                     Global.cryptographia.typeKeys = "hsm";
-                                    tatata = Global.cryptographia.calcdcvv(iVCVC3Track1, myOwnTreeCRCS.findForNameTag("Track 1 CVC3").Value.valTag, PANTrack1, untN, natcValues, PSN, PSNInput, Global.dictTableHSM, out node_);
+                                    tatata = Global.cryptographia.calcdcvv(iVCVC3Track1, myOwnTreeCRCS.findForNameTag("Track 1 CVC3").Value.valTag, TREE.findTag("56")[0].valTag, untN, natcValues, PSN, PSNInput, Global.dictTableHSM, out node_);
                                     TREE.root.Nodes["Приложение"].Nodes["MagStripe"].Nodes.Add(node_);
                                 }
                                 else if (radioButton3.Checked)
@@ -513,7 +513,7 @@ namespace EMVCheckKNew2018
                                 else if (radioButton2.Checked)
                                 {
                                     Global.cryptographia.typeKeys = "hsm";
-                                    tatata = Global.cryptographia.calcdcvv(iVCVC3Track2, myOwnTreeCRCS.findForNameTag("Track 2 CVC3").Value.valTag, PANTrack1, untN, natcValues, PSN, PSNInput, Global.dictTableHSM, out node_);
+                                    tatata = Global.cryptographia.calcdcvv(iVCVC3Track2, myOwnTreeCRCS.findForNameTag("Track 2 CVC3").Value.valTag, TREE.findTag("9F6B")[0].valTag, untN, natcValues, PSN, PSNInput, Global.dictTableHSM, out node_);
                                     TREE.root.Nodes["Приложение"].Nodes["MagStripe"].Nodes.Add(node_);
                                 }
                                 else if (radioButton3.Checked)

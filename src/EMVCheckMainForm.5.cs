@@ -185,6 +185,8 @@ namespace EMVCheckKNew2018
             }
 
             rid = new List<string>();
+            aidsOnCardNoPPse = new List<string>();
+            aidsOnCardNoPse = new List<string>();
             for (int i = 0; i < Global.dictTableAL.Rows.Count; i++)
             {
                 string sw;
@@ -225,8 +227,6 @@ namespace EMVCheckKNew2018
                     app3.sw = sw;
 
                     rid.Add(tag4F.valTag);
-                    aidsOnCardNoPPse = new List<string>();
-                    aidsOnCardNoPse = new List<string>();
 
                     if (typeCl == "ContactLess")
                     {

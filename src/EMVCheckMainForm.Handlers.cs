@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Soap;
 using System.Windows.Forms;
 
@@ -149,7 +150,7 @@ namespace EMVCheckKNew2018
         {
             using (FileStream stream = File.OpenRead(file))
             {
-                ReportNode[] report = (ReportNode[])new SoapFormatter().Deserialize(stream);
+                ReportNode[] report = (ReportNode[])new SoapFormatter { Binder = new ReportBinder() }.Deserialize(stream);
                 treeView1.Nodes.Clear();
                 myTreeView1.Nodes.Clear();
                 treeView1.Nodes.Add(report[0].toNode());
@@ -262,6 +263,19 @@ namespace EMVCheckKNew2018
         private void button12_Click(object sender, EventArgs e) { }
         private void button21_Click(object sender, EventArgs e) { }
         private void EMVCheckMainForm_KeyPress(object sender, KeyPressEventArgs e) { }
+    }
+
+    /// <summary>
+    /// Типы, которые читаются из файла отчета: только узлы отчета
+    /// </summary>
+    class ReportBinder : SerializationBinder
+    {
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            if (typeName != typeof(ReportNode).FullName && typeName != typeof(ReportNode[]).FullName)
+                throw new SerializationException("Недопустимый тип в отчете: " + typeName);
+            return typeof(ReportNode).Assembly.GetType(typeName);
+        }
     }
 
     /// <summary>

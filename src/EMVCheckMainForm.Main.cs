@@ -209,7 +209,8 @@ namespace EMVCheckKNew2018
         /// </summary>
         public void inputDols(string dolName, List<RecordTag> dol, List<string> values)
         {
-            new EnterDol(dolName, dol, values).ShowDialog();
+            using (EnterDol enter = new EnterDol(dolName, dol, values))
+                enter.ShowDialog();
         }
     }
 }

@@ -17,6 +17,7 @@ namespace EMVCheckKNew2018
             InputDate pinEnter = new InputDate("Введите PIN (4-12 цифр)");
             pinEnter.Tag = this;
             pinEnter.ShowDialog();
+            pinEnter.Dispose();
             if (Global.stopRun) return;
             string pin = pinEnter.text;
             TreeNode<RecordTag> root = null;
@@ -42,7 +43,7 @@ namespace EMVCheckKNew2018
                         string exp;
                         if (pk.getPinIcc(out exp) != null)
                         {
-                            encode = encode.PadRight(pk.getPinIcc(out exp).Length, '0');
+                            encode += Functions.ByteArrayToHexString(CryptoPublic.GetRandom((pk.getPinIcc(out exp).Length - encode.Length) / 2));
                             dataVerify = Functions.ByteArrayToHexString(CryptoPublic.EncryptRSAPublic(Functions.HexStringToByteArray(encode),
                                                                         Functions.HexStringToByteArray(pk.getPinIcc(out exp)), Convert.ToUInt32(exp, 16)));
 
@@ -51,7 +52,7 @@ namespace EMVCheckKNew2018
                         {
                             if (pk.getIccKey(out exp) != null)
                             {
-                                encode = encode.PadRight(pk.getIccKey(out exp).Length, '0');
+                                encode += Functions.ByteArrayToHexString(CryptoPublic.GetRandom((pk.getIccKey(out exp).Length - encode.Length) / 2));
                                 dataVerify = Functions.ByteArrayToHexString(CryptoPublic.EncryptRSAPublic(Functions.HexStringToByteArray(encode),
                                                                             Functions.HexStringToByteArray(pk.getIccKey(out exp)), Convert.ToUInt32(exp, 16)));
                             }
@@ -160,6 +161,7 @@ namespace EMVCheckKNew2018
                 var dialog = new ChooseApp(appsToSelect);
                 dialog.Tag = this;
                 dialog.ShowDialog();
+                dialog.Dispose();
                 if (Global.stopRun == true)
                 {
                     if (TREE != null)

@@ -55,8 +55,10 @@ namespace EMVCheckKNew2018
                         Global.cryptographia.typeKeys = "sf";
                     }
 
-                    this.treeView1.Nodes.Add(nOut);
+                    if (nOut != null)
+                        this.treeView1.Nodes.Add(nOut);
                 }
+                w.Dispose();
             }
             catch (Exception error)
             {
@@ -171,7 +173,7 @@ namespace EMVCheckKNew2018
 
             if (PAN == null || PAN == "")
             {
-                PAN = TREE.findTag("57")[0].valTag;
+                PAN = Global.SubstringN(TREE.findTag("57")[0].valTag, 0, TREE.findTag("57")[0].valTag.IndexOf('D'));
             }
 
             //clear

@@ -284,7 +284,7 @@ namespace EMVCheckKNew2018
             if (v != null)
                 s += " : " + cut(n, v) + (string.IsNullOrEmpty(t.txtVal) ? "" : " (" + t.txtVal + ")");
             n.Text = s;
-            setImg(n, t.imInd);
+            setImg(n, t.isEmpty && n.Nodes.Count > 0 ? worst(n) : t.imInd);
         }
 
         // Разбор тега (Tagging), один раз на экземпляр и значение

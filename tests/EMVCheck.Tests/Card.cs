@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using System.Windows.Forms;
 using EMVCheckKNew2018;
 using EMVCheckKNew2018.Tree;
@@ -44,7 +46,7 @@ public static class Card
             F.TREE = null;
             F.concat = "";
             F.cardReader.contact = cl == "Contact";
-            string reader = app.Get<ComboBox>("comboBox1").Items.Cast<string>().Single(r => r.EndsWith(" " + card));
+            string reader = app.Get<ComboBox>("comboBox1").Items.Cast<string>().SingleOrDefault(r => r.EndsWith(" " + card)) ?? "EMVCheck Sim " + card;
             selApp sa;
             F.OperationSelect(num, reader, out sa);
             if (Global.stopRun) return;
@@ -126,6 +128,18 @@ public static class Card
         else if (type == "EMV6") F.cardReader.PutData(p1p2, data, out resp, out name);
         else F.cardReader.UpdateRecord(p1p2, data, out resp, out name);
         F.TREE.fillingTree(new TreeNode<RecordTag>(new RecordTag { numTag = resp, imInd = 0 }), name, type, resp, null);
+    }
+
+    /// <summary>A card of its own (its reader is not in the lists): the card's profile without these tags in its data and records</summary>
+    public static string without(AppFixture app, string card, params string[] tags)
+    {
+        XElement x = XElement.Load(Path.Combine(app.RunDir, "Cards", card + ".xml"));
+        x.Element("Data").Value = string.Join("\n", x.Element("Data").Value.Split('\n').Where(l => !tags.Contains(l.Trim().Split(' ')[0])));
+        foreach (XElement r in x.Elements("Record"))
+            r.Value = string.Join(" ", r.Value.Split(' ').Where(t => !tags.Contains(t)));
+        string name = card + "Without" + string.Join("", tags);
+        x.Save(Path.Combine(app.RunDir, "Cards", name + ".xml"));
+        return name;
     }
 
     /// <summary>Runs act with one cell of a table changed (after the check's start, which reloads the tables), then restores it</summary>

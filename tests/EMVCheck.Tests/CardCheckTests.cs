@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Numerics;
+using System.Xml.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using EMVCheckKNew2018;
@@ -81,6 +86,16 @@ public class CardCheckTests
         Assert.Matches(@"\n +CVC3 Track 2 Calculated +: " + Global.addSpaceToHex(t2) + @" \[0\]", tree);
     }
 
+    [Theory]
+    [InlineData("56")]
+    [InlineData("9F6B")]
+    public void MagStripeWithoutTrackDataWarns(string track)
+    {
+        string tree = Card.run(app, Card.without(app, "MasterCardContactless", track), "MagS", "ContactLess", "A000000004", 1);
+        Assert.Empty(Ui.Messages);
+        Assert.Contains("[Warning] Отсутствуют необходимые данные! [2]", tree);
+    }
+
     [Fact]
     public void PlaintextPinIsVerified()
     {
@@ -108,7 +123,18 @@ public class CardCheckTests
         string verify = Card.node(tree, "VERIFY");
         Assert.Contains("P2    = 88 (Enciphered PIN)", verify);
         Assert.Contains("\n      Код ответа: 9000 [0]", verify);
+        // the block the card deciphers: 7F, PIN block, challenge, then random padding (not zeros)
+        TreeNode command = all(app.Get<MyTreeView>("treeView1").Nodes).First(n => n.Text.StartsWith("Command: 00200088"));
+        string data = command.Text.Replace("(...)", (string)command.Tag).Substring("Command: 0020008860".Length, 192);
+        XElement icc = XElement.Load(Path.Combine(app.RunDir, "Cards", "TestKeys.xml")).Elements("Key").Single(k => (string)k.Attribute("name") == "ICC");
+        byte[] block = BigInteger.ModPow(number(data), number((string)icc.Attribute("d")), number((string)icc.Attribute("n"))).ToByteArray().Reverse().SkipWhile(b => b == 0).ToArray();
+        Assert.Equal(0x7F, block[0]);
+        Assert.Contains(block.Skip(17), b => b != 0);
     }
+
+    static BigInteger number(string hex) { return BigInteger.Parse("0" + hex, NumberStyles.HexNumber); }
+
+    static IEnumerable<TreeNode> all(TreeNodeCollection nodes) { return nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(all(n.Nodes))); }
 
     [Fact]
     public void IcvvFromTrack2IsVerified()
@@ -182,6 +208,19 @@ public class CardCheckTests
             Card.with(Global.dictTableKPC, "RID", "A000000003", "MODULUS", modulus, () => Card.transaction(sa, 0)));
         Assert.Contains("[Failed]", Card.node(tree, "Offline Data Authentication [1]"));
         Assert.NotEqual(0, Convert.ToInt32(F.TREE.findTag("95")[0].valTag.Substring(0, 2), 16) & 0x48);
+    }
+
+    [Fact]
+    public void KeyOfWrongLengthFailsItsGroupAfterRefresh()
+    {
+        string tree = Card.run(app, "VisaContact", "Offline", "Contact", null, 0, sa =>
+        {
+            F.OperationRR(sa);
+            RecordTag remainder = F.TREE.findTag("92")[0];
+            remainder.valTag = remainder.valTag.Substring(2);
+            F.OperationODA(sa, 0);
+        });
+        Assert.Matches(@"\n +KEYS \[1\]\n(.*\n)*? +\[Failed\] Issuer Public Key - Длинна ключа не совпадает с указанной : \w+\(\.\.\.\) \[1\]", tree);
     }
 
     /// <summary>The ODA node shows the method passed, nothing failed, and TVR byte 1 has no ODA failure bit</summary>

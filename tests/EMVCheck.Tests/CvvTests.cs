@@ -30,13 +30,14 @@ public class CvvTests
         }
     }
 
-    string run(string button, string pan, string date, string service, string cvv)
+    string run(string button, string pan, string date, string service, string cvv, int mode = 1)
     {
         Ui.Reset();
-        app.Do(() => app.Get<RadioButton>("radioButton1").Checked = true);
+        app.Do(() => app.Get<RadioButton>("radioButton" + mode).Checked = true);
         Ui.Answer<WindowEnterCVV>(w => { w.pan.Text = pan; w.date.Text = date; w.service.Text = service; w.cvv.Text = cvv; Ui.Ok(w); });
         Ui.Answer<ChooseApp>(Ui.Ok);
         app.Click(button);
+        app.Do(() => app.Get<RadioButton>("radioButton1").Checked = true);
         Assert.Empty(Ui.Messages);
         return Ui.Text(app.Get<MyTreeView>("treeView1").Nodes);
     }
@@ -55,6 +56,12 @@ public class CvvTests
     {
         Assert.Matches(@"\[Failed\] Рассчитанный CVV +: 561 \[1\]", run("button35", "4123456789012345", "8701", "101", "562"));
         Assert.Matches(@"\[Failed\] Рассчитанный CVV +: 561 \[1\]", run("button35", "4123456789012345", "8701", "101", ""));
+    }
+
+    [Fact]
+    public void SafeNetModeComputesNoCvvAndFailsNothing()
+    {
+        Assert.Equal("", run("button34", "4123456789012345", "8701", "101", "561", 3));
     }
 
     [Fact]

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using EMVCheckKNew2018;
 using Xunit;
 
@@ -57,6 +58,18 @@ public class HsmTests : IDisposable
     }
 
     [Fact]
+    public void ThalesVerifiesBothCryptogramsOfCardWithoutPan()
+    {
+        // M/Chip with EMV common session keys (KW takes PAN + PSN): without 5A the PAN is track 2 (57) up to its separator
+        XElement card = XElement.Load(Path.Combine(app.RunDir, "Cards", "MasterCardContact.xml"));
+        card.SetAttributeValue("cvn", "14");
+        card.Save(Path.Combine(app.RunDir, "Cards", "MasterCardContactCvn14.xml"));
+        string tree = check(2, "Online", null, Card.without(app, "MasterCardContactCvn14", "5A"));
+        Assert.Equal(2, count(tree, @"\n +PAN \+ PSN +: 1333008901001201 "));
+        Assert.Equal(2, count(tree, @"Ответ HSM +: KX \[-1\]\n +Код ошибки +: 00 \[0\]"));
+    }
+
+    [Fact]
     public void ThalesMacsTheScript()
     {
         // the program cuts the HSM's MAC at its first "000" (the zero fill of its buffer), so the UN is fixed here:
@@ -94,11 +107,12 @@ public class HsmTests : IDisposable
     [Fact]
     public void ThalesChecksMagStripeCvc3()
     {
-        // PM goes out for each track and its answer is shown; the code sends the track with its dynamic digits
-        // filled in (PM mode 3), so the HSM derives another IVCVC3 than the card's and answers 01
+        // PM goes out for each track with the track data as the card holds it (56, then 9F6B), from which the HSM
+        // derives the card's IVCVC3 and verifies its CVC3
         string tree = check(2, "MagS", null);
         Assert.Equal(2, count(tree, @"\n +Команда +: PM "));
-        Assert.Equal(2, count(tree, @"\n +Ответ HSM +: PN \[-1\]\n +\[Failed\] Код ошибки +: 01 \[1\]"));
+        Assert.Equal(2, count(tree, @"\n +Ответ HSM +: PN \[-1\]\n +Код ошибки +: 00 \[0\]"));
+        Assert.Matches(@"\n +Track +: " + Card.F.TREE.findTag("56")[0].valTag + @"HEX(.*\n)*? +Track +: " + Card.F.TREE.findTag("9F6B")[0].valTag + "HEX", tree);
     }
 
     [Fact]
@@ -126,12 +140,12 @@ public class HsmTests : IDisposable
     }
 
     /// <summary>A card check in crypto mode n (2 Thales, 3 SafeNet): Visa contact, or MasterCard contactless for MagS</summary>
-    string check(int n, string type, Action<selApp> rest)
+    string check(int n, string type, Action<selApp> rest, string card = "VisaContact")
     {
         app.Do(() => app.Get<RadioButton>("radioButton" + n).Checked = true);
         string tree = type == "MagS"
             ? Card.run(app, "MasterCardContactless", type, "ContactLess", "A000000004", 1)
-            : Card.run(app, "VisaContact", type, "Contact", null, 0, rest);
+            : Card.run(app, card, type, "Contact", null, 0, rest);
         Assert.Empty(Ui.Messages);
         return tree;
     }
