@@ -1248,6 +1248,7 @@ namespace EMVCheckKNew2018
             ChooseApp chooseAppObj = new ChooseApp(lst, ind);
             chooseAppObj.Tag = this;
             chooseAppObj.ShowDialog();
+            chooseAppObj.Dispose();
             if (Global.stopRun)
             {
                 return;
@@ -1519,11 +1520,11 @@ namespace EMVCheckKNew2018
                     }
                     string dataP1 = "";
                     des = calcPanPsn(pan, psn, out dataP1, out dataP1, out dataP1, out dataP1);
+                    encoderNow.comCalcMacJS(typeLMK, rid, des, atc, data, crypt, keySet, out iAUD, out tempTag);
                     if (type == "1")
                     {
                         iAUD = enterIAUD(iAUD);
                     }
-                    encoderNow.comCalcMacJS(typeLMK, rid, des, atc, data, crypt, keySet, out iAUD, out tempTag);
                     TreeNode tempTag2 = tempTag.Nodes[tempTag.Nodes.Count - 1];
                     tempTag.Nodes[tempTag.Nodes.Count - 1].Remove();
                     outTree.Nodes.Add(tempTag);
@@ -1862,6 +1863,10 @@ namespace EMVCheckKNew2018
                     tempTag = new TreeNode();
                 }
             }
+            if (typeKeys == "hsm")
+            {
+                return cryptCalc;
+            }
             if (type == "1" || type == "3")
             {
                 calcCrypt1 = cryptCalc;
@@ -2081,7 +2086,7 @@ namespace EMVCheckKNew2018
                     temp = new TreeNode();
                 }
             }
-            if (resp == cvv)
+            if (resp == cvv || (typeKeys == "hsm" && outTree.ImageIndex == 0))
             {
                 return true;
             }
@@ -2108,8 +2113,8 @@ namespace EMVCheckKNew2018
             string result = "";
             if (!keySet.mkKey)
             {
-                mkKey = key;
                 des = calcPanPsn(pan, psn, out mkKey, out dataPP, out sha1, out sha2);
+                mkKey = key;
                 if (typeKeys == "clear")
                 {
                     string keyEnc = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(des), System.Security.Cryptography.CipherMode.ECB, null));
@@ -2887,7 +2892,7 @@ namespace EMVCheckKNew2018
                     }
                     if (dataPP2.Length < 16)
                     {
-                        dataPP2 = dataPP2.PadRight(16, '0');
+                        dataPP2 = dataPP2.PadLeft(16, '0');
                     }
                     dataPP = dataPP2;
                     break;

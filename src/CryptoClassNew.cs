@@ -172,10 +172,10 @@ namespace EMVCheckKNew2018
                         rval = Global.SubstringN(rval, rval.Length - 16, 16);
                     }
 
-                    //Добавляется 0 справа если длина меньше 16
+                    //Добавляется 0 слева если длина меньше 16
                     if (rval.Length < 16)
                     {
-                        rval = rval.PadRight(16, '0');
+                        rval = rval.PadLeft(16, '0');
                     }
                     dataPP = rval;
 
@@ -259,6 +259,7 @@ namespace EMVCheckKNew2018
             messageBox.Tag = this;
 
             messageBox.ShowDialog();
+            messageBox.Dispose();
 
             if (Global.stopRun)
             {
@@ -312,7 +313,7 @@ namespace EMVCheckKNew2018
                         }
                         else
                         {
-                            TreeNode child = new TreeNode(" ".PadRight(pad, ' ') + ": " + hex);
+                            TreeNode child = new TreeNode(" ".PadRight(pad, ' ') + ": " + Global.SubstringN(hex, 0, 32));
                             hex = Global.SubstringN(hex, 32);
                             node.Nodes.Add(child);
                         }

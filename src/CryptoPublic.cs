@@ -254,7 +254,7 @@ namespace EMVCheckKNew2018
                 return null;
             fixed (byte * presult = result, pdata = data, pkeyObj = (byte[])keyObj)
             {
-                if (CS_RetailMAC(presult, pdata, data.Length, pkeyObj) != 0)
+                if (CS_MAC(presult, pdata, data.Length, pkeyObj) != 0)
                     return null;
                 return result;
             }
@@ -376,7 +376,7 @@ namespace EMVCheckKNew2018
                 return null;
             KeyRSADescr key = (keyObjPrivate as KeyRSADescr);
             byte[] result;
-            if (data.Length != key.Modulus.Length)
+            if (data.Length != key.Modulus.Length || key.PrvExp == null)
                 return null;
             result = new byte[data.Length];
             Array.Copy(data, result, data.Length);

@@ -88,12 +88,16 @@ namespace EMVCheckKNew2018
 						Stream.Write(data, 0, data.Length);
 						System.Text.StringBuilder myReadBuffer = new System.Text.StringBuilder();
 
+						// ответ может прийти частями: читается до длины из его первых двух байт
+						int total = 0, numberOfBytesRead;
 						do
 						{
-							int numberOfBytesRead = Stream.Read(Data, 0, Data.Length);
-							myReadBuffer.Append(System.Text.Encoding.UTF8.GetString(Data, 0, numberOfBytesRead));
+							if (total == Data.Length) Array.Resize(ref Data, 2 * Data.Length);
+							numberOfBytesRead = Stream.Read(Data, total, Data.Length - total);
+							total += numberOfBytesRead;
 						}
-						while (Stream.DataAvailable);
+						while (numberOfBytesRead > 0 && (total < 2 || total < 2 + (Data[0] << 8 | Data[1])));
+						myReadBuffer.Append(System.Text.Encoding.UTF8.GetString(Data, 0, total));
 
 						hcvHelper = myReadBuffer.ToString();
 						hcvHelper = Global.SubstringN(hcvHelper, System.Convert.ToInt32(lenZ) + 2);
@@ -109,6 +113,7 @@ namespace EMVCheckKNew2018
 							if (((hcvHelper != null) && (hcvHelper != "")) && (Global.SubstringN(hcvHelper, 0, 2) == "B3"))
 							{
 								MessageBox.Show("HSM найден!", "Сообщение");
+								resp = hcvHelper;
 							}
 							else
 							{
@@ -256,9 +261,10 @@ namespace EMVCheckKNew2018
 							outTree.Nodes.Add(cwn);
 							Array.Copy(data2, System.Convert.ToInt32(lenZ) + 6, data3, 0, 28);
 							str12 = Functions.ByteArrayToHexString(data3);
-							if (str12.Contains("000"))
+							int lenData = 2 * ((data2[0] << 8 | data2[1]) - System.Convert.ToInt32(lenZ) - 4);
+							if (str12.Length > lenData)
 							{
-								str12 = Global.SubstringN(str12, 0, str12.IndexOf("000"));
+								str12 = Global.SubstringN(str12, 0, lenData);
 								if ((str12.Length % 2) != 0)
 								{
 									str12 = str12 + "0";
@@ -442,7 +448,7 @@ namespace EMVCheckKNew2018
 			h_Data.CopyTo(lengthmb, lengtbytes.Length);
 			h_Data = lengthmb;
 			TreeNode comTree;
-			reciveCom("B3", h_Data, out comTree);
+			flag = reciveCom("B3", h_Data, out comTree) != null;
 			return flag;
 		}
 
@@ -1806,7 +1812,7 @@ namespace EMVCheckKNew2018
 				Array.Resize(ref h_Data, position + bytes.Length);
 				bytes.CopyTo(h_Data, position);
 				position += bytes.Length;
-				if (type == "1")
+				if (rid == "A000000003")
 				{
 					cwn = new TreeNode("Используемый ключ AC          ".PadRight(pad - 4) + ": " + keySet.keyAC.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(keySet.keyAC))));
 					outTree.Nodes.Add(cwn);

@@ -91,7 +91,7 @@ namespace EMVCheckKNew2018
             string track = data0.ContainsKey("57") ? X(data0["57"]) : "";
             string pan = new string((data0.ContainsKey("5A") ? X(data0["5A"]) : track).TakeWhile(char.IsDigit).ToArray());
             string y = pan + (data0.ContainsKey("5F34") ? X(data0["5F34"]) : "00");
-            y = y.Length > 16 ? y.Substring(y.Length - 16) : y.PadRight(16, '0');
+            y = y.Length > 16 ? y.Substring(y.Length - 16) : y.PadLeft(16, '0');
             dac = sha(Encoding.ASCII.GetBytes(pan)).Take(2).ToArray();
             Func<string, byte[]> udk = n => a(n) == "" ? null : cat(tdes(H(a(n)), H(y), true), tdes(H(a(n)), xor(H(y), H("FFFFFFFFFFFFFFFF")), true));
             kAC = udk("mkAC");

@@ -216,13 +216,13 @@ namespace ThalesHsm
 			return two(card, a, b);
 		}
 
-		// PAN‖PSN digits -> 8-byte block: option A (right-most 16, right-padded with 0), option B (PAN > 16 digits) SHA-1
+		// PAN‖PSN digits -> 8-byte block: option A (right-most 16, left-padded with 0), option B (PAN > 16 digits) SHA-1
 		public static byte[] panPsn(string d, bool optionB)
 		{
 			if (d.Length % 2 != 0) d = "0" + d;
 			if (optionB && d.Length - 2 > 16)
 				using (SHA1 sha = SHA1.Create()) return H(decimalize(X(sha.ComputeHash(H(d)))).Substring(0, 16));
-			return H(d.Length > 16 ? d.Substring(d.Length - 16) : d.PadRight(16, '0'));
+			return H(d.Length > 16 ? d.Substring(d.Length - 16) : d.PadLeft(16, '0'));
 		}
 
 		// enciphered PIN for the card: "34" ISO 2 block (MIR: + 80.. pad, CBC), "41"/"22" Visa/UPI: 08‖(PIN field ⊕ key bytes 5-8)‖80..

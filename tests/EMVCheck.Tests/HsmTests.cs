@@ -6,6 +6,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using EMVCheckKNew2018;
@@ -72,13 +74,7 @@ public class HsmTests : IDisposable
     [Fact]
     public void ThalesMacsTheScript()
     {
-        // the program cuts the HSM's MAC at its first "000" (the zero fill of its buffer), so the UN is fixed here:
-        // a random one gives such a MAC now and then, and the card refuses the script
-        string tree = check(2, "EMV6", sa =>
-        {
-            Card.F.TREE.addList(new EMVCheckKNew2018.Tree.RecordTag { numTag = "9F37", namTag = "Unpredictable Number", valTag = "12345678" }, true);
-            Card.script(sa, "9F58", "05");
-        });
+        string tree = check(2, "EMV6", sa => Card.script(sa, "9F58", "05"));
         Assert.Matches(@"Команда для подсчета MAC \(KU\) \[-1\]\n(.*\n)*? +Ответ HSM +: KV \[-1\]\n +Код ошибки +: 00 \[0\]", tree);
         Assert.Contains("\n      Код ответа: 9000 [0]", Card.node(tree, "EMV6 [5]"));
     }
@@ -87,6 +83,51 @@ public class HsmTests : IDisposable
     public void ThalesVerifiesCvv()
     {
         Assert.Matches(@"^Verify a Card Verification Code \(CY\) \[0\]\n(.*\n)* +Код ошибки +: 00 \[0\]\n +CVV верен", cvv("button34", "4123456789012345", "8701", "101", "561"));
+        // the check answers as its tree shows
+        bool ok = false;
+        app.Do(() =>
+        {
+            string resp;
+            TreeNode node;
+            ok = Global.cryptographia.checkCVV("CVV1", "4123456789012345", "8701", "101", "561", Global.dictTableHSM, out resp, out node);
+        });
+        Assert.True(ok);
+    }
+
+    [Fact]
+    public void ThalesReplyInTwoPartsIsReadWhole()
+    {
+        // a relay before the stand-in passes its reply on in two parts, the second a moment later
+        TcpListener relay = new TcpListener(IPAddress.Loopback, 0);
+        relay.Start();
+        Task.Run(() =>
+        {
+            using (TcpClient host = relay.AcceptTcpClient())
+            using (TcpClient hsm = new TcpClient("127.0.0.1", port))
+            {
+                byte[] buf = new byte[4096];
+                int n = host.GetStream().Read(buf, 0, buf.Length);
+                hsm.GetStream().Write(buf, 0, n);
+                n = 0;
+                for (int k; (k = hsm.GetStream().Read(buf, n, buf.Length - n)) > 0; ) n += k;
+                host.GetStream().Write(buf, 0, 6);
+                Thread.Sleep(300);
+                host.GetStream().Write(buf, 6, n - 6);
+            }
+        });
+        string tree = cvv("button34", "4123456789012345", "8701", "101", "561", ((IPEndPoint)relay.LocalEndpoint).Port);
+        relay.Stop();
+        Assert.Matches(@"\n +Код ошибки +: 00 \[0\]\n +CVV верен", tree);
+    }
+
+    [Fact]
+    public void ThalesArpcOfUnionPayCarriesTheArc()
+    {
+        // the issuer authentication data: the ARPC the HSM answers, then the ARC the user entered (3030)
+        app.Do(() => app.Get<RadioButton>("radioButton2").Checked = true);
+        string tree = Card.run(app, "UnionPayContactless", "Online", "ContactLess", "A000000333", 1);
+        string arpc = Regex.Match(tree, @"Ответ HSM +: JT \[-1\]\n +Код ошибки +: 00 \[0\]\n +Полученные данные +: (\w+)").Groups[1].Value;
+        Assert.Equal(arpc + "3030", Card.F.TREE.iAUD);
     }
 
     [Fact]
@@ -151,10 +192,11 @@ public class HsmTests : IDisposable
     }
 
     /// <summary>CVV1 / PVV from its button in Thales mode, with CvvTests' keys under the stand-in's LMK</summary>
-    string cvv(string button, string pan, string date, string service, string value)
+    string cvv(string button, string pan, string date, string service, string value, int hsmPort = 0)
     {
         cvk = cvk ?? lmk("0123456789ABCDEFFEDCBA9876543210");
         pvk = pvk ?? lmk("1C2D3E4F5A6B7C8D8D7C6B5A4F3E2D1C");
+        if (hsmPort != 0) useEncoder(hsmPort);
         app.Do(() =>
         {
             app.Get<RadioButton>("radioButton2").Checked = true;
