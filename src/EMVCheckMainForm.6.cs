@@ -55,16 +55,16 @@ namespace EMVCheckKNew2018
                         /* Material Check */
                         //Получение тегов
                         string valueDF11 = cardReader.GetData("DF11", out answer, out sw12);
-                        Logs.writeLog("GetData", sw12, answer, valueCtrmTrack2, Tagging.tag(sw12, 45, answer));
+                        Logs.writeLog("GetData", sw12, answer, valueDF11, Tagging.tag(sw12, 45, answer));
                         tagsMC.Add(valueDF11);
                         string valueDF14 = cardReader.GetData("DF14", out answer, out sw12);
-                        Logs.writeLog("GetData", sw12, answer, valueCtrmTrack2, Tagging.tag(sw12, 45, answer));
+                        Logs.writeLog("GetData", sw12, answer, valueDF14, Tagging.tag(sw12, 45, answer));
                         tagsMC.Add(valueDF14);
                         string valueDF1A = cardReader.GetData("DF1A", out answer, out sw12);
-                        Logs.writeLog("GetData", sw12, answer, valueCtrmTrack2, Tagging.tag(sw12, 45, answer));
+                        Logs.writeLog("GetData", sw12, answer, valueDF1A, Tagging.tag(sw12, 45, answer));
                         tagsMC.Add(valueDF1A);
                         string valueDF1D = cardReader.GetData("DF1D", out answer, out sw12);
-                        Logs.writeLog("GetData", sw12, answer, valueCtrmTrack2, Tagging.tag(sw12, 45, answer));
+                        Logs.writeLog("GetData", sw12, answer, valueDF1D, Tagging.tag(sw12, 45, answer));
                         tagsMC.Add(valueDF1D);
                     }
                 }
@@ -261,7 +261,7 @@ namespace EMVCheckKNew2018
                         {
                             TREE.fillingTree("EMV2000 Method Key не поддерживается на открытых ключах", 2);
                             deriveKeys1 = false;
-                            if (cda1)
+                            if (cda1 && nodeAc != null)
                             {
                                 crypt1 = nodeAc.findForNameTag("TC or ARQC").Value.valTag;
                                 Global.cryptographia.calcCrypt1 = nodeAc.findForNameTag("TC or ARQC").Value.valTag;
@@ -276,7 +276,7 @@ namespace EMVCheckKNew2018
                     case "A000000003":
                         if (Global.CVN.valTag == "0A" || Global.CVN.valTag == "11" || Global.CVN.valTag == "12")
                         {
-                            if (cda1)
+                            if (cda1 && nodeAc != null)
                             {
                                 crypt1 = nodeAc.findForNameTag("TC or ARQC").Value.valTag;
                                 Global.cryptographia.calcCrypt1 = crypt1;
@@ -294,7 +294,7 @@ namespace EMVCheckKNew2018
                         break;
                     case "A000000025":
                     case "A000000029":
-                        if (cda1)
+                        if (cda1 && nodeAc != null)
                         {
                             crypt1 = nodeAc.findForNameTag("TC or ARQC").Value.valTag;
                             Global.cryptographia.calcCrypt1 = crypt1;
@@ -469,7 +469,7 @@ namespace EMVCheckKNew2018
                                         {
                                             TREE.fillingTree("EMV2000 Method Key не поддерживается на открытых ключах", 2);
                                         }
-                                        if (cda2)
+                                        if (cda2 && nodeAc2 != null)
                                         {
                                             crypt2 = nodeAc2.findForNameTag("TC or ARQC").Value.valTag;
                                             Global.cryptographia.calcCrypt2 = crypt2;
@@ -483,7 +483,7 @@ namespace EMVCheckKNew2018
                                     case "A000000003":
                                         if (Global.CVN.valTag == "0A" || Global.CVN.valTag == "11" || Global.CVN.valTag == "12")
                                         {
-                                            if (cda2)
+                                            if (cda2 && nodeAc2 != null)
                                             {
                                                 crypt2 = nodeAc2.findForNameTag("TC or ARQC").Value.valTag;
                                                 Global.cryptographia.calcCrypt2 = crypt2;
@@ -498,7 +498,7 @@ namespace EMVCheckKNew2018
                                     case "A000000333":
                                         if (Global.CVN.valTag == "01")
                                         {
-                                            if (cda2)
+                                            if (cda2 && nodeAc2 != null)
                                             {
                                                 crypt2 = nodeAc2.findForNameTag("TC or ARQC").Value.valTag;
                                                 Global.cryptographia.calcCrypt2 = crypt2;
@@ -516,7 +516,7 @@ namespace EMVCheckKNew2018
                                         }
                                         break;
                                     case "A000000658":
-                                        if (cda2)
+                                        if (cda2 && nodeAc2 != null)
                                         {
                                             crypt2 = nodeAc2.findForNameTag("TC or ARQC").Value.valTag;
                                             Global.cryptographia.calcCrypt2 = crypt2;
@@ -529,7 +529,7 @@ namespace EMVCheckKNew2018
                                         break;
                                     case "A000000025":
                                     case "A000000029":
-                                        if (cda2)
+                                        if (cda2 && nodeAc2 != null)
                                         {
                                             crypt2 = nodeAc2.findForNameTag("TC or ARQC").Value.valTag;
                                             Global.cryptographia.calcCrypt2 = crypt2;
@@ -651,7 +651,7 @@ namespace EMVCheckKNew2018
                                             {
                                                 TREE.fillingTree("EMV2000 Method Key не поддерживается на открытых ключах", 2);
                                             }
-                                            if (cda2)
+                                            if (cda2 && nodeAc2 != null)
                                             {
                                                 crypt2 = nodeAc2.findForNameTag("TC or ARQC").Value.valTag;
                                                 Global.cryptographia.calcCrypt2 = crypt2;
@@ -665,7 +665,7 @@ namespace EMVCheckKNew2018
                                         case "A000000003":
                                             if (Global.CVN.valTag == "0A" || Global.CVN.valTag == "11" || Global.CVN.valTag == "12")
                                             {
-                                                if (cda2)
+                                                if (cda2 && nodeAc2 != null)
                                                 {
                                                     crypt2 = nodeAc2.findForNameTag("TC or ARQC").Value.valTag;
                                                     Global.cryptographia.calcCrypt2 = crypt2;
@@ -681,7 +681,7 @@ namespace EMVCheckKNew2018
                                         case "A000000333":
                                             if (Global.CVN.valTag == "01")
                                             {
-                                                if (cda2)
+                                                if (cda2 && nodeAc2 != null)
                                                 {
                                                     crypt2 = nodeAc2.findForNameTag("TC or ARQC").Value.valTag;
                                                     Global.cryptographia.calcCrypt2 = crypt2;
@@ -699,7 +699,7 @@ namespace EMVCheckKNew2018
                                             }
                                             break;
                                         case "A000000658":
-                                            if (cda2)
+                                            if (cda2 && nodeAc2 != null)
                                             {
                                                 crypt2 = nodeAc2.findForNameTag("TC or ARQC").Value.valTag;
                                                 Global.cryptographia.calcCrypt2 = crypt2;
@@ -712,7 +712,7 @@ namespace EMVCheckKNew2018
                                             break;
                                         case "A000000025":
                                         case "A000000029":
-                                            if (cda2)
+                                            if (cda2 && nodeAc2 != null)
                                             {
                                                 crypt2 = nodeAc2.findForNameTag("TC or ARQC").Value.valTag;
                                                 Global.cryptographia.calcCrypt2 = crypt2;

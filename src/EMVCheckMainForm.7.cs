@@ -396,7 +396,7 @@ namespace EMVCheckKNew2018
                                                 }
 
 
-                                                if (!(cert < Now))
+                                                if (!(cert.AddDays(-14).AddMonths(1) <= Now))
                                                 {
                                                     tpk = new RecordTag(cert_Hash1, "Date", null);
                                                     testData.AddChild(tpk);
@@ -486,6 +486,18 @@ namespace EMVCheckKNew2018
                                         eSL = new TreeNode("[Warning] Index = " + fread);
                                         eSL.ImageIndex = 2;
                                         TREE.root.Nodes["Приложение"].Nodes["Offline Data Authentication"].Nodes.Add(eSL);
+                                        if (AIP[1] == '1')
+                                        {
+                                            b1 = Global.SubstringN(b1, 0, 1) + '1' + Global.SubstringN(b1, 2);
+                                        }
+                                        if (AIP[2] == '1')
+                                        {
+                                            b1 = Global.SubstringN(b1, 0, 4) + '1' + Global.SubstringN(b1, 5);
+                                        }
+                                        if (AIP[7] == '1')
+                                        {
+                                            b1 = Global.SubstringN(b1, 0, 5) + '1' + Global.SubstringN(b1, 6);
+                                        }
                                     }
                                     else
                                     {
@@ -493,6 +505,18 @@ namespace EMVCheckKNew2018
                                         TreeNode addNodeError = new TreeNode("[Failed] Неизвесная ошибка внутренней функции");
                                         addNodeError.ImageIndex = 1;
                                         TREE.root.Nodes["Приложение"].Nodes["Offline Data Authentication"].Nodes.Add(addNodeError);
+                                        if (AIP[1] == '1')
+                                        {
+                                            b1 = Global.SubstringN(b1, 0, 1) + '1' + Global.SubstringN(b1, 2);
+                                        }
+                                        if (AIP[2] == '1')
+                                        {
+                                            b1 = Global.SubstringN(b1, 0, 4) + '1' + Global.SubstringN(b1, 5);
+                                        }
+                                        if (AIP[7] == '1')
+                                        {
+                                            b1 = Global.SubstringN(b1, 0, 5) + '1' + Global.SubstringN(b1, 6);
+                                        }
                                     }
                                 }
                                 else
@@ -733,6 +757,7 @@ namespace EMVCheckKNew2018
                     {
                         TREE.checkNode("Offline Data Authentication");
 
+                        b1 = Global.SubstringN(b1, 0, 1) + '1' + Global.SubstringN(b1, 2);
                         TreeNode addNodeError = new TreeNode("[Failed] Длина ключа (Issuer) не совпадает с длинной SDA сертификата");
                         addNodeError.ImageIndex = 1;
                         TREE.root.Nodes["Приложение"].Nodes["Offline Data Authentication"].Nodes.Add(addNodeError);

@@ -267,7 +267,7 @@ namespace EMVCheckKNew2018
                                 }
                             }
 
-                            if (cardDate >= now)
+                            if (cardDate.AddDays(-14).AddMonths(1) > now)
                             {
                                 key_length = new Tree.RecordTag(dateIss, "Date");
                                 testData.AddChild(key_length);
@@ -619,7 +619,7 @@ namespace EMVCheckKNew2018
                 {
                     string key1;
                     key = pk.getIssKey(out key1);
-                    hexEpcData = EMWCheckKNew2018.Functions.ByteArrayToHexString(CryptoPublic.EncryptRSAPublic(EMWCheckKNew2018.Functions.HexStringToByteArray(hexData), EMWCheckKNew2018.Functions.HexStringToByteArray(pk.getIssKey(out key1)), Convert.ToUInt32(exponent, 16)));
+                    hexEpcData = EMWCheckKNew2018.Functions.ByteArrayToHexString(CryptoPublic.EncryptRSAPublic(EMWCheckKNew2018.Functions.HexStringToByteArray(hexData), EMWCheckKNew2018.Functions.HexStringToByteArray(pk.getIssKey(out key1)), Convert.ToUInt32(key1, 16)));
 
                     if (hexEpcData != null && hexEpcData != "")
                     {

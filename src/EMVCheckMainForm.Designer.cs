@@ -20,14 +20,14 @@ namespace EMVCheckKNew2018
                 t9f36.valTag = cardReader.GetData("9F36", out command2, out command);
             }
             EMVCheckKNew2018.Tree.RecordTag table = TREE.findTag("8E")[0];
-            if ((aucBitString[3] == '1') && (table == null))
+            if ((aucBitString[3] == '1') && (table.isEmpty))
             {
                 tvrBitString = (Global.SubstringN(tvrBitString, 0, 2) + "1") + Global.SubstringN(tvrBitString, 3);
             }
             EMVCheckKNew2018.Tree.RecordTag table2 = TREE.findTag("8F")[0];
             if (((aucBitString[1] == '1') || (aucBitString[2] == '1')) || (aucBitString[7] == '1'))
             {
-                if (table2 == null)
+                if (table2.isEmpty)
                 {
                     tvrBitString = (Global.SubstringN(tvrBitString, 0, 2) + "1") + Global.SubstringN(tvrBitString, 3);
                 }
@@ -35,7 +35,7 @@ namespace EMVCheckKNew2018
             EMVCheckKNew2018.Tree.RecordTag t90 = TREE.findTag("90")[0];
             if (((aucBitString[1] == '1') || (aucBitString[2] == '1')) || (aucBitString[7] == '1'))
             {
-                if (t90 == null)
+                if (t90.isEmpty)
                 {
                     tvrBitString = (Global.SubstringN(tvrBitString, 0, 2) + "1") + Global.SubstringN(tvrBitString, 3);
                 }
@@ -43,7 +43,7 @@ namespace EMVCheckKNew2018
             EMVCheckKNew2018.Tree.RecordTag t9F32 = TREE.findTag("9F32")[0];
             if (((aucBitString[1] == '1') || (aucBitString[2] == '1')) || (aucBitString[7] == '1'))
             {
-                if (t9F32 == null)
+                if (t9F32.isEmpty)
                 {
                     tvrBitString = (Global.SubstringN(tvrBitString, 0, 2) + "1") + Global.SubstringN(tvrBitString, 3);
                 }
@@ -56,14 +56,14 @@ namespace EMVCheckKNew2018
                 t9f13.valTag = cardReader.GetData("9F13", out command3, out command);
             }
             EMVCheckKNew2018.Tree.RecordTag table4 = TREE.findTag("93")[0];
-            if ((aucBitString[1] == '1') && (table4 == null))
+            if ((aucBitString[1] == '1') && (table4.isEmpty))
             {
                 tvrBitString = (Global.SubstringN(tvrBitString, 0, 2) + "1") + Global.SubstringN(tvrBitString, 3);
             }
             EMVCheckKNew2018.Tree.RecordTag t9f46 = TREE.findTag("9F46")[0];
             if ((aucBitString[2] == '1') || (aucBitString[7] == '1'))
             {
-                if (t9f46 == null)
+                if (t9f46.isEmpty)
                 {
                     tvrBitString = (Global.SubstringN(tvrBitString, 0, 2) + "1") + Global.SubstringN(tvrBitString, 3);
                 }
@@ -71,7 +71,7 @@ namespace EMVCheckKNew2018
             EMVCheckKNew2018.Tree.RecordTag t9f47 = TREE.findTag("9F47")[0];
             if ((aucBitString[2] == '1') || (aucBitString[7] == '1'))
             {
-                if (t9f47 == null)
+                if (t9f47.isEmpty)
                 {
                     tvrBitString = (Global.SubstringN(tvrBitString, 0, 2) + "1") + Global.SubstringN(tvrBitString, 3);
                 }
@@ -133,7 +133,7 @@ namespace EMVCheckKNew2018
                 }
                 if (((ttype != null) && (currency != null)) && (issuerCodeTag != null))
                 {
-                    if ((((ttype == "01") || (ttype == "17")) || (ttype == "18")) && ((currency != null) && (aucBitString[0] != '1')))
+                    if ((((ttype == "01") || (ttype == "17")) || (ttype == "18")) && ((currency == issuerCodeTag) && (aucBitString[0] != '1')))
                     {
                         tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x0b) + "1") + Global.SubstringN(tvrBitString, 0x0c);
                         System.Windows.Forms.TreeNode node = new System.Windows.Forms.TreeNode("[Requested service not allowed for card product]");
@@ -146,7 +146,7 @@ namespace EMVCheckKNew2018
                         node.Nodes.Add(node2);
                         TREE.root.Nodes["Приложение"].Nodes["Processing Restriction"].Nodes.Add(node);
                     }
-                    else if ((((ttype == "01") || (ttype == "17")) || (ttype == "18")) && ((currency == null) && (aucBitString[1] != '1')))
+                    else if ((((ttype == "01") || (ttype == "17")) || (ttype == "18")) && ((currency != issuerCodeTag) && (aucBitString[1] != '1')))
                     {
                         tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x0b) + "1") + Global.SubstringN(tvrBitString, 0x0c);
                         System.Windows.Forms.TreeNode node3 = new System.Windows.Forms.TreeNode("[Requested service not allowed for card product]");
@@ -159,7 +159,7 @@ namespace EMVCheckKNew2018
                         node3.Nodes.Add(node4);
                         TREE.root.Nodes["Приложение"].Nodes["Processing Restriction"].Nodes.Add(node3);
                     }
-                    else if (((ttype == "00") && (currency != null)) && (aucBitString[2] != '1'))
+                    else if (((ttype == "00") && (currency == issuerCodeTag)) && (aucBitString[2] != '1'))
                     {
                         tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x0b) + "1") + Global.SubstringN(tvrBitString, 0x0c);
                         System.Windows.Forms.TreeNode node5 = new System.Windows.Forms.TreeNode("[Requested service not allowed for card product]");
@@ -172,7 +172,7 @@ namespace EMVCheckKNew2018
                         node5.Nodes.Add(node6);
                         TREE.root.Nodes["Приложение"].Nodes["Processing Restriction"].Nodes.Add(node5);
                     }
-                    else if ((((ttype == "00") && (currency == null)) && (aucBitString[3] != '1')))
+                    else if ((((ttype == "00") && (currency != issuerCodeTag)) && (aucBitString[3] != '1')))
                     {
                         tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x0b) + "1") + Global.SubstringN(tvrBitString, 0x0c);
                         System.Windows.Forms.TreeNode node7 = new System.Windows.Forms.TreeNode("[Requested service not allowed for card product]");
@@ -185,7 +185,7 @@ namespace EMVCheckKNew2018
                         node8 = new System.Windows.Forms.TreeNode("AUC, Byte 1, bit 5 = " + aucBitString[3]);
                         node7.Nodes.Add(node8);
                     }
-                    else if (((ttype == "09") && (currency != null)) && (aucBitString[4] != '1'))
+                    else if (((ttype == "09") && (currency == issuerCodeTag)) && (aucBitString[4] != '1'))
                     {
                         tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x0b) + "1") + Global.SubstringN(tvrBitString, 0x0c);
                         System.Windows.Forms.TreeNode node9 = new System.Windows.Forms.TreeNode("[Requested service not allowed for card product]");
@@ -198,7 +198,7 @@ namespace EMVCheckKNew2018
                         node9.Nodes.Add(node10);
                         TREE.root.Nodes["Приложение"].Nodes["Processing Restriction"].Nodes.Add(node9);
                     }
-                    else if (((ttype == "09") && (currency == null)) && (aucBitString[5] != '1'))
+                    else if (((ttype == "09") && (currency != issuerCodeTag)) && (aucBitString[5] != '1'))
                     {
                         tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x0b) + "1") + Global.SubstringN(tvrBitString, 0x0c);
                         System.Windows.Forms.TreeNode node11 = new System.Windows.Forms.TreeNode("[Requested service not allowed for card product]");
@@ -212,7 +212,7 @@ namespace EMVCheckKNew2018
                         TREE.root.Nodes["Приложение"].Nodes["Processing Restriction"].Nodes.Add(node11);
                     }
                 }
-                if (((cashBackSum != "000000000000") && (currency != null)) && (aucBitString[8] != '1'))
+                if (((cashBackSum != "000000000000") && (currency == issuerCodeTag)) && (aucBitString[8] != '1'))
                 {
                     tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x0b) + "1") + Global.SubstringN(tvrBitString, 0x0c);
                     System.Windows.Forms.TreeNode treeNode26 = new System.Windows.Forms.TreeNode("[Requested service not allowed for card product]");
@@ -225,7 +225,7 @@ namespace EMVCheckKNew2018
                     treeNode26.Nodes.Add(treeNode27);
                     TREE.root.Nodes["Приложение"].Nodes["Processing Restriction"].Nodes.Add(treeNode26);
                 }
-                else if (((cashBackSum != "000000000000") && (currency == null)) && (aucBitString[9] != '1'))
+                else if (((cashBackSum != "000000000000") && (currency != issuerCodeTag)) && (aucBitString[9] != '1'))
                 {
                     tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x0b) + "1") + Global.SubstringN(tvrBitString, 0x0c);
                     System.Windows.Forms.TreeNode treeNode30 = new System.Windows.Forms.TreeNode("[Requested service not allowed for card product]");

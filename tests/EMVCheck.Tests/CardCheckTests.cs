@@ -200,14 +200,54 @@ public class CardCheckTests
         Assert.Contains("\n      [Failed] Код ответа: 6988 [1]", Card.node(tree, "EMV5 [1]"));
     }
 
-    [Fact]
-    public void BrokenCaKeyFailsOda()
+    [Theory]
+    [InlineData(256)]
+    [InlineData(254)]
+    public void BrokenCaKeyFailsOda(int length)
     {
-        string modulus = new string('C', 256);
+        // a key that recovers no certificate, and one whose length is not the certificate's
+        string modulus = new string('C', length);
         string tree = Card.run(app, "VisaContact", "Offline", "Contact", null, 0, sa =>
             Card.with(Global.dictTableKPC, "RID", "A000000003", "MODULUS", modulus, () => Card.transaction(sa, 0)));
         Assert.Contains("[Failed]", Card.node(tree, "Offline Data Authentication [1]"));
         Assert.NotEqual(0, Convert.ToInt32(F.TREE.findTag("95")[0].valTag.Substring(0, 2), 16) & 0x48);
+    }
+
+    [Fact]
+    public void SdaSignatureOfWrongLengthFailsSda()
+    {
+        string tree = Card.run(app, "JcbContactless", "Offline", "ContactLess", "A000000065", 1, sa =>
+        {
+            F.OperationRR(sa);
+            RecordTag signature = F.TREE.findTag("93")[0];
+            signature.valTag = signature.valTag.Substring(2);
+            F.OperationODA(sa, 1);
+        });
+        Assert.Contains("[Failed] Длина ключа (Issuer) не совпадает с длинной SDA сертификата", tree);
+        Assert.NotEqual(0, Convert.ToInt32(F.TREE.findTag("95")[0].valTag.Substring(0, 2), 16) & 0x40);
+    }
+
+    [Fact]
+    public void MissingCvmListSetsIccDataMissing()
+    {
+        Card.run(app, Card.without(app, "VisaContact", "8E"), "Offline", "Contact", null, 0);
+        Assert.NotEqual(0, Convert.ToInt32(F.TREE.findTag("95")[0].valTag.Substring(0, 2), 16) & 0x20);
+    }
+
+    [Fact]
+    public void UsageAbroadIsCheckedAgainstInternationalBits()
+    {
+        // AUC EF80: goods and cashback at home only; the terminal (9F1A 0840) is not in the issuer's country (5F28 0643)
+        string tree = Card.run(app, "MasterCardContactless", "Offline", "ContactLess", "A000000004", 1, sa =>
+        {
+            F.OperationRR(sa);
+            F.TREE.findTag("9F07")[0].valTag = "EF80";
+            Card.with(Global.dictTableTT, "Tag", "9F1A", "Value", "0840", () =>
+                Card.with(Global.dictTableTT, "Tag", "9F03", "Value", "000000000100", () => { F.OperationODA(sa, 1); F.OperationOpt(); }));
+        });
+        Assert.Contains("AUC, Byte 1, bit 5 = 0", tree);
+        Assert.Contains("AUC, Byte 2, bit 7 = 0", tree);
+        Assert.NotEqual(0, Convert.ToInt32(F.TREE.findTag("95")[0].valTag.Substring(2, 2), 16) & 0x10);
     }
 
     [Fact]
