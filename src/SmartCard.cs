@@ -569,6 +569,8 @@ namespace EMVCheckKNew2018
                 case "A000000003":
                      command=command+ "04";break;
                  case "A000000333" : command="04"; break;
+                 case "A000000025": command = command + "04"; break;
+                 case "A000000029": command = command + "04"; break;
                  case "A000000004": command = command + "84"; break;
                  case "A000000658": command = command + "0C"; break;
 

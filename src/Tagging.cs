@@ -432,7 +432,7 @@ namespace EMVCheckKNew2018
                                                     }
                                                 }
                                                 else
-                                                { tagRA = new TreeNode("Неверный формат файла \"" + inTag.numTag + ".xml\""); tagR.Nodes.Add(tagRA); }
+                                                { tagRB = new TreeNode("Неверный формат файла \"" + inTag.numTag + ".xml\""); }
                                             }
                                             tagRA.Nodes.Add(tagRB);
                                             break;
@@ -883,7 +883,7 @@ namespace EMVCheckKNew2018
                                         tagRB = new TreeNode("Байт " + Num + " : " + Global.SubstringN(valI, 0, Convert.ToInt32(elLen) * 2).PadLeft(8) + " - " + elName);
                                         if (cvr == true)
                                         {
-                                            string inputCVR = "9F52" + elLen + Global.SubstringN(valI, 0, Convert.ToInt32(elLen) * 2);
+                                            string inputCVR = "9F52" + elLen.PadLeft(2, '0') + Global.SubstringN(valI, 0, Convert.ToInt32(elLen) * 2);
                                             string tagName;
                                             Global.CVR = new RecordTag(inputCVR, Global.rid, null, Global.dictTableTEmv, false, out tagName);
                                         }
@@ -1339,7 +1339,7 @@ namespace EMVCheckKNew2018
                 case "84DA":
                 case "0CDA":
                 case "04DA":
-                    tagRR = new TreeNode("P1 P2".PadRight(75 - pad) + " = " + Global.SubstringN(com, 0, 4) + " (Record number)");
+                    tagRR = new TreeNode("P1 P2".PadRight(75 - pad) + " = " + Global.SubstringN(com, 0, 4) + " (Data object tag)");
                     tagR.ImageIndex = 5;
                     tagR.Nodes.Add(tagRR);
                     if (com.Length > 2)

@@ -29,7 +29,7 @@ namespace EMVCheckKNew2018
 
         public void AddChild()
         {
-            Children.Add(null);
+            Children.Add(new TreeNode<RecordTag>());
         }
 
         public void AddChild(RecordTag value)

@@ -150,7 +150,7 @@ namespace EMWCheckKNew2018
         /// <returns>Результирующая строка</returns>
         public static string ByteArrayToASCII( byte[] buff, string a )
         {
-            if( a != null ) return System.Text.Encoding.GetEncoding( "ISO-8859-" + HexStringToInt( a ).ToString() ).GetString( buff );
+            if( a != null ) return System.Text.Encoding.GetEncoding( "ISO-8859-" + System.Convert.ToInt32( a, 10 ).ToString() ).GetString( buff );
             else return System.Text.Encoding.GetEncoding( "ISO-8859-1" ).GetString( buff );
         }
 
@@ -204,7 +204,7 @@ namespace EMWCheckKNew2018
 
             for( var loop = 0; loop < hex.Length; loop += 2 )
             {
-                var temp = HexStringToBitString( hex.SubstringN( loop, 2 ) );
+                var temp = HexStringToBitString( hex.SubstringN( loop, 2 ).ToUpper() );
                 var count = 0;
 
                 for( var f = 0; f < temp.Length; f++ )
@@ -468,6 +468,7 @@ namespace EMWCheckKNew2018
             lenLen = 0;
             lenValue = 0;
             Value = null;
+            Len = Len + Offset;
 
             for( var sPos = Offset; sPos < Len; )
             {

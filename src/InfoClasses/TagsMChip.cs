@@ -12,7 +12,7 @@ namespace EMVCheckKNew2018.InfoClasses
         public List<string> listNow;
         private SmartCard cardReader;
         private readonly List<string> tagsMCAdv = new List<string> { "00D5","DF3B","DF11","DF12","00C9","00D1","DF28","DF29","00CA","00CB","DF13","DF14","DF15","DF16","DF17",
-            "DF2A","DF2B","DF18","DF19","00D3","00D5","00D7","0094","00D9","0082","00D8","9F7E","00C3","00C4","00C5","00CF","00CD","00CE","00C7","DF1A","DF1B","DF2C","DF2D",
+            "DF2A","DF2B","DF18","DF19","00D3","00D7","0094","00D9","0082","00D8","9F7E","00C3","00C4","00C5","00CF","00CD","00CE","00C7","DF1A","DF1B","DF2C","DF2D",
             "9F14","DF1C","9F23","DF1D","DF1E","DF2E","DF2F","DF1F","DF20","DF21","00C8","DF3C","DF3D","00D6","DF41","DF30","DF73","00DE","9F4F","DF04","DF74","DF05","DF75",
             "DF24","DF22","DF23","DF25","DF26","DF27","9F50","9F58","9F7A","9F59","9F17","00C6","DF3F","DF40","9F70","9F71","9F72","9F73","9F74","DF02","DF35",
             "DF37","DF0B","DF76","9F75","9F76","9F77","9F78","9F79" };

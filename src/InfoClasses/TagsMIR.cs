@@ -76,7 +76,7 @@ namespace EMVCheckKNew2018.InfoClasses
             if (bf11 != null && bf13 != null)
             {
                 string val = Functions.HexStringToBitString(bf11.valTag);
-                if (val[12] == '1') //000100
+                if (val.Length > 12 && val[12] == '1') //000100
                 {
                     string request = bf13.valTag;
                     request = Global.SubstringN(request, 0, 2) + "01" + Global.SubstringN(request, 2, 2) + "00";

@@ -80,6 +80,10 @@ namespace EMVCheckKNew2018
             if (root.Element("MAC_LEN") != null)
             {
                 read(Global.dictTableKBC, path, "Keyset", clearKeys);
+                if (root.Element("MAC_LEN").Value != "")
+                {
+                    Global.macLen = root.Element("MAC_LEN").Value;
+                }
                 SaveDict.saveClearKeys(Global.dictTableKBC, Global.macLen);
                 return "наборы открытых ключей";
             }

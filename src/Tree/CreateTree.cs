@@ -766,10 +766,10 @@ namespace EMVCheckKNew2018.Tree
                         if (respchild != "")
                         {
                             createAll(respchild, root.Children[root.Children.Count - 1]);
-                            if (respnextbrother != "")
-                            {
-                                createAll(respnextbrother, root);
-                            }
+                        }
+                        if (respnextbrother != "")
+                        {
+                            createAll(respnextbrother, root);
                         }
                     }
                     else
@@ -1037,10 +1037,10 @@ namespace EMVCheckKNew2018.Tree
                         if (respchild != "")
                         {
                             createAllVisaMIR(respchild, root.Children[root.Children.Count - 1], table);
-                            if (respnextbrother != "")
-                            {
-                                createAllVisaMIR(respnextbrother, root, table);
-                            }
+                        }
+                        if (respnextbrother != "")
+                        {
+                            createAllVisaMIR(respnextbrother, root, table);
                         }
                     }
                     else

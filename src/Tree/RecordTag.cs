@@ -80,6 +80,7 @@ namespace EMVCheckKNew2018.Tree {
             this.failed = temp.failed;
             this.isEmpty = temp.isEmpty;
             this.concat = temp.concat;
+            this.numPar = temp.numPar;
         }
         //Последов цепочка тагов.
         public RecordTag(String tlv, String rid, String parent, DataTable table, Boolean hexadd, out String newStr) {
@@ -158,8 +159,8 @@ namespace EMVCheckKNew2018.Tree {
                 if (resp.Length != 0) {
                     if (intLen.Length % 2 != 0) {
                         intLen = "0" + intLen;
-                        this.intLen = (resp.Length / 2).ToString();
                     }
+                    this.intLen = (resp.Length / 2).ToString();
                 }
                 else {
                     intLen = null;
@@ -205,6 +206,7 @@ namespace EMVCheckKNew2018.Tree {
                 Logs.writeLog(numTag, rid, true);
                 Logs.writeLog("[Unknown Tag Name] " + rid + ": ", numTag);
             }
+            findNameTag(Global.dictTableTEmv, numTag, rid, out tempName, out format, out tempName);
             if (format == "a" || format == "an" || format == "ans")
                 this.txtVal = ByteArrayToASCII(Functions.HexStringToByteArray(valTag), tag9F11);
             else {

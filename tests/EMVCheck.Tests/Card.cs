@@ -142,6 +142,16 @@ public static class Card
         return name;
     }
 
+    /// <summary>A card of its own: the card's profile with these data lines ("tag value") added</summary>
+    public static string plus(AppFixture app, string card, params string[] lines)
+    {
+        XElement x = XElement.Load(Path.Combine(app.RunDir, "Cards", card + ".xml"));
+        x.Element("Data").Value += string.Join("\n", lines) + "\n";
+        string name = card + "With" + string.Join("", lines.Select(l => l.Split(' ')[0]));
+        x.Save(Path.Combine(app.RunDir, "Cards", name + ".xml"));
+        return name;
+    }
+
     /// <summary>Runs act with one cell of a table changed (after the check's start, which reloads the tables), then restores it</summary>
     public static void with(DataTable t, string keyCol, string key, string col, string value, Action act)
     {

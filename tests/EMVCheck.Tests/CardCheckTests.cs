@@ -166,14 +166,15 @@ public class CardCheckTests
     }
 
     [Theory]
-    [InlineData("EMV4", null, null)]
-    [InlineData("EMV5", null, null)]
-    [InlineData("EMV6", "9F58", "05")]
-    [InlineData("EMV7", "010C", "7003DF0101")]
-    public void ScriptIsAcceptedByTheCard(string type, string p1p2, string value)
+    [InlineData("EMV4", null, null, "VisaContact", null)]
+    [InlineData("EMV5", null, null, "VisaContact", null)]
+    [InlineData("EMV6", "9F58", "05", "VisaContact", null)]
+    [InlineData("EMV7", "010C", "7003DF0101", "VisaContact", null)]
+    [InlineData("EMV7", "010C", "7003DF0101", "AmexContactless", "A000000025")]
+    public void ScriptIsAcceptedByTheCard(string type, string p1p2, string value, string card, string rid)
     {
         string pinOk = null;
-        string tree = Card.run(app, "VisaContact", type, "Contact", null, 0, sa =>
+        string tree = Card.run(app, card, type, rid == null ? "Contact" : "ContactLess", rid, rid == null ? 0 : 1, sa =>
         {
             Card.script(sa, p1p2, value ?? "", "4321");
             string name;
@@ -248,6 +249,20 @@ public class CardCheckTests
         Assert.Contains("AUC, Byte 1, bit 5 = 0", tree);
         Assert.Contains("AUC, Byte 2, bit 7 = 0", tree);
         Assert.NotEqual(0, Convert.ToInt32(F.TREE.findTag("95")[0].valTag.Substring(2, 2), 16) & 0x10);
+    }
+
+    [Fact]
+    public void MirDataWithShortC1IsRead()
+    {
+        // C1 of one byte has no bit 12 (the record request that C2 names), so no record is asked for
+        string tree = Card.run(app, Card.plus(app, "MirContactless", "C1 00", "C2 0C"), "Offline", "ContactLess", "A000000658", 1, sa =>
+        {
+            F.OperationRR(sa);
+            F.getDatas(F.cardReader, sa, new List<string>());
+        });
+        Assert.Matches(@"GETDATA \[5\]\n +Command: 80CA00C100", tree);
+        Assert.Matches(@"GETDATA \[5\]\n +Command: 80CA00C200", tree);
+        Assert.DoesNotContain("READRECORDGET", tree);
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System.Data;
 using System.Linq;
 using EMVCheckKNew2018;
+using EMVCheckKNew2018.InfoClasses;
 using EMVCheckKNew2018.Tree;
 using Xunit;
 
@@ -55,6 +56,17 @@ public class SupportTests
         Assert.Equal("BIN 4111", Global.findKey(1).name);
         t.Rows.Clear();
         foreach (DataRow r in saved) t.Rows.Add(r);
+    }
+
+    [Fact]
+    public void EmptyConstructedTagKeepsTheTagsAfterIt()
+    {
+        // a record: empty A5, then 5F34
+        Assert.Equal("01", new CreateTree("7006A5005F340101", "READRECORD", "A000000003").findTag("5F34").valTag);
+        // a Visa GET DATA template: empty BF5C, then 50 (an), shown as text
+        CreateTree data = new CreateTree("BF5B09BF5C00500456495341", "A000000003", TagsVisa.getTableVisa());
+        Assert.Equal(new[] { "BF5C", "50" }, data.root.Children.Select(c => c.Value.numTag));
+        Assert.Equal("VISA", data.root.Children[1].Value.txtVal);
     }
 
     [Fact]

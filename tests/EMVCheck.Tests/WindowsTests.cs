@@ -80,6 +80,21 @@ public class WindowsTests
         LoadDict.loadEnc(Global.dictTableEnc);
         Assert.Contains(Global.dictTableEnc.Rows.Cast<DataRow>(), r => (string)r["Name"] == "Imported" && (string)r["Port"] == "1600");
         Assert.Contains("нет шифратора", Assert.Throws<Exception>(() => LoadDict.import(Path.Combine(dir, "Nobody.xml"))).Message);
+        // clear keys bring their MAC length
+        File.WriteAllText(Path.Combine(dir, "clear.xml"), "<MetaData><MAC_LEN>6</MAC_LEN><Keys><Keyset><BIN>999999</BIN><Name>Imported</Name></Keyset></Keys></MetaData>");
+        try
+        {
+            Assert.Equal("наборы открытых ключей", LoadDict.import(Path.Combine(dir, "clear.xml")));
+            Global.macLen = "8";
+            LoadDict.loadClearKeys(Global.dictTableKBC);
+            Assert.Equal("6", Global.macLen);
+        }
+        finally
+        {
+            Global.dictTableKBC.Rows.Remove(Global.dictTableKBC.Rows.Cast<DataRow>().Single(r => (string)r["BIN"] == "999999"));
+            SaveDict.saveClearKeys(Global.dictTableKBC, "8");
+            Global.macLen = "8";
+        }
         Global.dictTableEnc.Rows.Remove(Global.dictTableEnc.Rows.Cast<DataRow>().Single(r => (string)r["Name"] == "Imported"));
         SaveDict.saveEnc(Global.dictTableEnc);
     }
