@@ -66,7 +66,7 @@ namespace EMVCheckKNew2018
             return orEmpty(findTagName(name).Where(t => t.numTag == num));
         }
 
-        // Пустой список при отсутствии: форма выбирает имя по Count (.2:717-720)
+        // Пустой список при отсутствии: OperationTransaction выбирает имя по Count
         public List<RecordTag> findTagName(string name)
         {
             return list.findTagsForName(name).Select(n => n.Value).ToList();
@@ -358,7 +358,7 @@ namespace EMVCheckKNew2018
                 if (Global.stopRun)
                     return "";
             }
-            // повторный pdol (.6:578, для лога) не затирает "98" от CDOL
+            // повторный pdol (genAC, для лога) не затирает "98" от CDOL
             if ((dol == "cdol1" || dol == "cdol2" || (dol == "pdol" && findTag("98")[0].isEmpty)) && l.Any(t => data98.Contains(t.numTag)))
             {
                 string d = string.Concat(data98.Select(n => l.FirstOrDefault(t => t.numTag == n)).Where(t => t != null).Select(t => t.valTag));
