@@ -17,7 +17,7 @@ namespace EMVCheckKNew2018
         {
             if (typeCl == "ContactLess")
             {
-                string cc = Functions.ByteArrayToHexString(Encoding.UTF8.GetBytes("2PAY.SYS.DDF01"));
+                string ppse = Functions.ByteArrayToHexString(Encoding.UTF8.GetBytes("2PAY.SYS.DDF01"));
                 try
                 {
                     outPPSESel = new TreeNode<RecordTag>();
@@ -25,7 +25,7 @@ namespace EMVCheckKNew2018
                     fileAids = new List<string>();
                     string sw;
                     string com;
-                    string resp = cardReader.SelectAid(cc, "00", out sw, out com);
+                    string resp = cardReader.SelectAid(ppse, "00", out sw, out com);
                     comSel.Add("Послана команда (PPSE): " + com + " || Ответ: " + sw);
                     Logs.writeLog("SELECT", com, sw, resp, Tagging.tag(com, 45, sw));
                     if (sw == "9000")
@@ -50,7 +50,7 @@ namespace EMVCheckKNew2018
                 }
                 catch (Exception e)
                 {
-                    Logs.writeLog("getAppsFC Error" + cc + "00", e.ToString());
+                    Logs.writeLog("getAppsFC Error" + ppse + "00", e.ToString());
 
                 }
             }
@@ -74,7 +74,7 @@ namespace EMVCheckKNew2018
             readPPSE(cardReader);
 
 
-            List<string> rid = new List<string>();
+            List<string> aidsOnCard = new List<string>();
 
             if (typeCl == "Contact")
             {
@@ -107,10 +107,10 @@ namespace EMVCheckKNew2018
                             }
                             if ((sw == "9000") | (sw == "6283"))
                             {
-                                var rozb = new CreateTree(resp, "SELECT", Global.SubstringN(aid, 0, TYPEKEY));
+                                var rozb = new CreateTree(resp, "SELECT", Global.SubstringN(aid, 0, 10));
                                 app.code = rozb.findTag("9F11").valTag;
-                                var tag4F = rozb.findTag("84");
-                                app.aid = tag4F.valTag;
+                                var tag84 = rozb.findTag("84");
+                                app.aid = tag84.valTag;
                                 var tag50 = rozb.findTag("50");
                                 if (!tag50.isEmpty)
                                     app.tag50 = tag50.txtVal;
@@ -160,10 +160,10 @@ namespace EMVCheckKNew2018
                         }
                         if ((sw == "9000") | (sw == "6283"))
                         {
-                            var rozb = new CreateTree(resp, "SELECT", Global.SubstringN(aid, 0, TYPEKEY));
+                            var rozb = new CreateTree(resp, "SELECT", Global.SubstringN(aid, 0, 10));
                             app2.code = rozb.findTag("9F11").valTag;
-                            var tag4F = rozb.findTag("84");
-                            app2.aid = tag4F.valTag;
+                            var tag84 = rozb.findTag("84");
+                            app2.aid = tag84.valTag;
                             var tag50 = rozb.findTag("50");
                             if (!tag50.isEmpty)
                                 app2.tag50 = tag50.txtVal;
@@ -184,7 +184,7 @@ namespace EMVCheckKNew2018
                 }
             }
 
-            rid = new List<string>();
+            aidsOnCard = new List<string>();
             aidsOnCardNoPPse = new List<string>();
             aidsOnCardNoPse = new List<string>();
             for (int i = 0; i < Global.dictTableAL.Rows.Count; i++)
@@ -213,10 +213,10 @@ namespace EMVCheckKNew2018
                 {
                     
 
-                    var rozb = new CreateTree(resp, "SELECT", Global.SubstringN(aid, 0, TYPEKEY));
+                    var rozb = new CreateTree(resp, "SELECT", Global.SubstringN(aid, 0, 10));
                     app3.code = rozb.findTag("9F11").valTag;
-                    var tag4F = rozb.findTag("84");
-                    app3.aid = tag4F.valTag;
+                    var tag84 = rozb.findTag("84");
+                    app3.aid = tag84.valTag;
                     var tag50 = rozb.findTag("50");
                     if (!tag50.isEmpty)
                         app3.tag50 = tag50.txtVal;
@@ -226,13 +226,13 @@ namespace EMVCheckKNew2018
                     }
                     app3.sw = sw;
 
-                    rid.Add(tag4F.valTag);
+                    aidsOnCard.Add(tag84.valTag);
 
                     if (typeCl == "ContactLess")
                     {
                         if (aidsFromPPSE != null && aidsFromPPSE.Count > 0)
                         {
-                            if (!aidsFromPPSE.Contains(tag4F.valTag))
+                            if (!aidsFromPPSE.Contains(tag84.valTag))
                             {
                                 aidsOnCardNoPPse.Add("Приложение: " + aid + " найдено на карте, но в PPSE не перечислено");
                                 apps.Add(app3);
@@ -256,7 +256,7 @@ namespace EMVCheckKNew2018
                         {
                             if (aidsFromPSE.Count > 0)
                             {
-                                if (!aidsFromPSE.Contains(tag4F.valTag))
+                                if (!aidsFromPSE.Contains(tag84.valTag))
                                 {
                                     if (aidsFromPSE != null && aidsFromPSE.Count > 0)
                                     {
@@ -297,10 +297,10 @@ namespace EMVCheckKNew2018
                         }
                         if ((sw == "9000") | (sw == "6283"))
                         {
-                            rozb = new CreateTree(resp, "SELECT", Global.SubstringN(aid, 0, TYPEKEY));
+                            rozb = new CreateTree(resp, "SELECT", Global.SubstringN(aid, 0, 10));
                             app3.code = rozb.findTag("9F11").valTag;
-                            tag4F = rozb.findTag("84");
-                            app3.aid = tag4F.valTag;
+                            tag84 = rozb.findTag("84");
+                            app3.aid = tag84.valTag;
                             tag50 = rozb.findTag("50");
                             if (!tag50.isEmpty)
                                 app3.tag50 = tag50.txtVal;
@@ -311,12 +311,12 @@ namespace EMVCheckKNew2018
 
                             app3.sw = sw;
 
-                            rid.Add(tag4F.valTag);
+                            aidsOnCard.Add(tag84.valTag);
                             if (typeCl == "ContactLess")
                             {
                                 if (aidsFromPPSE != null && aidsFromPPSE.Count > 0)
                                 {
-                                    if (!aidsFromPPSE.Contains(tag4F.valTag))
+                                    if (!aidsFromPPSE.Contains(tag84.valTag))
                                     {
                                         aidsOnCardNoPPse.Add("Приложение: " + aid + " найдено на карте, но в PPSE не перечислено");
                                         apps.Add(app3);
@@ -340,7 +340,7 @@ namespace EMVCheckKNew2018
                                 {
                                     if (aidsFromPSE.Count > 0)
                                     {
-                                        if (!aidsFromPSE.Contains(tag4F.valTag))
+                                        if (!aidsFromPSE.Contains(tag84.valTag))
                                         {
                                             if (aidsFromPSE != null && aidsFromPSE.Count > 0)
                                             {
@@ -383,7 +383,7 @@ namespace EMVCheckKNew2018
 
         public void selectApp(SmartCard cardReader, selApp selAid, out CreateTree Resp, out string sw, out string com)
         {
-            Global.rid = Global.SubstringN(selAid.aid, 0, TYPEKEY);
+            Global.rid = Global.SubstringN(selAid.aid, 0, 10);
             Resp = null;
             sw = null;
             com = null;
@@ -407,23 +407,21 @@ namespace EMVCheckKNew2018
 
         public void GPO(SmartCard cardReader, string concatDOL, out CreateTree Resp, out string sw, out string com)
         {
-            string STR = "";
             Resp = null;
             sw = null;
             com = null;
-            STR = concatDOL;
             string resp;
             try
             {
                 Thread.Sleep(time);
-                resp = cardReader.GPO(STR, out sw, out com);
+                resp = cardReader.GPO(concatDOL, out sw, out com);
                 Thread.Sleep(time);
                 Logs.writeLog("GPO", com, sw, resp, Tagging.tag(com, 45, sw));
             }
             catch (Exception e)
             {
                 Global.stopRun = true;
-                Logs.writeLog("GPO Error " + STR, e.ToString());
+                Logs.writeLog("GPO Error " + concatDOL, e.ToString());
                 return;
             }
             Resp = new CreateTree(resp, "GPO", TREE.rid);
@@ -433,7 +431,7 @@ namespace EMVCheckKNew2018
         {
             List<readR> rrs = new List<readR>();
 
-            String err;
+            String sw;
             List<string> com1 = new List<string>();
             com = new List<string>();
             List<string> sws1 = new List<string>();
@@ -444,11 +442,11 @@ namespace EMVCheckKNew2018
             foreach (string afl1 in afl)
             {
                 Thread.Sleep(time);
-                rrs.AddRange(cardReader.ReadRecord(afl1, out err, out com1, out sws1));
+                rrs.AddRange(cardReader.ReadRecord(afl1, out sw, out com1, out sws1));
                 Thread.Sleep(time);
                 com.AddRange(com1);
                 sws.AddRange(sws1);
-                Logs.writeLog("READREC", com1[com1.Count - 1], err, rrs[rrs.Count - 1].rrValue, Tagging.tag(com1[com1.Count - 1], 45, err));
+                Logs.writeLog("READREC", com1[com1.Count - 1], sw, rrs[rrs.Count - 1].rrValue, Tagging.tag(com1[com1.Count - 1], 45, sw));
             }
 
             for (int i = 0; i < rrs.Count; i++)

@@ -9,7 +9,6 @@ using System.IO.Ports;
 using Microsoft.Win32;
 using EMWCheckKNew2018;
 using System.Security.Permissions;
-using System.Suite.HSM;
 using EMVCheckKNew2018.Tree;
 using System.Security.Principal;
 
@@ -25,28 +24,28 @@ namespace EMVCheckKNew2018
             string PANTrack2 = TREE.findTag("9F6B")[0].isEmpty ? null : TREE.findTag("9F6B")[0].valTag;
             if (PANTrack2 != null) PANTrack2 = Global.SubstringN(PANTrack2, 0, PANTrack2.Length - 1);
 
-            string punatcTrack1CVCa = TREE.findTag("9F62")[0].isEmpty ? null : TREE.findTag("9F62")[0].valTag;
-            string punatcTrack2CVCa = TREE.findTag("9F65")[0].isEmpty ? null : TREE.findTag("9F65")[0].valTag;
+            string pcvc3Track1 = TREE.findTag("9F62")[0].isEmpty ? null : TREE.findTag("9F62")[0].valTag;
+            string pcvc3Track2 = TREE.findTag("9F65")[0].isEmpty ? null : TREE.findTag("9F65")[0].valTag;
 
-            string punatcTrack1CVCb = TREE.findTag("9F63")[0].isEmpty ? null : TREE.findTag("9F63")[0].valTag;
-            string punatcTrack2CVCb = TREE.findTag("9F66")[0].isEmpty ? null : TREE.findTag("9F66")[0].valTag;
+            string punatcTrack1 = TREE.findTag("9F63")[0].isEmpty ? null : TREE.findTag("9F63")[0].valTag;
+            string punatcTrack2 = TREE.findTag("9F66")[0].isEmpty ? null : TREE.findTag("9F66")[0].valTag;
 
             string nATCTrack1 = TREE.findTag("9F64")[0].isEmpty ? null : TREE.findTag("9F64")[0].valTag;
             string nATCTrack2 = TREE.findTag("9F67")[0].isEmpty ? null : TREE.findTag("9F67")[0].valTag;
 
             string maskTrack1 = ".".PadRight(PANTrack1?.Length ?? 0, '.');
             string maskTrack2 = "".PadRight(PANTrack2?.Length ?? 0, '.');
-            string PSN = TREE.findTag("5A")[0].valTag;
+            string pan = TREE.findTag("5A")[0].valTag;
 
             // Ввод PSN
-            string PSNInput = TREE.findTag("5F34")[0].valTag;
-            EMWCheckKNew2018.EnterField enterValueForm = new EMWCheckKNew2018.EnterField(null, "psn" + PSNInput); enterValueForm.ShowDialog();
+            string psn = TREE.findTag("5F34")[0].valTag;
+            EMWCheckKNew2018.EnterField enterValueForm = new EMWCheckKNew2018.EnterField(null, "psn" + psn); enterValueForm.ShowDialog();
             if (Global.stopRun) return;
-            PSNInput = enterValueForm.newName;
-            if (PSNInput == "") PSNInput = "00";
+            psn = enterValueForm.newName;
+            if (psn == "") psn = "00";
 
             // проверка данных
-            if (PANTrack1 == null || PANTrack2 == null || (punatcTrack2CVCa == null) || (punatcTrack2CVCb == null) || (nATCTrack2 == null) || (nATCTrack1 == null) || (punatcTrack1CVCb == null))
+            if (PANTrack1 == null || PANTrack2 == null || (pcvc3Track2 == null) || (punatcTrack2 == null) || (nATCTrack2 == null) || (nATCTrack1 == null) || (punatcTrack1 == null))
             {
                 TreeNode node_ = new TreeNode("[Warning] Отсутствуют необходимые данные!");
                 node_.ImageIndex = 2;
@@ -56,28 +55,28 @@ namespace EMVCheckKNew2018
             }
 
             // PAN берется из Track 2 до разделителя
-            if (PSN == null || PSN == "")
+            if (pan == null || pan == "")
             {
-                PSN = "";
+                pan = "";
                 for (int i = 0; PANTrack2[i] != 'A' && PANTrack2[i] != 'B' && PANTrack2[i] != 'C' && PANTrack2[i] != 'D' && PANTrack2[i] != 'E' && PANTrack2[i] != 'F'; i++)
                 {
-                    PSN += PANTrack2[i].ToString();
+                    pan += PANTrack2[i].ToString();
                 }
             }
 
-            string bitStringPUNATCTrack1CVCa = EMWCheckKNew2018.Functions.HexStringToBitString(punatcTrack1CVCb);
-            string bitStringPUNATCTrack2CVCa = EMWCheckKNew2018.Functions.HexStringToBitString(punatcTrack2CVCb);
+            string bitStringPUNATCTrack1 = EMWCheckKNew2018.Functions.HexStringToBitString(punatcTrack1);
+            string bitStringPUNATCTrack2 = EMWCheckKNew2018.Functions.HexStringToBitString(punatcTrack2);
             int numPUNATCTrack1 = 0;
-            for (int i = 0; i < bitStringPUNATCTrack1CVCa.Length; i++)
+            for (int i = 0; i < bitStringPUNATCTrack1.Length; i++)
             {
-                if (bitStringPUNATCTrack1CVCa[i] == '1')
+                if (bitStringPUNATCTrack1[i] == '1')
                     numPUNATCTrack1++;
             }
 
-            int untertiaryNumber = numPUNATCTrack1 - EMWCheckKNew2018.Functions.HexStringToInt(nATCTrack1);
+            int nUN = numPUNATCTrack1 - EMWCheckKNew2018.Functions.HexStringToInt(nATCTrack1);
 
             TreeNode node;
-            if (untertiaryNumber <= 0)
+            if (nUN <= 0)
             {
                 node = new TreeNode("[Warning] UN <= 0!");
                 node.ImageIndex = 2;
@@ -86,7 +85,7 @@ namespace EMVCheckKNew2018
 
             string untN = "";
             Random rnd = new Random();
-            for (int i = 0; i < untertiaryNumber; i++)
+            for (int i = 0; i < nUN; i++)
             {
                 untN += rnd.Next(10).ToString();
             }
@@ -127,11 +126,11 @@ namespace EMVCheckKNew2018
                 }
             }
 
-            string resp_, resp1_;
-            string CRC = cardReader.ComputeCRCS(UDOLData, out resp_, out resp1_);
+            string sw, com;
+            string CRC = cardReader.ComputeCRCS(UDOLData, out sw, out com);
 
             // CRCS
-            if (resp_ != "9000")
+            if (sw != "9000")
             {
                 node = new TreeNode("[Warning] Неверный ответ карты!");
                 node.ImageIndex = 2;
@@ -139,8 +138,8 @@ namespace EMVCheckKNew2018
                 Global.stopRun = true;
                 return;
             }
-            var myOwnTreeCRCS = new EMVCheckKNew2018.Tree.CreateTree(CRC, resp1_, rid);
-            TREE.addList(myOwnTreeCRCS.root, resp1_,"Cryptographic Checksum", resp_, null, true); // Добавление данных в дерево
+            var myOwnTreeCRCS = new EMVCheckKNew2018.Tree.CreateTree(CRC, com, rid);
+            TREE.addList(myOwnTreeCRCS.root, com,"Cryptographic Checksum", sw, null, true); // Добавление данных в дерево
 
             // Mag-stripe
             TreeNode counterNode = new TreeNode("Mag Stripe");
@@ -170,9 +169,9 @@ namespace EMVCheckKNew2018
             TREE.root.Nodes["Приложение"].Nodes["MagStripe"].Nodes.Add(counterNodeUNID);
             // punatcTrack1
             counterNodeUNID = new TreeNode("Битовая маска PUNATC Track 1: " + (
-                                Global.addSpace(bitStringPUNATCTrack1CVCa).Length > Global.addSpaceToHex(PANTrack1).Length ?
-                                    Global.SubstringN(Global.addSpace(bitStringPUNATCTrack1CVCa), Global.addSpace(bitStringPUNATCTrack1CVCa).Length - Global.addSpaceToHex(PANTrack1).Length) :
-                                    Global.addSpace(bitStringPUNATCTrack1CVCa).PadLeft(Global.addSpaceToHex(PANTrack1).Length, ' '))
+                                Global.addSpace(bitStringPUNATCTrack1).Length > Global.addSpaceToHex(PANTrack1).Length ?
+                                    Global.SubstringN(Global.addSpace(bitStringPUNATCTrack1), Global.addSpace(bitStringPUNATCTrack1).Length - Global.addSpaceToHex(PANTrack1).Length) :
+                                    Global.addSpace(bitStringPUNATCTrack1).PadLeft(Global.addSpaceToHex(PANTrack1).Length, ' '))
                             );
             counterNodeUNID.ImageIndex = 0;
             TREE.root.Nodes["Приложение"].Nodes["MagStripe"].Nodes.Add(counterNodeUNID);
@@ -184,10 +183,10 @@ namespace EMVCheckKNew2018
                 string natcValues = EMWCheckKNew2018.Functions.HexStringToInt(myOwnTreeCRCS.findForNameTag("Application Transaction Counter (ATC)").Value.valTag).ToString().PadLeft(5, '0');
                 int numATC_ = (natcValues).Length - 1;
                 int numUN_ = untN.Length - 1;
-                int length = PANTrack1.Length - bitStringPUNATCTrack1CVCa.Length;
-                for (int i = bitStringPUNATCTrack1CVCa.Length - 1, j = PANTrack1.Length - 1; i >= 0 && j >= 0; i--, j--, j--)
+                int length = PANTrack1.Length - bitStringPUNATCTrack1.Length;
+                for (int i = bitStringPUNATCTrack1.Length - 1, j = PANTrack1.Length - 1; i >= 0 && j >= 0; i--, j--, j--)
                 {
-                    if (bitStringPUNATCTrack1CVCa[i] == '1')
+                    if (bitStringPUNATCTrack1[i] == '1')
                     {
                         if (natc_ != 0)
                         {
@@ -206,7 +205,7 @@ namespace EMVCheckKNew2018
                 }
 
                 // CVC3(Track1)
-                string bitStringPCVC3Track1 = EMWCheckKNew2018.Functions.HexStringToBitString(punatcTrack1CVCa);
+                string bitStringPCVC3Track1 = EMWCheckKNew2018.Functions.HexStringToBitString(pcvc3Track1);
                 counterNodeUNID = new TreeNode("Битовая маска PCVC3 Track 1 : " + (
                             Global.addSpace(bitStringPCVC3Track1).Length > Global.addSpaceToHex(PANTrack1).Length ?
                                     Global.SubstringN(Global.addSpace(bitStringPCVC3Track1), Global.addSpace(bitStringPCVC3Track1).Length - Global.addSpaceToHex(PANTrack1).Length) :
@@ -252,7 +251,7 @@ namespace EMVCheckKNew2018
                 counterNodeUNID.ImageIndex = 0;
                 TREE.root.Nodes["Приложение"].Nodes["MagStripe"].Nodes.Add(counterNodeUNID);
                 // punatcTrack2
-                counterNodeUNID = new TreeNode("Битовая маска PUNATC Track 2: " + bitStringPUNATCTrack2CVCa.PadLeft(PANTrack2.Length, ' '));
+                counterNodeUNID = new TreeNode("Битовая маска PUNATC Track 2: " + bitStringPUNATCTrack2.PadLeft(PANTrack2.Length, ' '));
                 counterNodeUNID.ImageIndex = 0;
                 TREE.root.Nodes["Приложение"].Nodes["MagStripe"].Nodes.Add(counterNodeUNID);
                 // PUNATCTrack 2
@@ -260,10 +259,10 @@ namespace EMVCheckKNew2018
                 string natcValues = EMWCheckKNew2018.Functions.HexStringToInt(myOwnTreeCRCS.findForNameTag("Application Transaction Counter (ATC)").Value.valTag).ToString().PadLeft(5, '0');
                 int numATC = (natcValues).Length - 1;
                 int numUN = untN.Length - 1;
-                int length = PANTrack2.Length - bitStringPUNATCTrack2CVCa.Length;
-                for (int i = bitStringPUNATCTrack2CVCa.Length - 1; i >= 0; i--)
+                int length = PANTrack2.Length - bitStringPUNATCTrack2.Length;
+                for (int i = bitStringPUNATCTrack2.Length - 1; i >= 0; i--)
                 {
-                    if (bitStringPUNATCTrack2CVCa[i] == '1')
+                    if (bitStringPUNATCTrack2[i] == '1')
                     {
                         if (natc != 0)
                         {
@@ -282,7 +281,7 @@ namespace EMVCheckKNew2018
                 }
 
                 // CVC3(Track2)
-                string bitStringPCVC3Track2 = EMWCheckKNew2018.Functions.HexStringToBitString(punatcTrack2CVCa);
+                string bitStringPCVC3Track2 = EMWCheckKNew2018.Functions.HexStringToBitString(pcvc3Track2);
                 counterNodeUNID = new TreeNode("Битовая маска PCVC3 Track 2 : " + bitStringPCVC3Track2.PadLeft(PANTrack2.Length, ' '));
                 counterNodeUNID.ImageIndex = 0;
                 TREE.root.Nodes["Приложение"].Nodes["MagStripe"].Nodes.Add(counterNodeUNID);
@@ -299,7 +298,7 @@ namespace EMVCheckKNew2018
                     }
                 }
 
-                PANTrack2 = Global.SubstringN(PANTrack2, 0, PANTrack2.Length - 1) + untertiaryNumber.ToString();
+                PANTrack2 = Global.SubstringN(PANTrack2, 0, PANTrack2.Length - 1) + nUN.ToString();
 
                 counterNodeUNID = new TreeNode("Преобразованный Track 2 Data: " + PANTrack2);
                 counterNodeUNID.ImageIndex = 0;
@@ -314,8 +313,8 @@ namespace EMVCheckKNew2018
                 #region Send GETDATA
 
                 TreeNode node_;
-                string dataCounter = cardReader.GetData("00D7", out resp_, out resp1_);
-                Logs.writeLog("GetData", resp1_, resp_, dataCounter, Tagging.tag(resp1_, 45, resp_));
+                string dataCounter = cardReader.GetData("00D7", out sw, out com);
+                Logs.writeLog("GetData", com, sw, dataCounter, Tagging.tag(com, 45, sw));
                 // если не ответили - берется значение по умолчанию
                 if (dataCounter == null || dataCounter == "")
                 {
@@ -330,7 +329,7 @@ namespace EMVCheckKNew2018
                     string errM;
                     RecordTag myOwnCounterData = new RecordTag(dataCounter, TREE.rid, null, Global.dictTableTEmv, false, out errM);
                     TreeNode<RecordTag> counterTreeData = new TreeNode<RecordTag>(myOwnCounterData);
-                    TREE.addList(counterTreeData, resp1_, "GETDATA", resp_, null, true); // Добавление данных в дерево
+                    TREE.addList(counterTreeData, com, "GETDATA", sw, null, true); // Добавление данных в дерево
 
                     if (myOwnCounterData.valTag.Length >= 6)
                     {
@@ -380,7 +379,7 @@ namespace EMVCheckKNew2018
                                         #region Расчет MAC 1
 
                                         Global.cryptographia.typeKeys = "clear";
-                                        iVCVC3Track1 = Global.cryptographia.calculateMac(dataForMac1, "", "", PSN, PSNInput, Global.dictTableKBC, out node_);
+                                        iVCVC3Track1 = Global.cryptographia.calculateMac(dataForMac1, "", "", pan, psn, Global.dictTableKBC, out node_);
                                         if (Global.stopRun) return;
                                         iVCVC3Track1 = Global.SubstringN(iVCVC3Track1, iVCVC3Track1.Length - 4);
                                         TREE.root.Nodes["Приложение"].Nodes["MagStripe"].Nodes.Add(node_);
@@ -400,24 +399,24 @@ namespace EMVCheckKNew2018
                                 #region Расчет CVC3(Track 1)
 
                                 string val = myOwnTreeCRCS.findForNameTag("Application Transaction Counter (ATC)").Value.valTag;
-                                string tatata = "";
+                                string cvc3 = "";
 
                                 if (radioButton1.Checked)
                                 {
                                     Global.cryptographia.typeKeys = "clear";
-                                    if (bitstring[1] == '1') tatata = Global.cryptographia.calculateMac(iVCVC3Track1, val, untN, PSN, PSNInput, Global.dictTableKBC, out node_);
-                                    else tatata = Global.cryptographia.calculateMac(iVCVC3Track1, "", untN, PSN, PSNInput, Global.dictTableKBC, out node_);
+                                    if (bitstring[1] == '1') cvc3 = Global.cryptographia.calculateMac(iVCVC3Track1, val, untN, pan, psn, Global.dictTableKBC, out node_);
+                                    else cvc3 = Global.cryptographia.calculateMac(iVCVC3Track1, "", untN, pan, psn, Global.dictTableKBC, out node_);
                                     if (Global.stopRun) return;
-                                    tatata = Global.SubstringN(tatata, tatata.Length - 4);
+                                    cvc3 = Global.SubstringN(cvc3, cvc3.Length - 4);
                                     TREE.root.Nodes["Приложение"].Nodes["MagStripe"].Nodes.Add(node_);
-                                    if (tatata == myOwnTreeCRCS.findForNameTag("Track 1 CVC3").Value.valTag)
+                                    if (cvc3 == myOwnTreeCRCS.findForNameTag("Track 1 CVC3").Value.valTag)
                                     {
-                                        node = new TreeNode("CVC3 Track 1 Calculated     : " + Global.addSpaceToHex(tatata));
+                                        node = new TreeNode("CVC3 Track 1 Calculated     : " + Global.addSpaceToHex(cvc3));
                                         node.ImageIndex = 0;
                                     }
                                     else
                                     {
-                                        node = new TreeNode("[Failed] CVC3 Track 1 Calculated: " + Global.addSpaceToHex(tatata));
+                                        node = new TreeNode("[Failed] CVC3 Track 1 Calculated: " + Global.addSpaceToHex(cvc3));
                                         node.ImageIndex = 1;
                                         TreeNode node10 = new TreeNode("CVC3 Track 1 from card      : " + Global.addSpaceToHex(myOwnTreeCRCS.findForNameTag("Track 1 CVC3").Value.valTag));
                                         node10.ImageIndex = 0;
@@ -428,7 +427,7 @@ namespace EMVCheckKNew2018
                                 else if (radioButton2.Checked)
                                 {
                                     Global.cryptographia.typeKeys = "hsm";
-                                    tatata = Global.cryptographia.calcdcvv(iVCVC3Track1, myOwnTreeCRCS.findForNameTag("Track 1 CVC3").Value.valTag, TREE.findTag("56")[0].valTag, untN, natcValues, PSN, PSNInput, Global.dictTableHSM, out node_);
+                                    cvc3 = Global.cryptographia.calcdcvv(iVCVC3Track1, myOwnTreeCRCS.findForNameTag("Track 1 CVC3").Value.valTag, TREE.findTag("56")[0].valTag, untN, natcValues, pan, psn, Global.dictTableHSM, out node_);
                                     TREE.root.Nodes["Приложение"].Nodes["MagStripe"].Nodes.Add(node_);
                                 }
                                 else if (radioButton3.Checked)
@@ -464,7 +463,7 @@ namespace EMVCheckKNew2018
                                         #region Расчет MAC 2
 
                                         Global.cryptographia.typeKeys = "clear";
-                                        iVCVC3Track2 = Global.cryptographia.calculateMac(dataForMac2, "", "", PSN, PSNInput, Global.dictTableKBC, out node_);
+                                        iVCVC3Track2 = Global.cryptographia.calculateMac(dataForMac2, "", "", pan, psn, Global.dictTableKBC, out node_);
                                         if (Global.stopRun) return;
 
                                         iVCVC3Track2 = Global.SubstringN(iVCVC3Track2, iVCVC3Track2.Length - 4);
@@ -485,24 +484,24 @@ namespace EMVCheckKNew2018
                                 #region Расчет CVC3(Track 2)
 
                                 string val = myOwnTreeCRCS.findForNameTag("Application Transaction Counter (ATC)").Value.valTag;
-                                string tatata = "";
+                                string cvc3 = "";
 
                                 if (radioButton1.Checked)
                                 {
                                     Global.cryptographia.typeKeys = "clear";
-                                    if (bitstring[1] == '1') tatata = Global.cryptographia.calculateMac(iVCVC3Track2, val, untN, PSN, PSNInput, Global.dictTableKBC, out node_);
-                                    else tatata = Global.cryptographia.calculateMac(iVCVC3Track2, "", untN, PSN, PSNInput, Global.dictTableKBC, out node_);
+                                    if (bitstring[1] == '1') cvc3 = Global.cryptographia.calculateMac(iVCVC3Track2, val, untN, pan, psn, Global.dictTableKBC, out node_);
+                                    else cvc3 = Global.cryptographia.calculateMac(iVCVC3Track2, "", untN, pan, psn, Global.dictTableKBC, out node_);
                                     if (Global.stopRun) return;
-                                    tatata = Global.SubstringN(tatata, tatata.Length - 4);
+                                    cvc3 = Global.SubstringN(cvc3, cvc3.Length - 4);
                                     TREE.root.Nodes["Приложение"].Nodes["MagStripe"].Nodes.Add(node_);
-                                    if (tatata == myOwnTreeCRCS.findForNameTag("Track 2 CVC3").Value.valTag)
+                                    if (cvc3 == myOwnTreeCRCS.findForNameTag("Track 2 CVC3").Value.valTag)
                                     {
-                                        node = new TreeNode("CVC3 Track 2 Calculated     : " + Global.addSpaceToHex(tatata));
+                                        node = new TreeNode("CVC3 Track 2 Calculated     : " + Global.addSpaceToHex(cvc3));
                                         node.ImageIndex = 0;
                                     }
                                     else
                                     {
-                                        node = new TreeNode("[Failed] CVC3 Track 2 Calculated: " + Global.addSpaceToHex(tatata));
+                                        node = new TreeNode("[Failed] CVC3 Track 2 Calculated: " + Global.addSpaceToHex(cvc3));
                                         node.ImageIndex = 1;
                                         TreeNode node10 = new TreeNode("CVC3 Track 2 from card      : " + Global.addSpaceToHex(myOwnTreeCRCS.findForNameTag("Track 2 CVC3").Value.valTag));
                                         node10.ImageIndex = 0;
@@ -513,7 +512,7 @@ namespace EMVCheckKNew2018
                                 else if (radioButton2.Checked)
                                 {
                                     Global.cryptographia.typeKeys = "hsm";
-                                    tatata = Global.cryptographia.calcdcvv(iVCVC3Track2, myOwnTreeCRCS.findForNameTag("Track 2 CVC3").Value.valTag, TREE.findTag("9F6B")[0].valTag, untN, natcValues, PSN, PSNInput, Global.dictTableHSM, out node_);
+                                    cvc3 = Global.cryptographia.calcdcvv(iVCVC3Track2, myOwnTreeCRCS.findForNameTag("Track 2 CVC3").Value.valTag, TREE.findTag("9F6B")[0].valTag, untN, natcValues, pan, psn, Global.dictTableHSM, out node_);
                                     TREE.root.Nodes["Приложение"].Nodes["MagStripe"].Nodes.Add(node_);
                                 }
                                 else if (radioButton3.Checked)
@@ -584,15 +583,15 @@ namespace EMVCheckKNew2018
                     outPSESel = new TreeNode<RecordTag>();
                     aidsFromPSE = new List<string>();
 
-                    string resp, sended;
-                    string resultP = cardReader.SelectAid(PSE, "00", out resp, out sended);
-                    comSel.Add("Послана команда (PSE): " + sended + " || Ответ: " + resp + " || (" + resultP + ")");
-                    Logs.writeLog("SELECT", sended, resp, resultP, Tagging.tag(sended, 45, resp));
-                    if (resp == "9000")
+                    string sw, com;
+                    string resultP = cardReader.SelectAid(PSE, "00", out sw, out com);
+                    comSel.Add("Послана команда (PSE): " + com + " || Ответ: " + sw + " || (" + resultP + ")");
+                    Logs.writeLog("SELECT", com, sw, resultP, Tagging.tag(com, 45, sw));
+                    if (sw == "9000")
                     {
                         EMVCheckKNew2018.Tree.CreateTree selectTreePSE = new EMVCheckKNew2018.Tree.CreateTree(resultP, "SELECT", "");
                         outPSESel = selectTreePSE.root;
-                        comPSESel = sended;
+                        comPSESel = com;
 
                         TreeNode<RecordTag> nsfi = selectTreePSE.findForNameTag("SFI of the Directory Elementary File");
                         if (nsfi.Value != null)
@@ -600,20 +599,20 @@ namespace EMVCheckKNew2018
                             string sfi = nsfi.Value.valTag;
                             string readSFIparam = EMWCheckKNew2018.Functions.BitStringToHexSrting(Global.SubstringN(EMWCheckKNew2018.Functions.HexStringToBitString(sfi), 3, 5) + "100");
 
-                            resp = "9000";
+                            sw = "9000";
                             int i = 1;
                             List<string> resSend = new List<string>();
                             List<string> resR = new List<string>();
                             List<string> resResR = new List<string>();
-                            for (; resp == "9000" && i <= 37; i++)
+                            for (; sw == "9000" && i <= 37; i++)
                             {
                                 string readCommand = "00B2" + EMWCheckKNew2018.Functions.IntToHexString(i) + readSFIparam + "00";
-                                string resultR = cardReader.Apdu(readCommand, false, out resp);
-                                Logs.writeLog("READRECORD", readCommand, resp, resultR, Tagging.tag(readCommand, 45, resp));
-                                if (resp == "9000")
+                                string resultR = cardReader.Apdu(readCommand, false, out sw);
+                                Logs.writeLog("READRECORD", readCommand, sw, resultR, Tagging.tag(readCommand, 45, sw));
+                                if (sw == "9000")
                                 {
                                     resSend.Add(readCommand);
-                                    resR.Add(resp);
+                                    resR.Add(sw);
                                     resResR.Add(resultR);
                                 }
                             }
@@ -640,10 +639,10 @@ namespace EMVCheckKNew2018
                     else
                     {
                         RecordTag err = new RecordTag();
-                        err.numTag = resp;
+                        err.numTag = sw;
                         err.imInd = 1;
                         outPSESel = new TreeNode<RecordTag>(err);
-                        comPSESel = sended;
+                        comPSESel = com;
                     }
                 }
                 catch (Exception ex)

@@ -3,9 +3,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Windows.Forms;
 using System.Xml.Serialization;
-using EMVCheck.Resource;
 
-using EMVCheck;
 
 namespace EMVCheckKNew2018
 {
@@ -16,37 +14,37 @@ namespace EMVCheckKNew2018
             string aid, out string sert, out string key,
             out Tree.CreateTree ddaResp, out TreeNode<Tree.RecordTag> testData)
         {
-            string s_vrt = EMWCheckKNew2018.Functions.HexStringToBitString(tvr.valTag);
-            string s_si = EMWCheckKNew2018.Functions.HexStringToBitString(tsi.valTag);
+            string tvrBitString = EMWCheckKNew2018.Functions.HexStringToBitString(tvr.valTag);
+            string tsiBitString = EMWCheckKNew2018.Functions.HexStringToBitString(tsi.valTag);
 
             testData = null;
             sert = null;
             key = null;
             ddaResp = null;
 
-            string issKey = null;
+            string iccCert = null;
             string ddaHex = null;
             string exp = null;
 
             string aip = EMWCheckKNew2018.Functions.HexStringToBitString(TREE.findTag("82")[0].valTag);
 
-            s_vrt = "0" + Global.SubstringN(s_vrt, 1);
-            s_si = "1" + Global.SubstringN(s_si, 1);
+            tvrBitString = "0" + Global.SubstringN(tvrBitString, 1);
+            tsiBitString = "1" + Global.SubstringN(tsiBitString, 1);
 
-            issKey = TREE.findTag("9F46")[0].valTag;
+            iccCert = TREE.findTag("9F46")[0].valTag;
 
-            sert = issKey;
+            sert = iccCert;
 
             if (TREE.findTag("9F47").Count == 1)
             {
                 exp = TREE.findTag("9F47")[0].valTag;
 
                 string issExp;
-                if (issKey != null && issKey != "" && pk.getIssKey(out issExp) != null)
+                if (iccCert != null && iccCert != "" && pk.getIssKey(out issExp) != null)
                 {
                     key = pk.getIssKey(out issExp);
 
-                    ddaHex = EMWCheckKNew2018.Functions.ByteArrayToHexString(CryptoPublic.EncryptRSAPublic(EMWCheckKNew2018.Functions.HexStringToByteArray(issKey), EMWCheckKNew2018.Functions.HexStringToByteArray(pk.getIssKey(out issExp)), Convert.ToUInt32(issExp, 16)));
+                    ddaHex = EMWCheckKNew2018.Functions.ByteArrayToHexString(CryptoPublic.EncryptRSAPublic(EMWCheckKNew2018.Functions.HexStringToByteArray(iccCert), EMWCheckKNew2018.Functions.HexStringToByteArray(pk.getIssKey(out issExp)), Convert.ToUInt32(issExp, 16)));
 
                     if (ddaHex != null)
                     {
@@ -70,12 +68,12 @@ namespace EMVCheckKNew2018
                             }
                             key_segment.AddChild(ddaResp.findForNameTag("ICC Public Key or Leftmost Digits of the ICC Public Key"));
 
-                            string reminder = TREE.findTag("9F48")[0].valTag;
+                            string remainder = TREE.findTag("9F48")[0].valTag;
 
                             // проверки длинны открытого ключа
-                            if (reminder == null)
+                            if (remainder == null)
                             {
-                                reminder = "";
+                                remainder = "";
                             }
                             else
                             {
@@ -84,35 +82,35 @@ namespace EMVCheckKNew2018
 
                             int iccLen = EMWCheckKNew2018.Functions.HexStringToInt(ddaResp.findForNameTag("ICC Public Key Length").Value.valTag);
                             string exponent = TREE.findTag("9F47")[0].valTag;
-                            int reminderLen = iccKey.Length;
+                            int remainderLen = iccKey.Length;
                             if (EMWCheckKNew2018.Functions.HexStringToInt(ddaResp.findForNameTag("ICC Public Key Length").Value.valTag) * 2 <= iccKey.Length)
                             {
-                                pk.setIccKey(Global.SubstringN(iccKey, 0, EMWCheckKNew2018.Functions.HexStringToInt(ddaResp.findForNameTag("ICC Public Key Length").Value.valTag) * 2) + reminder, TREE.findTag("9F47")[0].valTag);
+                                pk.setIccKey(Global.SubstringN(iccKey, 0, EMWCheckKNew2018.Functions.HexStringToInt(ddaResp.findForNameTag("ICC Public Key Length").Value.valTag) * 2) + remainder, TREE.findTag("9F47")[0].valTag);
                             }
                             else
                             {
-                                pk.setIccKey(iccKey + reminder, TREE.findTag("9F47")[0].valTag);
+                                pk.setIccKey(iccKey + remainder, TREE.findTag("9F47")[0].valTag);
                             }
 
-                            Tree.RecordTag iccPublickKey = new Tree.RecordTag();
-                            iccPublickKey.valTag = iccKey + reminder;
-                            iccPublickKey.namTag = "ICC Public Key";
-                            iccPublickKey.lenTag = ddaResp.findForNameTag("ICC Public Key Length").Value.valTag;
-                            iccPublickKey.isEmpty = false;
+                            Tree.RecordTag iccPublicKey = new Tree.RecordTag();
+                            iccPublicKey.valTag = iccKey + remainder;
+                            iccPublicKey.namTag = "ICC Public Key";
+                            iccPublicKey.lenTag = ddaResp.findForNameTag("ICC Public Key Length").Value.valTag;
+                            iccPublicKey.isEmpty = false;
 
-                            if (EMWCheckKNew2018.Functions.HexStringToInt(iccPublickKey.lenTag) * 2 != iccPublickKey.valTag.Length)
+                            if (EMWCheckKNew2018.Functions.HexStringToInt(iccPublicKey.lenTag) * 2 != iccPublicKey.valTag.Length)
                             {
-                                iccPublickKey.right = false;
-                                iccPublickKey.imInd = 1;
-                                iccPublickKey.namTag = "[Failed] " + iccPublickKey.namTag + " - Длинна ключа не совпадает с указанной";
+                                iccPublicKey.right = false;
+                                iccPublicKey.imInd = 1;
+                                iccPublicKey.namTag = "[Failed] " + iccPublicKey.namTag + " - Длинна ключа не совпадает с указанной";
                             }
-                            key_segment.AddChild(iccPublickKey);
+                            key_segment.AddChild(iccPublicKey);
 
                             testData.AddChild(key_segment);
 
                             Tree.RecordTag key_length;
                             string cert_key_length = ddaResp.findForNameTag("ICC Public Key Length").Value.valTag;
-                            if ((iccKey + reminder).Length / 2 == EMWCheckKNew2018.Functions.HexStringToInt(cert_key_length))
+                            if ((iccKey + remainder).Length / 2 == EMWCheckKNew2018.Functions.HexStringToInt(cert_key_length))
                             {
                                 key_length = new Tree.RecordTag(cert_key_length, "Key Length", null);
                                 testData.AddChild(key_length);
@@ -125,7 +123,7 @@ namespace EMVCheckKNew2018
                                 key_length.imInd = 1;
                                 testData.AddChild(key_length);
 
-                                key_length = new Tree.RecordTag(EMWCheckKNew2018.Functions.IntToHexString((iccKey + reminder).Length / 2), "Calculated Key Length:");
+                                key_length = new Tree.RecordTag(EMWCheckKNew2018.Functions.IntToHexString((iccKey + remainder).Length / 2), "Calculated Key Length:");
                                 key_length.right = true;
                                 key_length.failed = "";
                                 key_length.imInd = 0;
@@ -133,21 +131,21 @@ namespace EMVCheckKNew2018
 
                                 if (aip[1] == '1')
                                 {
-                                    s_vrt = Global.SubstringN(s_vrt, 0, 1) + "1" + Global.SubstringN(s_vrt, 2);
+                                    tvrBitString = Global.SubstringN(tvrBitString, 0, 1) + "1" + Global.SubstringN(tvrBitString, 2);
                                 }
                                 if (aip[2] == '1')
                                 {
-                                    s_vrt = Global.SubstringN(s_vrt, 0, 4) + "1" + Global.SubstringN(s_vrt, 5);
+                                    tvrBitString = Global.SubstringN(tvrBitString, 0, 4) + "1" + Global.SubstringN(tvrBitString, 5);
                                 }
                                 if (aip[7] == '1')
                                 {
-                                    s_vrt = Global.SubstringN(s_vrt, 0, 5) + "1" + Global.SubstringN(s_vrt, 6);
+                                    tvrBitString = Global.SubstringN(tvrBitString, 0, 5) + "1" + Global.SubstringN(tvrBitString, 6);
                                 }
                             }
 
                             string hashInData = "";
 
-                            for (int i = 1; i < CLEARKEY; i++)
+                            for (int i = 1; i < 11; i++)
                             {
                                 hashInData += ddaResp.root.Children[i].Value.valTag;
                             }
@@ -182,11 +180,11 @@ namespace EMVCheckKNew2018
 
                                 if (aip[2] == '1')
                                 {
-                                    s_vrt = Global.SubstringN(s_vrt, 0, 4) + "1" + Global.SubstringN(s_vrt, 5);
+                                    tvrBitString = Global.SubstringN(tvrBitString, 0, 4) + "1" + Global.SubstringN(tvrBitString, 5);
                                 }
                                 if (aip[7] == '1')
                                 {
-                                    s_vrt = Global.SubstringN(s_vrt, 0, 5) + "1" + Global.SubstringN(s_vrt, 6);
+                                    tvrBitString = Global.SubstringN(tvrBitString, 0, 5) + "1" + Global.SubstringN(tvrBitString, 6);
                                 }
                             }
 
@@ -220,11 +218,11 @@ namespace EMVCheckKNew2018
 
                                 if (aip[2] == '1')
                                 {
-                                    s_vrt = Global.SubstringN(s_vrt, 0, 4) + "1" + Global.SubstringN(s_vrt, 5);
+                                    tvrBitString = Global.SubstringN(tvrBitString, 0, 4) + "1" + Global.SubstringN(tvrBitString, 5);
                                 }
                                 if (aip[7] == '1')
                                 {
-                                    s_vrt = Global.SubstringN(s_vrt, 0, 5) + "1" + Global.SubstringN(s_vrt, 6);
+                                    tvrBitString = Global.SubstringN(tvrBitString, 0, 5) + "1" + Global.SubstringN(tvrBitString, 6);
                                 }
                             }
 
@@ -255,15 +253,15 @@ namespace EMVCheckKNew2018
 
                                 if (aip[1] == '1')
                                 {
-                                    s_vrt = Global.SubstringN(s_vrt, 0, 1) + "1" + Global.SubstringN(s_vrt, 2);
+                                    tvrBitString = Global.SubstringN(tvrBitString, 0, 1) + "1" + Global.SubstringN(tvrBitString, 2);
                                 }
                                 if (aip[2] == '1')
                                 {
-                                    s_vrt = Global.SubstringN(s_vrt, 0, 4) + "1" + Global.SubstringN(s_vrt, 5);
+                                    tvrBitString = Global.SubstringN(tvrBitString, 0, 4) + "1" + Global.SubstringN(tvrBitString, 5);
                                 }
                                 if (aip[7] == '1')
                                 {
-                                    s_vrt = Global.SubstringN(s_vrt, 0, 5) + "1" + Global.SubstringN(s_vrt, 6);
+                                    tvrBitString = Global.SubstringN(tvrBitString, 0, 5) + "1" + Global.SubstringN(tvrBitString, 6);
                                 }
                             }
 
@@ -288,15 +286,15 @@ namespace EMVCheckKNew2018
 
                                 if (aip[1] == '1')
                                 {
-                                    s_vrt = Global.SubstringN(s_vrt, 0, 1) + "1" + Global.SubstringN(s_vrt, 2);
+                                    tvrBitString = Global.SubstringN(tvrBitString, 0, 1) + "1" + Global.SubstringN(tvrBitString, 2);
                                 }
                                 if (aip[2] == '1')
                                 {
-                                    s_vrt = Global.SubstringN(s_vrt, 0, 4) + "1" + Global.SubstringN(s_vrt, 5);
+                                    tvrBitString = Global.SubstringN(tvrBitString, 0, 4) + "1" + Global.SubstringN(tvrBitString, 5);
                                 }
                                 if (aip[7] == '1')
                                 {
-                                    s_vrt = Global.SubstringN(s_vrt, 0, 5) + "1" + Global.SubstringN(s_vrt, 6);
+                                    tvrBitString = Global.SubstringN(tvrBitString, 0, 5) + "1" + Global.SubstringN(tvrBitString, 6);
                                 }
                             }
                         }
@@ -309,17 +307,17 @@ namespace EMVCheckKNew2018
 
                             if (aip[2] == '1')
                             {
-                                s_vrt = Global.SubstringN(s_vrt, 0, 4) + "1" + Global.SubstringN(s_vrt, 5);
+                                tvrBitString = Global.SubstringN(tvrBitString, 0, 4) + "1" + Global.SubstringN(tvrBitString, 5);
                             }
                             if (aip[7] == '1')
                             {
-                                s_vrt = Global.SubstringN(s_vrt, 0, 5) + "1" + Global.SubstringN(s_vrt, 6);
+                                tvrBitString = Global.SubstringN(tvrBitString, 0, 5) + "1" + Global.SubstringN(tvrBitString, 6);
                             }
                         }
                     }
                     else
                     {
-                        if (issKey.Length != pk.getIssKey(out exp).Length)
+                        if (iccCert.Length != pk.getIssKey(out exp).Length)
                         {
                             TREE.checkNode("Offline Data Authentication");
                             TreeNode failed = new TreeNode("[Failed] Длина ключа(Issuer Key) не совпадает с длинной ICC сертификата");
@@ -338,7 +336,7 @@ namespace EMVCheckKNew2018
                 }
                 else
                 {
-                    s_vrt = Global.SubstringN(s_vrt, 0, 1) + "1" + Global.SubstringN(s_vrt, 2);
+                    tvrBitString = Global.SubstringN(tvrBitString, 0, 1) + "1" + Global.SubstringN(tvrBitString, 2);
                     TREE.checkNode("Offline Data Authentication");
                     TreeNode fail = new TreeNode("[Failed] Сертификат ICC не найден на карте");
                     fail.ImageIndex = 1;
@@ -347,15 +345,15 @@ namespace EMVCheckKNew2018
             }
             else
             {
-                s_vrt = Global.SubstringN(s_vrt, 0, 1) + "1" + Global.SubstringN(s_vrt, 2);
+                tvrBitString = Global.SubstringN(tvrBitString, 0, 1) + "1" + Global.SubstringN(tvrBitString, 2);
                 TREE.checkNode("Offline Data Authentication");
                 TreeNode fail = new TreeNode("[Failed] Не найден Exp для ICC (9F57)");
                 fail.ImageIndex = 1;
                 TREE.root.Nodes["Приложение"].Nodes["Offline Data Authentication"].Nodes.Add(fail);
             }
 
-            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(s_vrt).PadLeft(TYPEKEY, '0');
-            tsi.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(s_si).PadLeft(4, '0');
+            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tvrBitString).PadLeft(10, '0');
+            tsi.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tsiBitString).PadLeft(4, '0');
         }
 
         public void retrDDA(
@@ -364,8 +362,8 @@ namespace EMVCheckKNew2018
             out Tree.CreateTree ddaResp1,
             out string command, out TreeNode<Tree.RecordTag> testData)
         {
-            string s_vrt = EMWCheckKNew2018.Functions.HexStringToBitString(tvr.valTag);
-            string s_si = EMWCheckKNew2018.Functions.HexStringToBitString(tsi.valTag);
+            string tvrBitString = EMWCheckKNew2018.Functions.HexStringToBitString(tvr.valTag);
+            string tsiBitString = EMWCheckKNew2018.Functions.HexStringToBitString(tsi.valTag);
 
             testData = null;
             sert = null;
@@ -376,7 +374,7 @@ namespace EMVCheckKNew2018
 
             string aip = EMWCheckKNew2018.Functions.HexStringToBitString(TREE.findTag("82")[0].valTag);
 
-            string respIn, val2, t1;
+            string response, dolMessage, sw12;
 
             string ddaData = "";
 
@@ -384,28 +382,28 @@ namespace EMVCheckKNew2018
             {
                 case 0: //1 транзакция
                     {
-                        ddaData = TREE.returnConcatDol("ddol", checkBox1.Checked, out val2);
-                        respIn = cardReader.InternalAunth(ddaData, out t1, out command);
-                        resp = new Tree.CreateTree(respIn, "INTERNALAUTHENTICATE", TREE.rid);
-                        TREE.addList(resp.root, command, "INTERNALAUTHENTICATE", t1, null, true, false, false);
+                        ddaData = TREE.returnConcatDol("ddol", checkBox1.Checked, out dolMessage);
+                        response = cardReader.InternalAunth(ddaData, out sw12, out command);
+                        resp = new Tree.CreateTree(response, "INTERNALAUTHENTICATE", TREE.rid);
+                        TREE.addList(resp.root, command, "INTERNALAUTHENTICATE", sw12, null, true, false, false);
 
-                        Logs.writeLog("INTERNALAUTHENTICATE", command, t1, respIn, Tagging.tag(command, 45, t1));
+                        Logs.writeLog("INTERNALAUTHENTICATE", command, sw12, response, Tagging.tag(command, 45, sw12));
 
                         break;
                     }
                 default:
                     {
-                        ddaData = TREE.returnConcatDol("ddol", checkBox1.Checked, out val2);
+                        ddaData = TREE.returnConcatDol("ddol", checkBox1.Checked, out dolMessage);
 
                         break;
                     }
             }
             sert = TREE.findTag("9F4B")[0].valTag;
-            string key2;
-            key = pk.getIccKey(out key2);
+            string iccExp;
+            key = pk.getIccKey(out iccExp);
             if (sert != null && sert != "")
             {
-                ddaHex1 = EMWCheckKNew2018.Functions.ByteArrayToHexString(CryptoPublic.EncryptRSAPublic(EMWCheckKNew2018.Functions.HexStringToByteArray(sert), EMWCheckKNew2018.Functions.HexStringToByteArray(pk.getIccKey(out key2)), Convert.ToUInt32(key2, 16)));
+                ddaHex1 = EMWCheckKNew2018.Functions.ByteArrayToHexString(CryptoPublic.EncryptRSAPublic(EMWCheckKNew2018.Functions.HexStringToByteArray(sert), EMWCheckKNew2018.Functions.HexStringToByteArray(pk.getIccKey(out iccExp)), Convert.ToUInt32(iccExp, 16)));
             }
 
             if (ddaHex1 != null && ddaHex1 != "")
@@ -454,7 +452,7 @@ namespace EMVCheckKNew2018
 
                         if (aip[2] == '1')
                         {
-                            s_vrt = Global.SubstringN(s_vrt, 0, 4) + "1" + Global.SubstringN(s_vrt, 5);
+                            tvrBitString = Global.SubstringN(tvrBitString, 0, 4) + "1" + Global.SubstringN(tvrBitString, 5);
                         }
                     }
 
@@ -463,7 +461,7 @@ namespace EMVCheckKNew2018
 
                         if (data != null)
                         {
-                            Tree.RecordTag icc_dd = new Tree.RecordTag("9F4C" + data.valTag, TREE.rid, null, Global.dictTableTEmv, false, out val2);
+                            Tree.RecordTag icc_dd = new Tree.RecordTag("9F4C" + data.valTag, TREE.rid, null, Global.dictTableTEmv, false, out dolMessage);
 
                             if (icc_dd.isEmpty)
                             {
@@ -482,8 +480,8 @@ namespace EMVCheckKNew2018
                 }
             }
 
-            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(s_vrt).PadLeft(TYPEKEY, '0');
-            tsi.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(s_si).PadLeft(4, '0');
+            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tvrBitString).PadLeft(10, '0');
+            tsi.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tsiBitString).PadLeft(4, '0');
         }
 
         public void retrCDA(
@@ -492,8 +490,8 @@ namespace EMVCheckKNew2018
             out string sert, out string key,
             out Tree.CreateTree cdaResp, out TreeNode<Tree.RecordTag> testData)
         {
-            string s_vrt = EMWCheckKNew2018.Functions.HexStringToBitString(tvr.valTag);
-            string s_si = EMWCheckKNew2018.Functions.HexStringToBitString(tsi.valTag);
+            string tvrBitString = EMWCheckKNew2018.Functions.HexStringToBitString(tvr.valTag);
+            string tsiBitString = EMWCheckKNew2018.Functions.HexStringToBitString(tsi.valTag);
 
             testData = null;
             sert = null;
@@ -502,18 +500,18 @@ namespace EMVCheckKNew2018
 
             string aip = EMWCheckKNew2018.Functions.HexStringToBitString(TREE.findTag("82")[0].valTag);
 
-            string iccKey;
+            string iccExp;
             string sdad;
 
-            if (pk.getIccKey(out iccKey) != null)
+            if (pk.getIccKey(out iccExp) != null)
             {
                 TreeNode<Tree.RecordTag> tSdad = resp.findForNameTag("Signed Dynamic Application Data");
 
                 sert = tSdad != null && tSdad.Value != null ? tSdad.Value.valTag : null;
-                key = pk.getIccKey(out iccKey);
-                if (tSdad != null && tSdad.Value != null && tSdad.Value.valTag.Length == pk.getIccKey(out iccKey).Length)
+                key = pk.getIccKey(out iccExp);
+                if (tSdad != null && tSdad.Value != null && tSdad.Value.valTag.Length == pk.getIccKey(out iccExp).Length)
                 {
-                    sdad = EMWCheckKNew2018.Functions.ByteArrayToHexString(CryptoPublic.EncryptRSAPublic(EMWCheckKNew2018.Functions.HexStringToByteArray(resp.findForNameTag("Signed Dynamic Application Data").Value.valTag), EMWCheckKNew2018.Functions.HexStringToByteArray(pk.getIccKey(out iccKey)), Convert.ToUInt32(iccKey, 16)));
+                    sdad = EMWCheckKNew2018.Functions.ByteArrayToHexString(CryptoPublic.EncryptRSAPublic(EMWCheckKNew2018.Functions.HexStringToByteArray(resp.findForNameTag("Signed Dynamic Application Data").Value.valTag), EMWCheckKNew2018.Functions.HexStringToByteArray(pk.getIccKey(out iccExp)), Convert.ToUInt32(iccExp, 16)));
 
                     if (sdad != null && sdad != "")
                     {
@@ -566,13 +564,13 @@ namespace EMVCheckKNew2018
 
                                 if (aip[7] == '1')
                                 {
-                                    s_vrt = Global.SubstringN(s_vrt, 0, 5) + "1" + Global.SubstringN(s_vrt, 6);
+                                    tvrBitString = Global.SubstringN(tvrBitString, 0, 5) + "1" + Global.SubstringN(tvrBitString, 6);
                                 }
                             }
                         }
                         else if (aip[7] == '1')
                         {
-                            s_vrt = Global.SubstringN(s_vrt, 0, 5) + "1" + Global.SubstringN(s_vrt, 6);
+                            tvrBitString = Global.SubstringN(tvrBitString, 0, 5) + "1" + Global.SubstringN(tvrBitString, 6);
                         }
                     }
                     else
@@ -593,8 +591,8 @@ namespace EMVCheckKNew2018
 
             }
 
-            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(s_vrt).PadLeft(TYPEKEY, '0');
-            tsi.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(s_si).PadLeft(4, '0');
+            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tvrBitString).PadLeft(10, '0');
+            tsi.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tsiBitString).PadLeft(4, '0');
         }
 
         public void retrEPC(out string sert, out string key, out Tree.CreateTree enPinResp, out TreeNode<Tree.RecordTag> testData)
@@ -617,9 +615,9 @@ namespace EMVCheckKNew2018
 
                 if (exponent != "" && exponent != null)
                 {
-                    string key1;
-                    key = pk.getIssKey(out key1);
-                    hexEpcData = EMWCheckKNew2018.Functions.ByteArrayToHexString(CryptoPublic.EncryptRSAPublic(EMWCheckKNew2018.Functions.HexStringToByteArray(hexData), EMWCheckKNew2018.Functions.HexStringToByteArray(pk.getIssKey(out key1)), Convert.ToUInt32(key1, 16)));
+                    string issExp;
+                    key = pk.getIssKey(out issExp);
+                    hexEpcData = EMWCheckKNew2018.Functions.ByteArrayToHexString(CryptoPublic.EncryptRSAPublic(EMWCheckKNew2018.Functions.HexStringToByteArray(hexData), EMWCheckKNew2018.Functions.HexStringToByteArray(pk.getIssKey(out issExp)), Convert.ToUInt32(issExp, 16)));
 
                     if (hexEpcData != null && hexEpcData != "")
                     {
@@ -631,7 +629,7 @@ namespace EMVCheckKNew2018
 
                             string hashInData = "";
 
-                            for (int i = 1; i <= TYPEKEY; i++)
+                            for (int i = 1; i <= 10; i++)
                             {
                                 hashInData += enPinResp.root.Children[i].Value.valTag;
                             }

@@ -138,7 +138,7 @@ namespace EMVCheckKNew2018
             tabControl1.Controls.Add(tabPage1);
             tabControl1.Controls.Add(tabPage2);
             tabControl1.Controls.Add(tabPage3);
-            tabControl1.Location = new System.Drawing.Point(THALKEY, THALKEY);
+            tabControl1.Location = new System.Drawing.Point(12, 12);
             tabControl1.Name = "tabControl1";
             tabControl1.SelectedIndex = 0;
             tabControl1.Size = new System.Drawing.Size(960, 121);
@@ -164,7 +164,7 @@ namespace EMVCheckKNew2018
             button21.Location = new System.Drawing.Point(708, 23);
             button21.Name = "button21";
             button21.Size = new System.Drawing.Size(101, 50);
-            button21.TabIndex = TYPEKEY;
+            button21.TabIndex = 10;
             button21.Text = "Многопоточный режим(тест)";
             button21.UseVisualStyleBackColor = true;
             button21.Visible = false;
@@ -296,7 +296,7 @@ namespace EMVCheckKNew2018
             bOpenCrypt.Location = new System.Drawing.Point(88, 19);
             bOpenCrypt.Name = "bOpenCrypt";
             bOpenCrypt.Size = new System.Drawing.Size(90, 57);
-            bOpenCrypt.TabIndex = LENM;
+            bOpenCrypt.TabIndex = 14;
             bOpenCrypt.Text = "Настройки криптографии";
             bOpenCrypt.UseVisualStyleBackColor = true;
             bOpenCrypt.Click += bOpenCrypt_Click;
@@ -515,7 +515,7 @@ namespace EMVCheckKNew2018
             button8.Location = new System.Drawing.Point(8, 580);
             button8.Name = "button8";
             button8.Size = new System.Drawing.Size(214, 20);
-            button8.TabIndex = TYPEKEY;
+            button8.TabIndex = 10;
             button8.Text = "Загрузить отчет из файла";
             button8.UseVisualStyleBackColor = true;
             button8.Click += button8_Click;
@@ -603,7 +603,7 @@ namespace EMVCheckKNew2018
             button14.Location = new System.Drawing.Point(6, 19);
             button14.Name = "button14";
             button14.Size = new System.Drawing.Size(158, 31);
-            button14.TabIndex = CLEARKEY;
+            button14.TabIndex = 11;
             button14.Text = "Offline Transaction";
             button14.UseVisualStyleBackColor = true;
             button14.Click += button14_Click;
@@ -625,7 +625,7 @@ namespace EMVCheckKNew2018
             progressBar1.Name = "progressBar1";
             progressBar1.Size = new System.Drawing.Size(210, 20);
             progressBar1.Style = ProgressBarStyle.Continuous;
-            progressBar1.TabIndex = CLEARKEY;
+            progressBar1.TabIndex = 11;
             // 
             // label2
             // 
@@ -641,7 +641,7 @@ namespace EMVCheckKNew2018
             button15.Location = new System.Drawing.Point(6, 56);
             button15.Name = "button15";
             button15.Size = new System.Drawing.Size(158, 31);
-            button15.TabIndex = THALKEY;
+            button15.TabIndex = 12;
             button15.Text = "Online without ODA";
             button15.UseVisualStyleBackColor = true;
             button15.Click += button15_Click;
@@ -651,7 +651,7 @@ namespace EMVCheckKNew2018
             button16.Location = new System.Drawing.Point(6, 93);
             button16.Name = "button16";
             button16.Size = new System.Drawing.Size(158, 31);
-            button16.TabIndex = PSI;
+            button16.TabIndex = 16;
             button16.Text = "Online with ODA";
             button16.UseVisualStyleBackColor = true;
             button16.Click += button16_Click;
@@ -750,7 +750,7 @@ namespace EMVCheckKNew2018
             button2.Location = new System.Drawing.Point(6, 19);
             button2.Name = "button2";
             button2.Size = new System.Drawing.Size(158, 31);
-            button2.TabIndex = CLEARKEY;
+            button2.TabIndex = 11;
             button2.Text = "Offline Transaction";
             button2.UseVisualStyleBackColor = true;
             button2.Click += button2_Click;
@@ -814,7 +814,7 @@ namespace EMVCheckKNew2018
             button39.Location = new System.Drawing.Point(6, 56);
             button39.Name = "button39";
             button39.Size = new System.Drawing.Size(158, 31);
-            button39.TabIndex = CLEARKEY;
+            button39.TabIndex = 11;
             button39.Text = "Online without ODA";
             button39.UseVisualStyleBackColor = true;
             button39.Click += button39_Click;
@@ -933,7 +933,7 @@ namespace EMVCheckKNew2018
             button30.Location = new System.Drawing.Point(6, 19);
             button30.Name = "button30";
             button30.Size = new System.Drawing.Size(158, 31);
-            button30.TabIndex = CLEARKEY;
+            button30.TabIndex = 11;
             button30.Text = "Offline Transaction";
             button30.UseVisualStyleBackColor = true;
             button30.Click += button30_Click;

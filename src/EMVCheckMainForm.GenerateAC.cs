@@ -28,70 +28,70 @@ namespace EMVCheckKNew2018
             bool resSignature = true;
 
             //Код ответа
-            string sw12;
-            //Ответ
-            string answer = "";
+            string sw12 = "";
+            //Команда
+            string command = "";
 
             //Tags to Material Check
             tagsMC = new List<string>();
 
-            //Данные записей AFL
-            Tree.RecordTag dataAfl = null;
+            //Application Control (GET DATA D5/D7)
+            Tree.RecordTag tagD5 = null;
 
             //GetData
             if (rid == "A000000004" && transactionType == "EMV")
             {
-                string valueCtrmTrack2 = cardReader.GetData("00D5", out answer, out sw12);
-                Logs.writeLog("GetData", sw12, answer, valueCtrmTrack2, Tagging.tag(sw12, 45, answer));
-                Logs.writeLog(sw12, answer, valueCtrmTrack2);
-                if (valueCtrmTrack2 != "")
+                string valueD5 = cardReader.GetData("00D5", out sw12, out command);
+                Logs.writeLog("GetData", command, sw12, valueD5, Tagging.tag(command, 45, sw12));
+                Logs.writeLog(command, sw12, valueD5);
+                if (valueD5 != "")
                 {
                     string tagError;
-                    dataAfl = new Tree.RecordTag(valueCtrmTrack2, TREE.rid, null, Global.dictTableTEmv, false, out tagError);
-                    TreeNode<Tree.RecordTag> nodeGetData = new TreeNode<Tree.RecordTag>(dataAfl);
-                    TREE.addList(nodeGetData, sw12, "GETDATA", answer);
-                    if (dataAfl.lenTag == "06")
+                    tagD5 = new Tree.RecordTag(valueD5, TREE.rid, null, Global.dictTableTEmv, false, out tagError);
+                    TreeNode<Tree.RecordTag> nodeGetData = new TreeNode<Tree.RecordTag>(tagD5);
+                    TREE.addList(nodeGetData, command, "GETDATA", sw12);
+                    if (tagD5.lenTag == "06")
                     {
                         /* Material Check */
                         //Получение тегов
-                        string valueDF11 = cardReader.GetData("DF11", out answer, out sw12);
-                        Logs.writeLog("GetData", sw12, answer, valueDF11, Tagging.tag(sw12, 45, answer));
+                        string valueDF11 = cardReader.GetData("DF11", out sw12, out command);
+                        Logs.writeLog("GetData", command, sw12, valueDF11, Tagging.tag(command, 45, sw12));
                         tagsMC.Add(valueDF11);
-                        string valueDF14 = cardReader.GetData("DF14", out answer, out sw12);
-                        Logs.writeLog("GetData", sw12, answer, valueDF14, Tagging.tag(sw12, 45, answer));
+                        string valueDF14 = cardReader.GetData("DF14", out sw12, out command);
+                        Logs.writeLog("GetData", command, sw12, valueDF14, Tagging.tag(command, 45, sw12));
                         tagsMC.Add(valueDF14);
-                        string valueDF1A = cardReader.GetData("DF1A", out answer, out sw12);
-                        Logs.writeLog("GetData", sw12, answer, valueDF1A, Tagging.tag(sw12, 45, answer));
+                        string valueDF1A = cardReader.GetData("DF1A", out sw12, out command);
+                        Logs.writeLog("GetData", command, sw12, valueDF1A, Tagging.tag(command, 45, sw12));
                         tagsMC.Add(valueDF1A);
-                        string valueDF1D = cardReader.GetData("DF1D", out answer, out sw12);
-                        Logs.writeLog("GetData", sw12, answer, valueDF1D, Tagging.tag(sw12, 45, answer));
+                        string valueDF1D = cardReader.GetData("DF1D", out sw12, out command);
+                        Logs.writeLog("GetData", command, sw12, valueDF1D, Tagging.tag(command, 45, sw12));
                         tagsMC.Add(valueDF1D);
                     }
                 }
             }
             else
             {
-                string readRecordResponse = "";
-                sw12 = "";
+                string valueD5 = "";
+                command = "";
                 if (rid == "A000000004" && typeCl == "Contact")
                 {
-                    readRecordResponse = cardReader.GetData("00D5", out answer, out sw12);
-                    Logs.writeLog("GetData", sw12, answer, readRecordResponse, Tagging.tag(sw12, 45, answer));
-                    Logs.writeLog(sw12, answer, readRecordResponse);
+                    valueD5 = cardReader.GetData("00D5", out sw12, out command);
+                    Logs.writeLog("GetData", command, sw12, valueD5, Tagging.tag(command, 45, sw12));
+                    Logs.writeLog(command, sw12, valueD5);
                 }
                 else if (rid == "A000000004" && typeCl == "ContactLess")
                 {
-                    readRecordResponse = cardReader.GetData("00D7", out answer, out sw12);
-                    Logs.writeLog("GetData", sw12, answer, readRecordResponse, Tagging.tag(sw12, 45, answer));
-                    Logs.writeLog(sw12, answer, readRecordResponse);
+                    valueD5 = cardReader.GetData("00D7", out sw12, out command);
+                    Logs.writeLog("GetData", command, sw12, valueD5, Tagging.tag(command, 45, sw12));
+                    Logs.writeLog(command, sw12, valueD5);
                 }
 
-                if (readRecordResponse != "")
+                if (valueD5 != "")
                 {
                     string tagError;
-                    dataAfl = new Tree.RecordTag(readRecordResponse, TREE.rid, null, Global.dictTableTEmv, false, out tagError);
-                    TreeNode<Tree.RecordTag> nodeGetData = new TreeNode<Tree.RecordTag>(dataAfl);
-                    TREE.addList(nodeGetData, sw12, "GETDATA", answer);
+                    tagD5 = new Tree.RecordTag(valueD5, TREE.rid, null, Global.dictTableTEmv, false, out tagError);
+                    TreeNode<Tree.RecordTag> nodeGetData = new TreeNode<Tree.RecordTag>(tagD5);
+                    TREE.addList(nodeGetData, command, "GETDATA", sw12);
                 }
             }
             #region 1GENERATEAC
@@ -106,8 +106,8 @@ namespace EMVCheckKNew2018
             string aipOV = EMWCheckKNew2018.Functions.HexStringToBitString(TREE.findTag("82")[0].valTag);
 
             //Сообщения терминала - GENERATE AC
-            string sw12_GenerateAC, rApdu_GenerateAC;
-            string apdu_GenerateAC = null;
+            string sw12_GenerateAC, apdu_GenerateAC;
+            string rApdu_GenerateAC = null;
             Tree.CreateTree NodeGen_AC = null;
             string valueTypeResponse = "";
             string valueTypeResponse2 = "";
@@ -142,12 +142,12 @@ namespace EMVCheckKNew2018
                     break;
             }
             Tree.CreateTree nodeAc = null;
-            apdu_GenerateAC = cardReader.GenerateAc(valueTypeResponse, concat, out sw12_GenerateAC, out rApdu_GenerateAC);
-            Logs.writeLog("GENERATEAC", rApdu_GenerateAC, sw12_GenerateAC, apdu_GenerateAC, Tagging.tag(rApdu_GenerateAC, 45, sw12_GenerateAC));
-            if (apdu_GenerateAC != null && apdu_GenerateAC != "" && sw12_GenerateAC == "9000")
+            rApdu_GenerateAC = cardReader.GenerateAc(valueTypeResponse, concat, out sw12_GenerateAC, out apdu_GenerateAC);
+            Logs.writeLog("GENERATEAC", apdu_GenerateAC, sw12_GenerateAC, rApdu_GenerateAC, Tagging.tag(apdu_GenerateAC, 45, sw12_GenerateAC));
+            if (rApdu_GenerateAC != null && rApdu_GenerateAC != "" && sw12_GenerateAC == "9000")
             {
-                NodeGen_AC = new Tree.CreateTree(apdu_GenerateAC, "GENERATEAC", TREE.rid);
-                TREE.addList(NodeGen_AC.root, rApdu_GenerateAC, "GENERATEAC", sw12_GenerateAC, dataAfl);
+                NodeGen_AC = new Tree.CreateTree(rApdu_GenerateAC, "GENERATEAC", TREE.rid);
+                TREE.addList(NodeGen_AC.root, apdu_GenerateAC, "GENERATEAC", sw12_GenerateAC, tagD5);
 
                 if (cda1)
                 {
@@ -203,8 +203,8 @@ namespace EMVCheckKNew2018
             }
             else
             {
-                NodeGen_AC = new Tree.CreateTree(apdu_GenerateAC, "GENERATEAC", TREE.rid);
-                TREE.addList(NodeGen_AC.root, rApdu_GenerateAC, "GENERATEAC", sw12_GenerateAC, dataAfl);
+                NodeGen_AC = new Tree.CreateTree(rApdu_GenerateAC, "GENERATEAC", TREE.rid);
+                TREE.addList(NodeGen_AC.root, apdu_GenerateAC, "GENERATEAC", sw12_GenerateAC, tagD5);
                 Global.stopRun = true;
                 return;
             }
@@ -386,11 +386,11 @@ namespace EMVCheckKNew2018
             {
                 string tagErrorAuth;
                 Tree.RecordTag issuerAuthData = new Tree.RecordTag("910A" + calcC1, rid, null, Global.dictTableTT, true, out tagErrorAuth);
-                string sw12_ExtAuth, rApdu_ExtAuth;
-                string apdu_ExtAuth = cardReader.ExternalAunth(issuerAuthData.valTag, out sw12_ExtAuth, out rApdu_ExtAuth);
-                Tree.CreateTree NodeExtAut = new Tree.CreateTree(apdu_ExtAuth, rid);
-                Logs.writeLog("EXTERNALAUTHENTICATE", rApdu_ExtAuth, sw12_ExtAuth, apdu_ExtAuth, Tagging.tag(rApdu_ExtAuth, 45, sw12_ExtAuth));
-                TREE.fillingTree(NodeExtAut.root, rApdu_ExtAuth, "EXTERNALAUTHENTICATE", sw12_ExtAuth, null);
+                string sw12_ExtAuth, apdu_ExtAuth;
+                string rApdu_ExtAuth = cardReader.ExternalAunth(issuerAuthData.valTag, out sw12_ExtAuth, out apdu_ExtAuth);
+                Tree.CreateTree NodeExtAut = new Tree.CreateTree(rApdu_ExtAuth, rid);
+                Logs.writeLog("EXTERNALAUTHENTICATE", apdu_ExtAuth, sw12_ExtAuth, rApdu_ExtAuth, Tagging.tag(apdu_ExtAuth, 45, sw12_ExtAuth));
+                TREE.fillingTree(NodeExtAut.root, apdu_ExtAuth, "EXTERNALAUTHENTICATE", sw12_ExtAuth, null);
             }
             #endregion
             #region 2GENERATEAC
@@ -440,12 +440,12 @@ namespace EMVCheckKNew2018
                     {
                         case "Offline":
 
-                            apdu_GenerateAC = cardReader.GenerateAc(valueTypeResponse2, concat2, out sw12_GenerateAC, out rApdu_GenerateAC);
-                            Logs.writeLog("GENERATEAC", rApdu_GenerateAC, sw12_GenerateAC, apdu_GenerateAC, Tagging.tag(rApdu_GenerateAC, 45, sw12_GenerateAC));
-                            if (apdu_GenerateAC != null && apdu_GenerateAC != "" && sw12_GenerateAC == "9000")
+                            rApdu_GenerateAC = cardReader.GenerateAc(valueTypeResponse2, concat2, out sw12_GenerateAC, out apdu_GenerateAC);
+                            Logs.writeLog("GENERATEAC", apdu_GenerateAC, sw12_GenerateAC, rApdu_GenerateAC, Tagging.tag(apdu_GenerateAC, 45, sw12_GenerateAC));
+                            if (rApdu_GenerateAC != null && rApdu_GenerateAC != "" && sw12_GenerateAC == "9000")
                             {
-                                NodeGen_AC2 = new Tree.CreateTree(apdu_GenerateAC, "GENERATEAC", TREE.rid);
-                                TREE.fillingTree(NodeGen_AC2.root, rApdu_GenerateAC, "GENERATEAC", sw12_GenerateAC, dataAfl);
+                                NodeGen_AC2 = new Tree.CreateTree(rApdu_GenerateAC, "GENERATEAC", TREE.rid);
+                                TREE.fillingTree(NodeGen_AC2.root, apdu_GenerateAC, "GENERATEAC", sw12_GenerateAC, tagD5);
                                 if (cda2)
                                 {
                                     if ((resSignature) && (NodeGen_AC2.findForNameTag("Signed Dynamic Application Data").Value != null) && (NodeGen_AC2.findForNameTag("Signed Dynamic Application Data").Value.valTag != null) && (type2 != "TC")) //если первая подпись была верной
@@ -555,19 +555,19 @@ namespace EMVCheckKNew2018
                             }
                             else
                             {
-                                NodeGen_AC2 = new Tree.CreateTree(apdu_GenerateAC, "GENERATEAC", TREE.rid);
-                                TREE.fillingTree(NodeGen_AC2.root, rApdu_GenerateAC, "GENERATEAC", sw12_GenerateAC, dataAfl);
+                                NodeGen_AC2 = new Tree.CreateTree(rApdu_GenerateAC, "GENERATEAC", TREE.rid);
+                                TREE.fillingTree(NodeGen_AC2.root, apdu_GenerateAC, "GENERATEAC", sw12_GenerateAC, tagD5);
                                 Global.stopRun = true;
                                 return;
                             }
                             break;
                         default:
-                            apdu_GenerateAC = cardReader.GenerateAc(valueTypeResponse2, concat2, out sw12_GenerateAC, out rApdu_GenerateAC);
-                            Logs.writeLog("GENERATEAC", rApdu_GenerateAC, sw12_GenerateAC, apdu_GenerateAC, Tagging.tag(rApdu_GenerateAC, 45, sw12_GenerateAC));
-                            if (apdu_GenerateAC != null && apdu_GenerateAC != "" && sw12_GenerateAC == "9000")
+                            rApdu_GenerateAC = cardReader.GenerateAc(valueTypeResponse2, concat2, out sw12_GenerateAC, out apdu_GenerateAC);
+                            Logs.writeLog("GENERATEAC", apdu_GenerateAC, sw12_GenerateAC, rApdu_GenerateAC, Tagging.tag(apdu_GenerateAC, 45, sw12_GenerateAC));
+                            if (rApdu_GenerateAC != null && rApdu_GenerateAC != "" && sw12_GenerateAC == "9000")
                             {
-                                NodeGen_AC2 = new Tree.CreateTree(apdu_GenerateAC, "GENERATEAC", TREE.rid);
-                                TREE.fillingTree(NodeGen_AC2.root, rApdu_GenerateAC, "GENERATEAC", sw12_GenerateAC, dataAfl);
+                                NodeGen_AC2 = new Tree.CreateTree(rApdu_GenerateAC, "GENERATEAC", TREE.rid);
+                                TREE.fillingTree(NodeGen_AC2.root, apdu_GenerateAC, "GENERATEAC", sw12_GenerateAC, tagD5);
                                 if (cda2)
                                 {
                                     if ((resSignature) && (NodeGen_AC2.root.Value.right) && (NodeGen_AC2.findForNameTag("Signed Dynamic Application Data").Value != null) && (NodeGen_AC2.findForNameTag("Signed Dynamic Application Data").Value.valTag != null) && (type2 != "TC")) //если первая подпись была верной
@@ -739,8 +739,8 @@ namespace EMVCheckKNew2018
                             }
                             else
                             {
-                                NodeGen_AC2 = new Tree.CreateTree(apdu_GenerateAC, "GENERATEAC", TREE.rid);
-                                TREE.fillingTree(NodeGen_AC2.root, rApdu_GenerateAC, "GENERATEAC", sw12_GenerateAC, dataAfl);
+                                NodeGen_AC2 = new Tree.CreateTree(rApdu_GenerateAC, "GENERATEAC", TREE.rid);
+                                TREE.fillingTree(NodeGen_AC2.root, apdu_GenerateAC, "GENERATEAC", sw12_GenerateAC, tagD5);
                                 Global.stopRun = true;
                                 return;
                             }

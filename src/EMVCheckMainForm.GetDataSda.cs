@@ -11,7 +11,6 @@ using Microsoft.Win32;
 using EMVCheckKNew2018;
 using EMWCheckKNew2018;
 
-using EMVCheckKNew2018.Protocol;
 using EMVCheckKNew2018.Tree;
 using EMVCheckKNew2018.InfoClasses;
 
@@ -115,21 +114,21 @@ namespace EMVCheckKNew2018
                 b1 = '0' + Global.SubstringN(b1, 1);
                 if (TREE.findTag("8F").Count == 1 && TREE.findTag("8F")[0].isEmpty == false)
                 {
-                    string fread = TREE.findTag("8F")[0].valTag;
-                    if (fread != null && fread != "")
+                    string caKeyIndex = TREE.findTag("8F")[0].valTag;
+                    if (caKeyIndex != null && caKeyIndex != "")
                     {
                         string k;
                         string rest;
-                        if (Global.findElement(Global.dictTableKPC, Global.SubstringN(aid, 0, TYPEKEY), 0, fread, 1, 2, out rest) != null)
+                        if (Global.findElement(Global.dictTableKPC, Global.SubstringN(aid, 0, 10), 0, caKeyIndex, 1, 2, out rest) != null)
                         {
-                            k = Global.findElement(Global.dictTableKPC, Global.SubstringN(aid, 0, TYPEKEY), 0, fread, 1, 2, out rest).Replace(" ", "");
+                            k = Global.findElement(Global.dictTableKPC, Global.SubstringN(aid, 0, 10), 0, caKeyIndex, 1, 2, out rest).Replace(" ", "");
                             if (k == "UnknownTagName" || k == "UnknownTag")
                             {
                                 k = null;
                             }
                             key = k;
 
-                            string expKey = Global.findElement(Global.dictTableKPC, Global.SubstringN(aid, 0, TYPEKEY), 0, fread, 1, 3, out rest).Replace(" ", "");
+                            string expKey = Global.findElement(Global.dictTableKPC, Global.SubstringN(aid, 0, 10), 0, caKeyIndex, 1, 3, out rest).Replace(" ", "");
                             if (expKey == "UnknownTagName")
                             {
                                 expKey = "03";
@@ -159,28 +158,28 @@ namespace EMVCheckKNew2018
 
                                             int ind = Functions.HexStringToInt(sertResp.findForNameTag("Issuer Public Key Length").Value.valTag);
 
-                                            string tag92 = sertResp.findForNameTag("Issuer Public Key or Leftmost Digits of the Issuer Public Key").Value.valTag;
-                                            if (tag92.Length / 2 > ind)
+                                            string issKeyDigits = sertResp.findForNameTag("Issuer Public Key or Leftmost Digits of the Issuer Public Key").Value.valTag;
+                                            if (issKeyDigits.Length / 2 > ind)
                                             {
-                                                tag92 = Global.SubstringN(tag92, 0, ind * 2);
+                                                issKeyDigits = Global.SubstringN(issKeyDigits, 0, ind * 2);
                                             }
                                             tC.AddChild(sertResp.findForNameTag("Issuer Public Key or Leftmost Digits of the Issuer Public Key"));
 
-                                            string tag8C = TREE.findTag("92")[0].valTag;
-                                            if (tag8C == null || tag8C == "Tag Length Not Right")
+                                            string issKeyRemainder = TREE.findTag("92")[0].valTag;
+                                            if (issKeyRemainder == null || issKeyRemainder == "Tag Length Not Right")
                                             {
-                                                tag8C = "";
+                                                issKeyRemainder = "";
                                             }
                                             else
                                             {
                                                 tC.AddChild(TREE.findTag("92")[0]);
                                             }
 
-                                            pk.setIssKey(tag92 + tag8C, TREE.findTag("9F32")[0].valTag);
+                                            pk.setIssKey(issKeyDigits + issKeyRemainder, TREE.findTag("9F32")[0].valTag);
 
 
                                             RecordTag tipk = new RecordTag();
-                                            tipk.valTag = tag92 + tag8C;
+                                            tipk.valTag = issKeyDigits + issKeyRemainder;
                                             tipk.namTag = "Issuer Public Key";
                                             tipk.lenTag = sertResp.findForNameTag("Issuer Public Key Length").Value.valTag;
                                             tipk.isEmpty = false;
@@ -197,7 +196,7 @@ namespace EMVCheckKNew2018
                                             RecordTag tpk;
 
                                             string bufKeysInfo = sertResp.findForNameTag("Issuer Public Key Length").Value.valTag;
-                                            if ((tag92 + tag8C).Length / 2 == Functions.HexStringToInt(bufKeysInfo))
+                                            if ((issKeyDigits + issKeyRemainder).Length / 2 == Functions.HexStringToInt(bufKeysInfo))
                                             {
                                                 tpk = new RecordTag(bufKeysInfo, "Key Length", null);
                                                 testData.AddChild(tpk);
@@ -210,7 +209,7 @@ namespace EMVCheckKNew2018
                                                 tpk.imInd = (int)RecordTag.INCON.ERROR;
                                                 testData.AddChild(tpk);
 
-                                                tpk = new RecordTag(Functions.IntToHexString((tag92 + tag8C).Length / 2), "Calculated Key Length:", null);
+                                                tpk = new RecordTag(Functions.IntToHexString((issKeyDigits + issKeyRemainder).Length / 2), "Calculated Key Length:", null);
                                                 tpk.right = true;
                                                 tpk.failed = "";
                                                 tpk.imInd = (int)RecordTag.INCON.NONE;
@@ -236,7 +235,7 @@ namespace EMVCheckKNew2018
                                             {
                                                 concat = concat + sertResp.root.Children[i].Value.valTag;
                                             }
-                                            concat = concat + tag8C + sdaExp;
+                                            concat = concat + issKeyRemainder + sdaExp;
 
                                             tpk = new RecordTag(concat, "Hash Input", null);
                                             testData.AddChild(tpk);
@@ -280,22 +279,22 @@ namespace EMVCheckKNew2018
 
                                             string tag5A = TREE.findTag("5A")[0].valTag;
 
-                                            string tagMC = sertResp.findForNameTag("Issuer Identifier").Value.valTag;
-                                            if (tagMC.Contains('F'))
+                                            string issuerId = sertResp.findForNameTag("Issuer Identifier").Value.valTag;
+                                            if (issuerId.Contains('F'))
                                             {
-                                                tagMC = Global.SubstringN(tagMC, 0, tagMC.IndexOf('F'));
+                                                issuerId = Global.SubstringN(issuerId, 0, issuerId.IndexOf('F'));
                                             }
 
-                                            if (Global.SubstringN(tag5A, 0, tagMC.Length) == tagMC)
+                                            if (Global.SubstringN(tag5A, 0, issuerId.Length) == issuerId)
                                             {
                                                 tpk = new RecordTag(tag5A, "Pan", null);
                                                 testData.AddChild(tpk);
                                             }
                                             else
                                             {
-                                                tpk = new RecordTag(tagMC, "[Failed] Pan from certificate", null);
+                                                tpk = new RecordTag(issuerId, "[Failed] Pan from certificate", null);
                                                 tpk.right = false;
-                                                tpk.failed = "Pan from certificate: " + tagMC;
+                                                tpk.failed = "Pan from certificate: " + issuerId;
                                                 tpk.imInd = (int)RecordTag.INCON.ERROR;
                                                 testData.AddChild(tpk);
 
@@ -319,9 +318,9 @@ namespace EMVCheckKNew2018
                                                 }
                                             }
 
-                                            string tag5F24 = Global.findElement(Global.dictTableKPC, Global.SubstringN(aid, 0, TYPEKEY), 0, fread, 1, 4, out rest);
+                                            string caKeyDate = Global.findElement(Global.dictTableKPC, Global.SubstringN(aid, 0, 10), 0, caKeyIndex, 1, 4, out rest);
 
-                                            string cert_Hash1 = sertResp.findForNameTag("Certificate Expiration Date").Value.valTag;
+                                            string certExpDate = sertResp.findForNameTag("Certificate Expiration Date").Value.valTag;
                                             string appDate = "";
 
                                             if (TREE.findTag("5F24").Count > 0)
@@ -336,16 +335,16 @@ namespace EMVCheckKNew2018
                                                 }
                                             }
 
-                                            if (tag5F24 != "")
+                                            if (caKeyDate != "")
                                             {
-                                                string MonthCert = Global.SubstringN(cert_Hash1, 0, 2);
-                                                string YearCert = Global.SubstringN(cert_Hash1, 2, 2);
+                                                string MonthCert = Global.SubstringN(certExpDate, 0, 2);
+                                                string YearCert = Global.SubstringN(certExpDate, 2, 2);
                                                 DateTime cert = new DateTime(2000 + Int32.Parse(YearCert), Int32.Parse(MonthCert), 15);
                                                 issDate = cert;
 
-                                                string MonthIss = Global.SubstringN(tag5F24, 0, 2);
-                                                string YearIss = Global.SubstringN(tag5F24, 2, 2);
-                                                DateTime Oct = new DateTime(2000 + Int32.Parse(YearIss), Int32.Parse(MonthIss), 15);
+                                                string MonthCa = Global.SubstringN(caKeyDate, 0, 2);
+                                                string YearCa = Global.SubstringN(caKeyDate, 2, 2);
+                                                DateTime Oct = new DateTime(2000 + Int32.Parse(YearCa), Int32.Parse(MonthCa), 15);
 
                                                 string strMon = DateTime.Today.Month.ToString();
                                                 string strYear = DateTime.Today.Year.ToString();
@@ -398,7 +397,7 @@ namespace EMVCheckKNew2018
 
                                                 if (!(cert.AddDays(-14).AddMonths(1) <= Now))
                                                 {
-                                                    tpk = new RecordTag(cert_Hash1, "Date", null);
+                                                    tpk = new RecordTag(certExpDate, "Date", null);
                                                     testData.AddChild(tpk);
                                                 }
                                                 else
@@ -483,7 +482,7 @@ namespace EMVCheckKNew2018
                                         eSL.ImageIndex = 2;
                                         TREE.root.Nodes["Приложение"].Nodes["Offline Data Authentication"].Nodes.Add(eSL);
 
-                                        eSL = new TreeNode("[Warning] Index = " + fread);
+                                        eSL = new TreeNode("[Warning] Index = " + caKeyIndex);
                                         eSL.ImageIndex = 2;
                                         TREE.root.Nodes["Приложение"].Nodes["Offline Data Authentication"].Nodes.Add(eSL);
                                         if (AIP[1] == '1')
@@ -549,7 +548,7 @@ namespace EMVCheckKNew2018
                                 addNodeError.ImageIndex = 1;
                                 TREE.root.Nodes["Приложение"].Nodes["Offline Data Authentication"].Nodes.Add(addNodeError);
 
-                                addNodeError = new TreeNode("[Warning] Index = " + fread);
+                                addNodeError = new TreeNode("[Warning] Index = " + caKeyIndex);
                                 addNodeError.ImageIndex = 2;
                                 TREE.root.Nodes["Приложение"].Nodes["Offline Data Authentication"].Nodes.Add(addNodeError);
 
@@ -575,7 +574,7 @@ namespace EMVCheckKNew2018
                             addNodeError.ImageIndex = 1;
                             TREE.root.Nodes["Приложение"].Nodes["Offline Data Authentication"].Nodes.Add(addNodeError);
 
-                            addNodeError = new TreeNode("[Warning] Index = " + fread);
+                            addNodeError = new TreeNode("[Warning] Index = " + caKeyIndex);
                             addNodeError.ImageIndex = 2;
                             TREE.root.Nodes["Приложение"].Nodes["Offline Data Authentication"].Nodes.Add(addNodeError);
 
@@ -667,7 +666,7 @@ namespace EMVCheckKNew2018
 
                 b1 = '1' + Global.SubstringN(b1, 1);
             }
-            tvr.valTag = Functions.BitStringToHexSrting(b1).PadLeft(TYPEKEY, '0');
+            tvr.valTag = Functions.BitStringToHexSrting(b1).PadLeft(10, '0');
             tsi.valTag = Functions.BitStringToHexSrting(b2).PadLeft(4, '0');
         }
 
@@ -785,7 +784,7 @@ namespace EMVCheckKNew2018
                 TREE.root.Nodes["Приложение"].Nodes["Offline Data Authentication"].Nodes.Add(addNodeError);
             }
 
-            tvr.valTag = Functions.BitStringToHexSrting(b1).PadLeft(TYPEKEY, '0');
+            tvr.valTag = Functions.BitStringToHexSrting(b1).PadLeft(10, '0');
             tsi.valTag = Functions.BitStringToHexSrting(b2).PadLeft(4, '0');
         }
         #endregion

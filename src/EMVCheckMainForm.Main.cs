@@ -8,12 +8,6 @@ namespace EMVCheckKNew2018
 {
     public partial class EMVCheckMainForm : Form
     {
-        private const int TYPEKEY = 10;
-        private const int LENM = 14;
-        private const int CLEARKEY = 11;
-        private const int THALKEY = 12;
-        private const int PSI = 16;
-
         private TabControl tabControl1, tabControl2, tabControl3;
         private TabPage tabPage1, tabPage2, tabPage3, tabPage4, tabPage5, tabPage6, tabPage7, tabPage8;
         private Button bOpenCrypt, button1, button2, button3, button4, button5, button6, button7, button8, button9, button10, button11, button12, button13, button14, button15, button16,
@@ -200,7 +194,7 @@ namespace EMVCheckKNew2018
             if (!res.right)
             {
                 string bits = Functions.HexStringToBitString(tvr.valTag);
-                tvr.valTag = Functions.BitStringToHexSrting(Global.SubstringN(bits, 0, 5) + "1" + Global.SubstringN(bits, 6)).PadLeft(TYPEKEY, '0');
+                tvr.valTag = Functions.BitStringToHexSrting(Global.SubstringN(bits, 0, 5) + "1" + Global.SubstringN(bits, 6)).PadLeft(10, '0');
             }
         }
 

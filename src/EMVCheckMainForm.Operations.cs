@@ -15,28 +15,28 @@ namespace EMVCheckKNew2018
 			RecordTag tSI = Global.findElementInTable(Global.dictTableTT, "9B", 0, "0000000000", 1, "Transaction Status Information", 2);
 			RecordTag tCap = Global.findElementInTable(Global.dictTableTT, "9F33", 0, "0000000000", 1, "Terminal Capablities", 2);
 			RecordTag cvmR = Global.findElementInTable(Global.dictTableTT, "9F34", 0, "0000000000", 1, "Cardholder Verification Method CVM Results", 2);
-			string apdutxt;
-			this.openApp(this.cardReader, nameReader, out selAid, out apdutxt);
+			string atr;
+			this.openApp(this.cardReader, nameReader, out selAid, out atr);
 			if (Global.stopRun)
 			{
 				return;
 			}
-			if ((Global.SubstringN(selAid.aid, 0, TYPEKEY) != this.rid) && ((this.rid == "A000000025") && (Global.SubstringN(selAid.aid, 0, TYPEKEY) == "A000000029")))
+			if ((Global.SubstringN(selAid.aid, 0, 10) != this.rid) && ((this.rid == "A000000025") && (Global.SubstringN(selAid.aid, 0, 10) == "A000000029")))
 			{
 				this.rid = "A000000029";
 			}
-			if ((Global.SubstringN(selAid.aid, 0, TYPEKEY) != this.rid) && (this.rid != null))
+			if ((Global.SubstringN(selAid.aid, 0, 10) != this.rid) && (this.rid != null))
 			{
 				Global.stopRun = true;
 				MessageBox.Show("Проверка не предназначена для этого типа карт!\r\nПоменяйте карту\r\nили выберите другую проверку", "Ошибка!");
 			}
 			else
 			{
-				this.rid = Global.SubstringN(selAid.aid, 0, TYPEKEY);
+				this.rid = Global.SubstringN(selAid.aid, 0, 10);
 				Global.cryptographia.rid = this.rid;
 				Global.rid = this.rid;
 				Global.tag9F11 = selAid.code;
-				this.TREE = new MainTree(this.nameButton, selAid.aid, apdutxt, selAid.pay, Global.SubstringN(selAid.aid, 0, TYPEKEY), selAid.sw, this.typeCl, this.transactionType);
+				this.TREE = new MainTree(this.nameButton, selAid.aid, atr, selAid.pay, Global.SubstringN(selAid.aid, 0, 10), selAid.sw, this.typeCl, this.transactionType);
 				this.TREE.numTree = num;
 				this.TREE.mark = this.checkBox3.Checked;
 				this.treeView1.Nodes.Add(this.TREE.root);
@@ -48,7 +48,7 @@ namespace EMVCheckKNew2018
 				this.tSI = this.TREE.findTag(tSI.numTag)[0];
 				this.tCap = this.TREE.findTag(tCap.numTag)[0];
 				this.cvmR = this.TREE.findTag(cvmR.numTag)[0];
-				this.progressBar1.Value = TYPEKEY;
+				this.progressBar1.Value = 10;
 				this.Refresh();
 				// блок для EMV приложения и контактного
 				if ((this.transactionType == "EMV") || (this.typeCl == "Contact"))
@@ -111,11 +111,11 @@ namespace EMVCheckKNew2018
 						}
 					}
 				}
-				string comSA = "";
 				string outSA = "";
+				string comSA = "";
 				CreateTree tSA;
-				this.selectApp(this.cardReader, selAid, out tSA, out comSA, out outSA);
-				this.TREE.addList(tSA.root, outSA, "SELECT", comSA, null, true, true, false);
+				this.selectApp(this.cardReader, selAid, out tSA, out outSA, out comSA);
+				this.TREE.addList(tSA.root, comSA, "SELECT", outSA, null, true, true, false);
 				this.progressBar1.Value = 20;
 				this.Refresh();
 			}
@@ -125,8 +125,8 @@ namespace EMVCheckKNew2018
 		{
 			string answerGetOptions = "";
 			string commandGetOptions = "";
-			string dola;
-			string pdol = this.TREE.returnConcatDol("pdol", this.checkBox1.Checked, out dola);
+			string dolMessage;
+			string pdol = this.TREE.returnConcatDol("pdol", this.checkBox1.Checked, out dolMessage);
 			if (Global.stopRun)
 			{
 				return;
@@ -174,19 +174,19 @@ namespace EMVCheckKNew2018
 			if (afl != null)
 			{
 				List<CreateTree> treeRecord;
-				List<string> answerG;
 				List<string> commandG;
-				this.readRec(this.cardReader, this.concat, afl, Global.SubstringN(selAid.aid, 0, TYPEKEY), out treeRecord, out answerG, out commandG, out this.concat);
+				List<string> answerG;
+				this.readRec(this.cardReader, this.concat, afl, Global.SubstringN(selAid.aid, 0, 10), out treeRecord, out commandG, out answerG, out this.concat);
 				int c = 0;
 				foreach (CreateTree tRecord in treeRecord)
 				{
-					this.TREE.addList(tRecord.root, answerG[c], "READRECORD", commandG[c], null, true, false, false);
+					this.TREE.addList(tRecord.root, commandG[c], "READRECORD", answerG[c], null, true, false, false);
 					c++;
 				}
-				string datG = this.TREE.findTag("9F4A")[0].valTag;
-				if (datG != null)
+				string sdaTagList = this.TREE.findTag("9F4A")[0].valTag;
+				if (sdaTagList != null)
 				{
-					this.concat = this.concat + this.TREE.returnStaDat(datG);
+					this.concat = this.concat + this.TREE.returnStaDat(sdaTagList);
 				}
 			}
 			else if ((this.transactionType != "OnlineVISA") && (this.transactionType != "OnlineUPI"))
@@ -211,12 +211,12 @@ namespace EMVCheckKNew2018
 
 		public void OperationODA(selApp selAid, int num)
 		{
-			string strTag9F6C = Functions.HexStringToBitString(this.TREE.findTag("82")[0].valTag);
-			CreateTree treeTag178 = null;
-			CreateTree treeTag84 = null;
-			CreateTree treeTag73 = null;
-			CreateTree treeTag9F70 = null;
-			CreateTree treeTag9F69 = null;
+			string aipBits = Functions.HexStringToBitString(this.TREE.findTag("82")[0].valTag);
+			CreateTree issCertResp = null;
+			CreateTree sdaResp = null;
+			CreateTree iccCertResp = null;
+			CreateTree ddaResp = null;
+			CreateTree enPinResp = null;
 			string keyValue;
 			string transactionType = this.transactionType;
 			if (transactionType != null)
@@ -240,10 +240,10 @@ namespace EMVCheckKNew2018
 					// блок про TVR (byte 1 b8)
 					if (Global.SubstringN(Functions.HexStringToBitString(this.tVR.valTag), 0, 1) != "1")
 					{
-						this.verifSDA(this.tVR, this.tSI, selAid.aid, out comEA, out outEA, out treeTag178, out targEA);
-						if (treeTag178 != null)
+						this.verifSDA(this.tVR, this.tSI, selAid.aid, out comEA, out outEA, out issCertResp, out targEA);
+						if (issCertResp != null)
 						{
-							this.TREE.fillingSert(treeTag178.root, targEA, comEA, outEA);
+							this.TREE.fillingSert(issCertResp.root, targEA, comEA, outEA);
 						}
 					}
 					else
@@ -255,31 +255,31 @@ namespace EMVCheckKNew2018
 						};
 						this.TREE.root.Nodes["Приложение"].Nodes["Offline Data Authentication"].Nodes.Add(node2);
 					}
-					if (((strTag9F6C[1] == '1') && (this.pk != null)) && ((this.pk.getIssKey(out keyValue) != null) && (this.pk.getIssKey(out keyValue) != "")))
+					if (((aipBits[1] == '1') && (this.pk != null)) && ((this.pk.getIssKey(out keyValue) != null) && (this.pk.getIssKey(out keyValue) != "")))
 					{
-						this.retrSDA(this.tVR, this.tSI, this.concat, selAid.aid, out comC, out outC, out treeTag84, out targC);
-						if (treeTag84 != null)
+						this.retrSDA(this.tVR, this.tSI, this.concat, selAid.aid, out comC, out outC, out sdaResp, out targC);
+						if (sdaResp != null)
 						{
-							this.TREE.fillingSert(treeTag84.root, targC, comC, outC);
+							this.TREE.fillingSert(sdaResp.root, targC, comC, outC);
 						}
 					}
-					if ((((strTag9F6C[2] == '1') || (strTag9F6C[7] == '1')) && (this.pk != null)) && ((this.pk.getIssKey(out keyValue) != null) && (this.pk.getIssKey(out keyValue) != "")))
+					if ((((aipBits[2] == '1') || (aipBits[7] == '1')) && (this.pk != null)) && ((this.pk.getIssKey(out keyValue) != null) && (this.pk.getIssKey(out keyValue) != "")))
 					{
 						string comF;
 						string outF;
 						TreeNode<RecordTag> targF;
-						this.verifDDA(this.tVR, this.tSI, selAid.aid, out comF, out outF, out treeTag73, out targF);
-						if (treeTag73 != null)
+						this.verifDDA(this.tVR, this.tSI, selAid.aid, out comF, out outF, out iccCertResp, out targF);
+						if (iccCertResp != null)
 						{
-							this.TREE.fillingSert(treeTag73.root, targF, comF, outF);
+							this.TREE.fillingSert(iccCertResp.root, targF, comF, outF);
 						}
-						if (((strTag9F6C[2] == '1') && (this.pk != null)) && ((this.pk.getIccKey(out keyValue) != null) && (this.pk.getIccKey(out keyValue) != "")))
+						if (((aipBits[2] == '1') && (this.pk != null)) && ((this.pk.getIccKey(out keyValue) != null) && (this.pk.getIccKey(out keyValue) != "")))
 						{
 							string outY;
-							this.retrDDA(this.cardReader, this.tVR, this.tSI, out comF, out outF, out treeTag9F70, out outY, out targF);
-							if (treeTag9F70 != null)
+							this.retrDDA(this.cardReader, this.tVR, this.tSI, out comF, out outF, out ddaResp, out outY, out targF);
+							if (ddaResp != null)
 							{
-								this.TREE.fillingSert(treeTag9F70.root, targF, comF, outF);
+								this.TREE.fillingSert(ddaResp.root, targF, comF, outF);
 							}
 							if (Global.stopRun)
 							{
@@ -298,21 +298,21 @@ namespace EMVCheckKNew2018
 					}
 					if (((this.TREE.findTag("9F2D").Count >= 1) && !this.TREE.findTag("9F2D")[0].isEmpty))
 					{
-						this.retrEPC(out outR, out comR, out treeTag9F69, out targ);
-						if (treeTag9F69 != null)
+						this.retrEPC(out outR, out comR, out enPinResp, out targ);
+						if (enPinResp != null)
 						{
-							this.TREE.fillingSert(treeTag9F69.root, targ, outR, comR);
+							this.TREE.fillingSert(enPinResp.root, targ, outR, comR);
 						}
 					}
 					else if (tagA != null)
 					{
-						this.verifDDA(this.tVR, this.tSI, selAid.aid, out outR, out comR, out treeTag73, out targ);
-						if (treeTag73 != null)
+						this.verifDDA(this.tVR, this.tSI, selAid.aid, out outR, out comR, out iccCertResp, out targ);
+						if (iccCertResp != null)
 						{
-							this.TREE.fillingSert(treeTag73.root, targ, outR, comR);
+							this.TREE.fillingSert(iccCertResp.root, targ, outR, comR);
 						}
 					}
-					if (!(((tagA != null) && (treeTag73 != null)) || (treeTag9F69 != null)))
+					if (!(((tagA != null) && (iccCertResp != null)) || (enPinResp != null)))
 					{
 						node = new TreeNode("[Failed] Проверка прервана, поскольку не удалось получить ключ шифрования")
 						{
@@ -330,28 +330,28 @@ namespace EMVCheckKNew2018
 					TreeNode node4;
 					TreeNode<RecordTag> targD;
 					string outS;
-					if ((strTag9F6C[7] == '0'))
+					if ((aipBits[7] == '0'))
 					{
-						if ((strTag9F6C[2] == '0'))
+						if ((aipBits[2] == '0'))
 						{
 							// невыполнение условий DDA && !fCDA
 							// блок (byte 1 b7 = 1) AIP SDA
-							if ((strTag9F6C[1] == '1'))
+							if ((aipBits[1] == '1'))
 							{
 								if (Global.SubstringN(Functions.HexStringToBitString(this.tVR.valTag), 0, 1) != "1")
 								{
 									// блок про byte 1 b8, проверка SDA
-									this.verifSDA(this.tVR, this.tSI, selAid.aid, out comR, out outR, out treeTag178, out targE);
-									if ((treeTag178 != null))
+									this.verifSDA(this.tVR, this.tSI, selAid.aid, out comR, out outR, out issCertResp, out targE);
+									if ((issCertResp != null))
 									{
-										this.TREE.fillingSert(treeTag178.root, targE, comR, outR);
+										this.TREE.fillingSert(issCertResp.root, targE, comR, outR);
 										// если подключен пинпад и из него можно достать ключ
-										if (((strTag9F6C[1] == '1') && (this.pk != null)) && ((this.pk.getIssKey(out keyValue) != null) && (this.pk.getIssKey(out keyValue) != "")))
+										if (((aipBits[1] == '1') && (this.pk != null)) && ((this.pk.getIssKey(out keyValue) != null) && (this.pk.getIssKey(out keyValue) != "")))
 										{
-											this.retrSDA(this.tVR, this.tSI, this.concat, selAid.aid, out comR, out outR, out treeTag84, out targE);
-											if ((treeTag84 != null))
+											this.retrSDA(this.tVR, this.tSI, this.concat, selAid.aid, out comR, out outR, out sdaResp, out targE);
+											if ((sdaResp != null))
 											{
-												this.TREE.fillingSert(treeTag84.root, targE, comR, outR);
+												this.TREE.fillingSert(sdaResp.root, targE, comR, outR);
 											}
 										}
 									}
@@ -371,10 +371,10 @@ namespace EMVCheckKNew2018
 						{
 							if ((Global.SubstringN(Functions.HexStringToBitString(this.tVR.valTag), 0, 1) != "1"))
 							{
-								this.verifSDA(this.tVR, this.tSI, selAid.aid, out outD, out comD, out treeTag178, out targD);
-								if ((treeTag178 != null))
+								this.verifSDA(this.tVR, this.tSI, selAid.aid, out outD, out comD, out issCertResp, out targD);
+								if ((issCertResp != null))
 								{
-									this.TREE.fillingSert(treeTag178.root, targD, outD, comD);
+									this.TREE.fillingSert(issCertResp.root, targD, outD, comD);
 								}
 							}
 							else
@@ -386,20 +386,20 @@ namespace EMVCheckKNew2018
 								};
 								this.TREE.root.Nodes["Приложение"].Nodes["Offline Data Authentication"].Nodes.Add(node4);
 							}
-							if ((((strTag9F6C[2] == '1') || (strTag9F6C[7] == '1')) && ((this.pk != null) && (this.pk.getIssKey(out keyValue) != null))) && (this.pk.getIssKey(out keyValue) != ""))
+							if ((((aipBits[2] == '1') || (aipBits[7] == '1')) && ((this.pk != null) && (this.pk.getIssKey(out keyValue) != null))) && (this.pk.getIssKey(out keyValue) != ""))
 							{
 								this.verifDDA(this.tVR, this.tSI, selAid.aid, out outS, out comD, out tagI, out targI);
 								if (tagI != null)
 								{
 									this.TREE.fillingSert(tagI.root, targI, outS, comD);
 								}
-								if (((strTag9F6C[2] == '1') && (this.pk != null)) && ((this.pk.getIccKey(out keyValue) != null) && (this.pk.getIccKey(out keyValue) != "")))
+								if (((aipBits[2] == '1') && (this.pk != null)) && ((this.pk.getIccKey(out keyValue) != null) && (this.pk.getIccKey(out keyValue) != "")))
 								{
 									string outY;
-									this.retrDDA(this.cardReader, this.tVR, this.tSI, out outS, out comD, out treeTag9F70, out outY, out targI);
-									if (treeTag9F70 != null)
+									this.retrDDA(this.cardReader, this.tVR, this.tSI, out outS, out comD, out ddaResp, out outY, out targI);
+									if (ddaResp != null)
 									{
-										this.TREE.fillingSert(treeTag9F70.root, targI, outS, comD);
+										this.TREE.fillingSert(ddaResp.root, targI, outS, comD);
 									}
 									if (Global.stopRun)
 									{
@@ -413,10 +413,10 @@ namespace EMVCheckKNew2018
 					{
 						if ((Global.SubstringN(Functions.HexStringToBitString(this.tVR.valTag), 0, 1) != "1"))
 						{
-							this.verifSDA(this.tVR, this.tSI, selAid.aid, out outR, out comR, out treeTag178, out targE);
-							if ((treeTag178 != null))
+							this.verifSDA(this.tVR, this.tSI, selAid.aid, out outR, out comR, out issCertResp, out targE);
+							if ((issCertResp != null))
 							{
-								this.TREE.fillingSert(treeTag178.root, targE, outR, comR);
+								this.TREE.fillingSert(issCertResp.root, targE, outR, comR);
 							}
 						}
 						else
@@ -445,24 +445,24 @@ namespace EMVCheckKNew2018
 					TreeNode<RecordTag> targI;
 					if ((num == 3) || (num == 4))
 					{
-						if ((strTag9F6C[7] == '0'))
+						if ((aipBits[7] == '0'))
 						{
-							if ((strTag9F6C[2] == '0'))
+							if ((aipBits[2] == '0'))
 							{
-								if ((strTag9F6C[1] == '1'))
+								if ((aipBits[1] == '1'))
 								{
 									if ((Global.SubstringN(Functions.HexStringToBitString(this.tVR.valTag), 0, 1) != "1"))
 									{
-										this.verifSDA(this.tVR, this.tSI, selAid.aid, out comR, out outR, out treeTag178, out targD);
-										if (treeTag178 != null)
+										this.verifSDA(this.tVR, this.tSI, selAid.aid, out comR, out outR, out issCertResp, out targD);
+										if (issCertResp != null)
 										{
-											this.TREE.fillingSert(treeTag178.root, targD, comR, outR);
-											if (((strTag9F6C[1] == '1') && (this.pk != null)) && ((this.pk.getIssKey(out keyValue) != null) && (this.pk.getIssKey(out keyValue) != "")))
+											this.TREE.fillingSert(issCertResp.root, targD, comR, outR);
+											if (((aipBits[1] == '1') && (this.pk != null)) && ((this.pk.getIssKey(out keyValue) != null) && (this.pk.getIssKey(out keyValue) != "")))
 											{
-												this.retrSDA(this.tVR, this.tSI, this.concat, selAid.aid, out comR, out outR, out treeTag84, out targD);
-												if (treeTag84 != null)
+												this.retrSDA(this.tVR, this.tSI, this.concat, selAid.aid, out comR, out outR, out sdaResp, out targD);
+												if (sdaResp != null)
 												{
-													this.TREE.fillingSert(treeTag84.root, targD, comR, outR);
+													this.TREE.fillingSert(sdaResp.root, targD, comR, outR);
 												}
 											}
 										}
@@ -504,10 +504,10 @@ namespace EMVCheckKNew2018
 							{
 								if ((Global.SubstringN(Functions.HexStringToBitString(this.tVR.valTag), 0, 1) != "1"))
 								{
-									this.verifSDA(this.tVR, this.tSI, selAid.aid, out comR, out outR, out treeTag178, out targD);
-									if (treeTag178 != null)
+									this.verifSDA(this.tVR, this.tSI, selAid.aid, out comR, out outR, out issCertResp, out targD);
+									if (issCertResp != null)
 									{
-										this.TREE.fillingSert(treeTag178.root, targD, comR, outR);
+										this.TREE.fillingSert(issCertResp.root, targD, comR, outR);
 									}
 									else
 									{
@@ -541,20 +541,20 @@ namespace EMVCheckKNew2018
 									};
 									this.TREE.root.Nodes["Приложение"].Nodes["Offline Data Authentication"].Nodes.Add(node);
 								}
-								if ((((strTag9F6C[2] == '1') || (strTag9F6C[7] == '1')) && ((this.pk != null) && (this.pk.getIssKey(out keyValue) != null))) && (this.pk.getIssKey(out keyValue) != ""))
+								if ((((aipBits[2] == '1') || (aipBits[7] == '1')) && ((this.pk != null) && (this.pk.getIssKey(out keyValue) != null))) && (this.pk.getIssKey(out keyValue) != ""))
 								{
 									this.verifDDA(this.tVR, this.tSI, selAid.aid, out comD, out outD, out tagI, out targI);
 									if (tagI != null)
 									{
 										this.TREE.fillingSert(tagI.root, targI, comD, outD);
 									}
-									if (((strTag9F6C[2] == '1') && (this.pk != null)) && ((this.pk.getIccKey(out keyValue) != null) && (this.pk.getIccKey(out keyValue) != "")))
+									if (((aipBits[2] == '1') && (this.pk != null)) && ((this.pk.getIccKey(out keyValue) != null) && (this.pk.getIccKey(out keyValue) != "")))
 									{
 										string outY;
-										this.retrDDA(this.cardReader, this.tVR, this.tSI, out comD, out outD, out treeTag9F70, out outY, out targI);
-										if (treeTag9F70 != null)
+										this.retrDDA(this.cardReader, this.tVR, this.tSI, out comD, out outD, out ddaResp, out outY, out targI);
+										if (ddaResp != null)
 										{
-											this.TREE.fillingSert(treeTag9F70.root, targI, comD, outD);
+											this.TREE.fillingSert(ddaResp.root, targI, comD, outD);
 										}
 										if (Global.stopRun)
 										{
@@ -568,10 +568,10 @@ namespace EMVCheckKNew2018
 						{
 							if ((Global.SubstringN(Functions.HexStringToBitString(this.tVR.valTag), 0, 1) != "1"))
 							{
-								this.verifSDA(this.tVR, this.tSI, selAid.aid, out comR, out outR, out treeTag178, out targE);
-								if (treeTag178 != null)
+								this.verifSDA(this.tVR, this.tSI, selAid.aid, out comR, out outR, out issCertResp, out targE);
+								if (issCertResp != null)
 								{
-									this.TREE.fillingSert(treeTag178.root, targE, comR, outR);
+									this.TREE.fillingSert(issCertResp.root, targE, comR, outR);
 								}
 								else
 								{
@@ -639,7 +639,7 @@ namespace EMVCheckKNew2018
 			crypt1 = null;
 			crypt2 = null;
 			tagsMC = null;
-			string strTag9F6C = Functions.HexStringToBitString(this.TREE.findTag("82")[0].valTag);
+			string aipBits = Functions.HexStringToBitString(this.TREE.findTag("82")[0].valTag);
 			string keyValue;
 			string transactionType = this.transactionType;
 			if (transactionType != null)
@@ -648,7 +648,7 @@ namespace EMVCheckKNew2018
 				{
 					if (typeCl == "Contact")
 					{
-						if ((((strTag9F6C[7] == '1') && (this.pk != null)) && ((this.pk.getIccKey(out keyValue) != null) && (this.pk.getIccKey(out keyValue) != ""))))
+						if ((((aipBits[7] == '1') && (this.pk != null)) && ((this.pk.getIccKey(out keyValue) != null) && (this.pk.getIccKey(out keyValue) != ""))))
 						{
 							this.genAC(this.cardReader, this.tVR, this.tSI, "ARQC", "AAC", true, true, out tagsMC, out crypt1, out crypt2);
 						}
@@ -677,7 +677,7 @@ namespace EMVCheckKNew2018
 					{
 						if (typeCl == "Contact")
 						{
-							if ((((strTag9F6C[7] == '1') && (this.pk != null)) && ((this.pk.getIccKey(out keyValue) != null) && (this.pk.getIccKey(out keyValue) != ""))))
+							if ((((aipBits[7] == '1') && (this.pk != null)) && ((this.pk.getIccKey(out keyValue) != null) && (this.pk.getIccKey(out keyValue) != ""))))
 							{
 								this.genAC(this.cardReader, this.tVR, this.tSI, "TC", "", true, false, out tagsMC, out crypt1, out crypt2);
 							}
@@ -692,7 +692,7 @@ namespace EMVCheckKNew2018
 						}
 						else if (typeCl == "ContactLess")
 						{
-							if ((((strTag9F6C[7] == '1') && (this.pk != null)) && ((this.pk.getIccKey(out keyValue) != null) && (this.pk.getIccKey(out keyValue) != ""))))
+							if ((((aipBits[7] == '1') && (this.pk != null)) && ((this.pk.getIccKey(out keyValue) != null) && (this.pk.getIccKey(out keyValue) != ""))))
 							{
 								this.genAC(this.cardReader, this.tVR, this.tSI, "TC", "", true, false, out tagsMC, out crypt1, out crypt2);
 							}
@@ -710,7 +710,7 @@ namespace EMVCheckKNew2018
 					{
 						if ((typeCl == "Contact"))
 						{
-							if ((((strTag9F6C[7] == '1') && (this.pk != null)) && ((this.pk.getIccKey(out keyValue) != null) && (this.pk.getIccKey(out keyValue) != ""))))
+							if ((((aipBits[7] == '1') && (this.pk != null)) && ((this.pk.getIccKey(out keyValue) != null) && (this.pk.getIccKey(out keyValue) != ""))))
 							{
 								this.genAC(this.cardReader, this.tVR, this.tSI, "TC", "", true, false, out tagsMC, out crypt1, out crypt2);
 							}

@@ -2,38 +2,37 @@ namespace EMVCheckKNew2018
 {
     public partial class EMVCheckMainForm : System.Windows.Forms.Form
     {
-        // Process: verifyDataMissing
         public void verifyDataMissing(SmartCard cardReader, EMVCheckKNew2018.Tree.RecordTag tvr, EMVCheckKNew2018.Tree.RecordTag tsi, out string command)
         {
             command = "";
             string tvrBitString = EMWCheckKNew2018.Functions.HexStringToBitString(tvr.valTag);
             string tsiBitString = EMWCheckKNew2018.Functions.HexStringToBitString(tsi.valTag);
             
-            EMVCheckKNew2018.Tree.RecordTag futureDateTag = TREE.findTag("9F14")[0];
-            EMVCheckKNew2018.Tree.RecordTag pastDateTag = TREE.findTag("9F23")[0];
-            string aucBitString = EMWCheckKNew2018.Functions.HexStringToBitString(TREE.findTag("82")[0].valTag);
+            EMVCheckKNew2018.Tree.RecordTag t9F14 = TREE.findTag("9F14")[0];
+            EMVCheckKNew2018.Tree.RecordTag t9F23 = TREE.findTag("9F23")[0];
+            string aipBitString = EMWCheckKNew2018.Functions.HexStringToBitString(TREE.findTag("82")[0].valTag);
             
-            if (!futureDateTag.isEmpty && !pastDateTag.isEmpty)
+            if (!t9F14.isEmpty && !t9F23.isEmpty)
             {
                 EMVCheckKNew2018.Tree.RecordTag t9f36 = TREE.findTag("9F36")[0];
-                string command2;
-                t9f36.valTag = cardReader.GetData("9F36", out command2, out command);
+                string sw;
+                t9f36.valTag = cardReader.GetData("9F36", out sw, out command);
             }
-            EMVCheckKNew2018.Tree.RecordTag table = TREE.findTag("8E")[0];
-            if ((aucBitString[3] == '1') && (table.isEmpty))
+            EMVCheckKNew2018.Tree.RecordTag t8E = TREE.findTag("8E")[0];
+            if ((aipBitString[3] == '1') && (t8E.isEmpty))
             {
                 tvrBitString = (Global.SubstringN(tvrBitString, 0, 2) + "1") + Global.SubstringN(tvrBitString, 3);
             }
-            EMVCheckKNew2018.Tree.RecordTag table2 = TREE.findTag("8F")[0];
-            if (((aucBitString[1] == '1') || (aucBitString[2] == '1')) || (aucBitString[7] == '1'))
+            EMVCheckKNew2018.Tree.RecordTag t8F = TREE.findTag("8F")[0];
+            if (((aipBitString[1] == '1') || (aipBitString[2] == '1')) || (aipBitString[7] == '1'))
             {
-                if (table2.isEmpty)
+                if (t8F.isEmpty)
                 {
                     tvrBitString = (Global.SubstringN(tvrBitString, 0, 2) + "1") + Global.SubstringN(tvrBitString, 3);
                 }
             }
             EMVCheckKNew2018.Tree.RecordTag t90 = TREE.findTag("90")[0];
-            if (((aucBitString[1] == '1') || (aucBitString[2] == '1')) || (aucBitString[7] == '1'))
+            if (((aipBitString[1] == '1') || (aipBitString[2] == '1')) || (aipBitString[7] == '1'))
             {
                 if (t90.isEmpty)
                 {
@@ -41,27 +40,27 @@ namespace EMVCheckKNew2018
                 }
             }
             EMVCheckKNew2018.Tree.RecordTag t9F32 = TREE.findTag("9F32")[0];
-            if (((aucBitString[1] == '1') || (aucBitString[2] == '1')) || (aucBitString[7] == '1'))
+            if (((aipBitString[1] == '1') || (aipBitString[2] == '1')) || (aipBitString[7] == '1'))
             {
                 if (t9F32.isEmpty)
                 {
                     tvrBitString = (Global.SubstringN(tvrBitString, 0, 2) + "1") + Global.SubstringN(tvrBitString, 3);
                 }
             }
-            EMVCheckKNew2018.Tree.RecordTag table3 = TREE.findTag("92")[0];
-            if (!futureDateTag.isEmpty && !pastDateTag.isEmpty)
+            EMVCheckKNew2018.Tree.RecordTag t92 = TREE.findTag("92")[0];
+            if (!t9F14.isEmpty && !t9F23.isEmpty)
             {
                 EMVCheckKNew2018.Tree.RecordTag t9f13 = TREE.findTag("9F13")[0];
-                string command3;
-                t9f13.valTag = cardReader.GetData("9F13", out command3, out command);
+                string sw;
+                t9f13.valTag = cardReader.GetData("9F13", out sw, out command);
             }
-            EMVCheckKNew2018.Tree.RecordTag table4 = TREE.findTag("93")[0];
-            if ((aucBitString[1] == '1') && (table4.isEmpty))
+            EMVCheckKNew2018.Tree.RecordTag t93 = TREE.findTag("93")[0];
+            if ((aipBitString[1] == '1') && (t93.isEmpty))
             {
                 tvrBitString = (Global.SubstringN(tvrBitString, 0, 2) + "1") + Global.SubstringN(tvrBitString, 3);
             }
             EMVCheckKNew2018.Tree.RecordTag t9f46 = TREE.findTag("9F46")[0];
-            if ((aucBitString[2] == '1') || (aucBitString[7] == '1'))
+            if ((aipBitString[2] == '1') || (aipBitString[7] == '1'))
             {
                 if (t9f46.isEmpty)
                 {
@@ -69,7 +68,7 @@ namespace EMVCheckKNew2018
                 }
             }
             EMVCheckKNew2018.Tree.RecordTag t9f47 = TREE.findTag("9F47")[0];
-            if ((aucBitString[2] == '1') || (aucBitString[7] == '1'))
+            if ((aipBitString[2] == '1') || (aipBitString[7] == '1'))
             {
                 if (t9f47.isEmpty)
                 {
@@ -77,23 +76,22 @@ namespace EMVCheckKNew2018
                 }
             }
             EMVCheckKNew2018.Tree.RecordTag t9f48 = TREE.findTag("9F48")[0];
-            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tvrBitString).PadLeft(0x0a, '0');
+            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tvrBitString).PadLeft(10, '0');
             tsi.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tsiBitString).PadLeft(4, '0');
         }
         
-        // Process: infprocRes
         public void infprocRes(SmartCard cardReader, EMVCheckKNew2018.Tree.RecordTag tvr)
         {
             string tvrBitString = EMWCheckKNew2018.Functions.HexStringToBitString(tvr.valTag);
             string aucBitString = EMWCheckKNew2018.Functions.HexStringToBitString(TREE.findTag("9F07")[0].valTag);
             
             string ttype = TREE.findTag("9C")[0].valTag;
-            string currency = TREE.findTag("9F1A")[0].valTag;
+            string terminalCountry = TREE.findTag("9F1A")[0].valTag;
             string issuerCodeTag = TREE.findTag("5F28")[0].valTag;
             string cashBackSum = TREE.findTag("9F03")[0].valTag;
             
             ttype = Global.findTerm("9C", TREE.rid).valTag;
-            currency = Global.findTerm("9F1A", TREE.rid).valTag;
+            terminalCountry = Global.findTerm("9F1A", TREE.rid).valTag;
             cashBackSum = Global.findTerm("9F03", TREE.rid).valTag;
             
             TreeNode<EMVCheckKNew2018.Tree.RecordTag> AUCNode = new TreeNode<EMVCheckKNew2018.Tree.RecordTag>(TREE.findTag("9F07")[0]);
@@ -110,7 +108,7 @@ namespace EMVCheckKNew2018
                 if (!currencyNode.Value.isEmpty)
                 {
                     TREE.addList(currencyNode, null, "PR");
-                    currency = currencyNode.Value.valTag;
+                    terminalCountry = currencyNode.Value.valTag;
                 }
                 TreeNode<EMVCheckKNew2018.Tree.RecordTag> issuerCodeNode = new TreeNode<EMVCheckKNew2018.Tree.RecordTag>(TREE.findTag("5F28")[0]);
                 if (!issuerCodeNode.Value.isEmpty)
@@ -131,108 +129,108 @@ namespace EMVCheckKNew2018
                     TREE.addList(cashBackNode, null, "PR");
                     cashBackSum = cashBackNode.Value.valTag;
                 }
-                if (((ttype != null) && (currency != null)) && (issuerCodeTag != null))
+                if (((ttype != null) && (terminalCountry != null)) && (issuerCodeTag != null))
                 {
-                    if ((((ttype == "01") || (ttype == "17")) || (ttype == "18")) && ((currency == issuerCodeTag) && (aucBitString[0] != '1')))
+                    if ((((ttype == "01") || (ttype == "17")) || (ttype == "18")) && ((terminalCountry == issuerCodeTag) && (aucBitString[0] != '1')))
                     {
-                        tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x0b) + "1") + Global.SubstringN(tvrBitString, 0x0c);
+                        tvrBitString = (Global.SubstringN(tvrBitString, 0, 11) + "1") + Global.SubstringN(tvrBitString, 12);
                         System.Windows.Forms.TreeNode node = new System.Windows.Forms.TreeNode("[Requested service not allowed for card product]");
                         node.ImageIndex = 1;
                         System.Windows.Forms.TreeNode node2 = new System.Windows.Forms.TreeNode("Transaction Type = " + ttype + " (" + Global.typeTransaction(ttype) + ")");
                         node.Nodes.Add(node2);
-                        node2 = new System.Windows.Forms.TreeNode("Terminal Country Code =  = " + currency);
+                        node2 = new System.Windows.Forms.TreeNode("Terminal Country Code =  = " + terminalCountry);
                         node.Nodes.Add(node2);
                         node2 = new System.Windows.Forms.TreeNode("AUC, Byte 1, bit 8 = " + aucBitString[0]);
                         node.Nodes.Add(node2);
                         TREE.root.Nodes["Приложение"].Nodes["Processing Restriction"].Nodes.Add(node);
                     }
-                    else if ((((ttype == "01") || (ttype == "17")) || (ttype == "18")) && ((currency != issuerCodeTag) && (aucBitString[1] != '1')))
+                    else if ((((ttype == "01") || (ttype == "17")) || (ttype == "18")) && ((terminalCountry != issuerCodeTag) && (aucBitString[1] != '1')))
                     {
-                        tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x0b) + "1") + Global.SubstringN(tvrBitString, 0x0c);
+                        tvrBitString = (Global.SubstringN(tvrBitString, 0, 11) + "1") + Global.SubstringN(tvrBitString, 12);
                         System.Windows.Forms.TreeNode node3 = new System.Windows.Forms.TreeNode("[Requested service not allowed for card product]");
                         node3.ImageIndex = 1;
                         System.Windows.Forms.TreeNode node4 = new System.Windows.Forms.TreeNode("Transaction Type = " + ttype + " (" + Global.typeTransaction(ttype) + ")");
                         node3.Nodes.Add(node4);
-                        node4 = new System.Windows.Forms.TreeNode("Terminal Country Code =  = " + currency);
+                        node4 = new System.Windows.Forms.TreeNode("Terminal Country Code =  = " + terminalCountry);
                         node3.Nodes.Add(node4);
                         node4 = new System.Windows.Forms.TreeNode("AUC, Byte 1, bit 7 = " + aucBitString[1]);
                         node3.Nodes.Add(node4);
                         TREE.root.Nodes["Приложение"].Nodes["Processing Restriction"].Nodes.Add(node3);
                     }
-                    else if (((ttype == "00") && (currency == issuerCodeTag)) && (aucBitString[2] != '1'))
+                    else if (((ttype == "00") && (terminalCountry == issuerCodeTag)) && (aucBitString[2] != '1'))
                     {
-                        tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x0b) + "1") + Global.SubstringN(tvrBitString, 0x0c);
+                        tvrBitString = (Global.SubstringN(tvrBitString, 0, 11) + "1") + Global.SubstringN(tvrBitString, 12);
                         System.Windows.Forms.TreeNode node5 = new System.Windows.Forms.TreeNode("[Requested service not allowed for card product]");
                         node5.ImageIndex = 1;
                         System.Windows.Forms.TreeNode node6 = new System.Windows.Forms.TreeNode("Transaction Type = " + ttype + " (" + Global.typeTransaction(ttype) + ")");
                         node5.Nodes.Add(node6);
-                        node6 = new System.Windows.Forms.TreeNode("Terminal Country Code =  = " + currency);
+                        node6 = new System.Windows.Forms.TreeNode("Terminal Country Code =  = " + terminalCountry);
                         node5.Nodes.Add(node6);
                         node6 = new System.Windows.Forms.TreeNode("AUC, Byte 1, bit 6 = " + aucBitString[2]);
                         node5.Nodes.Add(node6);
                         TREE.root.Nodes["Приложение"].Nodes["Processing Restriction"].Nodes.Add(node5);
                     }
-                    else if ((((ttype == "00") && (currency != issuerCodeTag)) && (aucBitString[3] != '1')))
+                    else if ((((ttype == "00") && (terminalCountry != issuerCodeTag)) && (aucBitString[3] != '1')))
                     {
-                        tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x0b) + "1") + Global.SubstringN(tvrBitString, 0x0c);
+                        tvrBitString = (Global.SubstringN(tvrBitString, 0, 11) + "1") + Global.SubstringN(tvrBitString, 12);
                         System.Windows.Forms.TreeNode node7 = new System.Windows.Forms.TreeNode("[Requested service not allowed for card product]");
                         node7.ImageIndex = 1;
                         TREE.root.Nodes["Приложение"].Nodes["Processing Restriction"].Nodes.Add(node7);
                         System.Windows.Forms.TreeNode node8 = new System.Windows.Forms.TreeNode("Transaction Type = " + ttype + " (" + Global.typeTransaction(ttype) + ")");
                         node7.Nodes.Add(node8);
-                        node8 = new System.Windows.Forms.TreeNode("Terminal Country Code =  = " + currency);
+                        node8 = new System.Windows.Forms.TreeNode("Terminal Country Code =  = " + terminalCountry);
                         node7.Nodes.Add(node8);
                         node8 = new System.Windows.Forms.TreeNode("AUC, Byte 1, bit 5 = " + aucBitString[3]);
                         node7.Nodes.Add(node8);
                     }
-                    else if (((ttype == "09") && (currency == issuerCodeTag)) && (aucBitString[4] != '1'))
+                    else if (((ttype == "09") && (terminalCountry == issuerCodeTag)) && (aucBitString[4] != '1'))
                     {
-                        tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x0b) + "1") + Global.SubstringN(tvrBitString, 0x0c);
+                        tvrBitString = (Global.SubstringN(tvrBitString, 0, 11) + "1") + Global.SubstringN(tvrBitString, 12);
                         System.Windows.Forms.TreeNode node9 = new System.Windows.Forms.TreeNode("[Requested service not allowed for card product]");
                         node9.ImageIndex = 1;
                         System.Windows.Forms.TreeNode node10 = new System.Windows.Forms.TreeNode("Transaction Type = " + ttype + " (" + Global.typeTransaction(ttype) + ")");
                         node9.Nodes.Add(node10);
-                        node10 = new System.Windows.Forms.TreeNode("Terminal Country Code =  = " + currency);
+                        node10 = new System.Windows.Forms.TreeNode("Terminal Country Code =  = " + terminalCountry);
                         node9.Nodes.Add(node10);
                         node10 = new System.Windows.Forms.TreeNode("AUC, Byte 1, bit 4 = " + aucBitString[4]);
                         node9.Nodes.Add(node10);
                         TREE.root.Nodes["Приложение"].Nodes["Processing Restriction"].Nodes.Add(node9);
                     }
-                    else if (((ttype == "09") && (currency != issuerCodeTag)) && (aucBitString[5] != '1'))
+                    else if (((ttype == "09") && (terminalCountry != issuerCodeTag)) && (aucBitString[5] != '1'))
                     {
-                        tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x0b) + "1") + Global.SubstringN(tvrBitString, 0x0c);
+                        tvrBitString = (Global.SubstringN(tvrBitString, 0, 11) + "1") + Global.SubstringN(tvrBitString, 12);
                         System.Windows.Forms.TreeNode node11 = new System.Windows.Forms.TreeNode("[Requested service not allowed for card product]");
                         node11.ImageIndex = 1;
                         System.Windows.Forms.TreeNode node12 = new System.Windows.Forms.TreeNode("Transaction Type = " + ttype + " (" + Global.typeTransaction(ttype) + ")");
                         node11.Nodes.Add(node12);
-                        node12 = new System.Windows.Forms.TreeNode("Terminal Country Code =  = " + currency);
+                        node12 = new System.Windows.Forms.TreeNode("Terminal Country Code =  = " + terminalCountry);
                         node11.Nodes.Add(node12);
                         node12 = new System.Windows.Forms.TreeNode("AUC, Byte 1, bit 3 = " + aucBitString[5]);
                         node11.Nodes.Add(node12);
                         TREE.root.Nodes["Приложение"].Nodes["Processing Restriction"].Nodes.Add(node11);
                     }
                 }
-                if (((cashBackSum != "000000000000") && (currency == issuerCodeTag)) && (aucBitString[8] != '1'))
+                if (((cashBackSum != "000000000000") && (terminalCountry == issuerCodeTag)) && (aucBitString[8] != '1'))
                 {
-                    tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x0b) + "1") + Global.SubstringN(tvrBitString, 0x0c);
+                    tvrBitString = (Global.SubstringN(tvrBitString, 0, 11) + "1") + Global.SubstringN(tvrBitString, 12);
                     System.Windows.Forms.TreeNode treeNode26 = new System.Windows.Forms.TreeNode("[Requested service not allowed for card product]");
                     treeNode26.ImageIndex = 1;
                     System.Windows.Forms.TreeNode treeNode27 = new System.Windows.Forms.TreeNode("CashBack = " + cashBackSum);
                     treeNode26.Nodes.Add(treeNode27);
-                    treeNode27 = new System.Windows.Forms.TreeNode("Terminal Country Code =  = " + currency);
+                    treeNode27 = new System.Windows.Forms.TreeNode("Terminal Country Code =  = " + terminalCountry);
                     treeNode26.Nodes.Add(treeNode27);
                     treeNode27 = new System.Windows.Forms.TreeNode("AUC, Byte 2, bit 8 = " + aucBitString[8]);
                     treeNode26.Nodes.Add(treeNode27);
                     TREE.root.Nodes["Приложение"].Nodes["Processing Restriction"].Nodes.Add(treeNode26);
                 }
-                else if (((cashBackSum != "000000000000") && (currency != issuerCodeTag)) && (aucBitString[9] != '1'))
+                else if (((cashBackSum != "000000000000") && (terminalCountry != issuerCodeTag)) && (aucBitString[9] != '1'))
                 {
-                    tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x0b) + "1") + Global.SubstringN(tvrBitString, 0x0c);
+                    tvrBitString = (Global.SubstringN(tvrBitString, 0, 11) + "1") + Global.SubstringN(tvrBitString, 12);
                     System.Windows.Forms.TreeNode treeNode30 = new System.Windows.Forms.TreeNode("[Requested service not allowed for card product]");
                     treeNode30.ImageIndex = 1;
                     System.Windows.Forms.TreeNode treeNode31 = new System.Windows.Forms.TreeNode("CashBack = " + cashBackSum);
                     treeNode30.Nodes.Add(treeNode31);
-                    treeNode31 = new System.Windows.Forms.TreeNode("Terminal Country Code =  = " + currency);
+                    treeNode31 = new System.Windows.Forms.TreeNode("Terminal Country Code =  = " + terminalCountry);
                     treeNode30.Nodes.Add(treeNode31);
                     treeNode31 = new System.Windows.Forms.TreeNode("AUC, Byte 2, bit 7 = " + aucBitString[9]);
                     treeNode30.Nodes.Add(treeNode31);
@@ -241,44 +239,43 @@ namespace EMVCheckKNew2018
             }
             EMVCheckKNew2018.Tree.RecordTag t5F25 = TREE.findTag("5F25")[0];
             EMVCheckKNew2018.Tree.RecordTag t5F24 = TREE.findTag("5F24")[0];
-            System.DateTime currentDate = System.DateTime.Today;
+            System.DateTime today = System.DateTime.Today;
             if (!t5F25.isEmpty)
             {
-                string yearString2 = Global.SubstringN(t5F25.valTag, 0, 2);
-                string monthString2 = Global.SubstringN(t5F25.valTag, 2, 2);
-                string dayString2 = Global.SubstringN(t5F25.valTag, 4, 2);
-                System.DateTime currentDate2 = new System.DateTime(2000 + System.Convert.ToInt32(yearString2), System.Convert.ToInt32(monthString2), System.Convert.ToInt32(dayString2));
-                if (currentDate2 > currentDate)
+                string yearString = Global.SubstringN(t5F25.valTag, 0, 2);
+                string monthString = Global.SubstringN(t5F25.valTag, 2, 2);
+                string dayString = Global.SubstringN(t5F25.valTag, 4, 2);
+                System.DateTime effectiveDate = new System.DateTime(2000 + System.Convert.ToInt32(yearString), System.Convert.ToInt32(monthString), System.Convert.ToInt32(dayString));
+                if (effectiveDate > today)
                 {
-                    tvrBitString = (Global.SubstringN(tvrBitString, 0, 10) + "1") + Global.SubstringN(tvrBitString, 0x0b);
+                    tvrBitString = (Global.SubstringN(tvrBitString, 0, 10) + "1") + Global.SubstringN(tvrBitString, 11);
                     TREE.checkNode("Processing Restriction");
-                    System.Windows.Forms.TreeNode treeNode37 = new System.Windows.Forms.TreeNode("[Application not yet effective]: " + currentDate2.Day.ToString().PadLeft(2, '0') + "." + currentDate2.Month.ToString().PadLeft(2, '0') + "." + currentDate2.Year.ToString());
+                    System.Windows.Forms.TreeNode treeNode37 = new System.Windows.Forms.TreeNode("[Application not yet effective]: " + effectiveDate.Day.ToString().PadLeft(2, '0') + "." + effectiveDate.Month.ToString().PadLeft(2, '0') + "." + effectiveDate.Year.ToString());
                     treeNode37.ImageIndex = 1;
                     TREE.root.Nodes["Приложение"].Nodes["Processing Restriction"].Nodes.Add(treeNode37);
                 }
             }
             if (!t5F24.isEmpty)
             {
-                string yearString3 = Global.SubstringN(t5F24.valTag, 0, 2);
-                string monthString3 = Global.SubstringN(t5F24.valTag, 2, 2);
-                string dayString3 = Global.SubstringN(t5F24.valTag, 4, 2);
-                System.DateTime currentDate3 = new System.DateTime(2000 + System.Convert.ToInt32(yearString3), System.Convert.ToInt32(monthString3), System.Convert.ToInt32(dayString3));
-                if (currentDate > currentDate3)
+                string yearString = Global.SubstringN(t5F24.valTag, 0, 2);
+                string monthString = Global.SubstringN(t5F24.valTag, 2, 2);
+                string dayString = Global.SubstringN(t5F24.valTag, 4, 2);
+                System.DateTime expiryDate = new System.DateTime(2000 + System.Convert.ToInt32(yearString), System.Convert.ToInt32(monthString), System.Convert.ToInt32(dayString));
+                if (today > expiryDate)
                 {
-                    tvrBitString = (Global.SubstringN(tvrBitString, 0, 9) + "1") + Global.SubstringN(tvrBitString, 0x0a);
+                    tvrBitString = (Global.SubstringN(tvrBitString, 0, 9) + "1") + Global.SubstringN(tvrBitString, 10);
                     TREE.checkNode("Processing Restriction");
-                    System.Windows.Forms.TreeNode treeNode41 = new System.Windows.Forms.TreeNode("[Expired application]: " + currentDate3.Day.ToString().PadLeft(2, '0') + "." + currentDate3.Month.ToString().PadLeft(2, '0') + "." + currentDate3.Year.ToString());
+                    System.Windows.Forms.TreeNode treeNode41 = new System.Windows.Forms.TreeNode("[Expired application]: " + expiryDate.Day.ToString().PadLeft(2, '0') + "." + expiryDate.Month.ToString().PadLeft(2, '0') + "." + expiryDate.Year.ToString());
                     treeNode41.ImageIndex = 1;
                     TREE.root.Nodes["Приложение"].Nodes["Processing Restriction"].Nodes.Add(treeNode41);
                 }
             }
-            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tvrBitString).PadLeft(0x0a, '0');
+            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tvrBitString).PadLeft(10, '0');
         }
         
-        // Process: cardVer
         public void cardVer(EMVCheckKNew2018.Tree.RecordTag tvr, EMVCheckKNew2018.Tree.RecordTag tsi, EMVCheckKNew2018.Tree.RecordTag cvmR, EMVCheckKNew2018.Tree.RecordTag tCap)
         {
-            string b21, b22, b23;
+            string amountX, amountY, cvmRules;
             EMVCheckKNew2018.Tree.RecordTag t8e = TREE.findTag("8E")[0];
             string tvrBitString = EMWCheckKNew2018.Functions.HexStringToBitString(tvr.valTag);
             string tsiBitString = EMWCheckKNew2018.Functions.HexStringToBitString(tsi.valTag);
@@ -286,54 +283,53 @@ namespace EMVCheckKNew2018
             {
                 if (t8e.valTag.Length > 16)
                 {
-                    b21 = Global.SubstringN(t8e.valTag, 0, 8);
-                    b22 = Global.SubstringN(t8e.valTag, 8, 8);
-                    b23 = Global.SubstringN(t8e.valTag, 16);
+                    amountX = Global.SubstringN(t8e.valTag, 0, 8);
+                    amountY = Global.SubstringN(t8e.valTag, 8, 8);
+                    cvmRules = Global.SubstringN(t8e.valTag, 16);
                 }
                 else if (t8e.valTag.Length > 8)
                 {
-                    b21 = Global.SubstringN(t8e.valTag, 0, 8);
-                    b22 = Global.SubstringN(t8e.valTag, 8, 8);
-                    b23 = "";
+                    amountX = Global.SubstringN(t8e.valTag, 0, 8);
+                    amountY = Global.SubstringN(t8e.valTag, 8, 8);
+                    cvmRules = "";
                 }
                 else if (t8e.valTag.Length > 0)
                 {
-                    b21 = Global.SubstringN(t8e.valTag, 0, 8);
-                    b22 = "";
-                    b23 = "";
+                    amountX = Global.SubstringN(t8e.valTag, 0, 8);
+                    amountY = "";
+                    cvmRules = "";
                 }
                 else
                 {
-                    b21 = "";
-                    b22 = "";
-                    b23 = "";
+                    amountX = "";
+                    amountY = "";
+                    cvmRules = "";
                 }
-                string aucBitString = EMWCheckKNew2018.Functions.HexStringToBitString(TREE.findTag("82")[0].valTag);
+                string aipBitString = EMWCheckKNew2018.Functions.HexStringToBitString(TREE.findTag("82")[0].valTag);
                 System.Collections.Generic.List<tagCVM> tagCVMList = new System.Collections.Generic.List<tagCVM>();
-                if (aucBitString[3] == '1')
+                if (aipBitString[3] == '1')
                 {
-                    if (b23 == "")
+                    if (cvmRules == "")
                     {
                         tvrBitString = (Global.SubstringN(tvrBitString, 0, 2) + "1") + Global.SubstringN(tvrBitString, 3);
                         cvmR.valTag = "3F0000";
                     }
                     else
                     {
-                        while (b23 != "")
+                        while (cvmRules != "")
                         {
-                            string tagCVM;
-                            if (b23.Length > 4)
+                            string cvmRule;
+                            if (cvmRules.Length > 4)
                             {
-                                tagCVM = Global.SubstringN(b23, 0, 4);
-                                b23 = Global.SubstringN(b23, 4);
+                                cvmRule = Global.SubstringN(cvmRules, 0, 4);
+                                cvmRules = Global.SubstringN(cvmRules, 4);
                             }
                             else
                             {
-                                tagCVM = Global.SubstringN(b23, 0, 4);
-                                b23 = "";
+                                cvmRule = Global.SubstringN(cvmRules, 0, 4);
+                                cvmRules = "";
                             }
-                            EMVCheckKNew2018.tagCVM item = new EMVCheckKNew2018.tagCVM(tagCVM);
-                            tagCVMList.Add(item);
+                            tagCVMList.Add(new tagCVM(cvmRule));
                         }
                         for (int i = 0; i < tagCVMList.Count; i++)
                         {
@@ -344,7 +340,7 @@ namespace EMVCheckKNew2018
                                     if ((tagcvm.b161 == "000000"))
                                     {
                                         cvmR.valTag = tagcvm.bytes + "01";
-                                        tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x10) + "1") + Global.SubstringN(tvrBitString, 0x11);
+                                        tvrBitString = (Global.SubstringN(tvrBitString, 0, 16) + "1") + Global.SubstringN(tvrBitString, 17);
                                         tsiBitString = (Global.SubstringN(tsiBitString, 0, 1) + "1") + Global.SubstringN(tsiBitString, 2);
                                         continue;
                                     }
@@ -386,19 +382,19 @@ namespace EMVCheckKNew2018
                                         if (Global.SubstringN(cvmR.valTag, 4, 2) != "01")
                                         {
                                             tsiBitString = (Global.SubstringN(tsiBitString, 0, 1) + "1") + Global.SubstringN(tsiBitString, 2);
-                                            i = 0x3e8;
+                                            i = 1000;
                                         }
                                         else if (tagcvm.b17 == "0")
                                         {
                                             cvmR.valTag = tagcvm.bytes + "01";
-                                            tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x10) + "1") + Global.SubstringN(tvrBitString, 0x11);
+                                            tvrBitString = (Global.SubstringN(tvrBitString, 0, 16) + "1") + Global.SubstringN(tvrBitString, 17);
                                             tsiBitString = (Global.SubstringN(tsiBitString, 0, 1) + "1") + Global.SubstringN(tsiBitString, 2);
-                                            i = 0x3e8;
+                                            i = 1000;
                                         }
                                         else if (tagcvm == tagCVMList[tagCVMList.Count - 1])
                                         {
                                             cvmR.valTag = tagcvm.bytes + "01";
-                                            tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x10) + "1") + Global.SubstringN(tvrBitString, 0x11);
+                                            tvrBitString = (Global.SubstringN(tvrBitString, 0, 16) + "1") + Global.SubstringN(tvrBitString, 17);
                                             tsiBitString = (Global.SubstringN(tsiBitString, 0, 1) + "1") + Global.SubstringN(tsiBitString, 2);
                                         }
                                     }
@@ -409,18 +405,18 @@ namespace EMVCheckKNew2018
                             }
                             if (((EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting(tagcvm.b161)) >= EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting("000110"))) && (EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting(tagcvm.b161)) <= EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting("011101")))) || (((EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting(tagcvm.b161)) >= EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting("100000"))) && (EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting(tagcvm.b161)) <= EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting("101111")))) || ((EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting(tagcvm.b161)) >= EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting("110000"))) && (EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting(tagcvm.b161)) <= EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting("111110"))))))
                             {
-                                tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x11) + "1") + Global.SubstringN(tvrBitString, 0x12);
+                                tvrBitString = (Global.SubstringN(tvrBitString, 0, 17) + "1") + Global.SubstringN(tvrBitString, 18);
                                 if (tagcvm.b17 == "0")
                                 {
                                     cvmR.valTag = tagcvm.bytes + "01";
-                                    tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x10) + "1") + Global.SubstringN(tvrBitString, 0x11);
+                                    tvrBitString = (Global.SubstringN(tvrBitString, 0, 16) + "1") + Global.SubstringN(tvrBitString, 17);
                                     tsiBitString = (Global.SubstringN(tsiBitString, 0, 1) + "1") + Global.SubstringN(tsiBitString, 2);
-                                    i = 0x3e8;
+                                    i = 1000;
                                 }
                                 else if (tagcvm == tagCVMList[tagCVMList.Count - 1])
                                 {
                                     cvmR.valTag = tagcvm.bytes + "01";
-                                    tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x10) + "1") + Global.SubstringN(tvrBitString, 0x11);
+                                    tvrBitString = (Global.SubstringN(tvrBitString, 0, 16) + "1") + Global.SubstringN(tvrBitString, 17);
                                     tsiBitString = (Global.SubstringN(tsiBitString, 0, 1) + "1") + Global.SubstringN(tsiBitString, 2);
                                 }
                             }
@@ -461,61 +457,61 @@ namespace EMVCheckKNew2018
                                     if (tagcvm.b17 == "0")
                                     {
                                         cvmR.valTag = tagcvm.bytes + "01";
-                                        tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x10) + "1") + Global.SubstringN(tvrBitString, 0x11);
+                                        tvrBitString = (Global.SubstringN(tvrBitString, 0, 16) + "1") + Global.SubstringN(tvrBitString, 17);
                                         tsiBitString = (Global.SubstringN(tsiBitString, 0, 1) + "1") + Global.SubstringN(tsiBitString, 2);
-                                        i = 0x3e8;
+                                        i = 1000;
                                     }
                                     else if (tagcvm == tagCVMList[tagCVMList.Count - 1])
                                     {
                                         cvmR.valTag = tagcvm.bytes + "01";
-                                        tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x10) + "1") + Global.SubstringN(tvrBitString, 0x11);
+                                        tvrBitString = (Global.SubstringN(tvrBitString, 0, 16) + "1") + Global.SubstringN(tvrBitString, 17);
                                         tsiBitString = (Global.SubstringN(tsiBitString, 0, 1) + "1") + Global.SubstringN(tsiBitString, 2);
                                     }
                                 }
                                 else
                                 {
                                     tsiBitString = (Global.SubstringN(tsiBitString, 0, 1) + "1") + Global.SubstringN(tsiBitString, 2);
-                                    i = 0x3e8;
+                                    i = 1000;
                                 }
                             }
                             else if (tagcvm.b161 == "000010")
                             {
-                                tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x13) + "1") + Global.SubstringN(tvrBitString, 20);
+                                tvrBitString = (Global.SubstringN(tvrBitString, 0, 19) + "1") + Global.SubstringN(tvrBitString, 20);
                             }
                             else if ((((tagcvm.b161 == "000001") || (tagcvm.b161 == "000011")) || (tagcvm.b161 == "000100")) || (tagcvm.b161 == "000101"))
                             {
-                                if (((EMWCheckKNew2018.Functions.HexStringToBitString(tCap.valTag)[8] == '1') || (EMWCheckKNew2018.Functions.HexStringToBitString(tCap.valTag)[0x0b] == '1')))
+                                if (((EMWCheckKNew2018.Functions.HexStringToBitString(tCap.valTag)[8] == '1') || (EMWCheckKNew2018.Functions.HexStringToBitString(tCap.valTag)[11] == '1')))
                                 {
                                     if (tagcvm.b17 == "0")
                                     {
                                         cvmR.valTag = tagcvm.bytes + "01";
-                                        tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x10) + "1") + Global.SubstringN(tvrBitString, 0x11);
+                                        tvrBitString = (Global.SubstringN(tvrBitString, 0, 16) + "1") + Global.SubstringN(tvrBitString, 17);
                                         tsiBitString = (Global.SubstringN(tsiBitString, 0, 1) + "1") + Global.SubstringN(tsiBitString, 2);
-                                        i = 0x3e8;
+                                        i = 1000;
                                     }
                                     else if (tagcvm == tagCVMList[tagCVMList.Count - 1])
                                     {
                                         cvmR.valTag = tagcvm.bytes + "01";
-                                        tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x10) + "1") + Global.SubstringN(tvrBitString, 0x11);
+                                        tvrBitString = (Global.SubstringN(tvrBitString, 0, 16) + "1") + Global.SubstringN(tvrBitString, 17);
                                         tsiBitString = (Global.SubstringN(tsiBitString, 0, 1) + "1") + Global.SubstringN(tsiBitString, 2);
                                     }
                                 }
                                 else
                                 {
-                                    tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x13) + "1") + Global.SubstringN(tvrBitString, 20);
+                                    tvrBitString = (Global.SubstringN(tvrBitString, 0, 19) + "1") + Global.SubstringN(tvrBitString, 20);
                                 }
                             }
                             else if (tagcvm.b17 == "0")
                             {
                                 cvmR.valTag = tagcvm.bytes + "01";
-                                tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x10) + "1") + Global.SubstringN(tvrBitString, 0x11);
+                                tvrBitString = (Global.SubstringN(tvrBitString, 0, 16) + "1") + Global.SubstringN(tvrBitString, 17);
                                 tsiBitString = (Global.SubstringN(tsiBitString, 0, 1) + "1") + Global.SubstringN(tsiBitString, 2);
-                                i = 0x3e8;
+                                i = 1000;
                             }
                             else if (tagcvm == tagCVMList[tagCVMList.Count - 1])
                             {
                                 cvmR.valTag = tagcvm.bytes + "01";
-                                tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x10) + "1") + Global.SubstringN(tvrBitString, 0x11);
+                                tvrBitString = (Global.SubstringN(tvrBitString, 0, 16) + "1") + Global.SubstringN(tvrBitString, 17);
                                 tsiBitString = (Global.SubstringN(tsiBitString, 0, 1) + "1") + Global.SubstringN(tsiBitString, 2);
                             }
                         }
@@ -530,8 +526,8 @@ namespace EMVCheckKNew2018
             {
                 cvmR.valTag = "3F0000";
             }
-            tvrBitString = (Global.SubstringN(tvrBitString, 0, 0x18) + "1") + Global.SubstringN(tvrBitString, 0x19);
-            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tvrBitString).PadLeft(0x0a, '0');
+            tvrBitString = (Global.SubstringN(tvrBitString, 0, 24) + "1") + Global.SubstringN(tvrBitString, 25);
+            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tvrBitString).PadLeft(10, '0');
             tsi.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tsiBitString).PadLeft(4, '0');
         }
     }

@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.Collections.Generic;
 using System.Data;
 using EMVCheckKNew2018.Tree;
-using EMVCheckKNew2018.SupportClasses;
 using EMVCheckKNew2018.InfoClasses;
 using EMWCheckKNew2018;
 
@@ -23,40 +22,38 @@ namespace EMVCheckKNew2018
                 }
             }
 
-            string s = "", s1 = "", s2 = "", s3 = "", s4 = "", MACl = null, AC = null, aplabel = null;
+            string pan = "", psn = "", atc = "", s3 = "", scriptData = "", crypt1 = null, iAUD = null, crypt2 = null;
             selApp sa;
-            List<string> Adata = null;
-            string combos = "";
+            List<string> tagsMC = null;
+            string readerName = "";
             if (cardReader.contact)
             {
-                combos = comboBox1.Text;
+                readerName = comboBox1.Text;
             }
             else
             {
-                combos = comboBox2.Text;
+                readerName = comboBox2.Text;
             }
 
-            OperationSelect(num, combos, out sa);
+            OperationSelect(num, readerName, out sa);
             if (Global.stopRun) return;
             OperationGPO(num);
             if (Global.stopRun) return;
-            string pan, pin, strScript, mac, checkMac;
+            string p1p2, pin, strScript, mac, checkMac;
             WindowButtonAdd wba;
-            string pan1;
-            EnterField PIN_Block;
-            string command, responce, name, strtag;
+            string value;
+            EnterField tagDialog;
+            string command, sw, name, com;
             TreeNode nodeScript;
-            string data = transactionType;
-
-            switch (data)
+            switch (transactionType)
             {
                 case "ICVV":
                     OperationRR(sa);
                     if (Global.stopRun) return;
-                    pan1 = TREE.findTag("57")[0].valTag;
-                    if (pan1 != null)
+                    value = TREE.findTag("57")[0].valTag;
+                    if (value != null)
                     {
-                        WindowEnterCVV service = new WindowEnterCVV(transactionType, pan1);
+                        WindowEnterCVV service = new WindowEnterCVV(transactionType, value);
                         service.Tag = this;
                         service.ShowDialog();
                         if (service.close) return;
@@ -118,48 +115,48 @@ namespace EMVCheckKNew2018
                     break;
 
                 case "EMV3":
-                    PIN_Block = new EnterField(null, "data");
-                    PIN_Block.ShowDialog();
+                    tagDialog = new EnterField(null, "data");
+                    tagDialog.ShowDialog();
                     if (Global.stopRun) return;
-                    name = PIN_Block.newName.ToUpper();
+                    name = tagDialog.newName.ToUpper();
                     if (name.Length < 4)
                         name = name.PadLeft(4, '0');
-                    responce = "";
-                    strtag = "";
-                    strScript = cardReader.GetData(name, out responce, out strtag);
-                    Logs.writeLog("GETDATA", strtag, responce, strScript, Tagging.tag(strtag, 45, responce));
+                    sw = "";
+                    com = "";
+                    strScript = cardReader.GetData(name, out sw, out com);
+                    Logs.writeLog("GETDATA", com, sw, strScript, Tagging.tag(com, 45, sw));
                     CreateTree mt = null;
 
-                    if (responce == "9000")
+                    if (sw == "9000")
                     {
                         switch (rid)
                         {
                             case "A000000003":
                                 DataTable tagVISA = TagsVisa.getTableVisa();
                                 mt = new CreateTree(strScript, rid, tagVISA);
-                                TREE.addList(mt.root, strtag, "GETDATA", responce, null, true, true, false);
+                                TREE.addList(mt.root, com, "GETDATA", sw, null, true, true, false);
                                 break;
                             case "A000000658":
                                 DataTable tagMIR = TagsMIR.getTableMIR();
                                 mt = new CreateTree(strScript, rid, tagMIR);
-                                TREE.addList(mt.root, strtag, "GETDATA", responce, null, true, true, false);
+                                TREE.addList(mt.root, com, "GETDATA", sw, null, true, true, false);
                                 break;
                             default:
-                                RecordTag tgg = new RecordTag(strScript, rid, null, Global.dictTableTEmv, false, out pan);
-                                TreeNode<RecordTag> root1 = new TreeNode<RecordTag>(tgg);
-                                TREE.addList(root1, strtag, "GETDATA", responce, null, true, true, false);
+                                RecordTag getDataTag = new RecordTag(strScript, rid, null, Global.dictTableTEmv, false, out p1p2);
+                                TreeNode<RecordTag> root1 = new TreeNode<RecordTag>(getDataTag);
+                                TREE.addList(root1, com, "GETDATA", sw, null, true, true, false);
                                 break;
                         }
                     }
                     else
                     {
                         TreeNode node = new TreeNode("Get Data " + name);
-                        TreeNode node1 = new TreeNode("Command: " + strtag);
+                        TreeNode node1 = new TreeNode("Command: " + com);
                         node1.ImageIndex = 5;
-                        TreeNode nz = Tagging.tag(strtag, 0, responce);
+                        TreeNode nz = Tagging.tag(com, 0, sw);
                         node1.Nodes.Add(nz);
                         node.Nodes.Add(node1);
-                        node1 = new TreeNode("[Failed] Код ответа: " + responce);
+                        node1 = new TreeNode("[Failed] Код ответа: " + sw);
                         node1.ImageIndex = 1;
                         node.Nodes.Add(node1);
                         TREE.root.Nodes[1].Nodes.Add(node);
@@ -171,28 +168,28 @@ namespace EMVCheckKNew2018
 
                 case "EMV4":
 
-                    InputDate newDate = new InputDate("Введите PIN (4-12 цифр)");
-                    newDate.Tag = this;
-                    newDate.ShowDialog();
+                    InputDate pinDialog = new InputDate("Введите PIN (4-12 цифр)");
+                    pinDialog.Tag = this;
+                    pinDialog.ShowDialog();
                     if (Global.stopRun) return;
-                    pin = newDate.text;
+                    pin = pinDialog.text;
 
                     OperationRR(sa);
                     if (Global.stopRun) return;
-                    OperationAC(sa, out Adata, out MACl, out aplabel);
+                    OperationAC(sa, out tagsMC, out crypt1, out crypt2);
                     if (Global.stopRun) return;
-                    s = "";
-                    s1 = "";
-                    s2 = "";
+                    pan = "";
+                    psn = "";
+                    atc = "";
                     mac = "";
                     s3 = "";
-                    s4 = "";
-                    s = TREE.findTag("5A")[0].valTag;
-                    s1 = TREE.findTag("5F34")[0].valTag;
-                    s2 = TREE.findTag("9F36")[0].valTag;
+                    scriptData = "";
+                    pan = TREE.findTag("5A")[0].valTag;
+                    psn = TREE.findTag("5F34")[0].valTag;
+                    atc = TREE.findTag("9F36")[0].valTag;
                     s3 = TREE.findTag("9F37")[0].valTag;
-                    if (s == null || s == "")
-                        s = Global.SubstringN(TREE.findTag("57")[0].valTag, 0, TREE.findTag("57")[0].valTag.IndexOf('D'));
+                    if (pan == null || pan == "")
+                        pan = Global.SubstringN(TREE.findTag("57")[0].valTag, 0, TREE.findTag("57")[0].valTag.IndexOf('D'));
                     if (radioButton1.Checked)
                     {
                         Global.cryptographia.typeKeys = "clear";
@@ -201,17 +198,17 @@ namespace EMVCheckKNew2018
                         {
                             case "A000000004":
                             case "A000000658":
-                                strScript = "2" + Global.SubstringN(Functions.IntToHexString(pin.Length), 1) + pin.PadRight(LENM, 'F');
+                                strScript = "2" + Global.SubstringN(Functions.IntToHexString(pin.Length), 1) + pin.PadRight(14, 'F');
                                 break;
 
                             case "A000000003":
                             case "A000000025":
                             case "A000000029":
                             case "A000000333":
-                                strScript = "0" + Global.SubstringN(Functions.IntToHexString(pin.Length), 1) + pin.PadRight(LENM, 'F');
+                                strScript = "0" + Global.SubstringN(Functions.IntToHexString(pin.Length), 1) + pin.PadRight(14, 'F');
                                 break;
                         }
-                        mac = Global.cryptographia.calculateEncPin(s, s1, s2, MACl, Global.dictTableKBC, strScript, out strScript, out responce, out nodeScript);
+                        mac = Global.cryptographia.calculateEncPin(pan, psn, atc, crypt1, Global.dictTableKBC, strScript, out strScript, out sw, out nodeScript);
                         if (nodeScript != null)
                             TREE.fillingOutput(nodeScript, "Script");
 
@@ -233,13 +230,13 @@ namespace EMVCheckKNew2018
                                         Global.SubstringN(mac, 0, 2 * Convert.ToInt32(Global.cryptographia.keySet.macLen));
                                     break;
                             }
-                            strScript = cardReader.ChangePin(checkMac, rid, out responce, out name);
-                            Logs.writeLog("CHANGEPIN", name, responce, strScript, Tagging.tag(name, 45, responce));
-                            RecordTag tgg1 = new RecordTag();
-                            tgg1.numTag = responce;
-                            tgg1.imInd = 0;
-                            TreeNode<RecordTag> root2 = new TreeNode<RecordTag>(tgg1);
-                            TREE.fillingTree(root2, name, "CHANGEPIN", responce, null);
+                            strScript = cardReader.ChangePin(checkMac, rid, out sw, out name);
+                            Logs.writeLog("CHANGEPIN", name, sw, strScript, Tagging.tag(name, 45, sw));
+                            RecordTag swTag = new RecordTag();
+                            swTag.numTag = sw;
+                            swTag.imInd = 0;
+                            TreeNode<RecordTag> root2 = new TreeNode<RecordTag>(swTag);
+                            TREE.fillingTree(root2, name, "CHANGEPIN", sw, null);
                         }
                         else
                             TREE.fillingTree("Произошла ошибка при вычислениии MAC", 1);
@@ -249,32 +246,32 @@ namespace EMVCheckKNew2018
                         if (radioButton2.Checked)
                         {
                             Global.cryptographia.typeKeys = "hsm";
-                            mac = Global.cryptographia.calculateEncPin(s, s1, s2, MACl, Global.dictTableHSM, pin, out strScript, out responce, out nodeScript);
+                            mac = Global.cryptographia.calculateEncPin(pan, psn, atc, crypt1, Global.dictTableHSM, pin, out strScript, out sw, out nodeScript);
                             if (nodeScript != null)
                                 TREE.fillingOutput(nodeScript, "Script");
                             if (mac != null && mac != "")
                             {
-                                s4 = "";
+                                scriptData = "";
                                 switch (rid)
                                 {
                                     case "A000000004":
                                     case "A000000003":
                                     case "A000000333":
-                                        s4 = Global.SubstringN(mac, 16) + Global.SubstringN(mac, 0, 2 * Convert.ToInt32(Global.cryptographia.keySet.macLen));
+                                        scriptData = Global.SubstringN(mac, 16) + Global.SubstringN(mac, 0, 2 * Convert.ToInt32(Global.cryptographia.keySet.macLen));
                                         break;
 
                                     case "A000000658":
-                                        s4 = "87" + Global.createLen("01" + Global.SubstringN(mac, 16)) + "01" + Global.SubstringN(mac, 16) + "8E" + Global.cryptographia.keySet.macLen.PadLeft(2, '0') +
+                                        scriptData = "87" + Global.createLen("01" + Global.SubstringN(mac, 16)) + "01" + Global.SubstringN(mac, 16) + "8E" + Global.cryptographia.keySet.macLen.PadLeft(2, '0') +
                                             Global.SubstringN(mac, 0, 2 * Convert.ToInt32(Global.cryptographia.keySet.macLen));
                                         break;
                                 }
-                                strScript = cardReader.ChangePin(s4, rid, out responce, out name);
-                                Logs.writeLog("CHANGEPIN", name, responce, strScript, Tagging.tag(name, 45, responce));
-                                RecordTag tgg1 = new RecordTag();
-                                tgg1.numTag = responce;
-                                tgg1.imInd = 0;
-                                TreeNode<RecordTag> root3 = new TreeNode<RecordTag>(tgg1);
-                                TREE.fillingTree(root3, name, "CHANGEPIN", responce, null);
+                                strScript = cardReader.ChangePin(scriptData, rid, out sw, out name);
+                                Logs.writeLog("CHANGEPIN", name, sw, strScript, Tagging.tag(name, 45, sw));
+                                RecordTag swTag = new RecordTag();
+                                swTag.numTag = sw;
+                                swTag.imInd = 0;
+                                TreeNode<RecordTag> root3 = new TreeNode<RecordTag>(swTag);
+                                TREE.fillingTree(root3, name, "CHANGEPIN", sw, null);
                             }
                             else
                                 TREE.fillingTree("Произошла ошибка при вычислениии MAC", 1);
@@ -290,7 +287,7 @@ namespace EMVCheckKNew2018
                                 {
                                     case "A000000004":
                                     case "A000000658":
-                                        command = "2" + Global.SubstringN(Functions.IntToHexString(pin.Length), 1) + pin.PadRight(LENM, 'F');
+                                        command = "2" + Global.SubstringN(Functions.IntToHexString(pin.Length), 1) + pin.PadRight(14, 'F');
                                         break;
 
                                     default:
@@ -298,20 +295,20 @@ namespace EMVCheckKNew2018
                                         Global.stopRun = true;
                                         return;
                                 }
-                                mac = Global.cryptographia.calculateEncPin(s, s1, s2, MACl, Global.dictTableSF, command, out command, out responce, out nodeScript);
+                                mac = Global.cryptographia.calculateEncPin(pan, psn, atc, crypt1, Global.dictTableSF, command, out command, out sw, out nodeScript);
                                 if (nodeScript != null)
                                     TREE.fillingOutput(nodeScript, "Script");
                                 if (mac != null && mac != "")
                                 {
-                                    s4 = "";
+                                    scriptData = "";
                                     switch (rid)
                                     {
                                         case "A000000004":
-                                            s4 = command + Global.SubstringN(mac, 0, 2 * Convert.ToInt32(Global.cryptographia.keySet.macLen));
+                                            scriptData = command + Global.SubstringN(mac, 0, 2 * Convert.ToInt32(Global.cryptographia.keySet.macLen));
                                             break;
 
                                         case "A000000658":
-                                            s4 = "87" + Global.createLen("01" + command) + "01" + command + "8E" + Global.cryptographia.keySet.macLen.PadLeft(2, '0') +
+                                            scriptData = "87" + Global.createLen("01" + command) + "01" + command + "8E" + Global.cryptographia.keySet.macLen.PadLeft(2, '0') +
                                                 Global.SubstringN(mac, 0, 2 * Convert.ToInt32(Global.cryptographia.keySet.macLen));
                                             break;
 
@@ -320,13 +317,13 @@ namespace EMVCheckKNew2018
                                             Global.stopRun = true;
                                             return;
                                     }
-                                    strScript = cardReader.ChangePin(s4, rid, out responce, out name);
-                                    Logs.writeLog("CHANGEPIN", name, responce, strScript, Tagging.tag(name, 45, responce));
-                                    RecordTag tgg1 = new RecordTag();
-                                    tgg1.numTag = responce;
-                                    tgg1.imInd = 0;
-                                    TreeNode<RecordTag> root4 = new TreeNode<RecordTag>(tgg1);
-                                    TREE.fillingTree(root4, name, "CHANGEPIN", responce, null);
+                                    strScript = cardReader.ChangePin(scriptData, rid, out sw, out name);
+                                    Logs.writeLog("CHANGEPIN", name, sw, strScript, Tagging.tag(name, 45, sw));
+                                    RecordTag swTag = new RecordTag();
+                                    swTag.numTag = sw;
+                                    swTag.imInd = 0;
+                                    TreeNode<RecordTag> root4 = new TreeNode<RecordTag>(swTag);
+                                    TREE.fillingTree(root4, name, "CHANGEPIN", sw, null);
                                 }
                                 else
                                     TREE.fillingTree("Произошла ошибка при вычислениии MAC", 1);
@@ -341,15 +338,15 @@ namespace EMVCheckKNew2018
                 case "EMV5":
                     OperationRR(sa);
                     if (Global.stopRun) return;
-                    OperationAC(sa, out Adata, out MACl, out aplabel);
+                    OperationAC(sa, out tagsMC, out crypt1, out crypt2);
                     if (Global.stopRun) return;
-                    s = "";
-                    s1 = "";
-                    s2 = "";
+                    pan = "";
+                    psn = "";
+                    atc = "";
                     mac = "";
-                    s = TREE.findTag("5A")[0].valTag;
-                    s1 = TREE.findTag("5F34")[0].valTag;
-                    s2 = TREE.findTag("9F36")[0].valTag;
+                    pan = TREE.findTag("5A")[0].valTag;
+                    psn = TREE.findTag("5F34")[0].valTag;
+                    atc = TREE.findTag("9F36")[0].valTag;
                     if (radioButton1.Checked)
                     {
                         Global.cryptographia.typeKeys = "clear";
@@ -361,14 +358,14 @@ namespace EMVCheckKNew2018
                             case "A000000025":
                             case "A000000029":
 
-                                mac = Global.cryptographia.calculateMac("84240000", s, s1, s2, MACl, null, Global.dictTableKBC, "", out nodeScript);
+                                mac = Global.cryptographia.calculateMac("84240000", pan, psn, atc, crypt1, null, Global.dictTableKBC, "", out nodeScript);
                                 if (nodeScript != null)
                                     TREE.fillingOutput(nodeScript, "Script");
                                 break;
 
                             case "A000000658":
 
-                                mac = Global.cryptographia.calculateMac("8C240000", s, s1, s2, MACl, null, Global.dictTableKBC, "", out nodeScript);
+                                mac = Global.cryptographia.calculateMac("8C240000", pan, psn, atc, crypt1, null, Global.dictTableKBC, "", out nodeScript);
                                 if (nodeScript != null)
                                     TREE.fillingOutput(nodeScript, "Script");
                                 break;
@@ -386,13 +383,13 @@ namespace EMVCheckKNew2018
                                 case "A000000333":
                                 case "A000000025":
                                 case "A000000029":
-                                    mac = Global.cryptographia.calculateMac("84240000", s, s1, s2, MACl, null, Global.dictTableHSM, "", out nodeScript);
+                                    mac = Global.cryptographia.calculateMac("84240000", pan, psn, atc, crypt1, null, Global.dictTableHSM, "", out nodeScript);
                                     if (nodeScript != null)
                                         TREE.fillingOutput(nodeScript, "Script");
                                     break;
 
                                 case "A000000658":
-                                    mac = Global.cryptographia.calculateMac("8C240000", s, s1, s2, MACl, null, Global.dictTableHSM, "", out nodeScript);
+                                    mac = Global.cryptographia.calculateMac("8C240000", pan, psn, atc, crypt1, null, Global.dictTableHSM, "", out nodeScript);
                                     if (nodeScript != null)
                                         TREE.fillingOutput(nodeScript, "Script");
                                     break;
@@ -411,13 +408,13 @@ namespace EMVCheckKNew2018
                                     case "A000000025":
                                     case "A000000029":
 
-                                        mac = Global.cryptographia.calculateMac("84240000", s, s1, s2, MACl, null, Global.dictTableSF, "", out nodeScript);
+                                        mac = Global.cryptographia.calculateMac("84240000", pan, psn, atc, crypt1, null, Global.dictTableSF, "", out nodeScript);
                                         if (nodeScript != null)
                                             TREE.fillingOutput(nodeScript, "Script");
                                         break;
 
                                     case "A000000658":
-                                        mac = Global.cryptographia.calculateMac("8C240000", s, s1, s2, MACl, null, Global.dictTableSF, "", out nodeScript);
+                                        mac = Global.cryptographia.calculateMac("8C240000", pan, psn, atc, crypt1, null, Global.dictTableSF, "", out nodeScript);
                                         if (nodeScript != null)
                                             TREE.fillingOutput(nodeScript, "Script");
                                         break;
@@ -427,7 +424,7 @@ namespace EMVCheckKNew2018
                     }
                     if (mac != null && mac != "")
                     {
-                        s4 = "";
+                        scriptData = "";
                         switch (rid)
                         {
                             case "A000000004":
@@ -436,22 +433,22 @@ namespace EMVCheckKNew2018
                             case "A000000025":
                             case "A000000029":
 
-                                s4 = Global.SubstringN(mac, 0, 2 * Convert.ToInt32(Global.cryptographia.keySet.macLen));
+                                scriptData = Global.SubstringN(mac, 0, 2 * Convert.ToInt32(Global.cryptographia.keySet.macLen));
                                 break;
 
                             case "A000000658":
 
-                                s4 = "8E" + Global.cryptographia.keySet.macLen.PadLeft(2, '0') +
+                                scriptData = "8E" + Global.cryptographia.keySet.macLen.PadLeft(2, '0') +
                                     Global.SubstringN(mac, 0, 2 * Convert.ToInt32(Global.cryptographia.keySet.macLen));
                                 break;
                         }
-                        s3 = cardReader.UnblockPin(s4, rid, out responce, out name);
-                        Logs.writeLog("UNBLOCKPIN", name, responce, s3, Tagging.tag(name, 45, responce));
-                        RecordTag tgg1 = new RecordTag();
-                        tgg1.numTag = responce;
-                        tgg1.imInd = 0;
-                        TreeNode<RecordTag> root5 = new TreeNode<RecordTag>(tgg1);
-                        TREE.fillingTree(root5, name, "UNBLOCKPIN", responce, null);
+                        s3 = cardReader.UnblockPin(scriptData, rid, out sw, out name);
+                        Logs.writeLog("UNBLOCKPIN", name, sw, s3, Tagging.tag(name, 45, sw));
+                        RecordTag swTag = new RecordTag();
+                        swTag.numTag = sw;
+                        swTag.imInd = 0;
+                        TreeNode<RecordTag> root5 = new TreeNode<RecordTag>(swTag);
+                        TREE.fillingTree(root5, name, "UNBLOCKPIN", sw, null);
                     }
                     else
                         TREE.fillingTree("Произошла ошибка при вычислениии MAC", 1);
@@ -463,20 +460,20 @@ namespace EMVCheckKNew2018
                 case "EMV6":
                     OperationRR(sa);
                     if (Global.stopRun) return;
-                    OperationAC(sa, out Adata, out MACl, out aplabel);
+                    OperationAC(sa, out tagsMC, out crypt1, out crypt2);
                     if (Global.stopRun) return;
                     wba = new WindowButtonAdd("putd", null);
                     wba.ShowDialog();
                     if (Global.stopRun) return;
-                    pan = (wba.tag as List<string>)[0];
-                    pan1 = (wba.tag as List<string>)[1];
-                    s = "";
-                    s1 = "";
-                    s2 = "";
+                    p1p2 = (wba.tag as List<string>)[0];
+                    value = (wba.tag as List<string>)[1];
+                    pan = "";
+                    psn = "";
+                    atc = "";
                     mac = "";
-                    s = TREE.findTag("5A")[0].valTag;
-                    s1 = TREE.findTag("5F34")[0].valTag;
-                    s2 = TREE.findTag("9F36")[0].valTag;
+                    pan = TREE.findTag("5A")[0].valTag;
+                    psn = TREE.findTag("5F34")[0].valTag;
+                    atc = TREE.findTag("9F36")[0].valTag;
                     if (radioButton1.Checked)
                     {
                         Global.cryptographia.typeKeys = "clear";
@@ -484,7 +481,7 @@ namespace EMVCheckKNew2018
                         switch (rid)
                         {
                             case "A000000004":
-                                mac = Global.cryptographia.calculateMac("84DA" + pan.PadLeft(4, '0'), s, s1, s2, MACl, null, Global.dictTableKBC, pan1,
+                                mac = Global.cryptographia.calculateMac("84DA" + p1p2.PadLeft(4, '0'), pan, psn, atc, crypt1, null, Global.dictTableKBC, value,
                                     out nodeScript);
                                 break;
 
@@ -493,12 +490,12 @@ namespace EMVCheckKNew2018
                             case "A000000025":
                             case "A000000029":
 
-                                mac = Global.cryptographia.calculateMac("04DA" + pan.PadLeft(4, '0'), s, s1, s2, MACl, null, Global.dictTableKBC, pan1,
+                                mac = Global.cryptographia.calculateMac("04DA" + p1p2.PadLeft(4, '0'), pan, psn, atc, crypt1, null, Global.dictTableKBC, value,
                                     out nodeScript);
                                 break;
 
                             case "A000000658":
-                                mac = Global.cryptographia.calculateMac("0CDA" + pan.PadLeft(4, '0'), s, s1, s2, MACl, null, Global.dictTableKBC, pan1,
+                                mac = Global.cryptographia.calculateMac("0CDA" + p1p2.PadLeft(4, '0'), pan, psn, atc, crypt1, null, Global.dictTableKBC, value,
                                     out nodeScript);
                                 break;
                         }
@@ -514,18 +511,18 @@ namespace EMVCheckKNew2018
                             switch (rid)
                             {
                                 case "A000000004":
-                                    mac = Global.cryptographia.calculateMac("84DA" + pan.PadLeft(4, '0'), s, s1, s2, MACl, null, Global.dictTableHSM, pan1, out nodeScript);
+                                    mac = Global.cryptographia.calculateMac("84DA" + p1p2.PadLeft(4, '0'), pan, psn, atc, crypt1, null, Global.dictTableHSM, value, out nodeScript);
                                     break;
 
                                 case "A000000003":
                                 case "A000000333":
                                 case "A000000025":
                                 case "A000000029":
-                                    mac = Global.cryptographia.calculateMac("04DA" + pan.PadLeft(4, '0'), s, s1, s2, MACl, null, Global.dictTableHSM, pan1, out nodeScript);
+                                    mac = Global.cryptographia.calculateMac("04DA" + p1p2.PadLeft(4, '0'), pan, psn, atc, crypt1, null, Global.dictTableHSM, value, out nodeScript);
                                     break;
 
                                 case "A000000658":
-                                    mac = Global.cryptographia.calculateMac("0CDA" + pan.PadLeft(4, '0'), s, s1, s2, MACl, null, Global.dictTableHSM, pan1, out nodeScript);
+                                    mac = Global.cryptographia.calculateMac("0CDA" + p1p2.PadLeft(4, '0'), pan, psn, atc, crypt1, null, Global.dictTableHSM, value, out nodeScript);
                                     break;
                             }
                             if (nodeScript != null)
@@ -540,18 +537,18 @@ namespace EMVCheckKNew2018
                                 switch (rid)
                                 {
                                     case "A000000004":
-                                        mac = Global.cryptographia.calculateMac("84DA" + pan.PadLeft(4, '0'), s, s1, s2, MACl, null, Global.dictTableSF, pan1, out nodeScript);
+                                        mac = Global.cryptographia.calculateMac("84DA" + p1p2.PadLeft(4, '0'), pan, psn, atc, crypt1, null, Global.dictTableSF, value, out nodeScript);
                                         break;
 
                                     case "A000000003":
                                     case "A000000333":
                                     case "A000000025":
                                     case "A000000029":
-                                        mac = Global.cryptographia.calculateMac("04DA" + pan.PadLeft(4, '0'), s, s1, s2, MACl, null, Global.dictTableSF, pan1, out nodeScript);
+                                        mac = Global.cryptographia.calculateMac("04DA" + p1p2.PadLeft(4, '0'), pan, psn, atc, crypt1, null, Global.dictTableSF, value, out nodeScript);
                                         break;
 
                                     case "A000000658":
-                                        mac = Global.cryptographia.calculateMac("0CDA" + pan.PadLeft(4, '0'), s, s1, s2, MACl, null, Global.dictTableSF, pan1, out nodeScript);
+                                        mac = Global.cryptographia.calculateMac("0CDA" + p1p2.PadLeft(4, '0'), pan, psn, atc, crypt1, null, Global.dictTableSF, value, out nodeScript);
                                         break;
                                 }
                                 if (nodeScript != null)
@@ -561,7 +558,7 @@ namespace EMVCheckKNew2018
                     }
                     if (mac != null && mac != "")
                     {
-                        s4 = "";
+                        scriptData = "";
                         switch (rid)
                         {
                             case "A000000004":
@@ -570,22 +567,22 @@ namespace EMVCheckKNew2018
                             case "A000000025":
                             case "A000000029":
 
-                                s4 = pan1 + Global.SubstringN(mac, 0, 2 * Convert.ToInt32(Global.cryptographia.keySet.macLen));
+                                scriptData = value + Global.SubstringN(mac, 0, 2 * Convert.ToInt32(Global.cryptographia.keySet.macLen));
                                 break;
 
                             case "A000000658":
 
-                                s4 = "81" + Global.createLen(pan1) + pan1 + "8E" + Global.cryptographia.keySet.macLen.PadLeft(2, '0') +
+                                scriptData = "81" + Global.createLen(value) + value + "8E" + Global.cryptographia.keySet.macLen.PadLeft(2, '0') +
                                    Global.SubstringN(mac, 0, 2 * Convert.ToInt32(Global.cryptographia.keySet.macLen));
                                 break;
                         }
-                        s3 = cardReader.PutData(pan, s4, out responce, out name);
-                        Logs.writeLog("PUTDATA", name, responce, s3, Tagging.tag(name, 45, responce));
-                        RecordTag tgg1 = new RecordTag();
-                        tgg1.numTag = responce;
-                        tgg1.imInd = 0;
-                        TreeNode<RecordTag> root6 = new TreeNode<RecordTag>(tgg1);
-                        TREE.fillingTree(root6, name, "PUTDATA", responce, null);
+                        s3 = cardReader.PutData(p1p2, scriptData, out sw, out name);
+                        Logs.writeLog("PUTDATA", name, sw, s3, Tagging.tag(name, 45, sw));
+                        RecordTag swTag = new RecordTag();
+                        swTag.numTag = sw;
+                        swTag.imInd = 0;
+                        TreeNode<RecordTag> root6 = new TreeNode<RecordTag>(swTag);
+                        TREE.fillingTree(root6, name, "PUTDATA", sw, null);
                     }
                     else
                         TREE.fillingTree("Произошла ошибка при вычислениии MAC", 1);
@@ -595,20 +592,20 @@ namespace EMVCheckKNew2018
                 case "EMV7":
                     OperationRR(sa);
                     if (Global.stopRun) return;
-                    OperationAC(sa, out Adata, out MACl, out aplabel);
+                    OperationAC(sa, out tagsMC, out crypt1, out crypt2);
                     if (Global.stopRun) return;
                     wba = new WindowButtonAdd("updr", null);
                     wba.ShowDialog();
                     if (Global.stopRun) return;
-                    command = ((wba.tag as List<string>)[0] as string).PadLeft(2, '0') + ((wba.tag as List<string>)[1] as string).PadLeft(2, '0');
-                    pan1 = (wba.tag as List<string>)[2] as string;
-                    s = "";
-                    s1 = "";
-                    s2 = "";
+                    command = (wba.tag as List<string>)[0].PadLeft(2, '0') + (wba.tag as List<string>)[1].PadLeft(2, '0');
+                    value = (wba.tag as List<string>)[2];
+                    pan = "";
+                    psn = "";
+                    atc = "";
                     mac = "";
-                    s = TREE.findTag("5A")[0].valTag;
-                    s1 = TREE.findTag("5F34")[0].valTag;
-                    s2 = TREE.findTag("9F36")[0].valTag;
+                    pan = TREE.findTag("5A")[0].valTag;
+                    psn = TREE.findTag("5F34")[0].valTag;
+                    atc = TREE.findTag("9F36")[0].valTag;
                     if (radioButton1.Checked)
                     {
                         Global.cryptographia.typeKeys = "clear";
@@ -616,16 +613,16 @@ namespace EMVCheckKNew2018
                         switch (rid)
                         {
                             case "A000000004":
-                                mac = Global.cryptographia.calculateMac("84DC" + command, s, s1, s2, MACl, null, Global.dictTableKBC, pan1, out nodeScript);
+                                mac = Global.cryptographia.calculateMac("84DC" + command, pan, psn, atc, crypt1, null, Global.dictTableKBC, value, out nodeScript);
                                 break;
 
                             case "A000000003":
                             case "A000000333":
-                                mac = Global.cryptographia.calculateMac("04DC" + command, s, s1, s2, MACl, null, Global.dictTableKBC, pan1, out nodeScript);
+                                mac = Global.cryptographia.calculateMac("04DC" + command, pan, psn, atc, crypt1, null, Global.dictTableKBC, value, out nodeScript);
                                 break;
 
                             case "A000000658":
-                                mac = Global.cryptographia.calculateMac("0CDC" + command, s, s1, s2, MACl, null, Global.dictTableKBC, pan1, out nodeScript);
+                                mac = Global.cryptographia.calculateMac("0CDC" + command, pan, psn, atc, crypt1, null, Global.dictTableKBC, value, out nodeScript);
                                 break;
                         }
                         if (nodeScript != null)
@@ -640,16 +637,16 @@ namespace EMVCheckKNew2018
                             switch (rid)
                             {
                                 case "A000000004":
-                                    mac = Global.cryptographia.calculateMac("84DC" + command, s, s1, s2, MACl, null, Global.dictTableHSM, pan1, out nodeScript);
+                                    mac = Global.cryptographia.calculateMac("84DC" + command, pan, psn, atc, crypt1, null, Global.dictTableHSM, value, out nodeScript);
                                     break;
 
                                 case "A000000003":
                                 case "A000000333":
-                                    mac = Global.cryptographia.calculateMac("04DC" + command, s, s1, s2, MACl, null, Global.dictTableHSM, pan1, out nodeScript);
+                                    mac = Global.cryptographia.calculateMac("04DC" + command, pan, psn, atc, crypt1, null, Global.dictTableHSM, value, out nodeScript);
                                     break;
 
                                 case "A000000658":
-                                    mac = Global.cryptographia.calculateMac("0CDC" + command, s, s1, s2, MACl, null, Global.dictTableHSM, pan1, out nodeScript);
+                                    mac = Global.cryptographia.calculateMac("0CDC" + command, pan, psn, atc, crypt1, null, Global.dictTableHSM, value, out nodeScript);
                                     break;
                             }
                             if (nodeScript != null)
@@ -664,16 +661,16 @@ namespace EMVCheckKNew2018
                                 switch (rid)
                                 {
                                     case "A000000004":
-                                        mac = Global.cryptographia.calculateMac("84DC" + command, s, s1, s2, MACl, null, Global.dictTableSF, pan1, out nodeScript);
+                                        mac = Global.cryptographia.calculateMac("84DC" + command, pan, psn, atc, crypt1, null, Global.dictTableSF, value, out nodeScript);
                                         break;
 
                                     case "A000000003":
                                     case "A000000333":
-                                        mac = Global.cryptographia.calculateMac("04DC" + command, s, s1, s2, MACl, null, Global.dictTableSF, pan1, out nodeScript);
+                                        mac = Global.cryptographia.calculateMac("04DC" + command, pan, psn, atc, crypt1, null, Global.dictTableSF, value, out nodeScript);
                                         break;
 
                                     case "A000000658":
-                                        mac = Global.cryptographia.calculateMac("0CDC" + command, s, s1, s2, MACl, null, Global.dictTableSF, pan1, out nodeScript);
+                                        mac = Global.cryptographia.calculateMac("0CDC" + command, pan, psn, atc, crypt1, null, Global.dictTableSF, value, out nodeScript);
                                         break;
                                 }
                                 if (nodeScript != null)
@@ -683,29 +680,29 @@ namespace EMVCheckKNew2018
                     }
                     if (mac != null && mac != "")
                     {
-                        s4 = "";
+                        scriptData = "";
                         switch (rid)
                         {
                             case "A000000004":
                             case "A000000003":
                             case "A000000333":
 
-                                s4 = pan1 + Global.SubstringN(mac, 0, 2 * Convert.ToInt32(Global.cryptographia.keySet.macLen));
+                                scriptData = value + Global.SubstringN(mac, 0, 2 * Convert.ToInt32(Global.cryptographia.keySet.macLen));
                                 break;
 
                             case "A000000658":
 
-                                s4 = "81" + Global.createLen(pan1) + pan1 + "8E" + Global.cryptographia.keySet.macLen.PadLeft(2, '0') +
+                                scriptData = "81" + Global.createLen(value) + value + "8E" + Global.cryptographia.keySet.macLen.PadLeft(2, '0') +
                                    Global.SubstringN(mac, 0, 2 * Convert.ToInt32(Global.cryptographia.keySet.macLen));
                                 break;
                         }
-                        pin = cardReader.UpdateRecord(command, s4, out responce, out name);
-                        Logs.writeLog("UPDATERECORD", name, responce, pin, Tagging.tag(name, 45, responce));
-                        RecordTag tgg1 = new RecordTag();
-                        tgg1.numTag = responce;
-                        tgg1.imInd = 0;
-                        TreeNode<RecordTag> root7 = new TreeNode<RecordTag>(tgg1);
-                        TREE.fillingTree(root7, name, "UPDATERECORD", responce, null);
+                        pin = cardReader.UpdateRecord(command, scriptData, out sw, out name);
+                        Logs.writeLog("UPDATERECORD", name, sw, pin, Tagging.tag(name, 45, sw));
+                        RecordTag swTag = new RecordTag();
+                        swTag.numTag = sw;
+                        swTag.imInd = 0;
+                        TreeNode<RecordTag> root7 = new TreeNode<RecordTag>(swTag);
+                        TREE.fillingTree(root7, name, "UPDATERECORD", sw, null);
                     }
                     else
                         TREE.fillingTree("Произошла ошибка при вычислениии MAC", 1);
@@ -715,7 +712,7 @@ namespace EMVCheckKNew2018
                 default:
                     OperationRR(sa);
                     if (Global.stopRun) return;
-                    AC = null;
+                    iAUD = null;
                     if (transactionType == "OnlineVISA" || transactionType == "OnlineUPI")
                     {
                         string cryptogram;
@@ -728,7 +725,7 @@ namespace EMVCheckKNew2018
                             Global.stopRun = true;
                             return;
                         }
-                        CryptKeysAC1(cryptogram, out AC, TREE.findTag("9F10", "Issuer Application Data")[0].valTag, out nodeScript);
+                        CryptKeysAC1(cryptogram, out iAUD, TREE.findTag("9F10", "Issuer Application Data")[0].valTag, out nodeScript);
                         if (nodeScript != null)
                             TREE.fillingOutput(nodeScript, "Start Transaction");
                     }
@@ -740,7 +737,7 @@ namespace EMVCheckKNew2018
                     if (Global.stopRun) return;
                     if (transactionType != "MagS")
                     {
-                        OperationAC(sa, out Adata, out MACl, out aplabel);
+                        OperationAC(sa, out tagsMC, out crypt1, out crypt2);
                         if (Global.stopRun)
                         {
                             TREE.sortTags();

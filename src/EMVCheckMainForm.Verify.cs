@@ -12,8 +12,8 @@ namespace EMVCheckKNew2018
         public void operationVerify()
         {
             string SW = "";
-            string response = "";
-            RecordTag ddd = new RecordTag();
+            string com = "";
+            RecordTag swTag = new RecordTag();
             InputDate pinEnter = new InputDate("Введите PIN (4-12 цифр)");
             pinEnter.Tag = this;
             pinEnter.ShowDialog();
@@ -25,19 +25,19 @@ namespace EMVCheckKNew2018
             {
                 case "EMV1":
                     {
-                        cardReader.Verify(pin, "80", out SW, out response);
-                        Logs.writeLog("VERIFY", response, SW, "", Tagging.tag(response, 45, SW));
-                        ddd.numTag = SW;
-                        ddd.imInd = 0;
-                        root = new TreeNode<RecordTag>(ddd);
-                        TREE.fillingTree(root, response, "VERIFY", SW, null);
+                        cardReader.Verify(pin, "80", out SW, out com);
+                        Logs.writeLog("VERIFY", com, SW, "", Tagging.tag(com, 45, SW));
+                        swTag.numTag = SW;
+                        swTag.imInd = 0;
+                        root = new TreeNode<RecordTag>(swTag);
+                        TREE.fillingTree(root, com, "VERIFY", SW, null);
                     }
                     break;
                 case "EMV2":
                     {
-                        string rand = cardReader.GetChallenge(out SW, out response);
-                        Logs.writeLog("GETCHALLENGE", response, SW, rand, Tagging.tag(response, 45, SW));
-                        string pinData = "2" + Global.SubstringN(Functions.IntToHexString(pin.Length), 1) + pin.PadRight(LENM, 'F');
+                        string rand = cardReader.GetChallenge(out SW, out com);
+                        Logs.writeLog("GETCHALLENGE", com, SW, rand, Tagging.tag(com, 45, SW));
+                        string pinData = "2" + Global.SubstringN(Functions.IntToHexString(pin.Length), 1) + pin.PadRight(14, 'F');
                         string encode = "7F" + pinData + rand;
                         string dataVerify = "";
                         string exp;
@@ -58,12 +58,12 @@ namespace EMVCheckKNew2018
                             }
                         }
                         Logs.writeLog("VERIFYDATA", dataVerify + " " + "88");
-                        cardReader.Verify(dataVerify, "88", out SW, out response);
-                        Logs.writeLog("VERIFY", response, SW, "", Tagging.tag(response, 45, SW));
-                        ddd.numTag = SW;
-                        ddd.imInd = 0;
-                        root = new TreeNode<RecordTag>(ddd);
-                        TREE.fillingTree(root, response, "VERIFY", SW, null);
+                        cardReader.Verify(dataVerify, "88", out SW, out com);
+                        Logs.writeLog("VERIFY", com, SW, "", Tagging.tag(com, 45, SW));
+                        swTag.numTag = SW;
+                        swTag.imInd = 0;
+                        root = new TreeNode<RecordTag>(swTag);
+                        TREE.fillingTree(root, com, "VERIFY", SW, null);
                     }
                     break;
             }

@@ -76,12 +76,12 @@ namespace EMVCheckKNew2018
         public void CryptKeysAC1(string crypt, out string iAUD, string tag9F10, out TreeNode outTree)
         {
             iAUD = null;
-            string CRYPT_GRAM = "";
+            string cryptData = "";
             outTree = null;
 
             string bit98 = TREE.findTag("98")[0].valTag;
 
-            CRYPT_GRAM = getCrypt(bit98, tag9F10);
+            cryptData = getCrypt(bit98, tag9F10);
 
             string PAN = TREE.findTag("5A")[0].valTag;
             string PAN_sequence_Number = TREE.findTag("5F34")[0].valTag;
@@ -114,19 +114,19 @@ namespace EMVCheckKNew2018
                         if (radioButton1.Checked)
                         {
                             Global.cryptographia.typeKeys = "clear";
-                            Global.cryptographia.calculateCrypt("1", PAN, PAN_sequence_Number, ATC, UNPR_NUM, Global.dictTableKBC, CRYPT_GRAM, crypt, out iAUD, out outTree);
+                            Global.cryptographia.calculateCrypt("1", PAN, PAN_sequence_Number, ATC, UNPR_NUM, Global.dictTableKBC, cryptData, crypt, out iAUD, out outTree);
                         }
                         //hsm
                         else if (radioButton2.Checked)
                         {
                             Global.cryptographia.typeKeys = "hsm";
-                            Global.cryptographia.calculateCrypt("1", PAN, PAN_sequence_Number, ATC, UNPR_NUM, Global.dictTableHSM, CRYPT_GRAM, crypt, out iAUD, out outTree);
+                            Global.cryptographia.calculateCrypt("1", PAN, PAN_sequence_Number, ATC, UNPR_NUM, Global.dictTableHSM, cryptData, crypt, out iAUD, out outTree);
                         }
                         //soft
                         else if (radioButton3.Checked)
                         {
                             Global.cryptographia.typeKeys = "sf";
-                            Global.cryptographia.calculateCrypt("1", PAN, PAN_sequence_Number, ATC, UNPR_NUM, Global.dictTableSF, CRYPT_GRAM, crypt, out iAUD, out outTree);
+                            Global.cryptographia.calculateCrypt("1", PAN, PAN_sequence_Number, ATC, UNPR_NUM, Global.dictTableSF, cryptData, crypt, out iAUD, out outTree);
                         }
                         break;
                     }
@@ -138,17 +138,17 @@ namespace EMVCheckKNew2018
                         if (radioButton1.Checked)
                         {
                             Global.cryptographia.typeKeys = "clear";
-                            Global.cryptographia.calculateCrypt("3", PAN, PAN_sequence_Number, ATC, UNPR_NUM, Global.dictTableKBC, CRYPT_GRAM, crypt, out iAUD, out outTree);
+                            Global.cryptographia.calculateCrypt("3", PAN, PAN_sequence_Number, ATC, UNPR_NUM, Global.dictTableKBC, cryptData, crypt, out iAUD, out outTree);
                         }
                         else if (radioButton2.Checked)
                         {
                             Global.cryptographia.typeKeys = "hsm";
-                            Global.cryptographia.calculateCrypt("3", PAN, PAN_sequence_Number, ATC, UNPR_NUM, Global.dictTableHSM, CRYPT_GRAM, crypt, out iAUD, out outTree);
+                            Global.cryptographia.calculateCrypt("3", PAN, PAN_sequence_Number, ATC, UNPR_NUM, Global.dictTableHSM, cryptData, crypt, out iAUD, out outTree);
                         }
                         else if (radioButton3.Checked)
                         {
                             Global.cryptographia.typeKeys = "sf";
-                            Global.cryptographia.calculateCrypt("3", PAN, PAN_sequence_Number, ATC, UNPR_NUM, Global.dictTableSF, CRYPT_GRAM, crypt, out iAUD, out outTree);
+                            Global.cryptographia.calculateCrypt("3", PAN, PAN_sequence_Number, ATC, UNPR_NUM, Global.dictTableSF, cryptData, crypt, out iAUD, out outTree);
                         }
                         break;
                     }
@@ -159,12 +159,12 @@ namespace EMVCheckKNew2018
         public void CryptKeysAC2(string crypt, string tag9F10, out TreeNode outTree)
         {
             outTree = null;
-            string CRYPT_GRAM = "";
+            string cryptData = "";
             string outCrypt;
 
             string bit98 = TREE.findTag("98")[0].valTag;
 
-            CRYPT_GRAM = getCrypt(bit98, tag9F10);
+            cryptData = getCrypt(bit98, tag9F10);
 
             string PAN = TREE.findTag("5A")[0].valTag;
             string PAN_sequence_Number = TREE.findTag("5F34")[0].valTag;
@@ -180,19 +180,19 @@ namespace EMVCheckKNew2018
             if (radioButton1.Checked)
             {
                 Global.cryptographia.typeKeys = "clear";
-                Global.cryptographia.calculateCrypt("2", PAN, PAN_sequence_Number, ATC, UNPR_NUM, Global.dictTableKBC, CRYPT_GRAM, crypt, out outCrypt, out outTree);
+                Global.cryptographia.calculateCrypt("2", PAN, PAN_sequence_Number, ATC, UNPR_NUM, Global.dictTableKBC, cryptData, crypt, out outCrypt, out outTree);
             }
             //hsm
             else if (radioButton2.Checked)
             {
                 Global.cryptographia.typeKeys = "hsm";
-                Global.cryptographia.calculateCrypt("2", PAN, PAN_sequence_Number, ATC, UNPR_NUM, Global.dictTableHSM, CRYPT_GRAM, crypt, out outCrypt, out outTree);
+                Global.cryptographia.calculateCrypt("2", PAN, PAN_sequence_Number, ATC, UNPR_NUM, Global.dictTableHSM, cryptData, crypt, out outCrypt, out outTree);
             }
             //soft
             else if (radioButton3.Checked)
             {
                 Global.cryptographia.typeKeys = "sf";
-                Global.cryptographia.calculateCrypt("2", PAN, PAN_sequence_Number, ATC, UNPR_NUM, Global.dictTableSF, CRYPT_GRAM, crypt, out outCrypt, out outTree);
+                Global.cryptographia.calculateCrypt("2", PAN, PAN_sequence_Number, ATC, UNPR_NUM, Global.dictTableSF, cryptData, crypt, out outCrypt, out outTree);
             }
         }
 

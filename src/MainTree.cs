@@ -89,18 +89,18 @@ namespace EMVCheckKNew2018
             store(tag, replace);
         }
 
-        // b1: теги ответа заносятся в список (false - только показ, как fillingTree); b2: тег, уже бывший в списке,
+        // storeTags: теги ответа заносятся в список (false - только показ, как fillingTree); replace: тег, уже бывший в списке,
         // заменяется (SELECT, GET DATA), иначе добавляется еще экземпляр (записи: повторы видны по findTag().Count);
-        // b3: только в список, без блока команды в отчете (вызовы его не задают).
-        public void addList(TreeNode<RecordTag> node, string com, string name, string sw = null, RecordTag extra = null, bool b1 = true, bool b2 = false, bool b3 = false)
+        // listOnly: только в список, без блока команды в отчете (вызовы его не задают).
+        public void addList(TreeNode<RecordTag> node, string com, string name, string sw = null, RecordTag extra = null, bool storeTags = true, bool replace = false, bool listOnly = false)
         {
             if (extra != null)
                 tagD5 = extra;
-            if (!b3)
+            if (!listOnly)
                 fillingTree(node, com, name, sw, extra);
-            if (b1)
+            if (storeTags)
                 foreach (RecordTag t in flatten(node).ToList())
-                    store(t, b2);
+                    store(t, replace);
         }
 
         private void store(RecordTag t, bool replace)

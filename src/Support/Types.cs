@@ -114,11 +114,7 @@ namespace EMWCheckKNew2018
 
 namespace EMVCheckKNew2018.InfoClasses { public static class Functions_Info { } }
 namespace EMVCheckKNew2018.Tree { public static class CListAIDS { } }
-namespace EMVCheckKNew2018.SupportClasses { }
-namespace EMVCheckKNew2018.Protocol { }
 namespace EMVCheckKNew2018.InfoTags { }
-namespace System.Suite.HSM { }
-namespace EMVCheck.Resource { }
 namespace C { }
 
 namespace EmbossArmService
