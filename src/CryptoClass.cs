@@ -32,11 +32,11 @@ namespace EMVCheckKNew2018
         private KeySet KEYMAC;// ключи для MAC
         private KeySet KEYENC;// ключи для ENC
         /// <summary>
-        /// подсчитанная криптограмма необходимая для нелистовского вывода @formCalendarInvest9F10CheckNew
+        /// подсчитанная криптограмма необходимая для нелистовского вывода
         /// </summary>
         public string calcCrypt1;
         /// <summary>
-        /// проверянная криптограмма необходимая для нелистовского вывода @formCalendarInvest9F10CheckNew
+        /// проверянная криптограмма необходимая для нелистовского вывода
         /// </summary>
         public string calcCrypt2;
         /// <summary>
@@ -498,16 +498,16 @@ namespace EMVCheckKNew2018
                 }
                 string dataPP = "";
 
-                string datapp = mac + un + atc;
+                string macData = mac + un + atc;
                 if (atc == "" && un == "")
                 {
-                    datapp = Global.add80(datapp);
+                    macData = Global.add80(macData);
                 }
                 else
                 {
-                    datapp = datapp.PadRight(16, '0');
+                    macData = macData.PadRight(16, '0');
                 }
-                temp = new TreeNode("Данные для расчета".PadRight(pad - 2, ' ') + ": " + datapp);
+                temp = new TreeNode("Данные для расчета".PadRight(pad - 2, ' ') + ": " + macData);
                 outTree.Nodes.Add(temp);
                 temp = new TreeNode();
                 if (KEYMAC.keyCard == null)
@@ -516,7 +516,7 @@ namespace EMVCheckKNew2018
                     outTree.Nodes.Add(temp);
                     temp = new TreeNode();
                 }
-                result = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric18(Functions.HexStringToByteArray(KEYMAC.keyCard), Functions.HexStringToByteArray(datapp), null));
+                result = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric18(Functions.HexStringToByteArray(KEYMAC.keyCard), Functions.HexStringToByteArray(macData), null));
                 temp = new TreeNode("Посчитанный MAC".PadRight(pad - 2, ' ') + ": " + result);
                 outTree.Nodes.Add(temp);
                 temp = new TreeNode();
@@ -830,12 +830,12 @@ namespace EMVCheckKNew2018
                                 tempT.Nodes.Add(createTag("Зашифрованный PinBlock", dataP, true));
                                 string keyEncrypter = encoderNow.clearKey;
                                 keyEncrypter = Global.SubstringN(keyEncrypter, 0, 16) + Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(keyEncrypter, 16, 2))[0] ^ 0xa6) + Global.SubstringN(keyEncrypter, 18);
-                                string Encrypted = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(keyEncrypter), Functions.HexStringToByteArray(Global.SubstringN(keyRandom, 0, 16)), System.Security.Cryptography.CipherMode.ECB, null));
+                                string encryptedKey = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(keyEncrypter), Functions.HexStringToByteArray(Global.SubstringN(keyRandom, 0, 16)), System.Security.Cryptography.CipherMode.ECB, null));
                                 keyEncrypter = encoderNow.clearKey;
                                 keyEncrypter = Global.SubstringN(keyEncrypter, 0, 16) + Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(keyEncrypter, 16, 2))[0] ^ 0x5a) + Global.SubstringN(keyEncrypter, 18);
-                                Encrypted = Encrypted + Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(keyEncrypter), Functions.HexStringToByteArray(Global.SubstringN(keyRandom, 16)), System.Security.Cryptography.CipherMode.ECB, null));
-                                tempT.Nodes.Add(createTag("Зашифрованный ключ", Encrypted, true));
-                                keyZpk = encoderNow.comA6(Encrypted, out temp);
+                                encryptedKey = encryptedKey + Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(keyEncrypter), Functions.HexStringToByteArray(Global.SubstringN(keyRandom, 16)), System.Security.Cryptography.CipherMode.ECB, null));
+                                tempT.Nodes.Add(createTag("Зашифрованный ключ", encryptedKey, true));
+                                keyZpk = encoderNow.comA6(encryptedKey, out temp);
                                 outTree.Nodes.Add(temp);
                                 temp = new TreeNode();
                             }
@@ -920,12 +920,12 @@ namespace EMVCheckKNew2018
                                 tempT.Nodes.Add(createTag("Зашифрованный PinBlock", dataP, true));
                                 string keyEncrypter = encoderNow.clearKey;
                                 keyEncrypter = Global.SubstringN(keyEncrypter, 0, 16) + Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(keyEncrypter, 16, 2))[0] ^ 0xa6) + Global.SubstringN(keyEncrypter, 18);
-                                string Encrypted = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(keyEncrypter), Functions.HexStringToByteArray(Global.SubstringN(keyRandom, 0, 16)), System.Security.Cryptography.CipherMode.ECB, null));
+                                string encryptedKey = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(keyEncrypter), Functions.HexStringToByteArray(Global.SubstringN(keyRandom, 0, 16)), System.Security.Cryptography.CipherMode.ECB, null));
                                 keyEncrypter = encoderNow.clearKey;
                                 keyEncrypter = Global.SubstringN(keyEncrypter, 0, 16) + Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(keyEncrypter, 16, 2))[0] ^ 0x5a) + Global.SubstringN(keyEncrypter, 18);
-                                Encrypted = Encrypted + Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(keyEncrypter), Functions.HexStringToByteArray(Global.SubstringN(keyRandom, 16)), System.Security.Cryptography.CipherMode.ECB, null));
-                                tempT.Nodes.Add(createTag("Зашифрованный ключ", Encrypted, true));
-                                keyZpk = encoderNow.comA6(Encrypted, out temp);
+                                encryptedKey = encryptedKey + Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(keyEncrypter), Functions.HexStringToByteArray(Global.SubstringN(keyRandom, 16)), System.Security.Cryptography.CipherMode.ECB, null));
+                                tempT.Nodes.Add(createTag("Зашифрованный ключ", encryptedKey, true));
+                                keyZpk = encoderNow.comA6(encryptedKey, out temp);
                                 outTree.Nodes.Add(temp);
                                 temp = new TreeNode();
                             }
@@ -978,12 +978,12 @@ namespace EMVCheckKNew2018
                                 tempT.Nodes.Add(createTag("Зашифрованный PinBlock", dataP, true));
                                 string keyEncrypter = encoderNow.clearKey;
                                 keyEncrypter = Global.SubstringN(keyEncrypter, 0, 16) + Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(keyEncrypter, 16, 2))[0] ^ 0xa6) + Global.SubstringN(keyEncrypter, 18);
-                                string Encrypted = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(keyEncrypter), Functions.HexStringToByteArray(Global.SubstringN(keyRandom, 0, 16)), System.Security.Cryptography.CipherMode.ECB, null));
+                                string encryptedKey = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(keyEncrypter), Functions.HexStringToByteArray(Global.SubstringN(keyRandom, 0, 16)), System.Security.Cryptography.CipherMode.ECB, null));
                                 keyEncrypter = encoderNow.clearKey;
                                 keyEncrypter = Global.SubstringN(keyEncrypter, 0, 16) + Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(keyEncrypter, 16, 2))[0] ^ 0x5a) + Global.SubstringN(keyEncrypter, 18);
-                                Encrypted = Encrypted + Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(keyEncrypter), Functions.HexStringToByteArray(Global.SubstringN(keyRandom, 16)), System.Security.Cryptography.CipherMode.ECB, null));
-                                tempT.Nodes.Add(createTag("Зашифрованный ключ", Encrypted, true));
-                                keyZpk = encoderNow.comA6(Encrypted, out temp);
+                                encryptedKey = encryptedKey + Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(keyEncrypter), Functions.HexStringToByteArray(Global.SubstringN(keyRandom, 16)), System.Security.Cryptography.CipherMode.ECB, null));
+                                tempT.Nodes.Add(createTag("Зашифрованный ключ", encryptedKey, true));
+                                keyZpk = encoderNow.comA6(encryptedKey, out temp);
                                 outTree.Nodes.Add(temp);
                                 temp = new TreeNode();
                             }
@@ -1032,12 +1032,12 @@ namespace EMVCheckKNew2018
                                 tempT.Nodes.Add(createTag("Зашифрованный PinBlock", dataP, true));
                                 string keyEncrypter = encoderNow.clearKey;
                                 keyEncrypter = Global.SubstringN(keyEncrypter, 0, 16) + Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(keyEncrypter, 16, 2))[0] ^ 0xa6) + Global.SubstringN(keyEncrypter, 18);
-                                string Encrypted = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(keyEncrypter), Functions.HexStringToByteArray(Global.SubstringN(keyRandom, 0, 16)), System.Security.Cryptography.CipherMode.ECB, null));
+                                string encryptedKey = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(keyEncrypter), Functions.HexStringToByteArray(Global.SubstringN(keyRandom, 0, 16)), System.Security.Cryptography.CipherMode.ECB, null));
                                 keyEncrypter = encoderNow.clearKey;
                                 keyEncrypter = Global.SubstringN(keyEncrypter, 0, 16) + Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(keyEncrypter, 16, 2))[0] ^ 0x5a) + Global.SubstringN(keyEncrypter, 18);
-                                Encrypted = Encrypted + Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(keyEncrypter), Functions.HexStringToByteArray(Global.SubstringN(keyRandom, 16)), System.Security.Cryptography.CipherMode.ECB, null));
-                                tempT.Nodes.Add(createTag("Зашифрованный ключ", Encrypted, true));
-                                keyZpk = encoderNow.comA6(Encrypted, out temp);
+                                encryptedKey = encryptedKey + Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(keyEncrypter), Functions.HexStringToByteArray(Global.SubstringN(keyRandom, 16)), System.Security.Cryptography.CipherMode.ECB, null));
+                                tempT.Nodes.Add(createTag("Зашифрованный ключ", encryptedKey, true));
+                                keyZpk = encoderNow.comA6(encryptedKey, out temp);
                                 outTree.Nodes.Add(temp);
                                 temp = new TreeNode();
                             }
@@ -1074,7 +1074,7 @@ namespace EMVCheckKNew2018
                 }
                 temp = new TreeNode("Выбранный ключ".PadRight(pad - 2, ' ') + ": " + (keySet.keyMAC.Length % 2 == 0 ? Global.addSpaceToHex(keySet.keyMAC) : Global.addSpaceToHex(" " + keySet.keyMAC)));
                 outTree.Nodes.Add(temp);
-                string tempC;
+                string kek;
                 switch (rid)
                 {
                     case "A000000004":
@@ -1118,20 +1118,20 @@ namespace EMVCheckKNew2018
                 }
                 string dataPP = "";
                 des = calcPanPsn(pan, psn, out dataPP, out dataPP, out dataPP, out dataPP);
-                string result2 = "";
+                string inverse = "";
                 for (int i = 0; i < des.Length; i = i + 2)
                 {
-                    result2 += Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(des, i, 2))[0] ^ 0xff);
+                    inverse += Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(des, i, 2))[0] ^ 0xff);
                 }
                 switch (rid)
                 {
                     case "A000000003":
                     case "A000000025":
                     case "A000000029":
-                        tempC = Global.cryptographia.safeNetNow.getKEK();
+                        kek = Global.cryptographia.safeNetNow.getKEK();
                         if (KEYMAC.keyCard == null)
                         {
-                            string res = Global.cryptographia.safeNetNow.dern(keySet.keyMAC, tempC, des + result2, out temp);
+                            string res = Global.cryptographia.safeNetNow.dern(keySet.keyMAC, kek, des + inverse, out temp);
                             if (res.Length >= 32)
                             {
                                 KEYMAC.keyCard = Global.SubstringN(res, 0, 32);
@@ -1139,14 +1139,14 @@ namespace EMVCheckKNew2018
                             outTree.Nodes.Add(temp);
                             temp = new TreeNode();
                         }
-                        string keysectemp = datakeySesP("MAC", KEYMAC.keyCard, atc, crypt, out temp);
+                        string keySesData = datakeySesP("MAC", KEYMAC.keyCard, atc, crypt, out temp);
                         if (!Global.stopRun)
                         {
                             if (KEYMAC.keyCard != null)
                             {
-                                if (keysectemp != "")
+                                if (keySesData != "")
                                 {
-                                    KEYMAC.keySes = Global.cryptographia.safeNetNow.trxr(KEYMAC.keyCard, tempC, keysectemp, out temp);
+                                    KEYMAC.keySes = Global.cryptographia.safeNetNow.trxr(KEYMAC.keyCard, kek, keySesData, out temp);
                                     outTree.Nodes.Add(temp);
                                     temp = new TreeNode();
                                 }
@@ -1154,7 +1154,7 @@ namespace EMVCheckKNew2018
                         }
                         if (KEYMAC.keySes != null)
                         {
-                            result = Global.cryptographia.safeNetNow.mac2(KEYMAC.keySes, tempC, data, out temp);
+                            result = Global.cryptographia.safeNetNow.mac2(KEYMAC.keySes, kek, data, out temp);
                             outTree.Nodes.Add(temp);
                             temp = new TreeNode();
                         }
@@ -1164,21 +1164,21 @@ namespace EMVCheckKNew2018
                     case "A000000333":
                         if (KEYMAC.keyCard == null)
                         {
-                            KEYMAC.keyCard = Global.cryptographia.safeNetNow.calcCardKey(keySet.keyMAC, des + result2, out temp);
+                            KEYMAC.keyCard = Global.cryptographia.safeNetNow.calcCardKey(keySet.keyMAC, des + inverse, out temp);
                             outTree.Nodes.Add(temp);
                             temp = new TreeNode();
                         }
-                        string typeLMK = null;
+                        string derivData = null;
                         if (KEYMAC.keySes == null)
                         {
-                            typeLMK = datakeySesP("MAC", KEYMAC.keyCard, atc, crypt, out temp);
+                            derivData = datakeySesP("MAC", KEYMAC.keyCard, atc, crypt, out temp);
                             if (!Global.stopRun)
                             {
-                                if (typeLMK != "")
+                                if (derivData != "")
                                 {
                                     if (KEYMAC.keySes == null)
                                     {
-                                        KEYMAC.keySes = Global.cryptographia.safeNetNow.calcCardKey(KEYMAC.keyCard, typeLMK, out temp);
+                                        KEYMAC.keySes = Global.cryptographia.safeNetNow.calcCardKey(KEYMAC.keyCard, derivData, out temp);
                                         outTree.Nodes.Add(temp);
                                         temp = new TreeNode();
                                     }
@@ -1520,7 +1520,7 @@ namespace EMVCheckKNew2018
                     }
                     string dataP1 = "";
                     des = calcPanPsn(pan, psn, out dataP1, out dataP1, out dataP1, out dataP1);
-                    encoderNow.comCalcMacJS(typeLMK, rid, des, atc, data, crypt, keySet, out iAUD, out tempTag);
+                    encoderNow.comJS(typeLMK, rid, des, atc, data, crypt, keySet, out iAUD, out tempTag);
                     if (type == "1")
                     {
                         iAUD = enterIAUD(iAUD);
@@ -1542,10 +1542,10 @@ namespace EMVCheckKNew2018
 
                 string dataPP;
                 des = calcPanPsn(pan, psn, out dataPP, out dataPP, out dataPP, out dataPP);
-                string result2 = "";
+                string inverse = "";
                 for (int i = 0; i < des.Length; i = i + 2)
                 {
-                    result2 += Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(des, i, 2))[0] ^ 0xff);
+                    inverse += Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(des, i, 2))[0] ^ 0xff);
                 }
                 if (keySet.keyAC == "")
                 {
@@ -1558,21 +1558,21 @@ namespace EMVCheckKNew2018
                 {
                     if (KEYAC.keyCard == null)
                     {
-                        KEYAC.keyCard = Global.cryptographia.safeNetNow.calcCardKey(keySet.keyAC, des + result2, out tempTag);
+                        KEYAC.keyCard = Global.cryptographia.safeNetNow.calcCardKey(keySet.keyAC, des + inverse, out tempTag);
                         outTree.Nodes.Add(tempTag);
                         tempTag = new TreeNode();
                     }
-                    string keysectemp = null;
+                    string keySesData = null;
                     if (KEYAC.keySes == null)
                     {
-                        keysectemp = dataForKeySes("AC", KEYAC.keyCard, atc, un, out tempTag);
+                        keySesData = dataForKeySes("AC", KEYAC.keyCard, atc, un, out tempTag);
                         if (!Global.stopRun)
                         {
-                            if (keysectemp != "")
+                            if (keySesData != "")
                             {
                                 if (KEYAC.keySes == null)
                                 {
-                                    KEYAC.keySes = Global.cryptographia.safeNetNow.calcCardKey(KEYAC.keyCard, keysectemp, out tempTag);
+                                    KEYAC.keySes = Global.cryptographia.safeNetNow.calcCardKey(KEYAC.keyCard, keySesData, out tempTag);
                                     outTree.Nodes.Add(tempTag);
                                     tempTag = new TreeNode();
                                 }
@@ -1714,21 +1714,21 @@ namespace EMVCheckKNew2018
                     {
                         if (KEYAC.keyCard == null)
                         {
-                            KEYAC.keyCard = Global.cryptographia.safeNetNow.calcCardKey(keySet.keyAC, des + result2, out tempTag);
+                            KEYAC.keyCard = Global.cryptographia.safeNetNow.calcCardKey(keySet.keyAC, des + inverse, out tempTag);
                             outTree.Nodes.Add(tempTag);
                             tempTag = new TreeNode();
                         }
-                        string keysectemp = null;
+                        string keySesData = null;
                         if (KEYAC.keySes == null)
                         {
-                            keysectemp = dataForKeySes("AC", KEYAC.keyCard, atc, un, out tempTag);
+                            keySesData = dataForKeySes("AC", KEYAC.keyCard, atc, un, out tempTag);
                             if (!Global.stopRun)
                             {
-                                if (keysectemp != "")
+                                if (keySesData != "")
                                 {
                                     if (KEYAC.keySes == null)
                                     {
-                                        KEYAC.keySes = Global.cryptographia.safeNetNow.calcCardKey(KEYAC.keyCard, keysectemp, out tempTag);
+                                        KEYAC.keySes = Global.cryptographia.safeNetNow.calcCardKey(KEYAC.keyCard, keySesData, out tempTag);
                                         outTree.Nodes.Add(tempTag);
                                         tempTag = new TreeNode();
                                     }
@@ -1971,7 +1971,7 @@ namespace EMVCheckKNew2018
                     temp = new TreeNode("Block".PadRight(pad - 2, ' ') + ": " + block);
                     outTree.Nodes.Add(temp);
                     temp = new TreeNode();
-                    block = diser(block);
+                    block = decimalize(block);
                     temp = new TreeNode("Converter Block".PadRight(pad - 2, ' ') + ": " + block);
                     outTree.Nodes.Add(temp);
                     temp = new TreeNode();
@@ -2150,8 +2150,8 @@ namespace EMVCheckKNew2018
         public string dataForKeySes(string typeK, string key, string atc, string un, out TreeNode tag1)
         {
             string seance = "";
-            string temp1 = "";
-            string temp2 = "";
+            string dataLeft = "";
+            string dataRight = "";
             tag1 = null;
             switch (rid)
             {
@@ -2159,14 +2159,14 @@ namespace EMVCheckKNew2018
                     switch (Global.SubstringN(Functions.HexStringToBitString(Global.CVN.valTag), 5, 2))
                     {
                         case "00":
-                            temp1 = atc + "F000" + un;
-                            temp2 = atc + "0F00" + un;
-                            seance = temp1 + temp2;
+                            dataLeft = atc + "F000" + un;
+                            dataRight = atc + "0F00" + un;
+                            seance = dataLeft + dataRight;
                             break;
                         case "10":
-                            temp1 = atc + "F00000000000";
-                            temp2 = atc + "0F0000000000";
-                            seance = temp1 + temp2;
+                            dataLeft = atc + "F00000000000";
+                            dataRight = atc + "0F0000000000";
+                            seance = dataLeft + dataRight;
                             break;
                         default:
                             seance = "";
@@ -2184,9 +2184,9 @@ namespace EMVCheckKNew2018
                             KEYAC.keySes = KEYAC.keyCard;
                             break;
                         case "12":
-                            temp1 = atc + "F00000000000";
-                            temp2 = atc + "0F0000000000";
-                            seance = temp1 + temp2;
+                            dataLeft = atc + "F00000000000";
+                            dataRight = atc + "0F0000000000";
+                            seance = dataLeft + dataRight;
                             break;
                         default:
                             MessageBox.Show("Данная криптограмма не поддерживается");
@@ -2200,21 +2200,21 @@ namespace EMVCheckKNew2018
                     KEYAC.keySes = KEYAC.keyCard;
                     break;
                 case "A000000658":
-                    temp1 = atc + "F00000000000";
-                    temp2 = atc + "0F0000000000";
-                    seance = temp1 + temp2;
+                    dataLeft = atc + "F00000000000";
+                    dataRight = atc + "0F0000000000";
+                    seance = dataLeft + dataRight;
                     break;
                 case "A000000333":
                     switch (Global.algInd)
                     {
                         case "01":
-                            temp1 = "000000000000" + atc;
+                            dataLeft = "000000000000" + atc;
                             for (int i = 0; i < atc.Length; i = i + 2)
                             {
-                                temp2 += Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(atc, i, 2))[0] ^ 0xff);
+                                dataRight += Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(atc, i, 2))[0] ^ 0xff);
                             }
-                            temp2 = "000000000000" + temp2;
-                            seance = temp1 + temp2;
+                            dataRight = "000000000000" + dataRight;
+                            seance = dataLeft + dataRight;
                             break;
                         case "02":
                             MessageBox.Show("SSF3 - Данная криптограмма временно не поддерживается");
@@ -2241,8 +2241,8 @@ namespace EMVCheckKNew2018
         string keySes(string typeK, string key, string atc, string un, out TreeNode tag1)
         {
             string keySes = "";
-            string temp1 = "";
-            string temp2 = "";
+            string dataLeft = "";
+            string dataRight = "";
             string keyEnc = "";
             string keyEnc2 = "";
             tag1 = null;
@@ -2252,10 +2252,10 @@ namespace EMVCheckKNew2018
                     switch (Global.SubstringN(Functions.HexStringToBitString(Global.CVN.valTag), 5, 2))
                     {
                         case "00":
-                            temp1 = atc + "F000" + un;
-                            temp2 = atc + "0F00" + un;
-                            keyEnc = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(temp1), System.Security.Cryptography.CipherMode.ECB, null));
-                            keyEnc2 = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(temp2), System.Security.Cryptography.CipherMode.ECB, null));
+                            dataLeft = atc + "F000" + un;
+                            dataRight = atc + "0F00" + un;
+                            keyEnc = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(dataLeft), System.Security.Cryptography.CipherMode.ECB, null));
+                            keyEnc2 = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(dataRight), System.Security.Cryptography.CipherMode.ECB, null));
                             keySes = keyEnc + keyEnc2;
                             if (bitsPar)
                             {
@@ -2263,10 +2263,10 @@ namespace EMVCheckKNew2018
                             }
                             break;
                         case "10":
-                            temp1 = atc + "F00000000000";
-                            temp2 = atc + "0F0000000000";
-                            keyEnc = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(temp1), System.Security.Cryptography.CipherMode.ECB, null));
-                            keyEnc2 = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(temp2), System.Security.Cryptography.CipherMode.ECB, null));
+                            dataLeft = atc + "F00000000000";
+                            dataRight = atc + "0F0000000000";
+                            keyEnc = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(dataLeft), System.Security.Cryptography.CipherMode.ECB, null));
+                            keyEnc2 = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(dataRight), System.Security.Cryptography.CipherMode.ECB, null));
                             keySes = keyEnc + keyEnc2;
                             if (bitsPar)
                             {
@@ -2276,7 +2276,7 @@ namespace EMVCheckKNew2018
                         default:
                             break;
                     }
-                    tag1 = creSesKT(typeK, key, rid, atc, Global.CVN.valTag, un, temp1, temp2, keySes);
+                    tag1 = creSesKT(typeK, key, rid, atc, Global.CVN.valTag, un, dataLeft, dataRight, keySes);
                     break;
                 case "A000000003":
                     switch (Global.CVN.valTag)
@@ -2290,10 +2290,10 @@ namespace EMVCheckKNew2018
                             }
                             break;
                         case "12":
-                            temp1 = atc + "F00000000000";
-                            temp2 = atc + "0F0000000000";
-                            keyEnc = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(temp1), System.Security.Cryptography.CipherMode.ECB, null));
-                            keyEnc2 = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(temp2), System.Security.Cryptography.CipherMode.ECB, null));
+                            dataLeft = atc + "F00000000000";
+                            dataRight = atc + "0F0000000000";
+                            keyEnc = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(dataLeft), System.Security.Cryptography.CipherMode.ECB, null));
+                            keyEnc2 = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(dataRight), System.Security.Cryptography.CipherMode.ECB, null));
                             keySes = keyEnc + keyEnc2;
                             if (bitsPar)
                             {
@@ -2305,7 +2305,7 @@ namespace EMVCheckKNew2018
                             Global.stopRun = true;
                             return "";
                     }
-                    tag1 = creSesKT(typeK, key, rid, atc, Global.CVN.valTag, un, temp1, temp2, keySes);
+                    tag1 = creSesKT(typeK, key, rid, atc, Global.CVN.valTag, un, dataLeft, dataRight, keySes);
                     break;
                 case "A000000025":
                     keySes = key;
@@ -2313,7 +2313,7 @@ namespace EMVCheckKNew2018
                     {
                         keySes = Functions.SetParity(keySes);
                     }
-                    tag1 = creSesKT(typeK, key, rid, atc, Global.CVN.valTag, un, temp1, temp2, keySes);
+                    tag1 = creSesKT(typeK, key, rid, atc, Global.CVN.valTag, un, dataLeft, dataRight, keySes);
                     break;
                 case "A000000029":
                     keySes = key;
@@ -2321,38 +2321,38 @@ namespace EMVCheckKNew2018
                     {
                         keySes = Functions.SetParity(keySes);
                     }
-                    tag1 = creSesKT(typeK, key, rid, atc, Global.CVN.valTag, un, temp1, temp2, keySes);
+                    tag1 = creSesKT(typeK, key, rid, atc, Global.CVN.valTag, un, dataLeft, dataRight, keySes);
                     break;
                 case "A000000658":
-                    temp1 = atc + "F00000000000";
-                    temp2 = atc + "0F0000000000";
-                    keyEnc = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(temp1), System.Security.Cryptography.CipherMode.ECB, null));
-                    keyEnc2 = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(temp2), System.Security.Cryptography.CipherMode.ECB, null));
+                    dataLeft = atc + "F00000000000";
+                    dataRight = atc + "0F0000000000";
+                    keyEnc = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(dataLeft), System.Security.Cryptography.CipherMode.ECB, null));
+                    keyEnc2 = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(dataRight), System.Security.Cryptography.CipherMode.ECB, null));
                     keySes = keyEnc + keyEnc2;
                     if (bitsPar)
                     {
                         keySes = Functions.SetParity(keySes);
                     }
-                    tag1 = creSesKT(typeK, key, rid, atc, null, un, temp1, temp2, keySes);
+                    tag1 = creSesKT(typeK, key, rid, atc, null, un, dataLeft, dataRight, keySes);
                     break;
                 case "A000000333":
                     switch (Global.algInd)
                     {
                         case "01":
-                            temp1 = "000000000000" + atc;
+                            dataLeft = "000000000000" + atc;
                             for (int i = 0; i < atc.Length; i = i + 2)
                             {
-                                temp2 += Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(atc, i, 2))[0] ^ 0xff);
+                                dataRight += Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(atc, i, 2))[0] ^ 0xff);
                             }
-                            temp2 = "000000000000" + temp2;
-                            keyEnc = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(temp1), System.Security.Cryptography.CipherMode.ECB, null));
-                            keyEnc2 = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(temp2), System.Security.Cryptography.CipherMode.ECB, null));
+                            dataRight = "000000000000" + dataRight;
+                            keyEnc = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(dataLeft), System.Security.Cryptography.CipherMode.ECB, null));
+                            keyEnc2 = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(dataRight), System.Security.Cryptography.CipherMode.ECB, null));
                             keySes = keyEnc + keyEnc2;
                             if (bitsPar)
                             {
                                 keySes = Functions.SetParity(keySes);
                             }
-                            tag1 = creSesKT(typeK, key, rid, atc, null, un, temp1, temp2, keySes);
+                            tag1 = creSesKT(typeK, key, rid, atc, null, un, dataLeft, dataRight, keySes);
                             break;
                         case "02":
                             MessageBox.Show("SSF3 - Данная криптограмма временно не поддерживается");
@@ -2379,40 +2379,39 @@ namespace EMVCheckKNew2018
         private string datakeySesP(string typeK, string key, string atc, string crypt, out TreeNode tag1)
         {
             string seance = "";
-            string temp1 = "";
-            string temp2 = "";
+            string dataLeft = "";
+            string dataRight = "";
             switch (rid)
             {
                 case "A000000004":
                 case "A000000658":
-                    temp1 = Global.SubstringN(crypt, 0, 4) + "F0" + Global.SubstringN(crypt, 6);
-                    temp2 = Global.SubstringN(crypt, 0, 4) + "0F" + Global.SubstringN(crypt, 6);
-                    seance = temp1 + temp2;
+                    dataLeft = Global.SubstringN(crypt, 0, 4) + "F0" + Global.SubstringN(crypt, 6);
+                    dataRight = Global.SubstringN(crypt, 0, 4) + "0F" + Global.SubstringN(crypt, 6);
+                    seance = dataLeft + dataRight;
                     break;
                 case "A000000003":
                 case "A000000025":
                 case "A000000029":
-                    temp2 = "";
+                    dataRight = "";
                     for (int i = 0; i < atc.Length; i = i + 2)
                     {
-                        temp2 += Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(atc, i, 2))[0] ^ 0xff);
+                        dataRight += Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(atc, i, 2))[0] ^ 0xff);
                     }
-                    temp1 = "000000000000" + atc;
-                    temp2 = "000000000000" + temp2;
-                    seance = temp1 + temp2;
+                    dataLeft = "000000000000" + atc;
+                    dataRight = "000000000000" + dataRight;
+                    seance = dataLeft + dataRight;
                     break;
                 case "A000000333":
-                    temp1 = "000000000000" + atc;
-                    string atc1 = atc;
-                    for (int i = 0; i < atc1.Length; i = i + 2)
+                    dataLeft = "000000000000" + atc;
+                    for (int i = 0; i < atc.Length; i = i + 2)
                     {
-                        temp2 += Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(atc1, i, 2))[0] ^ 0xff);
+                        dataRight += Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(atc, i, 2))[0] ^ 0xff);
                     }
-                    temp2 = "000000000000" + temp2;
-                    seance = temp1 + temp2;
+                    dataRight = "000000000000" + dataRight;
+                    seance = dataLeft + dataRight;
                     break;
             }
-            tag1 = creSesKT(typeK, key, rid, atc, null, null, temp1, temp2, seance);
+            tag1 = creSesKT(typeK, key, rid, atc, null, null, dataLeft, dataRight, seance);
             return seance;
         }
         /// <summary>
@@ -2427,8 +2426,8 @@ namespace EMVCheckKNew2018
         private string keySesP(string typeK, string key, string atc, string crypt, out TreeNode tag1)
         {
             string seance = "";
-            string temp1 = "";
-            string temp2 = "";
+            string dataLeft = "";
+            string dataRight = "";
             string keyEnc = "";
             string keyEnc2 = "";
             string keySes = "";
@@ -2436,10 +2435,10 @@ namespace EMVCheckKNew2018
             {
                 case "A000000004":
                 case "A000000658":
-                    temp1 = Global.SubstringN(crypt, 0, 4) + "F0" + Global.SubstringN(crypt, 6);
-                    keyEnc = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(temp1), System.Security.Cryptography.CipherMode.ECB, null));
-                    temp2 = Global.SubstringN(crypt, 0, 4) + "0F" + Global.SubstringN(crypt, 6);
-                    keyEnc2 = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(temp2), System.Security.Cryptography.CipherMode.ECB, null));
+                    dataLeft = Global.SubstringN(crypt, 0, 4) + "F0" + Global.SubstringN(crypt, 6);
+                    keyEnc = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(dataLeft), System.Security.Cryptography.CipherMode.ECB, null));
+                    dataRight = Global.SubstringN(crypt, 0, 4) + "0F" + Global.SubstringN(crypt, 6);
+                    keyEnc2 = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(dataRight), System.Security.Cryptography.CipherMode.ECB, null));
                     keySes = keyEnc + keyEnc2;
                     if (bitsPar)
                     {
@@ -2449,20 +2448,20 @@ namespace EMVCheckKNew2018
                 case "A000000003":
                 case "A000000025":
                 case "A000000029":
-                    temp2 = "";
+                    dataRight = "";
                     for (int i = 0; i < atc.Length; i = i + 2)
                     {
-                        temp2 += Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(atc, i, 2))[0] ^ 0xff);
+                        dataRight += Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(atc, i, 2))[0] ^ 0xff);
                     }
-                    temp1 = "000000000000" + atc;
-                    temp2 = "000000000000" + temp2;
-                    for (int i = 0; i < temp1.Length; i = i + 2)
+                    dataLeft = "000000000000" + atc;
+                    dataRight = "000000000000" + dataRight;
+                    for (int i = 0; i < dataLeft.Length; i = i + 2)
                     {
-                        keyEnc += Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(key, i, 2))[0] ^ Functions.HexStringToByteArray(Global.SubstringN(temp1, i, 2))[0]);
+                        keyEnc += Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(key, i, 2))[0] ^ Functions.HexStringToByteArray(Global.SubstringN(dataLeft, i, 2))[0]);
                     }
-                    for (int i = 0; i < temp2.Length; i = i + 2)
+                    for (int i = 0; i < dataRight.Length; i = i + 2)
                     {
-                        keyEnc2 += Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(key, i + 16, 2))[0] ^ Functions.HexStringToByteArray(Global.SubstringN(temp2, i, 2))[0]);
+                        keyEnc2 += Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(key, i + 16, 2))[0] ^ Functions.HexStringToByteArray(Global.SubstringN(dataRight, i, 2))[0]);
                     }
                     keySes = keyEnc + keyEnc2;
                     if (bitsPar)
@@ -2472,15 +2471,14 @@ namespace EMVCheckKNew2018
                     seance = keySes;
                     break;
                 case "A000000333":
-                    temp1 = "000000000000" + atc;
-                    string atc1 = atc;
-                    for (int i = 0; i < atc1.Length; i = i + 2)
+                    dataLeft = "000000000000" + atc;
+                    for (int i = 0; i < atc.Length; i = i + 2)
                     {
-                        temp2 += Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(atc1, i, 2))[0] ^ 0xff);
+                        dataRight += Functions.IntToHexString(Functions.HexStringToByteArray(Global.SubstringN(atc, i, 2))[0] ^ 0xff);
                     }
-                    temp2 = "000000000000" + temp2;
-                    keyEnc = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(temp1), System.Security.Cryptography.CipherMode.ECB, null));
-                    keyEnc2 = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(temp2), System.Security.Cryptography.CipherMode.ECB, null));
+                    dataRight = "000000000000" + dataRight;
+                    keyEnc = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(dataLeft), System.Security.Cryptography.CipherMode.ECB, null));
+                    keyEnc2 = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(dataRight), System.Security.Cryptography.CipherMode.ECB, null));
                     keySes = keyEnc + keyEnc2;
                     if (bitsPar)
                     {
@@ -2488,7 +2486,7 @@ namespace EMVCheckKNew2018
                     }
                     break;
             }
-            tag1 = creSesKT(typeK, key, rid, atc, null, null, temp1, temp2, keySes);
+            tag1 = creSesKT(typeK, key, rid, atc, null, null, dataLeft, dataRight, keySes);
             return keySes;
         }
 
@@ -2500,10 +2498,8 @@ namespace EMVCheckKNew2018
         /// <returns></returns>
         private string calculateCrypt(string key, string data)
         {
-            string crypt = "";
             data = Global.add80(data, rid);
-            crypt = Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric18(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(data), null));
-            return crypt;
+            return Functions.ByteArrayToHexString(CryptoPublic.EncryptDataSymmetric18(Functions.HexStringToByteArray(key), Functions.HexStringToByteArray(data), null));
         }
         /// <summary>
         /// Подсчет IAUD
@@ -2654,13 +2650,13 @@ namespace EMVCheckKNew2018
         /// <returns></returns>
         private string enterIAUD(string iAUD)
         {
-            string arpc = "";
+            string result = "";
             switch (rid)
             {
                 case "A000000004":
                     EMWCheckKNew2018.EnterField arp0010obj = new EMWCheckKNew2018.EnterField(null, "arp0010");
                     arp0010obj.ShowDialog();
-                    arpc = iAUD + arp0010obj.newName;
+                    result = iAUD + arp0010obj.newName;
                     break;
                 case "A000000003":
                     switch (Global.CVN.valTag)
@@ -2669,12 +2665,12 @@ namespace EMVCheckKNew2018
                         case "11":
                             EMWCheckKNew2018.EnterField arc3030obj = new EMWCheckKNew2018.EnterField(null, "arc3030");
                             arc3030obj.ShowDialog();
-                            arpc = iAUD + arc3030obj.newName;
+                            result = iAUD + arc3030obj.newName;
                             break;
                         case "12":
                             EMWCheckKNew2018.EnterField csu00800000obj = new EMWCheckKNew2018.EnterField(null, "csu00800000");
                             csu00800000obj.ShowDialog();
-                            arpc = iAUD + csu00800000obj.newName;
+                            result = iAUD + csu00800000obj.newName;
                             break;
                         default:
                             break;
@@ -2683,17 +2679,17 @@ namespace EMVCheckKNew2018
                 case "A000000658":
                     EMWCheckKNew2018.EnterField csu00800000obj2 = new EMWCheckKNew2018.EnterField(null, "csu00800000");
                     csu00800000obj2.ShowDialog();
-                    arpc = iAUD + csu00800000obj2.newName;
+                    result = iAUD + csu00800000obj2.newName;
                     break;
                 case "A000000333":
                     EMWCheckKNew2018.EnterField arc3030obj3 = new EMWCheckKNew2018.EnterField(null, "arc3030");
                     arc3030obj3.ShowDialog();
-                    arpc = iAUD + arc3030obj3.newName;
+                    result = iAUD + arc3030obj3.newName;
                     break;
                 default:
                     break;
             }
-            return arpc;
+            return result;
         }
         /// <summary>
         /// получить данные для расчета iAUD
@@ -2800,7 +2796,7 @@ namespace EMVCheckKNew2018
         /// </summary>
         /// <param name="des">криптограмма</param>
         /// <returns></returns>
-        private string diser(string des)
+        private string decimalize(string des)
         {
             string result = "";
             for (int i = 0; i < des.Length; i++)
@@ -2904,9 +2900,7 @@ namespace EMVCheckKNew2018
                     }
                     dataPP2 = Functions.ByteArrayToHexString(CryptoPublic.GetSha1(Functions.HexStringToByteArray(dataPP2)));
                     sha1 = dataPP2;
-                    string sha = diser(dataPP2);
-                    dataPP2 = "";
-                    dataPP2 = Global.SubstringN(sha, 0, 16);
+                    dataPP2 = Global.SubstringN(decimalize(dataPP2), 0, 16);
                     sha2 = dataPP2;
                     break;
 
@@ -3051,11 +3045,11 @@ namespace EMVCheckKNew2018
         /// <param name="atc">atc</param>
         /// <param name="cvn">cvn</param>
         /// <param name="un">un</param>
-        /// <param name="temp1">temp1</param>
-        /// <param name="temp2">temp2</param>
+        /// <param name="dataLeft">данные для первой половины</param>
+        /// <param name="dataRight">данные для второй половины</param>
         /// <param name="keySes">результат временный</param>
         /// <returns></returns>
-        private TreeNode creSesKT(string typeK, string key, string rid, string atc, string cvn, string un, string temp1, string temp2, string keySes)
+        private TreeNode creSesKT(string typeK, string key, string rid, string atc, string cvn, string un, string dataLeft, string dataRight, string keySes)
         {
             TreeNode tag = new TreeNode("Вывод сессионного ключа " + typeK);
             TreeNode tempTag = new TreeNode("Данные для вывода");
@@ -3088,14 +3082,14 @@ namespace EMVCheckKNew2018
                 tempTag.Nodes.Add(tempTag2);
             }
             TreeNode tempTag1 = new TreeNode("Вывод ключа");
-            if (temp1 != null && temp1 != "")
+            if (dataLeft != null && dataLeft != "")
             {
-                tempTag2 = createTag("Данные для первой половины", temp1, true);
+                tempTag2 = createTag("Данные для первой половины", dataLeft, true);
                 tempTag1.Nodes.Add(tempTag2);
             }
-            if (temp2 != null && temp2 != "")
+            if (dataRight != null && dataRight != "")
             {
-                tempTag2 = createTag("Данные для второй половины", temp2, true);
+                tempTag2 = createTag("Данные для второй половины", dataRight, true);
                 tempTag1.Nodes.Add(tempTag2);
             }
             TreeNode tempTag3 = new TreeNode("Выведенный ключ".PadRight(pad, ' ') + ": " + Global.addSpaceToHex(keySes));

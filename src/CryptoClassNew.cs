@@ -77,7 +77,7 @@ namespace EMVCheckKNew2018
             keySet = null;
         }
 
-        private string diser(string des)
+        private string decimalize(string des)
         {
             string res = "";
             for (int i = 0; i < des.Length; i++)
@@ -190,9 +190,7 @@ namespace EMVCheckKNew2018
 
                     rval = EMWCheckKNew2018.Functions.ByteArrayToHexString(CryptoPublic.GetSha1(EMWCheckKNew2018.Functions.HexStringToByteArray(rval)));
                     sha1 = rval;
-                    string desAndiser = diser(rval);
-                    rval = "";
-                    rval = Global.SubstringN(desAndiser, 0, 16);
+                    rval = Global.SubstringN(decimalize(rval), 0, 16);
                     sha2 = rval;
 
                     break;
@@ -255,20 +253,20 @@ namespace EMVCheckKNew2018
                 listKeySets.Add(row[1].ToString());
             }
 
-            ChooseApp messageBox = new ChooseApp(listKeySets, index);
-            messageBox.Tag = this;
+            ChooseApp chooseApp = new ChooseApp(listKeySets, index);
+            chooseApp.Tag = this;
 
-            messageBox.ShowDialog();
-            messageBox.Dispose();
+            chooseApp.ShowDialog();
+            chooseApp.Dispose();
 
             if (Global.stopRun)
             {
                 return;
             }
 
-            if (index != messageBox.n)
+            if (index != chooseApp.n)
             {
-                index = messageBox.n;
+                index = chooseApp.n;
 
                 if (typeKeys == "clear")
                 {

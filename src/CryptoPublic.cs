@@ -149,7 +149,7 @@ namespace EMVCheckKNew2018
             byte[] result = new byte[length];
             fixed (byte* pres = result)
             {
-                int r = CS_GetRandom(pres, length);
+                CS_GetRandom(pres, length);
             }
 
             return result;
@@ -197,18 +197,14 @@ namespace EMVCheckKNew2018
             {
                 if (CS_DesCrypt(pres, data.Length, pkeyObj, 1, 1, piv) != 0)
                     return null;
-                string s = Functions.ByteArrayToHexString(result);
                 if (CS_DesCrypt(&pres[data.Length - 8], 8, &pkeyObj[8], 0, 2, piv) != 0)
                     return null;
-                s = Functions.ByteArrayToHexString(result);
                 if (CS_DesCrypt(&pres[data.Length - 8], 8, pkeyObj, 1, 2, piv) != 0)
                     return null;
-                s = Functions.ByteArrayToHexString(result);
 
-                byte[] imResult = new byte[8];
-                Array.Copy(result, result.Length - 8, imResult, 0, 8);
-                s = Functions.ByteArrayToHexString(imResult);
-                return imResult;
+                byte[] mac = new byte[8];
+                Array.Copy(result, result.Length - 8, mac, 0, 8);
+                return mac;
 
             }
         }
@@ -289,8 +285,7 @@ namespace EMVCheckKNew2018
                 throw new Exception("DeriveSymmetricKey : key not found");
             if (diversificationData == null)
                 throw new Exception("DeriveSymmetricKey : data not found");
-            byte[] result = EncryptDataSymmetric(keyObjMaster, diversificationData, diversificationMode, iv);
-            keyObjTemp = result;
+            keyObjTemp = EncryptDataSymmetric(keyObjMaster, diversificationData, diversificationMode, iv);
         }
 
         public static unsafe byte[] EncryptDataRSA(object keyObjPublic, byte[] data)

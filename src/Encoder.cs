@@ -65,12 +65,12 @@ namespace EMVCheckKNew2018
 			arc = null;
 		}
 
-		public string reciveCom(string comRet, byte[] data, out TreeNode outTree)
+		public string receiveCom(string comRet, byte[] data, out TreeNode outTree)
 		{
 			outTree = null;
 			string resp = null;
-			string hcvHelper = "";
-			Byte[] Data = new Byte[256];
+			string reply = "";
+			Byte[] buffer = new Byte[256];
 
 			switch (protocol)
 			{
@@ -92,28 +92,28 @@ namespace EMVCheckKNew2018
 						int total = 0, numberOfBytesRead;
 						do
 						{
-							if (total == Data.Length) Array.Resize(ref Data, 2 * Data.Length);
-							numberOfBytesRead = Stream.Read(Data, total, Data.Length - total);
+							if (total == buffer.Length) Array.Resize(ref buffer, 2 * buffer.Length);
+							numberOfBytesRead = Stream.Read(buffer, total, buffer.Length - total);
 							total += numberOfBytesRead;
 						}
-						while (numberOfBytesRead > 0 && (total < 2 || total < 2 + (Data[0] << 8 | Data[1])));
-						myReadBuffer.Append(System.Text.Encoding.UTF8.GetString(Data, 0, total));
+						while (numberOfBytesRead > 0 && (total < 2 || total < 2 + (buffer[0] << 8 | buffer[1])));
+						myReadBuffer.Append(System.Text.Encoding.UTF8.GetString(buffer, 0, total));
 
-						hcvHelper = myReadBuffer.ToString();
-						hcvHelper = Global.SubstringN(hcvHelper, System.Convert.ToInt32(lenZ) + 2);
+						reply = myReadBuffer.ToString();
+						reply = Global.SubstringN(reply, System.Convert.ToInt32(lenZ) + 2);
 						Stream.Close();
 						client.Close();
 
 						if (comRet != "B3")
 						{
-							resp = respRaz(comRet, hcvHelper, Data, out outTree);
+							resp = parseResponse(comRet, reply, buffer, out outTree);
 						}
 						else
 						{
-							if (((hcvHelper != null) && (hcvHelper != "")) && (Global.SubstringN(hcvHelper, 0, 2) == "B3"))
+							if (((reply != null) && (reply != "")) && (Global.SubstringN(reply, 0, 2) == "B3"))
 							{
 								MessageBox.Show("HSM найден!", "Сообщение");
-								resp = hcvHelper;
+								resp = reply;
 							}
 							else
 							{
@@ -133,7 +133,7 @@ namespace EMVCheckKNew2018
 			return resp;
 		}
 
-		private string respRaz(string comRet, string message, byte[] data2, out TreeNode outTree)
+		private string parseResponse(string comRet, string message, byte[] replyBytes, out TreeNode outTree)
 		{
 			pad -= 4;
 			string resp = null;
@@ -141,25 +141,24 @@ namespace EMVCheckKNew2018
 			outTree.ImageIndex = 0;
 			if (Global.SubstringN(message, 0, 2) == comRet)
 			{
-				Byte[] data3;
+				Byte[] field;
 				TreeNode cwn = new TreeNode("Ответ HSM".PadRight(pad, ' ') + ": " + Global.SubstringN(message, 0, 2));
 				outTree.Nodes.Add(cwn);
 				#region BB - ENCRYPT CLEAR PIN WITH PINENCRKEY
 				switch (comRet)
 				{
 					case "BB":
-						string str3;
-						string str6 = Global.SubstringN(message, 2, 2);
-						switch (str6)
+						string encryptedPin;
+						switch (Global.SubstringN(message, 2, 2))
 						{
 							case "00":	// No error
 								cwn = new TreeNode("Код ошибки".PadRight(pad, ' ') + ": " + Global.SubstringN(message, 2, 2));
 								cwn.ImageIndex = 0;
 								outTree.Nodes.Add(cwn);
-								str3 = Global.SubstringN(message, 4);
-								cwn = new TreeNode("Зашифрованный PIN".PadRight(pad, ' ') + ": " + str3);
+								encryptedPin = Global.SubstringN(message, 4);
+								cwn = new TreeNode("Зашифрованный PIN".PadRight(pad, ' ') + ": " + encryptedPin);
 								outTree.Nodes.Add(cwn);
-								resp = str3;
+								resp = encryptedPin;
 								break;
 							case "17":
 								cwn = new TreeNode("[Failed] Код ошибки".PadRight(pad, ' ') + ": " + Global.SubstringN(message, 2, 2) + "   - HSM не находится в авторизованном режиме");
@@ -178,17 +177,16 @@ namespace EMVCheckKNew2018
 					#endregion
 					#region A7 - IMPORT A KEY
 					case "A7":
-						string str4;
-						string str7 = Global.SubstringN(message, 2, 2);
-						if (str7 == "00")
+						string zpk;
+						if (Global.SubstringN(message, 2, 2) == "00")
 						{	// No error
 							cwn = new TreeNode("Код ошибки".PadRight(pad, ' ') + ": " + Global.SubstringN(message, 2, 2));
 							cwn.ImageIndex = 0;
 							outTree.Nodes.Add(cwn);
-							str4 = Global.SubstringN(message, 4, 33);
-							cwn = new TreeNode("Ключ ZPK".PadRight(pad, ' ') + ": " + str4);
+							zpk = Global.SubstringN(message, 4, 33);
+							cwn = new TreeNode("Ключ ZPK".PadRight(pad, ' ') + ": " + zpk);
 							outTree.Nodes.Add(cwn);
-							resp = str4;
+							resp = zpk;
 						}
 						else
 						{
@@ -201,17 +199,16 @@ namespace EMVCheckKNew2018
 					#endregion
 					#region A1 - GENERATE A KEY
 					case "A1":
-						string str5;
-						string str8 = Global.SubstringN(message, 2, 2);
-						if (str8 == "00")
+						string generatedKey;
+						if (Global.SubstringN(message, 2, 2) == "00")
 						{	// No error
 							cwn = new TreeNode("Код ошибки".PadRight(pad, ' ') + ": " + Global.SubstringN(message, 2, 2));
 							cwn.ImageIndex = 0;
 							outTree.Nodes.Add(cwn);
-							str5 = Global.SubstringN(message, 4, message.Length - 4 - 6);
-							cwn = new TreeNode("Сгенерированный ключ".PadRight(pad, ' ') + ": " + str5);
+							generatedKey = Global.SubstringN(message, 4, message.Length - 4 - 6);
+							cwn = new TreeNode("Сгенерированный ключ".PadRight(pad, ' ') + ": " + generatedKey);
 							outTree.Nodes.Add(cwn);
-							resp = str5;
+							resp = generatedKey;
 						}
 						else
 						{
@@ -224,18 +221,17 @@ namespace EMVCheckKNew2018
 					#endregion
 					#region JH - TRANSLATE A PIN FROM LMK TO ZPK KEY
 					case "JH":
-						string str9;
-						string str10 = Global.SubstringN(message, 2, 2);
-						if (str10 == "00")
+						string pinBlock;
+						if (Global.SubstringN(message, 2, 2) == "00")
 						{	// No errors
 
 							cwn = new TreeNode("Код ошибки".PadRight(pad, ' ') + ": " + Global.SubstringN(message, 2, 2));
 							cwn.ImageIndex = 0;
 							outTree.Nodes.Add(cwn);
-							str9 = Global.SubstringN(message, 4, 0x10);
-							cwn = new TreeNode("PINBLOCK".PadRight(pad, ' ') + ": " + str9);
+							pinBlock = Global.SubstringN(message, 4, 16);
+							cwn = new TreeNode("PINBLOCK".PadRight(pad, ' ') + ": " + pinBlock);
 							outTree.Nodes.Add(cwn);
-							resp = str9;
+							resp = pinBlock;
 						}
 						else
 						{
@@ -251,28 +247,27 @@ namespace EMVCheckKNew2018
 					case "KZ":
 					case "JV":
 					case "JT":
-						string str12;
-						string str14 = Global.SubstringN(message, 2, 2);
-						if (str14 == "00")
+						string replyData;
+						if (Global.SubstringN(message, 2, 2) == "00")
 						{
-							data3 = new Byte[28];
+							field = new Byte[28];
 							cwn = new TreeNode("Код ошибки".PadRight(pad, ' ') + ": " + Global.SubstringN(message, 2, 2));
 							cwn.ImageIndex = 0;
 							outTree.Nodes.Add(cwn);
-							Array.Copy(data2, System.Convert.ToInt32(lenZ) + 6, data3, 0, 28);
-							str12 = Functions.ByteArrayToHexString(data3);
-							int lenData = 2 * ((data2[0] << 8 | data2[1]) - System.Convert.ToInt32(lenZ) - 4);
-							if (str12.Length > lenData)
+							Array.Copy(replyBytes, System.Convert.ToInt32(lenZ) + 6, field, 0, 28);
+							replyData = Functions.ByteArrayToHexString(field);
+							int lenData = 2 * ((replyBytes[0] << 8 | replyBytes[1]) - System.Convert.ToInt32(lenZ) - 4);
+							if (replyData.Length > lenData)
 							{
-								str12 = Global.SubstringN(str12, 0, lenData);
-								if ((str12.Length % 2) != 0)
+								replyData = Global.SubstringN(replyData, 0, lenData);
+								if ((replyData.Length % 2) != 0)
 								{
-									str12 = str12 + "0";
+									replyData = replyData + "0";
 								}
 							}
-							cwn = new TreeNode("Полученные данные".PadRight(pad, ' ') + ": " + str12);
+							cwn = new TreeNode("Полученные данные".PadRight(pad, ' ') + ": " + replyData);
 							outTree.Nodes.Add(cwn);
-							resp = str12;
+							resp = replyData;
 						}
 						else
 						{
@@ -285,8 +280,7 @@ namespace EMVCheckKNew2018
 					#endregion
 					#region CZ - VERIFY CARD VERIFICATION CODE (VISA)
 					case "CZ":
-						string str14_2 = Global.SubstringN(message, 2, 2);
-						if (str14_2 == "00")
+						if (Global.SubstringN(message, 2, 2) == "00")
 						{
 							cwn = new TreeNode("Код ошибки".PadRight(pad, ' ') + ": " + Global.SubstringN(message, 2, 2));
 							cwn.ImageIndex = 0;
@@ -309,8 +303,7 @@ namespace EMVCheckKNew2018
 					#region DD/ED - VERIFY TERMINAL PIN USING THE VISA METHOD
 					case "DD":
 					case "ED":
-						string str14_3 = Global.SubstringN(message, 2, 2);
-						if (str14_3 == "00")
+						if (Global.SubstringN(message, 2, 2) == "00")
 						{
 							cwn = new TreeNode("Код ошибки".PadRight(pad, ' ') + ": " + Global.SubstringN(message, 2, 2));
 							cwn.ImageIndex = 0;
@@ -332,8 +325,7 @@ namespace EMVCheckKNew2018
 					#endregion
 					#region PN - VERIFY CARD VERIFICATION CODE (MC)
 					case "PN":
-						string str14_4 = Global.SubstringN(message, 2, 2);
-						if (str14_4 == "00")
+						if (Global.SubstringN(message, 2, 2) == "00")
 						{
 							cwn = new TreeNode("Код ошибки".PadRight(pad, ' ') + ": " + Global.SubstringN(message, 2, 2));
 							cwn.ImageIndex = 0;
@@ -355,25 +347,25 @@ namespace EMVCheckKNew2018
 					#endregion
 					#region DEFAULT - KR/KX
 					default:
-						data3 = new Byte[8];
+						field = new Byte[8];
 						switch (Global.SubstringN(message, 2, 2))
 						{
 							case "00":
 								cwn = new TreeNode("Код ошибки".PadRight(pad, ' ') + ": " + Global.SubstringN(message, 2, 2));
 								cwn.ImageIndex = 0;
 								outTree.Nodes.Add(cwn);
-								Array.Copy(data2, System.Convert.ToInt32(lenZ) + 6, data3, 0, 8);
-								string str15 = Functions.ByteArrayToHexString(data3);
-								cwn = new TreeNode("Рассчитанный IAUD".PadRight(pad, ' ') + ": " + str15);
+								Array.Copy(replyBytes, System.Convert.ToInt32(lenZ) + 6, field, 0, 8);
+								string iaud = Functions.ByteArrayToHexString(field);
+								cwn = new TreeNode("Рассчитанный IAUD".PadRight(pad, ' ') + ": " + iaud);
 								outTree.Nodes.Add(cwn);
-								resp = str15;
+								resp = iaud;
 								break;
 							case "01":
 								cwn = new TreeNode("[Failed] Код ошибки".PadRight(pad, ' ') + ": " + Global.SubstringN(message, 2, 2));
 								cwn.ImageIndex = 1;
 								outTree.Nodes.Add(cwn);
-								Array.Copy(data2, System.Convert.ToInt32(lenZ) + 4, data3, 0, 8);
-								cwn = new TreeNode("Посчитанная криптограмма".PadRight(pad, ' ') + ": " + Functions.ByteArrayToHexString(data3));
+								Array.Copy(replyBytes, System.Convert.ToInt32(lenZ) + 4, field, 0, 8);
+								cwn = new TreeNode("Посчитанная криптограмма".PadRight(pad, ' ') + ": " + Functions.ByteArrayToHexString(field));
 								outTree.Nodes.Add(cwn);
 								Global.stopRun = true;
 								break;
@@ -411,7 +403,6 @@ namespace EMVCheckKNew2018
 
 		public bool checkHSM()
 		{
-			bool flag = false;
 			string command = "";
 			byte[] h_Data = null;
 			int position;
@@ -423,7 +414,6 @@ namespace EMVCheckKNew2018
 			position = bytes.Length;
 			h_Data = new byte[bytes.Length];
 			bytes.CopyTo(h_Data, 0);
-			string str12 = (("00".Length / 2).ToString("X4"));
 			bytes = System.Text.Encoding.UTF8.GetBytes((("00".Length / 2).ToString("X4")));
 			Array.Resize(ref h_Data, position + bytes.Length);
 			bytes.CopyTo(h_Data, position);
@@ -434,25 +424,24 @@ namespace EMVCheckKNew2018
 			position += bytes.Length;
 			if (lenT != "0")
 			{
-				string hcvHelper = "\x19";
+				string trailer = "\x19";
 				for (int i = 0; i < System.Convert.ToInt32(lenT); i++)
-					hcvHelper = hcvHelper + "0";
-				bytes = System.Text.Encoding.UTF8.GetBytes(hcvHelper);
+					trailer = trailer + "0";
+				bytes = System.Text.Encoding.UTF8.GetBytes(trailer);
 				Array.Resize(ref h_Data, position + bytes.Length);
 				bytes.CopyTo(h_Data, position);
 				position += bytes.Length;
 			}
-			byte[] lengtbytes = Functions.HexStringToByteArray(h_Data.Length.ToString("X4"));
-			byte[] lengthmb = new byte[lengtbytes.Length + h_Data.Length];
-			lengtbytes.CopyTo(lengthmb, 0);
-			h_Data.CopyTo(lengthmb, lengtbytes.Length);
+			byte[] lengthBytes = Functions.HexStringToByteArray(h_Data.Length.ToString("X4"));
+			byte[] lengthmb = new byte[lengthBytes.Length + h_Data.Length];
+			lengthBytes.CopyTo(lengthmb, 0);
+			h_Data.CopyTo(lengthmb, lengthBytes.Length);
 			h_Data = lengthmb;
 			TreeNode comTree;
-			flag = reciveCom("B3", h_Data, out comTree) != null;
-			return flag;
+			return receiveCom("B3", h_Data, out comTree) != null;
 		}
 
-		public void comKQ(string typeCVN, string rid, string des, string atc, string un, string dataC, string crypt, Tree.ClearKeyNow keySet, out string iAUD, out TreeNode outTree)
+		public void comKQ(string commandCode, string rid, string des, string atc, string un, string dataC, string crypt, Tree.ClearKeyNow keySet, out string iAUD, out TreeNode outTree)
 		{
 			string command = "";
 			outTree = new TreeNode("Команда для подсчета криптограммы (KQ)");
@@ -464,14 +453,13 @@ namespace EMVCheckKNew2018
 			TreeNode cwn;
 			cwn = new TreeNode("Заголовок                     ".PadRight(pad - 4) + ": " + command.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(command))));
 			outTree.Nodes.Add(cwn);
-			command = command + typeCVN + keySet.keyAC;
-			cwn = new TreeNode("Команда                        ".PadRight(pad - 4) + ": " + (Global.SubstringN(typeCVN, 0, 2)).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(typeCVN, 0, 2)))));
+			command = command + commandCode + keySet.keyAC;
+			cwn = new TreeNode("Команда                        ".PadRight(pad - 4) + ": " + (Global.SubstringN(commandCode, 0, 2)).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(commandCode, 0, 2)))));
 			outTree.Nodes.Add(cwn);
 			string buf1 = "";
-			string buf3 = Global.SubstringN(typeCVN, 2, 1);
-			switch (buf3)
+			switch (Global.SubstringN(commandCode, 2, 1))
 			{
-				#region buf3
+				#region mode
 				case "0":
 					buf1 = "ARQC verification              ".PadRight(pad - 4) + ": ";
 					break;
@@ -492,13 +480,12 @@ namespace EMVCheckKNew2018
 					break;
 					#endregion
 			}
-			cwn = new TreeNode(buf1 + Global.SubstringN(typeCVN, 2, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(typeCVN, 2, 1)))));
+			cwn = new TreeNode(buf1 + Global.SubstringN(commandCode, 2, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(commandCode, 2, 1)))));
 			outTree.Nodes.Add(cwn);
 			buf1 = "";
-			string buf5 = Global.SubstringN(typeCVN, 3, 1);
-			switch (buf5)
+			switch (Global.SubstringN(commandCode, 3, 1))
 			{
-				#region buf5
+				#region scheme
 				case "0":
 					buf1 = "Visa VIS                       ".PadRight(pad - 4) + ": ";
 					break;
@@ -513,7 +500,7 @@ namespace EMVCheckKNew2018
 					break;
 					#endregion
 			}
-			cwn = new TreeNode(buf1 + Global.SubstringN(typeCVN, 3, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(typeCVN, 3, 1)))));
+			cwn = new TreeNode(buf1 + Global.SubstringN(commandCode, 3, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(commandCode, 3, 1)))));
 			outTree.Nodes.Add(cwn);
 			cwn = new TreeNode("Используемый ключ              ".PadRight(pad - 4) + ": " + keySet.keyAC.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(keySet.keyAC))));
 			outTree.Nodes.Add(cwn);
@@ -657,13 +644,13 @@ namespace EMVCheckKNew2018
 			}
 			cwn = new TreeNode("Общая длина команды            ".PadRight(pad - 4) + ": " + (h_Data.Length.ToString("X4")).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(Functions.HexStringToByteArray(h_Data.Length.ToString("X4")))));
 			outTree.Nodes.Insert(0, cwn);
-			byte[] lengtbytes = Functions.HexStringToByteArray(h_Data.Length.ToString("X4"));
-			byte[] lengthmb = new byte[lengtbytes.Length + h_Data.Length];
-			lengtbytes.CopyTo(lengthmb, 0);
-			h_Data.CopyTo(lengthmb, lengtbytes.Length);
+			byte[] lengthBytes = Functions.HexStringToByteArray(h_Data.Length.ToString("X4"));
+			byte[] lengthmb = new byte[lengthBytes.Length + h_Data.Length];
+			lengthBytes.CopyTo(lengthmb, 0);
+			h_Data.CopyTo(lengthmb, lengthBytes.Length);
 			h_Data = lengthmb;
 			#endregion
-			iAUD = reciveCom("KR", h_Data, out cwn);
+			iAUD = receiveCom("KR", h_Data, out cwn);
 			outTree.Nodes.Add(cwn);
 		}
 
@@ -754,18 +741,18 @@ namespace EMVCheckKNew2018
 						command = command + "0";
 					}
 				}
-				byte[] lengtbytes = Functions.HexStringToByteArray(command.Length.ToString("X4"));
+				byte[] lengthBytes = Functions.HexStringToByteArray(command.Length.ToString("X4"));
 				bytes = System.Text.Encoding.UTF8.GetBytes(command);
-				byte[] lengthmb = new byte[lengtbytes.Length + bytes.Length];
-				lengtbytes.CopyTo(lengthmb, 0);
-				bytes.CopyTo(lengthmb, lengtbytes.Length);
+				byte[] lengthmb = new byte[lengthBytes.Length + bytes.Length];
+				lengthBytes.CopyTo(lengthmb, 0);
+				bytes.CopyTo(lengthmb, lengthBytes.Length);
 				bytes = lengthmb;
-				text = reciveCom("CV", bytes, out cwn);
+				text = receiveCom("CV", bytes, out cwn);
 			}
 			return text;
 		}
 
-		public void comKW(string typeCVN, string rid, string des, string atc, string un, string dataC, string crypt, Tree.ClearKeyNow keySet, out string iAUD, out TreeNode outTree)
+		public void comKW(string commandCode, string rid, string des, string atc, string un, string dataC, string crypt, Tree.ClearKeyNow keySet, out string iAUD, out TreeNode outTree)
 		{
 			string command = "";
 			outTree = new TreeNode("Команда для подсчета криптограммы (KW)");
@@ -776,12 +763,11 @@ namespace EMVCheckKNew2018
 			TreeNode cwn;
 			cwn = new TreeNode("Заголовок                     ".PadRight(pad - 4) + ": " + command.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(command))));
 			outTree.Nodes.Add(cwn);
-			command = command + typeCVN + keySet.keyAC;
-			cwn = new TreeNode("Команда                       ".PadRight(pad - 4) + ": " + (Global.SubstringN(typeCVN, 0, 2)).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(typeCVN, 0, 2)))));
+			command = command + commandCode + keySet.keyAC;
+			cwn = new TreeNode("Команда                       ".PadRight(pad - 4) + ": " + (Global.SubstringN(commandCode, 0, 2)).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(commandCode, 0, 2)))));
 			outTree.Nodes.Add(cwn);
 			string buf1 = "";
-			string buf3 = Global.SubstringN(typeCVN, 2, 1);
-			switch (buf3)
+			switch (Global.SubstringN(commandCode, 2, 1))
 			{
 				case "0":
 					buf1 = "ARQC verification             ".PadRight(pad - 4) + ": ";
@@ -808,11 +794,10 @@ namespace EMVCheckKNew2018
 					buf1 = "Unknown";
 					break;
 			}
-			cwn = new TreeNode(buf1 + Global.SubstringN(typeCVN, 2, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(typeCVN, 2, 1)))));
+			cwn = new TreeNode(buf1 + Global.SubstringN(commandCode, 2, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(commandCode, 2, 1)))));
 			outTree.Nodes.Add(cwn);
 			buf1 = "";
-			string buf5 = Global.SubstringN(typeCVN, 3, 1);
-			switch (buf5)
+			switch (Global.SubstringN(commandCode, 3, 1))
 			{
 				case "0":
 					buf1 = "Option A ICC MKD & EMV2000 SKD".PadRight(pad - 4) + ": ";
@@ -830,7 +815,7 @@ namespace EMVCheckKNew2018
 					buf1 = "Unknown";
 					break;
 			}
-			cwn = new TreeNode(buf1 + Global.SubstringN(typeCVN, 3, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(typeCVN, 3, 1)))));
+			cwn = new TreeNode(buf1 + Global.SubstringN(commandCode, 3, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(commandCode, 3, 1)))));
 			outTree.Nodes.Add(cwn);
 			cwn = new TreeNode("Используемый ключ             ".PadRight(pad - 4) + ": " + keySet.keyAC.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(keySet.keyAC))));
 			outTree.Nodes.Add(cwn);
@@ -838,7 +823,7 @@ namespace EMVCheckKNew2018
 			position = bytes.Length;
 			h_Data = new byte[bytes.Length];
 			bytes.CopyTo(h_Data, 0);
-			switch (typeCVN[3])
+			switch (commandCode[3])
 			{
 				case '0':
 				case '1':
@@ -852,7 +837,7 @@ namespace EMVCheckKNew2018
 			}
 			if ((des.Length % 2) != 0)
 				des = "0" + des;
-			switch (typeCVN[3])
+			switch (commandCode[3])
 			{
 				case '1':
 				case '3':
@@ -880,7 +865,7 @@ namespace EMVCheckKNew2018
 			Array.Resize(ref h_Data, position + bytes.Length);
 			bytes.CopyTo(h_Data, position);
 			position += bytes.Length;
-			switch (typeCVN[3])
+			switch (commandCode[3])
 			{
 				case '1':
 				case '3':
@@ -892,7 +877,7 @@ namespace EMVCheckKNew2018
 					position += bytes.Length;
 					break;
 			}
-			switch (typeCVN[3])
+			switch (commandCode[3])
 			{
 				case '0':
 				case '1':
@@ -1030,16 +1015,16 @@ namespace EMVCheckKNew2018
 			}
 			cwn = new TreeNode("Общая длина команды           ".PadRight(pad - 4) + ": " + (h_Data.Length.ToString("X4")).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(Functions.HexStringToByteArray(h_Data.Length.ToString("X4")))));
 			outTree.Nodes.Insert(0, cwn);
-			byte[] lengtbytes = Functions.HexStringToByteArray(h_Data.Length.ToString("X4"));
-			byte[] lengthmb = new byte[lengtbytes.Length + h_Data.Length];
-			lengtbytes.CopyTo(lengthmb, 0);
-			h_Data.CopyTo(lengthmb, lengtbytes.Length);
+			byte[] lengthBytes = Functions.HexStringToByteArray(h_Data.Length.ToString("X4"));
+			byte[] lengthmb = new byte[lengthBytes.Length + h_Data.Length];
+			lengthBytes.CopyTo(lengthmb, 0);
+			h_Data.CopyTo(lengthmb, lengthBytes.Length);
 			h_Data = lengthmb;
-			iAUD = reciveCom("KX", h_Data, out cwn);
+			iAUD = receiveCom("KX", h_Data, out cwn);
 			outTree.Nodes.Add(cwn);
 		}
 
-		public void comCalcMacJS(string typeCVN, string rid, string des, string atc, string dataC, string crypt, Tree.ClearKeyNow keySet, out string iAUD, out TreeNode outTree)
+		public void comJS(string commandCode, string rid, string des, string atc, string dataC, string crypt, Tree.ClearKeyNow keySet, out string iAUD, out TreeNode outTree)
 		{
 			string command = "";
 			outTree = new TreeNode("Команда для подсчета MAC (JS)");
@@ -1050,12 +1035,11 @@ namespace EMVCheckKNew2018
 			TreeNode cwn;
 			cwn = new TreeNode("Заголовок                     ".PadRight(pad - 4) + ": " + command.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(command))));
 			outTree.Nodes.Add(cwn);
-			command = command + typeCVN + keySet.keyAC;
-			cwn = new TreeNode("Команда                       ".PadRight(pad - 4) + ": " + (Global.SubstringN(typeCVN, 0, 2)).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(typeCVN, 0, 2)))));
+			command = command + commandCode + keySet.keyAC;
+			cwn = new TreeNode("Команда                       ".PadRight(pad - 4) + ": " + (Global.SubstringN(commandCode, 0, 2)).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(commandCode, 0, 2)))));
 			outTree.Nodes.Add(cwn);
 			string buf1 = "";
-			string buf3 = Global.SubstringN(typeCVN, 2, 1);
-			switch (buf3)
+			switch (Global.SubstringN(commandCode, 2, 1))
 			{
 				case "0":
 					buf1 = "Perform ARQC verification only".PadRight(pad - 4) + ": ";
@@ -1070,11 +1054,10 @@ namespace EMVCheckKNew2018
 					buf1 = "Unknown";
 					break;
 			}
-			cwn = new TreeNode(buf1 + Global.SubstringN(typeCVN, 2, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(typeCVN, 2, 1)))));
+			cwn = new TreeNode(buf1 + Global.SubstringN(commandCode, 2, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(commandCode, 2, 1)))));
 			outTree.Nodes.Add(cwn);
 			buf1 = "";
-			string buf5 = Global.SubstringN(typeCVN, 3, 1);
-			if (buf5 == "1")
+			if (Global.SubstringN(commandCode, 3, 1) == "1")
 			{
 				buf1 = "CUP Card Key Derivation method".PadRight(pad - 4) + ": ";
 			}
@@ -1082,7 +1065,7 @@ namespace EMVCheckKNew2018
 			{
 				buf1 = "Unknown";
 			}
-			cwn = new TreeNode(buf1 + Global.SubstringN(typeCVN, 3, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(typeCVN, 3, 1)))));
+			cwn = new TreeNode(buf1 + Global.SubstringN(commandCode, 3, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(commandCode, 3, 1)))));
 			outTree.Nodes.Add(cwn);
 			cwn = new TreeNode("Используемый ключ AC          ".PadRight(pad - 4) + ": " + keySet.keyAC.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(keySet.keyAC))));
 			outTree.Nodes.Add(cwn);
@@ -1198,17 +1181,16 @@ namespace EMVCheckKNew2018
 			}
 			cwn = new TreeNode("Общая длина команды           ".PadRight(pad - 4) + ": " + (h_Data.Length.ToString("X4")).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(Functions.HexStringToByteArray(h_Data.Length.ToString("X4")))));
 			outTree.Nodes.Insert(0, cwn);
-			byte[] lengtbytes = Functions.HexStringToByteArray(h_Data.Length.ToString("X4"));
-			byte[] lengthmb = new byte[lengtbytes.Length + h_Data.Length];
-			lengtbytes.CopyTo(lengthmb, 0);
-			h_Data.CopyTo(lengthmb, lengtbytes.Length);
+			byte[] lengthBytes = Functions.HexStringToByteArray(h_Data.Length.ToString("X4"));
+			byte[] lengthmb = new byte[lengthBytes.Length + h_Data.Length];
+			lengthBytes.CopyTo(lengthmb, 0);
+			h_Data.CopyTo(lengthmb, lengthBytes.Length);
 			h_Data = lengthmb;
-			string text = Functions.ByteArrayToHexString(h_Data);
-			iAUD = reciveCom("JT", h_Data, out cwn);
+			iAUD = receiveCom("JT", h_Data, out cwn);
 			outTree.Nodes.Add(cwn);
 		}
 
-		public string comCalcMacJU(string typeCVN, string rid, string des, string atc, string dataC, string crypt, string pinblock, string keyZpk, string pan, Tree.ClearKeyNow keySet, out TreeNode outTree)
+		public string comCalcMacJU(string commandCode, string rid, string des, string atc, string dataC, string crypt, string pinblock, string keyZpk, string pan, Tree.ClearKeyNow keySet, out TreeNode outTree)
 		{
 			string command = "";
 			outTree = new TreeNode("Команда для подсчета MAC (JU)");
@@ -1220,12 +1202,11 @@ namespace EMVCheckKNew2018
 			TreeNode cwn;
 			cwn = new TreeNode("Заголовок                     ".PadRight(pad - 4) + ": " + command.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(command))));
 			outTree.Nodes.Add(cwn);
-			command = command + typeCVN + keySet.keyMAC;
-			cwn = new TreeNode("Команда                       ".PadRight(pad - 4) + ": " + (Global.SubstringN(typeCVN, 0, 2)).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(typeCVN, 0, 2)))));
+			command = command + commandCode + keySet.keyMAC;
+			cwn = new TreeNode("Команда                       ".PadRight(pad - 4) + ": " + (Global.SubstringN(commandCode, 0, 2)).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(commandCode, 0, 2)))));
 			outTree.Nodes.Add(cwn);
 			string buf1 = "";
-			string buf3 = Global.SubstringN(typeCVN, 2, 1);
-			switch (buf3)
+			switch (Global.SubstringN(commandCode, 2, 1))
 			{
 				case "0":
 					buf1 = "Provide only Integrity func   ".PadRight(pad - 4) + ": ";
@@ -1246,11 +1227,10 @@ namespace EMVCheckKNew2018
 					buf1 = "Unknown";
 					break;
 			}
-			cwn = new TreeNode(buf1 + Global.SubstringN(typeCVN, 2, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(typeCVN, 2, 1)))));
+			cwn = new TreeNode(buf1 + Global.SubstringN(commandCode, 2, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(commandCode, 2, 1)))));
 			outTree.Nodes.Add(cwn);
 			buf1 = "";
-			string buf5 = Global.SubstringN(typeCVN, 3, 1);
-			if (buf5 == "1")
+			if (Global.SubstringN(commandCode, 3, 1) == "1")
 			{
 				buf1 = "CUP Card Key Derivation method".PadRight(pad - 4) + ": ";
 			}
@@ -1258,7 +1238,7 @@ namespace EMVCheckKNew2018
 			{
 				buf1 = "Unknown";
 			}
-			cwn = new TreeNode(buf1 + Global.SubstringN(typeCVN, 3, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(typeCVN, 3, 1)))));
+			cwn = new TreeNode(buf1 + Global.SubstringN(commandCode, 3, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(commandCode, 3, 1)))));
 			outTree.Nodes.Add(cwn);
 			cwn = new TreeNode("Используемый ключ MAC         ".PadRight(pad - 4) + ": " + keySet.keyMAC.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(keySet.keyMAC))));
 			outTree.Nodes.Add(cwn);
@@ -1328,7 +1308,7 @@ namespace EMVCheckKNew2018
 			bytes.CopyTo(h_Data, position);
 			position += bytes.Length;
 			#region PIN
-			if (Global.SubstringN(typeCVN, 2, 1) == "4")
+			if (Global.SubstringN(commandCode, 2, 1) == "4")
 			{
 				cwn = new TreeNode("Используемый ключ ENC         ".PadRight(pad - 4) + ": " + keySet.keyENC.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(keySet.keyENC))));
 				outTree.Nodes.Add(cwn);
@@ -1457,19 +1437,18 @@ namespace EMVCheckKNew2018
 			}
 			cwn = new TreeNode("Общая длина команды           ".PadRight(pad - 4) + ": " + (h_Data.Length.ToString("X4")).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(Functions.HexStringToByteArray(h_Data.Length.ToString("X4")))));
 			outTree.Nodes.Insert(0, cwn);
-			byte[] lengtbytes = Functions.HexStringToByteArray(h_Data.Length.ToString("X4"));
-			byte[] lengthmb = new byte[lengtbytes.Length + h_Data.Length];
-			lengtbytes.CopyTo(lengthmb, 0);
-			h_Data.CopyTo(lengthmb, lengtbytes.Length);
+			byte[] lengthBytes = Functions.HexStringToByteArray(h_Data.Length.ToString("X4"));
+			byte[] lengthmb = new byte[lengthBytes.Length + h_Data.Length];
+			lengthBytes.CopyTo(lengthmb, 0);
+			h_Data.CopyTo(lengthmb, lengthBytes.Length);
 			h_Data = lengthmb;
 			#endregion
-			string text = Functions.ByteArrayToHexString(h_Data);
-			text = reciveCom("JV", h_Data, out cwn);
+			string text = receiveCom("JV", h_Data, out cwn);
 			outTree.Nodes.Add(cwn);
 			return text;
 		}
 
-		public string comCalcMacKY(string typeCVN, string rid, string des, string atc, string dataC, string crypt, string pinblock, string keyZpk, string pan, Tree.ClearKeyNow keySet, out TreeNode outTree)
+		public string comCalcMacKY(string commandCode, string rid, string des, string atc, string dataC, string crypt, string pinblock, string keyZpk, string pan, Tree.ClearKeyNow keySet, out TreeNode outTree)
 		{
 			string command = "";
 			outTree = new TreeNode("Команда для подсчета MAC (KY)");
@@ -1481,12 +1460,11 @@ namespace EMVCheckKNew2018
 			TreeNode cwn;
 			cwn = new TreeNode("Заголовок                     ".PadRight(pad - 4) + ": " + command.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(command))));
 			outTree.Nodes.Add(cwn);
-			command = command + typeCVN + keySet.keyMAC;
-			cwn = new TreeNode("Команда                       ".PadRight(pad - 4) + ": " + (Global.SubstringN(typeCVN, 0, 2)).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(typeCVN, 0, 2)))));
+			command = command + commandCode + keySet.keyMAC;
+			cwn = new TreeNode("Команда                       ".PadRight(pad - 4) + ": " + (Global.SubstringN(commandCode, 0, 2)).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(commandCode, 0, 2)))));
 			outTree.Nodes.Add(cwn);
 			string buf1 = "";
-			string buf3 = Global.SubstringN(typeCVN, 2, 1);
-			switch (buf3)
+			switch (Global.SubstringN(commandCode, 2, 1))
 			{
 				case "0":
 					buf1 = "Integrity only".PadRight(pad - 4) + ": ";
@@ -1501,11 +1479,10 @@ namespace EMVCheckKNew2018
 					buf1 = "Unknown";
 					break;
 			}
-			cwn = new TreeNode(buf1 + Global.SubstringN(typeCVN, 2, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(typeCVN, 2, 1)))));
+			cwn = new TreeNode(buf1 + Global.SubstringN(commandCode, 2, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(commandCode, 2, 1)))));
 			outTree.Nodes.Add(cwn);
 			buf1 = "";
-			string buf5 = Global.SubstringN(typeCVN, 3, 1);
-			switch (buf5)
+			switch (Global.SubstringN(commandCode, 3, 1))
 			{
 				case "0":
 					buf1 = "Visa EMV 4.x(A) ICC MKD & EMV2000 SKD".PadRight(pad - 4) + ": ";
@@ -1535,7 +1512,7 @@ namespace EMVCheckKNew2018
 					buf1 = "Unknown";
 					break;
 			}
-			cwn = new TreeNode(buf1 + Global.SubstringN(typeCVN, 3, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(typeCVN, 3, 1)))));
+			cwn = new TreeNode(buf1 + Global.SubstringN(commandCode, 3, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(commandCode, 3, 1)))));
 			outTree.Nodes.Add(cwn);
 			cwn = new TreeNode("Используемый ключ             ".PadRight(pad - 4) + ": " + keySet.keyMAC.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(keySet.keyMAC))));
 			outTree.Nodes.Add(cwn);
@@ -1543,7 +1520,7 @@ namespace EMVCheckKNew2018
 			position = bytes.Length;
 			h_Data = new byte[bytes.Length];
 			bytes.CopyTo(h_Data, 0);
-			switch (typeCVN[3])
+			switch (commandCode[3])
 			{
 				case '0':
 				case '1':
@@ -1558,7 +1535,7 @@ namespace EMVCheckKNew2018
 			}
 			if ((des.Length % 2) != 0)
 				des = "0" + des;
-			switch (typeCVN[3])
+			switch (commandCode[3])
 			{
 				case '4':
 				case '7':
@@ -1586,7 +1563,7 @@ namespace EMVCheckKNew2018
 			Array.Resize(ref h_Data, position + bytes.Length);
 			bytes.CopyTo(h_Data, position);
 			position += bytes.Length;
-			switch (typeCVN[3])
+			switch (commandCode[3])
 			{
 				case '4':
 				case '7':
@@ -1598,7 +1575,7 @@ namespace EMVCheckKNew2018
 					position += bytes.Length;
 					break;
 			}
-			switch (typeCVN[3])
+			switch (commandCode[3])
 			{
 				case '0':
 				case '1':
@@ -1617,7 +1594,7 @@ namespace EMVCheckKNew2018
 					position += bytes.Length;
 					break;
 			}
-			switch (typeCVN[3])
+			switch (commandCode[3])
 			{
 				case '5':
 				case '6':
@@ -1674,7 +1651,7 @@ namespace EMVCheckKNew2018
 			bytes.CopyTo(h_Data, position);
 			position += bytes.Length;
 			#region PIN
-			if (Global.SubstringN(typeCVN, 2, 1) == "4")
+			if (Global.SubstringN(commandCode, 2, 1) == "4")
 			{
 				cwn = new TreeNode("Используемый ключ ENC         ".PadRight(pad - 4) + ": " + keySet.keyENC.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(keySet.keyENC))));
 				outTree.Nodes.Add(cwn);
@@ -1682,7 +1659,7 @@ namespace EMVCheckKNew2018
 				Array.Resize(ref h_Data, position + bytes.Length);
 				bytes.CopyTo(h_Data, position);
 				position += bytes.Length;
-				switch (typeCVN[3])
+				switch (commandCode[3])
 				{
 					case '1':
 					case '4':
@@ -1774,7 +1751,7 @@ namespace EMVCheckKNew2018
 				Array.Resize(ref h_Data, position + bytes.Length);
 				bytes.CopyTo(h_Data, position);
 				position += bytes.Length;
-				if (typeCVN[2] == '4')
+				if (commandCode[2] == '4')
 				{
 					switch (rid)
 					{
@@ -1847,19 +1824,18 @@ namespace EMVCheckKNew2018
 			}
 			cwn = new TreeNode("Общая длина команды           ".PadRight(pad - 4) + ": " + (h_Data.Length.ToString("X4")).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(Functions.HexStringToByteArray(h_Data.Length.ToString("X4")))));
 			outTree.Nodes.Insert(0, cwn);
-			byte[] lengtbytes = Functions.HexStringToByteArray(h_Data.Length.ToString("X4"));
-			byte[] lengthmb = new byte[lengtbytes.Length + h_Data.Length];
-			lengtbytes.CopyTo(lengthmb, 0);
-			h_Data.CopyTo(lengthmb, lengtbytes.Length);
+			byte[] lengthBytes = Functions.HexStringToByteArray(h_Data.Length.ToString("X4"));
+			byte[] lengthmb = new byte[lengthBytes.Length + h_Data.Length];
+			lengthBytes.CopyTo(lengthmb, 0);
+			h_Data.CopyTo(lengthmb, lengthBytes.Length);
 			h_Data = lengthmb;
 			#endregion
-			string text = Functions.ByteArrayToHexString(h_Data);
-			text = reciveCom("KZ", h_Data, out cwn);
+			string text = receiveCom("KZ", h_Data, out cwn);
 			outTree.Nodes.Add(cwn);
 			return text;
 		}
 
-		public string comCalcMacKU(string typeCVN, string rid, string des, string atc, string dataC, string crypt, string pinblock, string keyZpk, string pan, Tree.ClearKeyNow keySet, out TreeNode outTree)
+		public string comCalcMacKU(string commandCode, string rid, string des, string atc, string dataC, string crypt, string pinblock, string keyZpk, string pan, Tree.ClearKeyNow keySet, out TreeNode outTree)
 		{
 			string command = "";
 			outTree = new TreeNode("Команда для подсчета MAC (KU)");
@@ -1871,12 +1847,11 @@ namespace EMVCheckKNew2018
 			TreeNode cwn;
 			cwn = new TreeNode("Заголовок                     ".PadRight(pad - 4) + ": " + command.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(command))));
 			outTree.Nodes.Add(cwn);
-			command = command + typeCVN + keySet.keyMAC;
-			cwn = new TreeNode("Команда                       ".PadRight(pad - 4) + ": " + (Global.SubstringN(typeCVN, 0, 2)).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(typeCVN, 0, 2)))));
+			command = command + commandCode + keySet.keyMAC;
+			cwn = new TreeNode("Команда                       ".PadRight(pad - 4) + ": " + (Global.SubstringN(commandCode, 0, 2)).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(commandCode, 0, 2)))));
 			outTree.Nodes.Add(cwn);
 			string buf1 = "";
-			string buf3 = Global.SubstringN(typeCVN, 2, 1);
-			switch (buf3)
+			switch (Global.SubstringN(commandCode, 2, 1))
 			{
 				case "0":
 					buf1 = "Provide only Integrity funct  ".PadRight(pad - 4) + ": ";
@@ -1888,12 +1863,11 @@ namespace EMVCheckKNew2018
 					buf1 = "Unknown";
 					break;
 			}
-			cwn = new TreeNode(buf1 + Global.SubstringN(typeCVN, 2, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(typeCVN, 2, 1)))));
+			cwn = new TreeNode(buf1 + Global.SubstringN(commandCode, 2, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(commandCode, 2, 1)))));
 			outTree.Nodes.Add(cwn);
 			buf1 = "";
 			string buf2 = "";
-			string buf5 = Global.SubstringN(typeCVN, 3, 1);
-			switch (buf5)
+			switch (Global.SubstringN(commandCode, 3, 1))
 			{
 				case "0":
 					buf1 = "Visa VIS                      ".PadRight(pad - 4) + ": ";
@@ -1912,7 +1886,7 @@ namespace EMVCheckKNew2018
 					buf2 = "0";
 					break;
 			}
-			cwn = new TreeNode(buf1 + Global.SubstringN(typeCVN, 3, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(typeCVN, 3, 1)))));
+			cwn = new TreeNode(buf1 + Global.SubstringN(commandCode, 3, 1).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(Global.SubstringN(commandCode, 3, 1)))));
 			outTree.Nodes.Add(cwn);
 			cwn = new TreeNode("Используемый ключ MAC         ".PadRight(pad - 4) + ": " + keySet.keyMAC.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(keySet.keyMAC))));
 			outTree.Nodes.Add(cwn);
@@ -1989,7 +1963,7 @@ namespace EMVCheckKNew2018
 			bytes.CopyTo(h_Data, position);
 			position += bytes.Length;
 			#region PIN
-			if (Global.SubstringN(typeCVN, 2, 1) == "4")
+			if (Global.SubstringN(commandCode, 2, 1) == "4")
 			{
 				cwn = new TreeNode("Используемый ключ ENC         ".PadRight(pad - 4) + ": " + keySet.keyENC.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(keySet.keyENC))));
 				outTree.Nodes.Add(cwn);
@@ -2141,7 +2115,7 @@ namespace EMVCheckKNew2018
 				}
 			}
 			#endregion
-			string buf4;
+			string trailer;
 			if (lmkID != "")
 			{
 				cwn = new TreeNode("LMK ID                        ".PadRight(pad - 4) + ": " + ("%" + lmkID.PadLeft(2, '0')).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes("%" + lmkID.PadLeft(2, '0')))));
@@ -2153,27 +2127,25 @@ namespace EMVCheckKNew2018
 			}
 			if (lenT != "0")
 			{
-				buf4 = "\x19";
+				trailer = "\x19";
 				for (int i = 0; i < System.Convert.ToInt32(lenT); i++)
-					buf4 = buf4 + "0";
-				cwn = new TreeNode("Хвост                         ".PadRight(pad - 4) + ": " + buf4.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(buf4))));
+					trailer = trailer + "0";
+				cwn = new TreeNode("Хвост                         ".PadRight(pad - 4) + ": " + trailer.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(trailer))));
 				outTree.Nodes.Add(cwn);
-				bytes = System.Text.Encoding.UTF8.GetBytes(buf4);
+				bytes = System.Text.Encoding.UTF8.GetBytes(trailer);
 				Array.Resize(ref h_Data, position + bytes.Length);
 				bytes.CopyTo(h_Data, position);
 				position += bytes.Length;
 			}
 			cwn = new TreeNode("Общая длина команды           ".PadRight(pad - 4) + ": " + (h_Data.Length.ToString("X4")).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(Functions.HexStringToByteArray(h_Data.Length.ToString("X4")))));
 			outTree.Nodes.Insert(0, cwn);
-			byte[] lengtbytes = Functions.HexStringToByteArray(h_Data.Length.ToString("X4"));
-			byte[] lengthmb = new byte[lengtbytes.Length + h_Data.Length];
-			lengtbytes.CopyTo(lengthmb, 0);
-			h_Data.CopyTo(lengthmb, lengtbytes.Length);
+			byte[] lengthBytes = Functions.HexStringToByteArray(h_Data.Length.ToString("X4"));
+			byte[] lengthmb = new byte[lengthBytes.Length + h_Data.Length];
+			lengthBytes.CopyTo(lengthmb, 0);
+			h_Data.CopyTo(lengthmb, lengthBytes.Length);
 			h_Data = lengthmb;
 			#endregion
-			string text = Functions.ByteArrayToHexString(h_Data);
-			string buf = Functions.ByteArrayToHexString(h_Data);
-			text = reciveCom("KV", h_Data, out cwn);
+			string text = receiveCom("KV", h_Data, out cwn);
 			outTree.Nodes.Add(cwn);
 			return text;
 		}
@@ -2248,14 +2220,13 @@ namespace EMVCheckKNew2018
 			}
 			cwn = new TreeNode("Общая длина команды           ".PadRight(pad - 4) + ": " + (h_Data.Length.ToString("X4")).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(Functions.HexStringToByteArray(h_Data.Length.ToString("X4")))));
 			outTree.Nodes.Insert(0, cwn);
-			byte[] lengtbytes = Functions.HexStringToByteArray(h_Data.Length.ToString("X4"));
-			byte[] lengthmb = new byte[lengtbytes.Length + h_Data.Length];
-			lengtbytes.CopyTo(lengthmb, 0);
-			h_Data.CopyTo(lengthmb, lengtbytes.Length);
+			byte[] lengthBytes = Functions.HexStringToByteArray(h_Data.Length.ToString("X4"));
+			byte[] lengthmb = new byte[lengthBytes.Length + h_Data.Length];
+			lengthBytes.CopyTo(lengthmb, 0);
+			h_Data.CopyTo(lengthmb, lengthBytes.Length);
 			h_Data = lengthmb;
 			#endregion
-			string text = Functions.ByteArrayToHexString(h_Data);
-			text = reciveCom("BB", h_Data, out cwn);
+			string text = receiveCom("BB", h_Data, out cwn);
 			outTree.Nodes.Add(cwn);
 			return text;
 		}
@@ -2339,13 +2310,12 @@ namespace EMVCheckKNew2018
 			}
 			cwn = new TreeNode("Общая длина команды           ".PadRight(pad - 4) + ": " + (h_Data.Length.ToString("X4")).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(Functions.HexStringToByteArray(h_Data.Length.ToString("X4")))));
 			outTree.Nodes.Insert(0, cwn);
-			byte[] lengtbytes = Functions.HexStringToByteArray(h_Data.Length.ToString("X4"));
-			byte[] lengthmb = new byte[lengtbytes.Length + h_Data.Length];
-			lengtbytes.CopyTo(lengthmb, 0);
-			h_Data.CopyTo(lengthmb, lengtbytes.Length);
+			byte[] lengthBytes = Functions.HexStringToByteArray(h_Data.Length.ToString("X4"));
+			byte[] lengthmb = new byte[lengthBytes.Length + h_Data.Length];
+			lengthBytes.CopyTo(lengthmb, 0);
+			h_Data.CopyTo(lengthmb, lengthBytes.Length);
 			h_Data = lengthmb;
-			string text = Functions.ByteArrayToHexString(h_Data);
-			text = reciveCom("CZ", h_Data, out cwn);
+			string text = receiveCom("CZ", h_Data, out cwn);
 			outTree.Nodes.Add(cwn);
 			return text;
 		}
@@ -2449,19 +2419,19 @@ namespace EMVCheckKNew2018
 			}
 			cwn = new TreeNode("Общая длина команды           ".PadRight(pad - 4) + ": " + (h_Data.Length.ToString("X4")).PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(Functions.HexStringToByteArray(h_Data.Length.ToString("X4")))));
 			outTree.Nodes.Insert(0, cwn);
-			byte[] lengtbytes = Functions.HexStringToByteArray(h_Data.Length.ToString("X4"));
-			byte[] lengthmb = new byte[lengtbytes.Length + h_Data.Length];
-			lengtbytes.CopyTo(lengthmb, 0);
-			h_Data.CopyTo(lengthmb, lengtbytes.Length);
+			byte[] lengthBytes = Functions.HexStringToByteArray(h_Data.Length.ToString("X4"));
+			byte[] lengthmb = new byte[lengthBytes.Length + h_Data.Length];
+			lengthBytes.CopyTo(lengthmb, 0);
+			h_Data.CopyTo(lengthmb, lengthBytes.Length);
 			h_Data = lengthmb;
-			string text = Functions.ByteArrayToHexString(h_Data);
+			string text;
 			if (typeCom == "DC")
 			{
-				text = reciveCom("DD", h_Data, out cwn);
+				text = receiveCom("DD", h_Data, out cwn);
 			}
 			else
 			{
-				text = reciveCom("ED", h_Data, out cwn);
+				text = receiveCom("ED", h_Data, out cwn);
 			}
 			outTree.Nodes.Add(cwn);
 			return text;
@@ -2484,20 +2454,20 @@ namespace EMVCheckKNew2018
 			tn = new TreeNode("MasterCard              ".PadRight(pad - 4) + ": " + "1".PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes("1"))));
 			outTree.Nodes.Add(tn);
 
-			string tmp = "";
+			string pmMode = "";
 			if (track == "" || track == null)
 			{
 				command = command + "PM11" + key;
 				tn = new TreeNode("MC PayPass CVC3 verification".PadRight(pad - 4) + ": " + "1".PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes("1"))));
 				outTree.Nodes.Add(tn);
-				tmp = "1";
+				pmMode = "1";
 			}
 			else
 			{
 				command = command + "PM13" + key;
 				tn = new TreeNode("MC PayPass PINCVC3 verification".PadRight(pad - 4) + ": " + "3".PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes("3"))));
 				outTree.Nodes.Add(tn);
-				tmp = "3";
+				pmMode = "3";
 			}
 
 			tn = new TreeNode("Ключ            ".PadRight(pad - 4) + ": " + key.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(key))));
@@ -2536,7 +2506,7 @@ namespace EMVCheckKNew2018
 			tbytes.CopyTo(data, num);
 			num += tbytes.Length;
 
-			if (tmp == "1")
+			if (pmMode == "1")
 			{
 				tn = new TreeNode("IVCVC3        ".PadRight(pad - 4) + ": " + ivcvc3.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(ivcvc3))));
 				outTree.Nodes.Add(tn);
@@ -2545,7 +2515,7 @@ namespace EMVCheckKNew2018
 				tbytes.CopyTo(data, num);
 				num += tbytes.Length;
 			}
-			else if (tmp == "3")
+			else if (pmMode == "3")
 			{
 				tn = new TreeNode("Длина Track        ".PadRight(pad - 4) + ": " + track.Length.ToString().PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(track.Length.ToString()))));
 				outTree.Nodes.Add(tn);
@@ -2596,12 +2566,12 @@ namespace EMVCheckKNew2018
 			// add tail
 			if (lenT != "0")
 			{
-				string strt = "\x19";
+				string trailer = "\x19";
 				for (int i = 0; i < Convert.ToInt32(lenT); i++)
-					strt = strt + "0";
-				tn = new TreeNode("Хвост                         ".PadRight(pad - 4) + ": " + strt.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(strt))));
+					trailer = trailer + "0";
+				tn = new TreeNode("Хвост                         ".PadRight(pad - 4) + ": " + trailer.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(trailer))));
 				outTree.Nodes.Add(tn);
-				tbytes = System.Text.Encoding.UTF8.GetBytes(strt);
+				tbytes = System.Text.Encoding.UTF8.GetBytes(trailer);
 				Array.Resize<byte>(ref data, num + tbytes.Length);
 				tbytes.CopyTo(data, num);
 				num += tbytes.Length;
@@ -2610,12 +2580,12 @@ namespace EMVCheckKNew2018
 			tn = new TreeNode("Общая длина команды           ".PadRight(pad - 4) + ": " + data.Length.ToString("X4").PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(Functions.HexStringToByteArray(data.Length.ToString("X4")))));
 			outTree.Nodes.Insert(0, tn);
 
-			byte[] lengtbytes = Functions.HexStringToByteArray(data.Length.ToString("X4"));
-			byte[] lengthmb = new byte[lengtbytes.Length + data.Length];
-			lengtbytes.CopyTo(lengthmb, 0);
-			data.CopyTo(lengthmb, lengtbytes.Length);
+			byte[] lengthBytes = Functions.HexStringToByteArray(data.Length.ToString("X4"));
+			byte[] lengthmb = new byte[lengthBytes.Length + data.Length];
+			lengthBytes.CopyTo(lengthmb, 0);
+			data.CopyTo(lengthmb, lengthBytes.Length);
 			data = lengthmb;
-			text = reciveCom("PN", data, out tn);
+			text = receiveCom("PN", data, out tn);
 			outTree.Nodes.Add(tn);
 			return text;
 		}
@@ -2649,25 +2619,24 @@ namespace EMVCheckKNew2018
 			}
 			if (lenT != "0")
 			{
-				string sv3 = "\x19";
+				string trailer = "\x19";
 				for (int i = 0; i < System.Convert.ToInt32(lenT); i++)
-					sv3 = sv3 + "0";
-				cwn = new TreeNode("Хвост                         ".PadRight(pad - 4) + ": " + sv3.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(sv3))));
+					trailer = trailer + "0";
+				cwn = new TreeNode("Хвост                         ".PadRight(pad - 4) + ": " + trailer.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(trailer))));
 				comTree.Nodes.Add(cwn);
-				bytes = System.Text.Encoding.UTF8.GetBytes(sv3);
+				bytes = System.Text.Encoding.UTF8.GetBytes(trailer);
 				Array.Resize(ref data, num + bytes.Length);
 				bytes.CopyTo(data, num);
 				num += bytes.Length;
 			}
 			cwn = new TreeNode("Общая длина команды           ".PadRight(pad - 4) + ": " + data.Length.ToString("X4").PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(Functions.HexStringToByteArray(data.Length.ToString("X4")))));
 			comTree.Nodes.Insert(0, cwn);
-			byte[] lengtbytes = Functions.HexStringToByteArray(data.Length.ToString("X4"));
-			byte[] lengthmb = new byte[lengtbytes.Length + data.Length];
-			lengtbytes.CopyTo(lengthmb, 0);
-			data.CopyTo(lengthmb, lengtbytes.Length);
+			byte[] lengthBytes = Functions.HexStringToByteArray(data.Length.ToString("X4"));
+			byte[] lengthmb = new byte[lengthBytes.Length + data.Length];
+			lengthBytes.CopyTo(lengthmb, 0);
+			data.CopyTo(lengthmb, lengthBytes.Length);
 			data = lengthmb;
-			string text = Functions.ByteArrayToHexString(data);
-			text = reciveCom("A1", data, out cwn);
+			string text = receiveCom("A1", data, out cwn);
 			comTree.Nodes.Add(cwn);
 			return text;
 		}
@@ -2734,25 +2703,24 @@ namespace EMVCheckKNew2018
 			}
 			if (lenT != "0")
 			{
-				string s2 = "\x19";
+				string trailer = "\x19";
 				for (int i = 0; i < System.Convert.ToInt32(lenT); i++)
-					s2 = s2 + "0";
-				cwn = new TreeNode("Хвост                         ".PadRight(pad - 4) + ": " + s2.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(s2))));
+					trailer = trailer + "0";
+				cwn = new TreeNode("Хвост                         ".PadRight(pad - 4) + ": " + trailer.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(trailer))));
 				comTree.Nodes.Add(cwn);
-				bytes = System.Text.Encoding.UTF8.GetBytes(s2);
+				bytes = System.Text.Encoding.UTF8.GetBytes(trailer);
 				Array.Resize(ref data, num + bytes.Length);
 				bytes.CopyTo(data, num);
 				num += bytes.Length;
 			}
 			cwn = new TreeNode("Общая длина команды           ".PadRight(pad - 4) + ": " + data.Length.ToString("X4").PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(Functions.HexStringToByteArray(data.Length.ToString("X4")))));
 			comTree.Nodes.Insert(0, cwn);
-			byte[] lengtbytes = Functions.HexStringToByteArray(data.Length.ToString("X4"));
-			byte[] lengthmb = new byte[lengtbytes.Length + data.Length];
-			lengtbytes.CopyTo(lengthmb, 0);
-			data.CopyTo(lengthmb, lengtbytes.Length);
+			byte[] lengthBytes = Functions.HexStringToByteArray(data.Length.ToString("X4"));
+			byte[] lengthmb = new byte[lengthBytes.Length + data.Length];
+			lengthBytes.CopyTo(lengthmb, 0);
+			data.CopyTo(lengthmb, lengthBytes.Length);
 			data = lengthmb;
-			string text = Functions.ByteArrayToHexString(data);
-			text = reciveCom("JH", data, out cwn);
+			string text = receiveCom("JH", data, out cwn);
 			comTree.Nodes.Add(cwn);
 			return text;
 		}
@@ -2792,25 +2760,24 @@ namespace EMVCheckKNew2018
 			}
 			if (lenT != "0")
 			{
-				string svn = "\x19";
+				string trailer = "\x19";
 				for (int i = 0; i < System.Convert.ToInt32(lenT); i++)
-					svn = svn + "0";
-				cwn = new TreeNode("Хвост                         ".PadRight(pad - 4) + ": " + svn.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(svn))));
+					trailer = trailer + "0";
+				cwn = new TreeNode("Хвост                         ".PadRight(pad - 4) + ": " + trailer.PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(System.Text.Encoding.UTF8.GetBytes(trailer))));
 				outTree.Nodes.Add(cwn);
-				bytes = System.Text.Encoding.UTF8.GetBytes(svn);
+				bytes = System.Text.Encoding.UTF8.GetBytes(trailer);
 				Array.Resize(ref data, num + bytes.Length);
 				bytes.CopyTo(data, num);
 				num += bytes.Length;
 			}
 			cwn = new TreeNode("Общая длина команды           ".PadRight(pad - 4) + ": " + data.Length.ToString("X4").PadRight(34, ' ') + "HEX: " + Global.addSpaceToHex(Functions.ByteArrayToHexString(Functions.HexStringToByteArray(data.Length.ToString("X4")))));
 			outTree.Nodes.Insert(0, cwn);
-			byte[] lengtbytes = Functions.HexStringToByteArray(data.Length.ToString("X4"));
-			byte[] lengthmb = new byte[lengtbytes.Length + data.Length];
-			lengtbytes.CopyTo(lengthmb, 0);
-			data.CopyTo(lengthmb, lengtbytes.Length);
+			byte[] lengthBytes = Functions.HexStringToByteArray(data.Length.ToString("X4"));
+			byte[] lengthmb = new byte[lengthBytes.Length + data.Length];
+			lengthBytes.CopyTo(lengthmb, 0);
+			data.CopyTo(lengthmb, lengthBytes.Length);
 			data = lengthmb;
-			string text = Functions.ByteArrayToHexString(data);
-			text = reciveCom("A7", data, out cwn);
+			string text = receiveCom("A7", data, out cwn);
 			outTree.Nodes.Add(cwn);
 			return text;
 		}
