@@ -597,7 +597,7 @@ namespace EMVCheckKNew2018
                         if (nsfi.Value != null)
                         {
                             string sfi = nsfi.Value.valTag;
-                            string readSFIparam = EMWCheckKNew2018.Functions.BitStringToHexSrting(Global.SubstringN(EMWCheckKNew2018.Functions.HexStringToBitString(sfi), 3, 5) + "100");
+                            string readSFIparam = EMWCheckKNew2018.Functions.BitStringToHexString(Global.SubstringN(EMWCheckKNew2018.Functions.HexStringToBitString(sfi), 3, 5) + "100");
 
                             sw = "9000";
                             int i = 1;

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Windows.Forms;
 using System.Xml.Serialization;
+using EMWCheckKNew2018;
 
 
 namespace EMVCheckKNew2018
@@ -352,8 +353,8 @@ namespace EMVCheckKNew2018
                 TREE.root.Nodes["Приложение"].Nodes["Offline Data Authentication"].Nodes.Add(fail);
             }
 
-            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tvrBitString).PadLeft(10, '0');
-            tsi.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tsiBitString).PadLeft(4, '0');
+            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexString(tvrBitString).PadLeft(10, '0');
+            tsi.valTag = EMWCheckKNew2018.Functions.BitStringToHexString(tsiBitString).PadLeft(4, '0');
         }
 
         public void retrDDA(
@@ -383,7 +384,7 @@ namespace EMVCheckKNew2018
                 case 0: //1 транзакция
                     {
                         ddaData = TREE.returnConcatDol("ddol", checkBox1.Checked, out dolMessage);
-                        response = cardReader.InternalAunth(ddaData, out sw12, out command);
+                        response = cardReader.InternalAuth(ddaData, out sw12, out command);
                         resp = new Tree.CreateTree(response, "INTERNALAUTHENTICATE", TREE.rid);
                         TREE.addList(resp.root, command, "INTERNALAUTHENTICATE", sw12, null, true, false, false);
 
@@ -480,8 +481,8 @@ namespace EMVCheckKNew2018
                 }
             }
 
-            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tvrBitString).PadLeft(10, '0');
-            tsi.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tsiBitString).PadLeft(4, '0');
+            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexString(tvrBitString).PadLeft(10, '0');
+            tsi.valTag = EMWCheckKNew2018.Functions.BitStringToHexString(tsiBitString).PadLeft(4, '0');
         }
 
         public void retrCDA(
@@ -591,8 +592,8 @@ namespace EMVCheckKNew2018
 
             }
 
-            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tvrBitString).PadLeft(10, '0');
-            tsi.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tsiBitString).PadLeft(4, '0');
+            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexString(tvrBitString).PadLeft(10, '0');
+            tsi.valTag = EMWCheckKNew2018.Functions.BitStringToHexString(tsiBitString).PadLeft(4, '0');
         }
 
         public void retrEPC(out string sert, out string key, out Tree.CreateTree enPinResp, out TreeNode<Tree.RecordTag> testData)

@@ -4,6 +4,7 @@ using System.Data;
 using System.Security.Cryptography;
 using System.Net.Security;
 using System.Management;
+using EMWCheckKNew2018;
 
 namespace EMVCheckKNew2018
 {
@@ -387,7 +388,7 @@ namespace EMVCheckKNew2018
                 string tagErrorAuth;
                 Tree.RecordTag issuerAuthData = new Tree.RecordTag("910A" + calcC1, rid, null, Global.dictTableTT, true, out tagErrorAuth);
                 string sw12_ExtAuth, apdu_ExtAuth;
-                string rApdu_ExtAuth = cardReader.ExternalAunth(issuerAuthData.valTag, out sw12_ExtAuth, out apdu_ExtAuth);
+                string rApdu_ExtAuth = cardReader.ExternalAuth(issuerAuthData.valTag, out sw12_ExtAuth, out apdu_ExtAuth);
                 Tree.CreateTree NodeExtAut = new Tree.CreateTree(rApdu_ExtAuth, rid);
                 Logs.writeLog("EXTERNALAUTHENTICATE", apdu_ExtAuth, sw12_ExtAuth, rApdu_ExtAuth, Tagging.tag(apdu_ExtAuth, 45, sw12_ExtAuth));
                 TREE.fillingTree(NodeExtAut.root, apdu_ExtAuth, "EXTERNALAUTHENTICATE", sw12_ExtAuth, null);

@@ -666,8 +666,8 @@ namespace EMVCheckKNew2018
 
                 b1 = '1' + Global.SubstringN(b1, 1);
             }
-            tvr.valTag = Functions.BitStringToHexSrting(b1).PadLeft(10, '0');
-            tsi.valTag = Functions.BitStringToHexSrting(b2).PadLeft(4, '0');
+            tvr.valTag = Functions.BitStringToHexString(b1).PadLeft(10, '0');
+            tsi.valTag = Functions.BitStringToHexString(b2).PadLeft(4, '0');
         }
 
         public void retrSDA(RecordTag tvr, RecordTag tsi, string concat, string aid, out string sert, out string key, out CreateTree recResp, out TreeNode<RecordTag> testData)
@@ -784,8 +784,8 @@ namespace EMVCheckKNew2018
                 TREE.root.Nodes["Приложение"].Nodes["Offline Data Authentication"].Nodes.Add(addNodeError);
             }
 
-            tvr.valTag = Functions.BitStringToHexSrting(b1).PadLeft(10, '0');
-            tsi.valTag = Functions.BitStringToHexSrting(b2).PadLeft(4, '0');
+            tvr.valTag = Functions.BitStringToHexString(b1).PadLeft(10, '0');
+            tsi.valTag = Functions.BitStringToHexString(b2).PadLeft(4, '0');
         }
         #endregion
     }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Soap;
 using System.Windows.Forms;
+using EMWCheckKNew2018;
 
 namespace EMVCheckKNew2018
 {

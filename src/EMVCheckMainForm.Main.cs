@@ -194,7 +194,7 @@ namespace EMVCheckKNew2018
             if (!res.right)
             {
                 string bits = Functions.HexStringToBitString(tvr.valTag);
-                tvr.valTag = Functions.BitStringToHexSrting(Global.SubstringN(bits, 0, 5) + "1" + Global.SubstringN(bits, 6)).PadLeft(10, '0');
+                tvr.valTag = Functions.BitStringToHexString(Global.SubstringN(bits, 0, 5) + "1" + Global.SubstringN(bits, 6)).PadLeft(10, '0');
             }
         }
 

@@ -473,7 +473,7 @@ namespace EMVCheckKNew2018
 											{
 												string val = this.TREE.findTag("9F10")[0].valTag;
 												string valBs = Functions.HexStringToBitString(Global.SubstringN(this.TREE.findTag("9F10")[0].valTag, 8, 2));
-												string tag9F27Val = Functions.BitStringToHexSrting(Global.SubstringN(valBs, 0, 2) + "000000");
+												string tag9F27Val = Functions.BitStringToHexString(Global.SubstringN(valBs, 0, 2) + "000000");
 												RecordTag recordTag9F27 = new RecordTag("9F2701" + tag9F27Val, this.rid, null, Global.dictTableTEmv, false, out tag9F27Val);
 												this.TREE.addList(recordTag9F27, true);
 											}
@@ -516,7 +516,7 @@ namespace EMVCheckKNew2018
 										{
 											string val = this.TREE.findTag("9F10")[0].valTag;
 											string valBs = Functions.HexStringToBitString(Global.SubstringN(this.TREE.findTag("9F10")[0].valTag, 8, 2));
-											string tag9F27Val = Functions.BitStringToHexSrting(Global.SubstringN(valBs, 0, 2) + "000000");
+											string tag9F27Val = Functions.BitStringToHexString(Global.SubstringN(valBs, 0, 2) + "000000");
 											RecordTag recordTag9F27 = new RecordTag("9F2701" + tag9F27Val, this.rid, null, Global.dictTableTEmv, false, out tag9F27Val);
 											this.TREE.addList(recordTag9F27, true);
 										}
@@ -580,7 +580,7 @@ namespace EMVCheckKNew2018
 									{
 										string val = this.TREE.findTag("9F10")[0].valTag;
 										string valBs = Functions.HexStringToBitString(Global.SubstringN(this.TREE.findTag("9F10")[0].valTag, 8, 2));
-										string tag9F27Val = Functions.BitStringToHexSrting(Global.SubstringN(valBs, 0, 2) + "000000");
+										string tag9F27Val = Functions.BitStringToHexString(Global.SubstringN(valBs, 0, 2) + "000000");
 										RecordTag recordTag9F27 = new RecordTag("9F2701" + tag9F27Val, this.rid, null, Global.dictTableTEmv, false, out tag9F27Val);
 										this.TREE.addList(recordTag9F27, true);
 									}

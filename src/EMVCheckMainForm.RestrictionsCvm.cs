@@ -76,8 +76,8 @@ namespace EMVCheckKNew2018
                 }
             }
             EMVCheckKNew2018.Tree.RecordTag t9f48 = TREE.findTag("9F48")[0];
-            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tvrBitString).PadLeft(10, '0');
-            tsi.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tsiBitString).PadLeft(4, '0');
+            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexString(tvrBitString).PadLeft(10, '0');
+            tsi.valTag = EMWCheckKNew2018.Functions.BitStringToHexString(tsiBitString).PadLeft(4, '0');
         }
         
         public void infprocRes(SmartCard cardReader, EMVCheckKNew2018.Tree.RecordTag tvr)
@@ -270,7 +270,7 @@ namespace EMVCheckKNew2018
                     TREE.root.Nodes["Приложение"].Nodes["Processing Restriction"].Nodes.Add(treeNode41);
                 }
             }
-            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tvrBitString).PadLeft(10, '0');
+            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexString(tvrBitString).PadLeft(10, '0');
         }
         
         public void cardVer(EMVCheckKNew2018.Tree.RecordTag tvr, EMVCheckKNew2018.Tree.RecordTag tsi, EMVCheckKNew2018.Tree.RecordTag cvmR, EMVCheckKNew2018.Tree.RecordTag tCap)
@@ -403,7 +403,7 @@ namespace EMVCheckKNew2018
                                 default:
                                     continue;
                             }
-                            if (((EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting(tagcvm.b161)) >= EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting("000110"))) && (EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting(tagcvm.b161)) <= EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting("011101")))) || (((EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting(tagcvm.b161)) >= EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting("100000"))) && (EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting(tagcvm.b161)) <= EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting("101111")))) || ((EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting(tagcvm.b161)) >= EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting("110000"))) && (EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting(tagcvm.b161)) <= EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting("111110"))))))
+                            if (((EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexString(tagcvm.b161)) >= EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexString("000110"))) && (EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexString(tagcvm.b161)) <= EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexString("011101")))) || (((EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexString(tagcvm.b161)) >= EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexString("100000"))) && (EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexString(tagcvm.b161)) <= EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexString("101111")))) || ((EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexString(tagcvm.b161)) >= EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexString("110000"))) && (EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexString(tagcvm.b161)) <= EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexString("111110"))))))
                             {
                                 tvrBitString = (Global.SubstringN(tvrBitString, 0, 17) + "1") + Global.SubstringN(tvrBitString, 18);
                                 if (tagcvm.b17 == "0")
@@ -527,8 +527,8 @@ namespace EMVCheckKNew2018
                 cvmR.valTag = "3F0000";
             }
             tvrBitString = (Global.SubstringN(tvrBitString, 0, 24) + "1") + Global.SubstringN(tvrBitString, 25);
-            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tvrBitString).PadLeft(10, '0');
-            tsi.valTag = EMWCheckKNew2018.Functions.BitStringToHexSrting(tsiBitString).PadLeft(4, '0');
+            tvr.valTag = EMWCheckKNew2018.Functions.BitStringToHexString(tvrBitString).PadLeft(10, '0');
+            tsi.valTag = EMWCheckKNew2018.Functions.BitStringToHexString(tsiBitString).PadLeft(4, '0');
         }
     }
 }

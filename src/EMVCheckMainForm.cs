@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using EMVCheckKNew2018.Tree;
 using Microsoft.Win32;
+using EMWCheckKNew2018;
 
 namespace EMVCheckKNew2018
 {

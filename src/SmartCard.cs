@@ -79,8 +79,8 @@ namespace EMVCheckKNew2018
             readerName = "";
             card.Open();
 
-            int numTread2;
-            int status = card.IsCardInserted(name, out numTread2);
+            int cardKind;
+            int status = card.IsCardInserted(name, out cardKind);
 
             IsReaderOpen = true;
             readerName = name;
@@ -200,18 +200,18 @@ namespace EMVCheckKNew2018
         /// <summary>
         /// Проверка наличия карт в ридере
         /// </summary>
-        /// <param name="isCardMute">Карта с чиповым модулем</param>
+        /// <param name="isContactless">Бесконтактная карта</param>
         /// <returns></returns>
-        public bool IsCardInserted(out bool isCardMute)
+        public bool IsCardInserted(out bool isContactless)
         {
             int status = 0;
             if (!IsReaderOpen)
                 throw new Exception("Reader is not open");
-            isCardMute = false;
-            int numTread = 0;
-            status = card.IsCardInserted(readerName, out numTread);
-             if (numTread> 1) return true;   //не бесконтактная карда
-             if (numTread == 1) { isCardMute = true; return true; } // бесконтактная карда
+            isContactless = false;
+            int cardKind = 0;
+            status = card.IsCardInserted(readerName, out cardKind);
+             if (cardKind> 1) return true;   //не бесконтактная карда
+             if (cardKind == 1) { isContactless = true; return true; } // бесконтактная карда
              return false; 
         }
 
@@ -302,8 +302,8 @@ namespace EMVCheckKNew2018
                 return null;
             }
 
-            l1.sfi = Functions.BitStringToHexSrting(Global.SubstringN(bs_afl, 0, 5));
-            P2 = Functions.BitStringToHexSrting(Global.SubstringN(bs_afl, 0, 5) + "100");
+            l1.sfi = Functions.BitStringToHexString(Global.SubstringN(bs_afl, 0, 5));
+            P2 = Functions.BitStringToHexString(Global.SubstringN(bs_afl, 0, 5) + "100");
             if (Global.SubstringN(bs_afl, 8, 8) == "00000000")
             {
                 SW = "2 байт afl равен нулю!";
@@ -315,7 +315,7 @@ namespace EMVCheckKNew2018
                 return null;
             }
             int sumFileRead = b_afl[1] + b_afl[3];
-            int oddFilesCounter = b_afl[3];
+            int odaRecordsLeft = b_afl[3];
             for (int i = b_afl[1]; i <= b_afl[2]; i++)
             {
                 command = String.Format("{0:X}", i);
@@ -328,10 +328,10 @@ namespace EMVCheckKNew2018
                     Logs.writeLog("RR: " + SW, " Послана команда: " + command);
 
                 l1.numR = i.ToString();
-                if (oddFilesCounter > 0)
+                if (odaRecordsLeft > 0)
                 {
                     l1.numR = "FFFFFF" + l1.numR;
-                    oddFilesCounter--;
+                    odaRecordsLeft--;
                 }
                 else
                 {
@@ -396,7 +396,7 @@ namespace EMVCheckKNew2018
             return res;
         }
 
-        public string InternalAunth(string data, out string SW, out string com)
+        public string InternalAuth(string data, out string SW, out string com)
         {
             string res = "";
             string command = "";
@@ -411,7 +411,7 @@ namespace EMVCheckKNew2018
             com = command + "00";
             return res;
         }
-        public string ExternalAunth(string data, out string SW, out string com)
+        public string ExternalAuth(string data, out string SW, out string com)
         {
             string res = "";
             string command = "";

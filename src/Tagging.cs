@@ -27,10 +27,10 @@ namespace EMVCheckKNew2018
             bool plain = false;
             bool alid = false;
 
-            tag9F10 xx = null;
+            tag9F10 iadFormat = null;
             if (inTag.numTag == "9F10")
             {
-                xx = new tag9F10(inTag.valTag, pay, tagD5);
+                iadFormat = new tag9F10(inTag.valTag, pay, tagD5);
             }
 
             TreeNode tagR = null;
@@ -55,19 +55,19 @@ namespace EMVCheckKNew2018
 
             if (inTag.numTag == "9F10")
             {
-                if (xx.payTag == xx.payTagEm)
+                if (iadFormat.payTag == iadFormat.payTagEm)
                 {
-                    tagR = new TreeNode("Разбор тега: " + xx.payTag + "-" + xx.verTag);
+                    tagR = new TreeNode("Разбор тега: " + iadFormat.payTag + "-" + iadFormat.verTag);
                 }
                 else
                 {
-                    tagR = new TreeNode("Разбор тега: " + xx.payTag + "-" + xx.verTag + "(" + xx.payTagEm + ")");
+                    tagR = new TreeNode("Разбор тега: " + iadFormat.payTag + "-" + iadFormat.verTag + "(" + iadFormat.payTagEm + ")");
                 }
-                if (xx.payTag == "Unknown")
+                if (iadFormat.payTag == "Unknown")
                 {
                     tagR = new TreeNode("Unknown app");
                 }
-                if (xx.payTag == "CPA")
+                if (iadFormat.payTag == "CPA")
                 {
                     tagR = new TreeNode("CPA is not supported now");
                 }
@@ -91,10 +91,7 @@ namespace EMVCheckKNew2018
                                 metadataD5.Add(attributeD5);
                                 attributeD5 = new XAttribute("Value", "Application Control (Contact)");
                                 metadataD5.Add(attributeD5);
-                                IEnumerable<XElement> elementsD5 =
-                                    from evroInfo in els.Elements("Byte")
-                                    select evroInfo;
-                                if (elementsD5.Count() > 0)
+                                if (els.Elements("Byte").Count() > 0)
                                 {
                                     foreach (var ell in els.Elements("Byte"))
                                     {
@@ -128,10 +125,7 @@ namespace EMVCheckKNew2018
                     if (currTag != null && currTag == inTag.namTag)
                     {
                         tagRA = new TreeNode("Hex - " + Global.addSpaceToHex(valI));
-                        IEnumerable<XElement> elementsA =
-                            from evroInfo in xmlFile.Element("MetaData").Elements("Byte")
-                            select evroInfo;
-                        if (elementsA.Count() > 0)
+                        if (xmlFile.Element("MetaData").Elements("Byte").Count() > 0)
                         {
                             int k = 1;
                             foreach (var el in xmlFile.Element("MetaData").Elements("Byte"))
@@ -272,10 +266,9 @@ namespace EMVCheckKNew2018
                                             tagRB = new TreeNode(("Байт " + Num).PadRight(15 - parentNodePad) + " : " + Global.SubstringN(valI, 0, Convert.ToInt32(elLen) * 2).PadLeft(20) + " - " + elName);
                                             if (cvr == true)
                                             {
-                                                string rid = Global.rid;
                                                 string inputCVR = null;
                                                 string tagName;
-                                                switch (rid)
+                                                switch (Global.rid)
                                                 {
                                                     case "A000000004":
                                                         inputCVR = "9F52" + elLen.PadLeft(2, '0') + Global.SubstringN(valI, 0, Convert.ToInt32(elLen) * 2);
@@ -368,10 +361,7 @@ namespace EMVCheckKNew2018
                                     switch (typeVal)
                                     {
                                         case "Binary":
-                                            IEnumerable<XElement> elementsB =
-                                            from evroInfo in el.Elements("Bit")
-                                            select evroInfo;
-                                            if (elementsB.Count() > 0)
+                                            if (el.Elements("Bit").Count() > 0)
                                             {
                                                 parentNodePad = parentNodePad + 2;
                                                 analysisBit2(tagRB, el, valNow, parentNodePad);
@@ -382,10 +372,7 @@ namespace EMVCheckKNew2018
                                             { tagRB = new TreeNode("Неверный формат файла \"" + inTag.numTag + ".xml\""); tagRA.Nodes.Add(tagRB); }
                                             break;
                                         case "Hex":
-                                            IEnumerable<XElement> elementsC =
-                                            from evroInfo in el.Elements("Value")
-                                            select evroInfo;
-                                            if (elementsC.Count() > 0)
+                                            if (el.Elements("Value").Count() > 0)
                                             {
                                                 parentNodePad = parentNodePad + 2;
                                                 analysisHex2(tagRB, el, valNow, parentNodePad);
@@ -393,39 +380,33 @@ namespace EMVCheckKNew2018
                                             }
                                             else //case some byte to be analisised -> another Nord <ByteI>
                                             {
-                                                IEnumerable<XElement> elementsD =
-                                                from evroInfo in el.Elements("ByteI")
-                                                select evroInfo;
-                                                if (elementsD.Count() > 0)
+                                                if (el.Elements("ByteI").Count() > 0)
                                                 {
                                                     int r = 1;
                                                     TreeNode tagRC = new TreeNode();
-                                                    int byters = 1;
-                                                    foreach (var el_1 in el.Elements("ByteI"))
+                                                    int byteNo = 1;
+                                                    foreach (var byteIElement in el.Elements("ByteI"))
                                                     {
                                                         parentNodePad = parentNodePad + 2;
-                                                        tagRC = new TreeNode(("Байт " + byters).PadRight(15 - parentNodePad) + " : " + Global.SubstringN(valNow, r - 1, 2).PadLeft(20));
-                                                        var typeVal_1 = el_1.Attribute("Format").Value;
-                                                        switch (typeVal_1)
+                                                        tagRC = new TreeNode(("Байт " + byteNo).PadRight(15 - parentNodePad) + " : " + Global.SubstringN(valNow, r - 1, 2).PadLeft(20));
+                                                        var byteIFormat = byteIElement.Attribute("Format").Value;
+                                                        switch (byteIFormat)
                                                         {
                                                             case "Binary":
-                                                                IEnumerable<XElement> elementsF =
-                                                                from evroInfo in el_1.Elements("Bit")
-                                                                select evroInfo;
-                                                                if (elementsF.Count() > 0)
+                                                                if (byteIElement.Elements("Bit").Count() > 0)
                                                                 {
                                                                     parentNodePad = parentNodePad + 2;
-                                                                    analysisBit2(tagRC, el_1, Global.SubstringN(valNow, r - 1, 2), parentNodePad);
+                                                                    analysisBit2(tagRC, byteIElement, Global.SubstringN(valNow, r - 1, 2), parentNodePad);
                                                                     parentNodePad = parentNodePad - 2;
                                                                 }
                                                                 break;
                                                             case "Hex":
                                                                 parentNodePad = parentNodePad + 2;
-                                                                analysisHex2(tagRC, el_1, Global.SubstringN(valNow, r - 1, 2), parentNodePad);
+                                                                analysisHex2(tagRC, byteIElement, Global.SubstringN(valNow, r - 1, 2), parentNodePad);
                                                                 parentNodePad = parentNodePad - 2;
                                                                 break;
                                                         }
-                                                        byters++;
+                                                        byteNo++;
                                                         tagRB.Nodes.Add(tagRC);
                                                         r++; r++;
                                                         parentNodePad = parentNodePad - 2;
@@ -497,10 +478,10 @@ namespace EMVCheckKNew2018
         {
             int i = 8;
             string bS = EMWCheckKNew2018.Functions.HexStringToBitString(valNow);
-            foreach (var el_3 in xByte.Elements("Bit"))
+            foreach (var bitElement in xByte.Elements("Bit"))
             {
                 string curVal = "";
-                int lenBit = el_3.Attribute("Number").Value.Length;
+                int lenBit = bitElement.Attribute("Number").Value.Length;
                 if (lenBit == 1)
                 {
                     curVal = Global.SubstringN(bS, 0, lenBit);
@@ -512,7 +493,7 @@ namespace EMVCheckKNew2018
                 }
                 else if (lenBit > 1)
                 {
-                    string numBit = el_3.Attribute("Number").Value;
+                    string numBit = bitElement.Attribute("Number").Value;
                     int from = Convert.ToInt32(Global.SubstringN(numBit, 0, numBit.IndexOf('-')));
                     int to = Convert.ToInt32(Global.SubstringN(numBit, numBit.IndexOf('-') + 1));
                     curVal = Global.SubstringN(bS, 0, from - to + 1);
@@ -523,24 +504,24 @@ namespace EMVCheckKNew2018
                     else { bS = ""; }
                 }
 
-                bool thisNordisOk = false;
-                foreach (var el_4 in el_3.Elements("Value"))
+                bool valueFound = false;
+                foreach (var valueElement in bitElement.Elements("Value"))
                 {
-                    if (el_4.Attribute("Value").Value.IndexOf("-") == -1)
+                    if (valueElement.Attribute("Value").Value.IndexOf("-") == -1)
                     {
-                        if (curVal == el_4.Attribute("Value").Value)
+                        if (curVal == valueElement.Attribute("Value").Value)
                         {
-                            thisNordisOk = true;
+                            valueFound = true;
                             TreeNode tagRRR;
                             if (curVal.Length == 1)
                             {
                                 tagRRR = new TreeNode(("Бит " + i).PadRight(15 - pad) + " : " + curVal.PadLeft(20) + " - " +
-                                el_4.Value + "(" + el_4.Attribute("Value").Value + ")");
+                                valueElement.Value + "(" + valueElement.Attribute("Value").Value + ")");
                             }
                             else
                             {
                                 tagRRR = new TreeNode(("Бит " + i + " - " + (i - curVal.Length + 1)).PadRight(15 - pad) + " : " + curVal.PadLeft(20) + " - " +
-                                el_4.Value + "(" + el_4.Attribute("Value").Value + ")");
+                                valueElement.Value + "(" + valueElement.Attribute("Value").Value + ")");
                                 i = i - curVal.Length + 1;
                             }
                             tagR.Nodes.Add(tagRRR);
@@ -549,27 +530,27 @@ namespace EMVCheckKNew2018
                     else //processing diapason  20 000005
                     {
                         TreeNode tagRRR;
-                        int hisVal = EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting(Global.SubstringN(el_4.Attribute("Value").Value, 0, el_4.Attribute("Value").Value.IndexOf("-"))));
-                        int lowVal = EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting(Global.SubstringN(el_4.Attribute("Value").Value, el_4.Attribute("Value").Value.IndexOf("-") + 1)));
-                        if ((EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting(curVal)) >= hisVal && EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexSrting(curVal)) <= lowVal))
+                        int fromVal = EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexString(Global.SubstringN(valueElement.Attribute("Value").Value, 0, valueElement.Attribute("Value").Value.IndexOf("-"))));
+                        int toVal = EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexString(Global.SubstringN(valueElement.Attribute("Value").Value, valueElement.Attribute("Value").Value.IndexOf("-") + 1)));
+                        if ((EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexString(curVal)) >= fromVal && EMWCheckKNew2018.Functions.HexStringToInt(EMWCheckKNew2018.Functions.BitStringToHexString(curVal)) <= toVal))
                         {
-                            thisNordisOk = true;
+                            valueFound = true;
                             if (curVal.Length == 1)
                             {
                                 tagRRR = new TreeNode(("Бит " + i).PadRight(15 - pad) + " : " + curVal.PadLeft(20) + " - " +
-                                el_4.Value + "(" + el_4.Attribute("Value").Value + ")");
+                                valueElement.Value + "(" + valueElement.Attribute("Value").Value + ")");
                             }
                             else
                             {
                                 tagRRR = new TreeNode(("Бит " + i + " - " + (i - curVal.Length + 1)).PadRight(15 - pad) + " : " + curVal.PadLeft(20) + " - " +
-                                el_4.Value + "(" + el_4.Attribute("Value").Value + ")");
+                                valueElement.Value + "(" + valueElement.Attribute("Value").Value + ")");
                                 i = i - curVal.Length + 1;
                             }
                             tagR.Nodes.Add(tagRRR);
                         }
                     }
                 }
-                if (!thisNordisOk)
+                if (!valueFound)
                 {
                     TreeNode tagRRR = new TreeNode((curVal).PadRight(8) + " - Нет описания в файле");
                     tagR.Nodes.Add(tagRRR);
@@ -581,47 +562,47 @@ namespace EMVCheckKNew2018
         private static void analysisHex2(TreeNode tagR, XElement xByte, string valNow, int pad)
         {
             int i = 1;
-            bool thisNordisOk = false;
+            bool valueFound = false;
             int lenVal;
             string bS = EMWCheckKNew2018.Functions.HexStringToBitString(valNow);
             if (xByte.Attribute("Number").Value.Contains('-'))
             {
-                int ff = Convert.ToInt32(Global.SubstringN(xByte.Attribute("Number").Value, 0, xByte.Attribute("Number").Value.IndexOf('-')));
-                string ss = Global.SubstringN(xByte.Attribute("Number").Value, xByte.Attribute("Number").Value.IndexOf('-') + 1);
-                if (ss.Contains('/'))
+                int firstByte = Convert.ToInt32(Global.SubstringN(xByte.Attribute("Number").Value, 0, xByte.Attribute("Number").Value.IndexOf('-')));
+                string lastText = Global.SubstringN(xByte.Attribute("Number").Value, xByte.Attribute("Number").Value.IndexOf('-') + 1);
+                if (lastText.Contains('/'))
                 {
-                    ss = Global.SubstringN(ss, 0, ss.IndexOf('/'));
+                    lastText = Global.SubstringN(lastText, 0, lastText.IndexOf('/'));
                 }
-                int nn = Convert.ToInt32(ss);
-                lenVal = (nn - ff) + 1;
+                int lastByte = Convert.ToInt32(lastText);
+                lenVal = (lastByte - firstByte) + 1;
             }
             else
             {
                 lenVal = 1;
             }
-            string curVal = EMWCheckKNew2018.Functions.BitStringToHexSrting(Global.SubstringN(bS, 0, 8 * lenVal)).PadLeft(lenVal * 2, '0');
+            string curVal = EMWCheckKNew2018.Functions.BitStringToHexString(Global.SubstringN(bS, 0, 8 * lenVal)).PadLeft(lenVal * 2, '0');
             if (bS.Length > 8 * lenVal)
             {
                 bS = Global.SubstringN(bS, 8 * lenVal);
             }
             else { bS = ""; }
-            foreach (var el_4 in xByte.Elements("Value"))
+            foreach (var valueElement in xByte.Elements("Value"))
             {
-                if (el_4.Attribute("Value").Value.IndexOf("-") == -1)
+                if (valueElement.Attribute("Value").Value.IndexOf("-") == -1)
                 {
-                    if (curVal == el_4.Attribute("Value").Value)
+                    if (curVal == valueElement.Attribute("Value").Value)
                     {
-                        thisNordisOk = true;
+                        valueFound = true;
                         TreeNode tagRRR;
                         if (curVal.Length == 2)
                         {
                             tagRRR = new TreeNode(("Байт " + i).PadRight(15 - pad) + " : " + curVal.PadLeft(20) + " - " +
-                            el_4.Value + "(" + el_4.Attribute("Value").Value + ")");
+                            valueElement.Value + "(" + valueElement.Attribute("Value").Value + ")");
                         }
                         else
                         {
                             tagRRR = new TreeNode(("Байт " + i + " - " + (i + curVal.Length / 2 - 1)).PadRight(15 - pad) + " : " + curVal.PadLeft(20) + " - " +
-                            el_4.Value + "(" + el_4.Attribute("Value").Value + ")");
+                            valueElement.Value + "(" + valueElement.Attribute("Value").Value + ")");
                             i = i + curVal.Length / 2 - 1;
                         }
                         tagR.Nodes.Add(tagRRR);
@@ -634,20 +615,20 @@ namespace EMVCheckKNew2018
                 else //processing -> means <Value> only one  C0-FF 
                 {
                     TreeNode tagRRR;
-                    int hisVal = EMWCheckKNew2018.Functions.HexStringToInt(Global.SubstringN(el_4.Attribute("Value").Value, 0, el_4.Attribute("Value").Value.IndexOf("-")));
-                    int lowVal = EMWCheckKNew2018.Functions.HexStringToInt(Global.SubstringN(el_4.Attribute("Value").Value, el_4.Attribute("Value").Value.IndexOf("-") + 1));
-                    if ((EMWCheckKNew2018.Functions.HexStringToInt(curVal) >= hisVal && EMWCheckKNew2018.Functions.HexStringToInt(curVal) <= lowVal) || (hisVal == -1 || lowVal == -1))
+                    int fromVal = EMWCheckKNew2018.Functions.HexStringToInt(Global.SubstringN(valueElement.Attribute("Value").Value, 0, valueElement.Attribute("Value").Value.IndexOf("-")));
+                    int toVal = EMWCheckKNew2018.Functions.HexStringToInt(Global.SubstringN(valueElement.Attribute("Value").Value, valueElement.Attribute("Value").Value.IndexOf("-") + 1));
+                    if ((EMWCheckKNew2018.Functions.HexStringToInt(curVal) >= fromVal && EMWCheckKNew2018.Functions.HexStringToInt(curVal) <= toVal) || (fromVal == -1 || toVal == -1))
                     {
-                        thisNordisOk = true;
+                        valueFound = true;
                         if (curVal.Length == 2)
                         {
                             tagRRR = new TreeNode(("Байт " + i).PadRight(15 - pad) + " : " + curVal.PadLeft(20) + " - " +
-                            el_4.Value + "(" + el_4.Attribute("Value").Value + ")");
+                            valueElement.Value + "(" + valueElement.Attribute("Value").Value + ")");
                         }
                         else
                         {
                             tagRRR = new TreeNode(("Байт " + i + " - " + (i + curVal.Length / 2 - 1)).PadRight(15 - pad) + " : " + curVal.PadLeft(20) + " - " +
-                            el_4.Value + "(" + el_4.Attribute("Value").Value + ")");
+                            valueElement.Value + "(" + valueElement.Attribute("Value").Value + ")");
                             i = i + curVal.Length / 2 - 1;
                         }
                         tagR.Nodes.Add(tagRRR);
@@ -658,7 +639,7 @@ namespace EMVCheckKNew2018
                     }
                 }
             }
-            if (!thisNordisOk)
+            if (!valueFound)
             {
                 TreeNode tagRRR = new TreeNode((curVal).PadRight(8) + " - Нет описания в файле");
                 tagR.Nodes.Add(tagRRR);
@@ -671,10 +652,10 @@ namespace EMVCheckKNew2018
             bool cvn = false;
             bool plain = false;
 
-            tag9F10 xx = null;
+            tag9F10 iadFormat = null;
             if (inTag.numTag == "9F10")
             {
-                xx = new tag9F10(inTag.valTag, pay, tagD5);
+                iadFormat = new tag9F10(inTag.valTag, pay, tagD5);
             }
 
             TreeNode tagR = null;
@@ -699,19 +680,19 @@ namespace EMVCheckKNew2018
 
             if (inTag.numTag == "9F10")
             {
-                if (xx.payTag == xx.payTagEm)
+                if (iadFormat.payTag == iadFormat.payTagEm)
                 {
-                    tagR = new TreeNode("Разбор тега: " + xx.payTag + "-" + xx.verTag);
+                    tagR = new TreeNode("Разбор тега: " + iadFormat.payTag + "-" + iadFormat.verTag);
                 }
                 else
                 {
-                    tagR = new TreeNode("Разбор тега: " + xx.payTag + "-" + xx.verTag + "(" + xx.payTagEm + ")");
+                    tagR = new TreeNode("Разбор тега: " + iadFormat.payTag + "-" + iadFormat.verTag + "(" + iadFormat.payTagEm + ")");
                 }
-                if (xx.payTag == "Unknown")
+                if (iadFormat.payTag == "Unknown")
                 {
                     tagR = new TreeNode("Unknown app");
                 }
-                if (xx.payTag == "CPA")
+                if (iadFormat.payTag == "CPA")
                 {
                     tagR = new TreeNode("CPA is not supported now");
                 }
@@ -735,10 +716,7 @@ namespace EMVCheckKNew2018
                                 metadataD5.Add(attributeD5);
                                 attributeD5 = new XAttribute("Value", "Application Control (Contact)");
                                 metadataD5.Add(attributeD5);
-                                IEnumerable<XElement> elementsD5 =
-                                    from evroInfo in els.Elements("Byte")
-                                    select evroInfo;
-                                if (elementsD5.Count() > 0)
+                                if (els.Elements("Byte").Count() > 0)
                                 {
                                     foreach (var ell in els.Elements("Byte"))
                                     {
@@ -766,16 +744,13 @@ namespace EMVCheckKNew2018
                 {
                     TreeNode tagRA = null;
                     TreeNode tagRB = null;
-                    string _avsRemains = Functions.HexStringToBitString(valI);
+                    string bitsLeft = Functions.HexStringToBitString(valI);
                     XDocument xmlFile = XDocument.Load(Directory.GetCurrentDirectory() + "\\Xml\\Tags\\" + inTag.numTag + ".xml");
                     var currTag = xmlFile.Element("MetaData").Attribute("Value").Value;
                     if (currTag == inTag.namTag && currTag != null)
                     {
                         tagRA = new TreeNode("Hex - " + Global.addSpaceToHex(valI));
-                        IEnumerable<XElement> elementsA =
-                            from evroInfo in xmlFile.Element("MetaData").Elements("Byte")
-                            select evroInfo;
-                        if (elementsA.Count() > 0)
+                        if (xmlFile.Element("MetaData").Elements("Byte").Count() > 0)
                         {
                             int k = 1;
                             foreach (var el in xmlFile.Element("MetaData").Elements("Byte"))
@@ -915,52 +890,40 @@ namespace EMVCheckKNew2018
                                 switch (typeVal)
                                 {
                                     case "Binary":
-                                        IEnumerable<XElement> elementsB =
-                                        from evroInfo in el.Elements("Bit")
-                                        select evroInfo;
-                                        if (elementsB.Count() > 0)
+                                        if (el.Elements("Bit").Count() > 0)
                                         {
-                                            analysisBit(tagRB, el, _avsRemains, out _avsRemains);
+                                            analysisBit(tagRB, el, bitsLeft, out bitsLeft);
                                             tagRA.Nodes.Add(tagRB);
                                         }
                                         else
                                         { tagRB = new TreeNode("Неверный формат файла \"" + inTag.numTag + ".xml\""); tagRA.Nodes.Add(tagRB); }
                                         break;
                                     case "Hex":
-                                        IEnumerable<XElement> elementsC =
-                                        from evroInfo in el.Elements("Value")
-                                        select evroInfo;
-                                        if (elementsC.Count() > 0)
+                                        if (el.Elements("Value").Count() > 0)
                                         {
-                                            analysisHex(tagRB, el, _avsRemains, out _avsRemains);
+                                            analysisHex(tagRB, el, bitsLeft, out bitsLeft);
                                         }
                                         else
                                         {
                                             //case some byte to be analisised -> another Nord <ByteI>
-                                            IEnumerable<XElement> elementsD =
-                                            from evroInfo in el.Elements("ByteI")
-                                            select evroInfo;
-                                            if (elementsD.Count() > 0)
+                                            if (el.Elements("ByteI").Count() > 0)
                                             {
                                                 int r = 1;
                                                 TreeNode tagRC = new TreeNode();
-                                                foreach (var el_1 in el.Elements("ByteI"))
+                                                foreach (var byteIElement in el.Elements("ByteI"))
                                                 {
-                                                    tagRC = new TreeNode("Байт " + r.ToString().PadLeft(7) + " : " + Functions.BitStringToHexSrting(Global.SubstringN(_avsRemains, 0, 8)));
-                                                    var typeVal_1 = el_1.Attribute("Format").Value;
-                                                    switch (typeVal_1)
+                                                    tagRC = new TreeNode("Байт " + r.ToString().PadLeft(7) + " : " + Functions.BitStringToHexString(Global.SubstringN(bitsLeft, 0, 8)));
+                                                    var byteIFormat = byteIElement.Attribute("Format").Value;
+                                                    switch (byteIFormat)
                                                     {
                                                         case "Binary":
-                                                            IEnumerable<XElement> elementsF =
-                                                            from evroInfo in el_1.Elements("Bit")
-                                                            select evroInfo;
-                                                            if (elementsF.Count() > 0)
+                                                            if (byteIElement.Elements("Bit").Count() > 0)
                                                             {
-                                                                analysisBit(tagRC, el_1, _avsRemains, out _avsRemains);
+                                                                analysisBit(tagRC, byteIElement, bitsLeft, out bitsLeft);
                                                             }
                                                             break;
                                                         case "Hex":
-                                                            analysisHex(tagRC, el_1, _avsRemains, out _avsRemains);
+                                                            analysisHex(tagRC, byteIElement, bitsLeft, out bitsLeft);
                                                             break;
                                                     }
                                                     tagRB.Nodes.Add(tagRC);
@@ -986,11 +949,11 @@ namespace EMVCheckKNew2018
                     {
                         valI = "";
                     }
-                    if (_avsRemains != "" && pay == "Visa" && tagRA != null)
+                    if (bitsLeft != "" && pay == "Visa" && tagRA != null)
                     {
                         TreeNode tagC = new TreeNode("");
-                        tagC = new TreeNode("Remainder: " + Functions.BitStringToHexSrting(_avsRemains));
-                        Global.Counters = Functions.BitStringToHexSrting(_avsRemains);
+                        tagC = new TreeNode("Remainder: " + Functions.BitStringToHexString(bitsLeft));
+                        Global.Counters = Functions.BitStringToHexString(bitsLeft);
                         tagRA.Nodes.Add(tagC);
                     }
                     if (left != "")
@@ -1029,10 +992,10 @@ namespace EMVCheckKNew2018
         private static void analysisBit(TreeNode tagR, XElement xByte, string valTag, out string val)
         {
             int i = 8;
-            foreach (var el_3 in xByte.Elements("Bit"))
+            foreach (var bitElement in xByte.Elements("Bit"))
             {
                 string curVal = "";
-                int lenBit = el_3.Attribute("Number").Value.Length;
+                int lenBit = bitElement.Attribute("Number").Value.Length;
                 if (lenBit == 1)
                 {
                     curVal = Global.SubstringN(valTag, 0, lenBit);
@@ -1044,7 +1007,7 @@ namespace EMVCheckKNew2018
                 }
                 else if (lenBit > 1)
                 {
-                    string numBit = el_3.Attribute("Number").Value;
+                    string numBit = bitElement.Attribute("Number").Value;
                     int from = Convert.ToInt32(Global.SubstringN(numBit, 0, numBit.IndexOf('-')));
                     int to = Convert.ToInt32(Global.SubstringN(numBit, numBit.IndexOf('-') + 1));
                     curVal = Global.SubstringN(valTag, 0, from - to + 1);
@@ -1055,24 +1018,24 @@ namespace EMVCheckKNew2018
                     else { valTag = ""; }
                 }
 
-                bool thisNordisOk = false;
-                foreach (var el_4 in el_3.Elements("Value"))
+                bool valueFound = false;
+                foreach (var valueElement in bitElement.Elements("Value"))
                 {
-                    if (el_4.Attribute("Value").Value.IndexOf("-") == -1)
+                    if (valueElement.Attribute("Value").Value.IndexOf("-") == -1)
                     {
-                        if (curVal == el_4.Attribute("Value").Value)
+                        if (curVal == valueElement.Attribute("Value").Value)
                         {
-                            thisNordisOk = true;
+                            valueFound = true;
                             TreeNode tagRRR;
                             if (curVal.Length == 1)
                             {
                                 tagRRR = new TreeNode("Бит  " + i.ToString().PadLeft(5) + " : " + curVal.PadLeft(8) + " - " +
-                                el_4.Value + "(" + el_4.Attribute("Value").Value + ")");
+                                valueElement.Value + "(" + valueElement.Attribute("Value").Value + ")");
                             }
                             else
                             {
                                 tagRRR = new TreeNode("Бит  " + i + " - " + (i - curVal.Length + 1) + " : " + curVal.PadLeft(8) + " - " +
-                                el_4.Value + "(" + el_4.Attribute("Value").Value + ")");
+                                valueElement.Value + "(" + valueElement.Attribute("Value").Value + ")");
                                 i = i - curVal.Length + 1;
                             }
                             tagR.Nodes.Add(tagRRR);
@@ -1081,27 +1044,27 @@ namespace EMVCheckKNew2018
                     else //processing diapason  20 000005
                     {
                         TreeNode tagRRR;
-                        int hisVal = Functions.HexStringToInt(Functions.BitStringToHexSrting(Global.SubstringN(el_4.Attribute("Value").Value, 0, el_4.Attribute("Value").Value.IndexOf("-"))));
-                        int lowVal = Functions.HexStringToInt(Functions.BitStringToHexSrting(Global.SubstringN(el_4.Attribute("Value").Value, el_4.Attribute("Value").Value.IndexOf("-") + 1)));
-                        if ((Functions.HexStringToInt(Functions.BitStringToHexSrting(curVal)) >= hisVal && Functions.HexStringToInt(Functions.BitStringToHexSrting(curVal)) <= lowVal))
+                        int fromVal = Functions.HexStringToInt(Functions.BitStringToHexString(Global.SubstringN(valueElement.Attribute("Value").Value, 0, valueElement.Attribute("Value").Value.IndexOf("-"))));
+                        int toVal = Functions.HexStringToInt(Functions.BitStringToHexString(Global.SubstringN(valueElement.Attribute("Value").Value, valueElement.Attribute("Value").Value.IndexOf("-") + 1)));
+                        if ((Functions.HexStringToInt(Functions.BitStringToHexString(curVal)) >= fromVal && Functions.HexStringToInt(Functions.BitStringToHexString(curVal)) <= toVal))
                         {
-                            thisNordisOk = true;
+                            valueFound = true;
                             if (curVal.Length == 1)
                             {
                                 tagRRR = new TreeNode("Бит  " + i.ToString().PadLeft(5) + " : " + curVal.PadLeft(8) + " - " +
-                                el_4.Value + "(" + el_4.Attribute("Value").Value + ")");
+                                valueElement.Value + "(" + valueElement.Attribute("Value").Value + ")");
                             }
                             else
                             {
                                 tagRRR = new TreeNode("Бит  " + i + " - " + (i - curVal.Length + 1) + " : " + curVal.PadLeft(8) + " - " +
-                                el_4.Value + "(" + el_4.Attribute("Value").Value + ")");
+                                valueElement.Value + "(" + valueElement.Attribute("Value").Value + ")");
                                 i = i - curVal.Length + 1;
                             }
                             tagR.Nodes.Add(tagRRR);
                         }
                     }
                 }
-                if (!thisNordisOk)
+                if (!valueFound)
                 {
                     TreeNode tagRRR = new TreeNode((curVal).PadRight(8) + " - Нет описания в файле");
                     tagR.Nodes.Add(tagRRR);
@@ -1115,46 +1078,46 @@ namespace EMVCheckKNew2018
         private static void analysisHex(TreeNode tagR, XElement xByte, string valTag, out string val)
         {
             int i = 1;
-            bool thisNordisOk = false;
+            bool valueFound = false;
             int lenVal;
             if (xByte.Attribute("Number").Value.Contains('-'))
             {
-                int ff = Convert.ToInt32(Global.SubstringN(xByte.Attribute("Number").Value, 0, xByte.Attribute("Number").Value.IndexOf('-')));
-                string ss = Global.SubstringN(xByte.Attribute("Number").Value, xByte.Attribute("Number").Value.IndexOf('-') + 1);
-                if (ss.Contains('/'))
+                int firstByte = Convert.ToInt32(Global.SubstringN(xByte.Attribute("Number").Value, 0, xByte.Attribute("Number").Value.IndexOf('-')));
+                string lastText = Global.SubstringN(xByte.Attribute("Number").Value, xByte.Attribute("Number").Value.IndexOf('-') + 1);
+                if (lastText.Contains('/'))
                 {
-                    ss = Global.SubstringN(ss, 0, ss.IndexOf('/'));
+                    lastText = Global.SubstringN(lastText, 0, lastText.IndexOf('/'));
                 }
-                int nn = Convert.ToInt32(ss);
-                lenVal = (nn - ff) + 1;
+                int lastByte = Convert.ToInt32(lastText);
+                lenVal = (lastByte - firstByte) + 1;
             }
             else
             {
                 lenVal = 1;
             }
-            string curVal = Functions.BitStringToHexSrting(Global.SubstringN(valTag, 0, 8 * lenVal)).PadLeft(lenVal * 2, '0');
+            string curVal = Functions.BitStringToHexString(Global.SubstringN(valTag, 0, 8 * lenVal)).PadLeft(lenVal * 2, '0');
             if (valTag.Length > 8 * lenVal)
             {
                 valTag = Global.SubstringN(valTag, 8 * lenVal);
             }
             else { valTag = ""; }
-            foreach (var el_4 in xByte.Elements("Value"))
+            foreach (var valueElement in xByte.Elements("Value"))
             {
-                if (el_4.Attribute("Value").Value.IndexOf("-") == -1)
+                if (valueElement.Attribute("Value").Value.IndexOf("-") == -1)
                 {
-                    if (curVal == el_4.Attribute("Value").Value)
+                    if (curVal == valueElement.Attribute("Value").Value)
                     {
-                        thisNordisOk = true;
+                        valueFound = true;
                         TreeNode tagRRR;
                         if (curVal.Length == 2)
                         {
                             tagRRR = new TreeNode("Байт " + i.ToString().PadLeft(7) + " : " + curVal.PadLeft(8) + " - " +
-                            el_4.Value + "(" + el_4.Attribute("Value").Value + ")");
+                            valueElement.Value + "(" + valueElement.Attribute("Value").Value + ")");
                         }
                         else
                         {
                             tagRRR = new TreeNode("Байт " + i.ToString().PadLeft(2) + " - " + (i + curVal.Length / 2 - 1).ToString().PadLeft(2) + " : " + curVal.PadLeft(8) + " - " +
-                            el_4.Value + "(" + el_4.Attribute("Value").Value + ")");
+                            valueElement.Value + "(" + valueElement.Attribute("Value").Value + ")");
                             i = i + curVal.Length / 2 - 1;
                         }
                         tagR.Nodes.Add(tagRRR);
@@ -1163,27 +1126,27 @@ namespace EMVCheckKNew2018
                 else //processing -> means <Value> only one  C0-FF 
                 {
                     TreeNode tagRRR;
-                    int hisVal = EMWCheckKNew2018.Functions.HexStringToInt(Global.SubstringN(el_4.Attribute("Value").Value, 0, el_4.Attribute("Value").Value.IndexOf("-")));
-                    int lowVal = EMWCheckKNew2018.Functions.HexStringToInt(Global.SubstringN(el_4.Attribute("Value").Value, el_4.Attribute("Value").Value.IndexOf("-") + 1));
-                    if ((EMWCheckKNew2018.Functions.HexStringToInt(curVal) >= hisVal && EMWCheckKNew2018.Functions.HexStringToInt(curVal) <= lowVal) || (hisVal == -1 || lowVal == -1))
+                    int fromVal = EMWCheckKNew2018.Functions.HexStringToInt(Global.SubstringN(valueElement.Attribute("Value").Value, 0, valueElement.Attribute("Value").Value.IndexOf("-")));
+                    int toVal = EMWCheckKNew2018.Functions.HexStringToInt(Global.SubstringN(valueElement.Attribute("Value").Value, valueElement.Attribute("Value").Value.IndexOf("-") + 1));
+                    if ((EMWCheckKNew2018.Functions.HexStringToInt(curVal) >= fromVal && EMWCheckKNew2018.Functions.HexStringToInt(curVal) <= toVal) || (fromVal == -1 || toVal == -1))
                     {
-                        thisNordisOk = true;
+                        valueFound = true;
                         if (curVal.Length == 2)
                         {
                             tagRRR = new TreeNode("Байт " + i.ToString().PadLeft(7) + " : " + curVal.PadLeft(8) + " - " +
-                            el_4.Value + "(" + el_4.Attribute("Value").Value + ")");
+                            valueElement.Value + "(" + valueElement.Attribute("Value").Value + ")");
                         }
                         else
                         {
                             tagRRR = new TreeNode("Байт " + i.ToString().PadLeft(2) + " - " + (i + curVal.Length / 2 - 1).ToString().PadLeft(2) + " : " + curVal.PadLeft(8) + " - " +
-                            el_4.Value + "(" + el_4.Attribute("Value").Value + ")");
+                            valueElement.Value + "(" + valueElement.Attribute("Value").Value + ")");
                             i = i + curVal.Length / 2 - 1;
                         }
                         tagR.Nodes.Add(tagRRR);
                     }
                 }
             }
-            if (!thisNordisOk)
+            if (!valueFound)
             {
                 TreeNode tagRRR = new TreeNode((curVal).PadRight(8) + " - Нет описания в файле");
                 tagR.Nodes.Add(tagRRR);
@@ -1198,22 +1161,22 @@ namespace EMVCheckKNew2018
             pad = 70;
             tagR = new TreeNode("Разбор команды:".PadRight(75 - pad));
             tagR.ImageIndex = 5;
-            string str = Global.SubstringN(com, 0, 4);
+            string claIns = Global.SubstringN(com, 0, 4);
             if (com.Length > 4)
             {
                 com = Global.SubstringN(com, 4);
             }
-            TreeNode tagRR = new TreeNode("CLA".PadRight(75 - pad) + " = " + Global.SubstringN(str, 0, 2));
+            TreeNode tagRR = new TreeNode("CLA".PadRight(75 - pad) + " = " + Global.SubstringN(claIns, 0, 2));
             tagR.ImageIndex = 5;
             tagR.Nodes.Add(tagRR);
-            tagRR = new TreeNode("INS".PadRight(75 - pad) + " = " + Global.SubstringN(str, 2, 2));
+            tagRR = new TreeNode("INS".PadRight(75 - pad) + " = " + Global.SubstringN(claIns, 2, 2));
             tagR.ImageIndex = 5;
             tagR.Nodes.Add(tagRR);
             int lenCom = 0;
-            string curComm = "";
-            string curCom1 = "";
-            string curCom2 = "";
-            switch (str)
+            string param = "";
+            string paramBits = "";
+            string paramNote = "";
+            switch (claIns)
             {
                 case "00A4":
                     tagRR = new TreeNode("P1".PadRight(75 - pad) + " = " + Global.SubstringN(com, 0, 2) + " (Select by name)");
@@ -1322,7 +1285,7 @@ namespace EMVCheckKNew2018
                         tagR.ImageIndex = 5;
                         tagR.Nodes.Add(tagRR);
                     }
-                    if (str == "84DC" || str == "04DC" || str == "0CDC")
+                    if (claIns == "84DC" || claIns == "04DC" || claIns == "0CDC")
                     {
                         tagRR = new TreeNode("DATA".PadRight(75 - pad) + " = " + com);
                         tagR.ImageIndex = 5;
@@ -1346,7 +1309,7 @@ namespace EMVCheckKNew2018
                     {
                         com = Global.SubstringN(com, 4);
                     }
-                    if (str == "84DA" || str == "0CDA" || str == "04DA")
+                    if (claIns == "84DA" || claIns == "0CDA" || claIns == "04DA")
                     {
                         tagRR = new TreeNode("DATA".PadRight(75 - pad) + " = " + com);
                         tagR.ImageIndex = 5;
@@ -1360,56 +1323,56 @@ namespace EMVCheckKNew2018
                     }
                     break;
                 case "80AE":
-                    curComm = Global.SubstringN(com, 0, 2);
+                    param = Global.SubstringN(com, 0, 2);
                     if (com.Length > 2)
                     {
                         com = Global.SubstringN(com, 2);
                     }
-                    curCom1 = Functions.HexStringToBitString(curComm);
-                    switch ((Global.SubstringN(curCom1, 0, 2)))
+                    paramBits = Functions.HexStringToBitString(param);
+                    switch ((Global.SubstringN(paramBits, 0, 2)))
                     {
                         case "00":
-                            if (Global.SubstringN(curCom1, 3, 1) == "1")
+                            if (Global.SubstringN(paramBits, 3, 1) == "1")
                             {
-                                curCom2 = " (AAC, CDA signature requested)";
+                                paramNote = " (AAC, CDA signature requested)";
                             }
                             else
                             {
-                                curCom2 = " (AAC, CDA signature not requested)";
+                                paramNote = " (AAC, CDA signature not requested)";
                             }
                             break;
                         case "01":
-                            if (Global.SubstringN(curCom1, 3, 1) == "1")
+                            if (Global.SubstringN(paramBits, 3, 1) == "1")
                             {
-                                curCom2 = " (TC, CDA signature requested)";
+                                paramNote = " (TC, CDA signature requested)";
                             }
                             else
                             {
-                                curCom2 = " (TC, CDA signature not requested)";
+                                paramNote = " (TC, CDA signature not requested)";
                             }
                             break;
                         case "10":
-                            if (Global.SubstringN(curCom1, 3, 1) == "1")
+                            if (Global.SubstringN(paramBits, 3, 1) == "1")
                             {
-                                curCom2 = " (ARQC, CDA signature requested)";
+                                paramNote = " (ARQC, CDA signature requested)";
                             }
                             else
                             {
-                                curCom2 = " (ARQC, CDA signature not requested)";
+                                paramNote = " (ARQC, CDA signature not requested)";
                             }
                             break;
                         case "11":
-                            if (Global.SubstringN(curCom1, 3, 1) == "1")
+                            if (Global.SubstringN(paramBits, 3, 1) == "1")
                             {
-                                curCom2 = " (RFU, CDA signature requested)";
+                                paramNote = " (RFU, CDA signature requested)";
                             }
                             else
                             {
-                                curCom2 = " (RFU, CDA signature not requested)";
+                                paramNote = " (RFU, CDA signature not requested)";
                             }
                             break;
                     }
-                    tagRR = new TreeNode("P1".PadRight(75 - pad) + " = " + curComm + curCom2);
+                    tagRR = new TreeNode("P1".PadRight(75 - pad) + " = " + param + paramNote);
                     tagR.ImageIndex = 5;
                     tagR.Nodes.Add(tagRR);
                     tagRR = new TreeNode("P2".PadRight(75 - pad) + " = " + Global.SubstringN(com, 0, 2));
@@ -1481,25 +1444,25 @@ namespace EMVCheckKNew2018
                     {
                         com = Global.SubstringN(com, 2);
                     }
-                    curComm = Global.SubstringN(com, 0, 2);
+                    param = Global.SubstringN(com, 0, 2);
                     if (com.Length > 2)
                     {
                         com = Global.SubstringN(com, 2);
                     }
-                    curCom1 = Functions.HexStringToBitString(curComm);
-                    switch (curCom1)
+                    paramBits = Functions.HexStringToBitString(param);
+                    switch (paramBits)
                     {
                         case "00000000":
-                            curCom2 = " (As defined in ISO/IEC 7816-4)";
+                            paramNote = " (As defined in ISO/IEC 7816-4)";
                             break;
                         case "10000000":
-                            curCom2 = " (Plaintext PIN)";
+                            paramNote = " (Plaintext PIN)";
                             break;
                         case "10001000":
-                            curCom2 = " (Enciphered PIN)";
+                            paramNote = " (Enciphered PIN)";
                             break;
                     }
-                    tagRR = new TreeNode("P2".PadRight(75 - pad) + " = " + curComm + curCom2);
+                    tagRR = new TreeNode("P2".PadRight(75 - pad) + " = " + param + paramNote);
                     tagR.ImageIndex = 5;
                     tagR.Nodes.Add(tagRR);
                     lenCom = Functions.HexStringToInt(Global.SubstringN(com, 0, 2));

@@ -6,36 +6,35 @@ using System.Windows.Forms;
 namespace EMVCheckKNew2018
 {
     [Serializable]
-    public class TreeNode<RecordTag>
+    public class TreeNode<T>
     {
-        public RecordTag Value { get; set; }
-        public List<TreeNode<RecordTag>> Children { get; private set; }
+        public T Value { get; set; }
+        public List<TreeNode<T>> Children { get; private set; }
         public bool HasChild { get { return Children.Any(); } }
 
         public TreeNode()
         {
-            Children = new List<TreeNode<RecordTag>>();
+            Children = new List<TreeNode<T>>();
         }
 
-        public TreeNode(RecordTag value) : this()
+        public TreeNode(T value) : this()
         {
             Value = value;
         }
 
-        public void AddChild(TreeNode<RecordTag> treeNode)
+        public void AddChild(TreeNode<T> treeNode)
         {
             Children.Add(treeNode);
         }
 
         public void AddChild()
         {
-            Children.Add(new TreeNode<RecordTag>());
+            Children.Add(new TreeNode<T>());
         }
 
-        public void AddChild(RecordTag value)
+        public void AddChild(T value)
         {
-            var treeNode = new TreeNode<RecordTag>(value);
-            AddChild(treeNode);
+            AddChild(new TreeNode<T>(value));
         }
     }
 }

@@ -115,7 +115,7 @@ namespace EMWCheckKNew2018
         /// </summary>
         /// <param name="bitString">Битовая строка</param>
         /// <returns>Строка в HEX формате</returns>
-        public static string BitStringToHexSrting( string bitString )
+        public static string BitStringToHexString( string bitString )
         {
             var result = "";
 
@@ -172,8 +172,7 @@ namespace EMWCheckKNew2018
 
             for( var loop = 0; loop < newStringLength; loop++ )
             {
-                var temp = str.SubstringN( 2 * loop, 2 );
-                bytes[ loop ] = System.Convert.ToByte( temp, 16 );
+                bytes[ loop ] = System.Convert.ToByte( str.SubstringN( 2 * loop, 2 ), 16 );
             }
 
             return bytes;
@@ -220,7 +219,7 @@ namespace EMWCheckKNew2018
                         temp = temp.SubstringN( 0, 7 ) + "1";
                 }
 
-                result += BitStringToHexSrting( temp );
+                result += BitStringToHexString( temp );
             }
 
             return result;
@@ -604,7 +603,7 @@ namespace EMWCheckKNew2018
         /// </summary>
         /// <param name="data">Массив байт</param>
         /// <returns>Результирующее значение</returns>
-        public static uint ByteArrayToUint(byte[] data) => ByteArrayToUint(data, 0, (data.Length > 4) ? (uint) 4 : (uint)data.Length);
+        public static uint ByteArrayToUint(byte[] data) => ByteArrayToUint(data, 0, (data.Length > 4) ? 4 : (uint)data.Length);
 
         public static uint ByteArrayToUint(byte[] data, bool reverse)
         {
@@ -652,9 +651,7 @@ namespace EMWCheckKNew2018
                 var hex = tag;
                 for (int f = 0; f < hex.Length; f++)
                 {
-                    char ch = hex[f];
-
-                    if (!Uri.IsHexDigit(ch))
+                    if (!Uri.IsHexDigit(hex[f]))
                     {
                         throw new Exception("Тэг в поле '" + name + "' должен быть в формате Hex");
                     }

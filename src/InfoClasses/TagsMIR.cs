@@ -32,8 +32,8 @@ namespace EMVCheckKNew2018.InfoClasses
 
             gmirTags = getTableMIR();
             listNow = tagsMIR;
-            RecordTag bf11 = null;
-            RecordTag bf13 = null;
+            RecordTag tagC1 = null;
+            RecordTag tagC2 = null;
 
             int i = 0;
             string sw;
@@ -66,19 +66,19 @@ namespace EMVCheckKNew2018.InfoClasses
                     root.AddChild(ct.root);
 
                     if (tag == "C1")//для КРЗ
-                        bf11 = ct.root.Value;
+                        tagC1 = ct.root.Value;
                     if (tag == "C2")//для КРЗ
-                        bf13 = ct.root.Value;
+                        tagC2 = ct.root.Value;
                 }
 
             }
             #region КРЗ: read record если есть в C1 - 000100
-            if (bf11 != null && bf13 != null)
+            if (tagC1 != null && tagC2 != null)
             {
-                string val = Functions.HexStringToBitString(bf11.valTag);
+                string val = Functions.HexStringToBitString(tagC1.valTag);
                 if (val.Length > 12 && val[12] == '1') //000100
                 {
-                    string request = bf13.valTag;
+                    string request = tagC2.valTag;
                     request = Global.SubstringN(request, 0, 2) + "01" + Global.SubstringN(request, 2, 2) + "00";
                     List<readR> cr = this.cardReader.ReadRecord(request, out sw, out comRR, out swsRR);
                     foreach (readR r in cr)

@@ -2,7 +2,7 @@ using System;
 using EMVCheckKNew2018.Tree;
 using System.Collections.Generic;
 using EMVCheckKNew2018;
-using C;
+using EMWCheckKNew2018;
 
 namespace EMVCheckKNew2018.InfoClasses {
     public class TagsUPI {
@@ -20,12 +20,12 @@ namespace EMVCheckKNew2018.InfoClasses {
             if (listNow != null) {
                 String resp;
                 String sw;
-                String reader;
+                String com;
                 foreach (String item in listNow) {
-                    resp = cardReader.GetData(item, out sw, out reader);
-                    coms.Add(reader);
+                    resp = cardReader.GetData(item, out sw, out com);
+                    coms.Add(com);
                     sws.Add(sw);
-                    Logs.writeLog("GetData", reader, sw, resp, Tagging.tag(reader, 45, sw));
+                    Logs.writeLog("GetData", com, sw, resp, Tagging.tag(com, 45, sw));
                     if (sw == "9000") {
                         CreateTree tree = new CreateTree(resp, Global.SubstringN(selAid.aid, 0, 10));
                         root.AddChild(tree.root);

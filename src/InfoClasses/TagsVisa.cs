@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Data;
 using System;
 using EMVCheckKNew2018.Tree;
-using EMVCheckKNew2018.InfoTags;
+using EMWCheckKNew2018;
 
 namespace EMVCheckKNew2018.InfoClasses
 {
@@ -298,14 +298,14 @@ namespace EMVCheckKNew2018.InfoClasses
             string com;
             foreach (string tag in listNow)
             {
-                var resStr2 = cardReader.GetData(tag, out sw, out com);
+                var data = cardReader.GetData(tag, out sw, out com);
                 coms.Add(com);
                 sws.Add(sw);
-                Logs.writeLog("GetData", com, sw, resStr2, Tagging.tag(com, 45, sw));
+                Logs.writeLog("GetData", com, sw, data, Tagging.tag(com, 45, sw));
                 #region add to table tag
                 if (sw == "9000")
                 {
-                    CreateTree myTree = new CreateTree(resStr2, Global.SubstringN(selAid.aid, 0, 10), tagsTable);
+                    CreateTree myTree = new CreateTree(data, Global.SubstringN(selAid.aid, 0, 10), tagsTable);
                     root.AddChild(myTree.root);
                 }
                 #endregion add to table tag

@@ -73,19 +73,3 @@ namespace EMWCheckKNew2018
         }
     }
 }
-
-namespace EMVCheckKNew2018
-{
-    /// <summary>
-    /// Журнал для файлов пространства EMVCheckKNew2018
-    /// </summary>
-    public static class Logs
-    {
-        public static void openFile(string readerName) { EMWCheckKNew2018.Logs.openFile(readerName); }
-        public static void writeLog(string line) { EMWCheckKNew2018.Logs.writeLog(line); }
-        public static void writeLog(string title, string text) { EMWCheckKNew2018.Logs.writeLog(title, text); }
-        public static void writeLog(string a, string b, string c) { EMWCheckKNew2018.Logs.writeLog(a, b, c); }
-        public static void writeLog(string tag, string rid, bool unknownTag) { EMWCheckKNew2018.Logs.writeLog(tag, rid, unknownTag); }
-        public static void writeLog(string op, string command, string sw, string response, TreeNode decoded) { EMWCheckKNew2018.Logs.writeLog(op, command, sw, response, decoded); }
-    }
-}

@@ -4,7 +4,7 @@ using EMVCheckKNew2018;
 
 namespace EMWCheckKNew2018
 {
-    public static partial class Program
+    public static class Program
     {
         [STAThread]
         static void Main()

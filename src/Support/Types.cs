@@ -65,7 +65,7 @@ namespace EMVCheckKNew2018
         public static byte[] HexStringToByteArray(string hex) { return EMWCheckKNew2018.Functions.HexStringToByteArray(hex); }
         public static string ByteArrayToASCII(byte[] buff, string a) { return EMWCheckKNew2018.Functions.ByteArrayToASCII(buff, a); }
         public static string HexStringToBitString(string hex) { return EMWCheckKNew2018.Functions.HexStringToBitString(hex); }
-        public static string BitStringToHexSrting(string bits) { return EMWCheckKNew2018.Functions.BitStringToHexSrting(bits); }
+        public static string BitStringToHexString(string bits) { return EMWCheckKNew2018.Functions.BitStringToHexString(bits); }
         public static int HexStringToInt(string hex) { return EMWCheckKNew2018.Functions.HexStringToInt(hex); }
         public static string IntToHexString(int x) { return EMWCheckKNew2018.Functions.IntToHexString(x); }
         public static string SetParity(string hex) { return EMWCheckKNew2018.Functions.SetParity(hex); }
@@ -108,14 +108,7 @@ namespace EMWCheckKNew2018
             return format == "n" ? val.PadLeft(len, '0') : val.PadRight(len, '0');
         }
     }
-
-    public static partial class Program { }
 }
-
-namespace EMVCheckKNew2018.InfoClasses { public static class Functions_Info { } }
-namespace EMVCheckKNew2018.Tree { public static class CListAIDS { } }
-namespace EMVCheckKNew2018.InfoTags { }
-namespace C { }
 
 namespace EmbossArmService
 {

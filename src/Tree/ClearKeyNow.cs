@@ -3,12 +3,10 @@ using System.Windows.Forms;
 
 using EMVCheckKNew2018.InfoClasses;
 using EMWCheckKNew2018;
-using static EMVCheckKNew2018.InfoClasses.Functions_Info;
 using static EMWCheckKNew2018.Functions;
 using static EMWCheckKNew2018.Operations;
 using static EMWCheckKNew2018.Program;
 using static EMVCheckKNew2018.Global;
-using static EMVCheckKNew2018.Tree.CListAIDS;
 using EMVCheckKNew2018.Tree;
 
 namespace EMVCheckKNew2018.Tree {

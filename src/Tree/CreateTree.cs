@@ -120,14 +120,14 @@ namespace EMVCheckKNew2018.Tree
             root = new TreeNode<RecordTag>(t);
         }
 
-        public CreateTree(string resp, string wtf, RecordTag tVR, RecordTag tSI)
+        public CreateTree(string resp, string kind, RecordTag tVR, RecordTag tSI)
         {
             var newResp = resp;
             RecordTag t;
             var len = 0;
             try
             {
-                switch (wtf)
+                switch (kind)
                 {
                     case "iss":
                         t = new RecordTag(resp, "Расшифрованный сертификат ISSUER", "b");
@@ -349,7 +349,7 @@ namespace EMVCheckKNew2018.Tree
                         break;
                     case "icc":
                     case "pin":
-                        t = wtf == "icc"
+                        t = kind == "icc"
                             ? new RecordTag(resp, "Расшифрованный сертификат ICC", "b")
                             : new RecordTag(resp, "Расшифрованный сертификат Enchipherment PIN", "b");
 
@@ -417,7 +417,7 @@ namespace EMVCheckKNew2018.Tree
 
                         root.AddChild(t);
 
-                        t = wtf == "icc"
+                        t = kind == "icc"
                             ? new RecordTag(Global.SubstringN(newResp, 0, 2), "ICC Public Key Algorithm Indicator", "b")
                             : new RecordTag(Global.SubstringN(newResp, 0, 2), "ICC PIN Encipherment Public Key Algorithm Indicator", "b");
 
@@ -425,14 +425,14 @@ namespace EMVCheckKNew2018.Tree
                         root.AddChild(t);
 
                         len = EMWCheckKNew2018.Functions.HexStringToInt(Global.SubstringN(newResp, 0, 2));
-                        t = wtf == "icc"
+                        t = kind == "icc"
                             ? new RecordTag(Global.SubstringN(newResp, 0, 2), "ICC Public Key Length", "b")
                             : new RecordTag(Global.SubstringN(newResp, 0, 2), "ICC PIN Encipherment Public Key Length", "b");
 
                         newResp = Global.SubstringN(newResp, 2);
                         root.AddChild(t);
 
-                        t = wtf == "icc"
+                        t = kind == "icc"
                             ? new RecordTag(Global.SubstringN(newResp, 0, 2), "ICC Public Key Exponent Length", "b")
                             : new RecordTag(Global.SubstringN(newResp, 0, 2), "ICC PIN Encipherment Public Key Exponent Length", "b");
 
@@ -442,7 +442,7 @@ namespace EMVCheckKNew2018.Tree
 
                         if (len * 2 < resp.Length - 84)
                         {
-                            t = wtf == "icc"
+                            t = kind == "icc"
                                 ? new RecordTag(Global.SubstringN(newResp, 0, len * 2), "ICC Public Key or Leftmost Digits of the ICC Public Key", "b")
                                 : new RecordTag(Global.SubstringN(newResp, 0, len * 2),
                                     "ICC PIN Encipherment Public Key or Leftmost Digits of the ICC PIN Encipherment Public Key", "b");
@@ -456,7 +456,7 @@ namespace EMVCheckKNew2018.Tree
                         }
                         else
                         {
-                            t = wtf == "icc"
+                            t = kind == "icc"
                                 ? new RecordTag(Global.SubstringN(newResp, 0, resp.Length - 84), "ICC Public Key or Leftmost Digits of the ICC Public Key",
                                     "b")
                                 : new RecordTag(Global.SubstringN(newResp, 0, resp.Length - 84),
@@ -537,19 +537,19 @@ namespace EMVCheckKNew2018.Tree
 
                         t = new RecordTag(Global.SubstringN(newResp, 0, 2),
                             "ICC Dynamic Data Length", "b");
-                        var len1 = EMWCheckKNew2018.Functions.HexStringToInt(Global.SubstringN(newResp, 0, 2));
+                        var ddaDynLen = EMWCheckKNew2018.Functions.HexStringToInt(Global.SubstringN(newResp, 0, 2));
                         newResp = Global.SubstringN(newResp, 2);
                         root.AddChild(t);
 
-                        t = new RecordTag(Global.SubstringN(newResp, 0, len1 * 2), "ICC Dynamic Data",
+                        t = new RecordTag(Global.SubstringN(newResp, 0, ddaDynLen * 2), "ICC Dynamic Data",
                             "b");
-                        newResp = Global.SubstringN(newResp, len1 * 2);
+                        newResp = Global.SubstringN(newResp, ddaDynLen * 2);
                         root.AddChild(t);
 
                         
-                        t = new RecordTag(Global.SubstringN(newResp, 0, resp.Length - (len1 + 1 + 24) * 2),
+                        t = new RecordTag(Global.SubstringN(newResp, 0, resp.Length - (ddaDynLen + 1 + 24) * 2),
                             "Pad Pattern", "b");
-                        newResp = Global.SubstringN(newResp, resp.Length - (len1 + 1 + 24) * 2);
+                        newResp = Global.SubstringN(newResp, resp.Length - (ddaDynLen + 1 + 24) * 2);
                         root.AddChild(t);
 
 
@@ -622,42 +622,42 @@ namespace EMVCheckKNew2018.Tree
 
                         t = new RecordTag(Global.SubstringN(newResp, 0, 2),
                             "ICC Dynamic Data Length", "b");
-                        var len2 = EMWCheckKNew2018.Functions.HexStringToInt(Global.SubstringN(newResp, 0, 2));
+                        var cdaDynLen = EMWCheckKNew2018.Functions.HexStringToInt(Global.SubstringN(newResp, 0, 2));
                         newResp = Global.SubstringN(newResp, 2);
                         root.AddChild(t);
 
-                        t = new RecordTag(Global.SubstringN(newResp, 0, len2 * 2), "ICC Dynamic Data",
+                        t = new RecordTag(Global.SubstringN(newResp, 0, cdaDynLen * 2), "ICC Dynamic Data",
                             "b");
-                        newResp = Global.SubstringN(newResp, len2 * 2);
+                        newResp = Global.SubstringN(newResp, cdaDynLen * 2);
                         root.AddChild(t);
 
 
-                        var newResp1 = t.valTag;
-                        if (newResp1 != "" && newResp1.Length >= 2)
+                        var dynData = t.valTag;
+                        if (dynData != "" && dynData.Length >= 2)
                         {
-                            t = new RecordTag(Global.SubstringN(newResp1, 0, 2),
+                            t = new RecordTag(Global.SubstringN(dynData, 0, 2),
                                 "ICC Dynamic Number Length", "b");
-                            newResp1 = Global.SubstringN(newResp1, 2);
-                            var len3 = EMWCheckKNew2018.Functions.HexStringToInt(t.valTag);
+                            dynData = Global.SubstringN(dynData, 2);
+                            var dynNumberLen = EMWCheckKNew2018.Functions.HexStringToInt(t.valTag);
                             root.Children[4].AddChild(t);
 
-                            if (len3 * 2 < newResp1.Length)
+                            if (dynNumberLen * 2 < dynData.Length)
                             {
-                                t = new RecordTag(Global.SubstringN(newResp1, 0, len3 * 2),
+                                t = new RecordTag(Global.SubstringN(dynData, 0, dynNumberLen * 2),
                                     "ICC Dynamic Number", "b");
-                                newResp1 = Global.SubstringN(newResp1, len3 * 2);
+                                dynData = Global.SubstringN(dynData, dynNumberLen * 2);
                                 root.Children[4].AddChild(t);
 
-                                t = new RecordTag(Global.SubstringN(newResp1, 0, 2),
+                                t = new RecordTag(Global.SubstringN(dynData, 0, 2),
                                     "Cryptogram Information Data (CID)", "b");
-                                newResp1 = Global.SubstringN(newResp1, 2);
+                                dynData = Global.SubstringN(dynData, 2);
                                 root.Children[4].AddChild(t);
 
-                                t = new RecordTag(Global.SubstringN(newResp1, 0, 16), "TC or ARQC", "b");
-                                newResp1 = Global.SubstringN(newResp1, 16);
+                                t = new RecordTag(Global.SubstringN(dynData, 0, 16), "TC or ARQC", "b");
+                                dynData = Global.SubstringN(dynData, 16);
                                 root.Children[4].AddChild(t);
 
-                                t = new RecordTag(Global.SubstringN(newResp1, 0, 40),
+                                t = new RecordTag(Global.SubstringN(dynData, 0, 40),
                                     "Transaction Data Hash Code", "b");
                                 root.Children[4].AddChild(t);
                             }
@@ -673,9 +673,9 @@ namespace EMVCheckKNew2018.Tree
                             }
                         }
 
-                        t = new RecordTag(Global.SubstringN(newResp, 0, resp.Length - (len2 + 1 + 24) * 2),
+                        t = new RecordTag(Global.SubstringN(newResp, 0, resp.Length - (cdaDynLen + 1 + 24) * 2),
                             "Pad Pattern", "b");
-                        newResp = Global.SubstringN(newResp, resp.Length - (len2 + 1 + 24) * 2);
+                        newResp = Global.SubstringN(newResp, resp.Length - (cdaDynLen + 1 + 24) * 2);
                         root.AddChild(t);
 
                         t = new RecordTag(Global.SubstringN(newResp, 0, 40), "Hash Result", "b");

@@ -4,12 +4,10 @@ using System.Windows.Forms;
 using System.Data;
 using EMVCheckKNew2018.InfoClasses;
 using EMWCheckKNew2018;
-using static EMVCheckKNew2018.InfoClasses.Functions_Info;
 using static EMWCheckKNew2018.Functions;
 using static EMWCheckKNew2018.Operations;
 using static EMWCheckKNew2018.Program;
 using static EMVCheckKNew2018.Global;
-using static EMVCheckKNew2018.Tree.CListAIDS;
 using EMVCheckKNew2018.Tree;
 
 namespace EMVCheckKNew2018.Tree {
@@ -153,24 +151,24 @@ namespace EMVCheckKNew2018.Tree {
         public RecordTag(String resp, String name, String format = null) {
             numTag = null;
             isNumT = false;
-            String intLen;
+            String hexLen;
             if (resp != null) {
-                intLen = IntToHexString(resp.Length / 2);
+                hexLen = IntToHexString(resp.Length / 2);
                 if (resp.Length != 0) {
-                    if (intLen.Length % 2 != 0) {
-                        intLen = "0" + intLen;
+                    if (hexLen.Length % 2 != 0) {
+                        hexLen = "0" + hexLen;
                     }
                     this.intLen = (resp.Length / 2).ToString();
                 }
                 else {
-                    intLen = null;
+                    hexLen = null;
                 }
             }
             else {
-                intLen = null;
+                hexLen = null;
                 this.intLen = null;
             }
-            this.lenTag = intLen;
+            this.lenTag = hexLen;
             valTag = resp;
             namTag = name;
             this.format = format;
@@ -330,7 +328,7 @@ namespace EMVCheckKNew2018.Tree {
                 {
                     LL = (HexStringToBitString(l1));
                     LL = SubstringN(LL, 1);
-                    LL = BitStringToHexSrting(LL);
+                    LL = BitStringToHexString(LL);
                     result = (SubstringN(str, 2, HexStringToInt(LL) * 2));
                     if (result == "") {
                         right = false;
